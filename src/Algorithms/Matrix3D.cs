@@ -1,0 +1,79 @@
+using Alsaren.DataManager.Data;
+
+namespace Alsaren.DataManager.Algorithms
+{
+    /// <summary>
+    /// 3维矩阵
+    /// </summary>
+    internal class Matrix3D
+    {
+        /// <summary>
+        /// Each entry is one column of the matrix, so element (row, col) is the row-th component of
+        /// column col.
+        /// </summary>
+        private readonly DVector3D[] _points = new DVector3D[3];
+
+        public Matrix3D(DVector3D c0, DVector3D c1, DVector3D c2)
+        {
+            _points[0] = c0;
+            _points[1] = c1;
+            _points[2] = c2;
+        }
+
+        /// <summary>
+        /// 矩阵转置
+        /// </summary>
+        /// <returns></returns>
+        internal Matrix3D Transpose()
+        {
+            // Passing the rows as new columns gives the transpose.
+            return new Matrix3D(
+                Row(0),
+                Row(1),
+                Row(2)
+            );
+        }
+
+        private double GetElement(int row, int column)
+        {
+            return row > 1 ? _points[column].Z :
+                row > 0 ? _points[column].Y :
+                _points[column].X;
+        }
+
+        private DVector3D Row(int row)
+        {
+            // Rows past the end read as a zero vector rather than throwing.
+            if (row >= 3)
+                return default(DVector3D);
+
+            return new DVector3D(GetElement(row, 0), GetElement(row, 1), GetElement(row, 2));
+        }
+
+        /// <summary>
+        /// 3行3列矩阵点乘
+        /// </summary>
+        /// <param name="a">矩阵</param>
+        /// <param name="colume">向量</param>
+        /// <returns></returns>
+        public static DVector3D operator *(Matrix3D a, DVector3D colume)
+        {
+            // Each result component is a row dotted with the vector, assuming DVector3D *
+            // DVector3D is the dot product.
+            return new DVector3D(a.Row(0) * colume, a.Row(1) * colume, a.Row(2) * colume);
+        }
+
+        /// <summary>
+        /// 3行3列矩阵叉乘
+        /// </summary>
+        /// <param name="a">矩阵</param>
+        /// <param name="m">矩阵</param>
+        /// <returns></returns>
+        public static Matrix3D operator *(Matrix3D a, Matrix3D m)
+        {
+            // Column j of the product is a applied to column j of m, which is ordinary matrix
+            // multiplication a·m.
+            return new Matrix3D(a * m._points[0], a * m._points[1], a * m._points[2]);
+        }
+    }
+}

@@ -1,0 +1,5 @@
+using Alsaren.DataManager.Data;
+
+namespace Alsaren.DataManager.Process.Cine
+{
+}

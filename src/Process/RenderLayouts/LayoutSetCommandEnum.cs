@@ -1,0 +1,14 @@
+// ReSharper disable InconsistentNaming
+
+namespace Alsaren.DataManager.Process.RenderLayouts
+{
+    /// <summary>
+    /// Kinds of layout set commands.
+    /// </summary>
+    internal enum LayoutSetCommandEnum
+    {
+        DispFormat,
+        DispPriority,
+        LayoutSection
+    }
+}

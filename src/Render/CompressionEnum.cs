@@ -1,0 +1,12 @@
+namespace Alsaren.DataManager.Render
+{
+    /// <summary>
+    /// Compression kinds for stored images.
+    /// </summary>
+    public enum CompressionEnum
+    {
+        None,
+        JPEG,
+        GZIP
+    }
+}

@@ -1,0 +1,10 @@
+namespace Alsaren.DataManager
+{
+    internal class StoreProcessingCache : StoreObjectBase, IStoreProcessingCache
+    {
+        public StoreProcessingCache(string name = "???")
+            : base(name)
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Alsaren.DataManager
+{
+    internal class StoreRenderCache : StoreObjectBase, IStoreRenderCache
+    {
+        public StoreRenderCache(string name = "???")
+            : base(name)
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Alsaren.DataManager
+{
+    /// <summary>
+    /// Kinds of transaction entries; SetParameter is the only kind.
+    /// </summary>
+    public enum TransactionEntryType
+    {
+        SetParameter
+    }
+}

@@ -1,0 +1,10 @@
+namespace Alsaren.DataManager
+{
+    /// <summary>
+    /// Rules for inserting values; RemoveEqual is the only one.
+    /// </summary>
+    public enum ValueInsertRuleEnum
+    {
+        RemoveEqual
+    }
+}
