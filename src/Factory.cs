@@ -3,7 +3,6 @@ using Alsaren.DataManager.FrameProcess;
 using Alsaren.DataManager.GraphTransform;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
-using Alsaren.DataManager.Objects;
 using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;

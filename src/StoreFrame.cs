@@ -3,6 +3,7 @@ using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Memory;
 using Alsaren.Infrastructure;
+using Alsaren.DataManager.FileIO;
 
 namespace Alsaren.DataManager
 {

@@ -4,6 +4,7 @@ using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Utilities;
 using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 using System;
+using Alsaren.DataManager.FileIO;
 
 namespace Alsaren.DataManager
 {

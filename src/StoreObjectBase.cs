@@ -3,6 +3,7 @@ using NativeMemory = Alsaren.DataManager.Memory.ISharedMemory;
 using System;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Memory;
+using Alsaren.DataManager.FileIO;
 
 namespace Alsaren.DataManager
 {

@@ -1,6 +1,7 @@
 using System.Globalization;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.FileIO;
 
 namespace Alsaren.DataManager
 {

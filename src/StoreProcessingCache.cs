@@ -1,3 +1,5 @@
+using Alsaren.DataManager.FileIO;
+
 namespace Alsaren.DataManager
 {
     internal class StoreProcessingCache : StoreObjectBase, IStoreProcessingCache

@@ -5,6 +5,7 @@ namespace Alsaren.DataManager
     /// </summary>
     public enum ValueInsertRuleEnum
     {
-        RemoveEqual
+        RemoveEqual,
+        KeepSecondValue
     }
 }

@@ -1,4 +1,3 @@
-using Alsaren.Data;
 using Alsaren.DataManager.Acq;
 using Alsaren.DataManager.Infrastructure;
 

@@ -5,7 +5,7 @@ using Alsaren.DataManager.Data;
 using Alsaren.DataManager.FrameProcess;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Memory;
-using Alsaren.DataManager.Models;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Modes.Trace;
 using Alsaren.DataManager.Records;

@@ -12,6 +12,10 @@ namespace Alsaren.DataManager.Base
     /// </summary>
     public abstract class ObjectBase
     {
+        /// <summary>Time sentinels: no transaction time given (the unset time), and no mode.</summary>
+        public const double NoRecord = double.NaN;
+        public const double NoMode = -1;
+
         protected bool _beeingFreed;
 
         protected ObjectBase() {

@@ -8,7 +8,6 @@ namespace Alsaren.DataManager.Base
     using Alsaren.DataManager.Utilities;
     using System.Linq;
     using Alsaren.Infrastructure.Collections;
-    using Alsaren.Infrastructure.Utilities;
 
     /// <summary>
     /// Time-ordered samples of one parameter. A single sample with an error time is a static value

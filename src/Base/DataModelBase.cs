@@ -639,7 +639,7 @@ namespace Alsaren.DataManager.Base
 
         public void RemoveTimeoutParameter(ParamCategoryEnum category, RecordParams name)
         {
-            double lastTime = GetParameter<double>(RecordParams.lastTime);
+            double lastTime = GetParameter<double>(RecordParams.LastTime);
             TimeStamp convert = new TimeStamp(lastTime);
             _collection.RemoveBefore(category, name, convert);
         }

@@ -1,8 +1,6 @@
 namespace Alsaren.DataManager.CoordinatesTransformation
 {
-    using Alsaren.DataManager.Common.Analysis.Scan;
     using Alsaren.DataManager.Infrastructure;
-    using Alsaren.DataManager.Interface.Coordinate;
     using Alsaren.DataManager.Processing;
     using Alsaren.DataManager.Render;
     using System;
@@ -100,7 +98,7 @@ namespace Alsaren.DataManager.CoordinatesTransformation
         {
             if (this.RenderCache != null)
             {
-                if (this.RenderCache.GetDirectValue<bool>(RecordParams.Zoom))
+                if (this.RenderCache.GetDirectValue<bool>(RecordParams.Zoom, false))
                 {
                     ProcessingCache processingOutput = this.RenderCache.GetRenderRecord().GetReferenceModes()[0].ProcessingOutput;
                     if (processingOutput != null)

@@ -141,7 +141,7 @@ namespace Alsaren.DataManager.CoordinatesTransformation
         {
             get
             {
-                return this.RenderCache!=null && this.RenderCache.GetDirectValue<bool>(RecordParams.Zoom);
+                return this.RenderCache!=null && this.RenderCache.GetDirectValue<bool>(RecordParams.Zoom, false);
             }
         }
 
@@ -231,7 +231,7 @@ namespace Alsaren.DataManager.CoordinatesTransformation
         {
             if (RenderCache != null)
             {
-            if (RenderCache.GetDirectValue<bool>(RecordParams.Zoom))
+            if (RenderCache.GetDirectValue<bool>(RecordParams.Zoom, false))
                 {
                     ProcessingCache processingOutput = RenderCache.GetRenderRecord().GetReferenceModes()[0].RawInput;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Alsaren.DataManager.Utilities;
 using Alsaren.DataTypes;
 using Alsaren.Infrastructure;
-using Alsaren.Utilities;
 
 namespace Alsaren.DataManager.Data {
     public class EmptyType
@@ -509,6 +508,13 @@ namespace Alsaren.DataManager.Data {
         internal static TraceDataInfo[] AsEcgDataInfoArray(ref object value, int length)
         {
             var array = new TraceDataInfo[length];
+            value = array;
+            return array;
+        }
+
+        internal static object[] AllocVarArray(ref object value, int length)
+        {
+            var array = new object[length];
             value = array;
             return array;
         }

@@ -1,6 +1,5 @@
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.FileIO;
-using Alsaren.Data;
 using Alsaren.DataManager.Base;
 
 namespace Alsaren.DataManager.Data

@@ -10,7 +10,6 @@ using Alsaren.DataManager.Memory;
 using Alsaren.DataManager.Utilities;
 using Alsaren.DataTypes;
 using Alsaren.Infrastructure;
-using Alsaren.Infrastructure.Utilities;
 
 namespace Alsaren.DataManager.FileIO
 {

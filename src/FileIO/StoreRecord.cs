@@ -5,7 +5,7 @@ using Alsaren.Models.Base.ImageStorage;
 
 namespace Alsaren.DataManager.FileIO
 {
-    internal class StoreRecord : StoreObjectBase, IStoreRecord
+    internal class StoreRecord : StoreObjectBase, IStoreRecord, IStoreRecordData
     {
         private readonly IndexableList<IStoreRenderRecord> _renderRecords;
 

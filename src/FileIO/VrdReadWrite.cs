@@ -26,7 +26,6 @@ using Alsaren.Exceptions;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Collections;
 using Alsaren.Infrastructure.Times;
-using Alsaren.Infrastructure.Utilities;
 using Buffer = Alsaren.DataManager.ImageBuffer.Buffer;
 
 namespace Alsaren.DataManager.FileIO
@@ -511,7 +510,7 @@ namespace Alsaren.DataManager.FileIO
 
             private ParamCategoryEnum ToParamCategory(string category)
             {
-                ParamCategoryEnum paramCategory = ParamCategoryEnum.Builtin;
+                ParamCategoryEnum paramCategory = ParamCategoryEnum.BuiltIn;
                 if (string.IsNullOrEmpty(category))
                     return paramCategory;
                 int categoryValue;
@@ -556,7 +555,7 @@ namespace Alsaren.DataManager.FileIO
                             FrameDataType frameType = (FrameDataType)ReadByte();
                             TimeStamp time = new TimeStamp(ReadDouble());
                             int frameLength = ReadInt();
-                            if ((frameType != FrameDataType.NormalFrame && frameType != FrameDataType.LineFrame) ||
+                            if ((frameType != FrameDataType.Normal && frameType != FrameDataType.LineFrame) ||
                                     frameLength >= itemLength)
                             {
                                 Logger.WriteLineError("VrdReadWrite.ReadAllFrames. invalid frame({0}), type:{1}, length:{2}",
@@ -1341,7 +1340,7 @@ namespace Alsaren.DataManager.FileIO
                 foreach (var parameter in NeedResetUrmParameters)
                 {
                     modeRecord.TryGetParameter<object>(0, parameter - 10000, out object paramValue);
-                    if (paramValue != null) modeRecord.SetParameter(ParamCategoryEnum.Builtin, parameter, paramValue);
+                    if (paramValue != null) modeRecord.SetParameter(ParamCategoryEnum.BuiltIn, parameter, paramValue);
                     modeRecord.TryGetParameter<object>(ParamCategoryEnum.Urm, parameter - 10000, out object paramUrmValue);
                     if (paramUrmValue != null) modeRecord.SetParameter(ParamCategoryEnum.Urm, parameter, paramUrmValue);
                 }
@@ -1393,7 +1392,7 @@ namespace Alsaren.DataManager.FileIO
                     lineBuffer = new LineBuffer(rawInput);
                     lineBuffer.AllocateVectors(storeTrace.TraceTimes, sampleSize);
                 }
-                modeRecord.RemoveParameter(ParamCategoryEnum.Builtin, RecordParams.RawInput_RawLineIncrement);
+                modeRecord.RemoveParameter(ParamCategoryEnum.BuiltIn, RecordParams.RawInput_RawLineIncrement);
 
                 var traceFrequency = 1.0 / storeTrace.TimeIncrement;
                 modeRecord.SetParameter(RecordParams.RawInput_PRI, traceFrequency, firstTime);
@@ -1681,7 +1680,7 @@ namespace Alsaren.DataManager.FileIO
             object holdDuringRecovering;
             var rec = processingCache.ModeRecord.Record;
             if (rec.Version >= 19010 &&
-                processingCache.ModeRecord.Record.TryGetStaticParameter(ParamCategoryEnum.Builtin, RecordParams.M_TM_PWVActive, out holdDuringRecovering))
+                processingCache.ModeRecord.Record.TryGetStaticParameter(ParamCategoryEnum.BuiltIn, RecordParams.M_TM_PWVActive, out holdDuringRecovering))
             {
                 bool hold = (bool)holdDuringRecovering;
                 if (hold)
@@ -1804,7 +1803,7 @@ namespace Alsaren.DataManager.FileIO
                             }
                             foreach (Frame frame in canReleaseFrames)
                             {
-                                frame.Dispose();
+                                ((IDisposable)frame).Dispose();
                             }
                         }
                         else
@@ -1921,7 +1920,7 @@ namespace Alsaren.DataManager.FileIO
                                 break;
                             }
                             storeModeRecord.Add(new StoreTrace(traceRecord.Type(), shorts, times, value));
-                            storeModeRecord.Add(new StoreParameter(ParamCategoryEnum.Builtin, RecordParams.IsPrivate, TimeStamp.Dummy, true));
+                            storeModeRecord.Add(new StoreParameter(ParamCategoryEnum.BuiltIn, RecordParams.IsPrivate, TimeStamp.Dummy, true));
                             StoreVariantParam(RecordParams.RawInput_GridSize, TimeStamp.Zero, storeModeRecord, new IVector3D(1));
                             ++traceIndex;
                         }
@@ -2009,7 +2008,7 @@ namespace Alsaren.DataManager.FileIO
                     {
                         continue;
                     }
-                    var storeGridSizeParam = storeModeRecord.Params.FirstOrDefault(x => x.Category == ParamCategoryEnum.Builtin && x.Name == RecordParams.RawInput_GridSize);
+                    var storeGridSizeParam = storeModeRecord.Params.FirstOrDefault(x => x.Category == ParamCategoryEnum.BuiltIn && x.Name == RecordParams.RawInput_GridSize);
 
                     if (modeRecord.AdditionalInputs.Count > 0 && storeGridSizeParam != null)
                     {
@@ -2020,8 +2019,8 @@ namespace Alsaren.DataManager.FileIO
                         }
 
                         StoreModeRecord dtimeFrameCache = new StoreModeRecord(modeRecord.Kind().Name);
-                        dtimeFrameCache.Add(new StoreParameter(ParamCategoryEnum.Builtin, RecordParams.IsPrivate, TimeStamp.Dummy, true));
-                        dtimeFrameCache.Add(new StoreParameter(ParamCategoryEnum.Builtin, RecordParams.B_SAngle, TimeStamp.Dummy, 0));
+                        dtimeFrameCache.Add(new StoreParameter(ParamCategoryEnum.BuiltIn, RecordParams.IsPrivate, TimeStamp.Dummy, true));
+                        dtimeFrameCache.Add(new StoreParameter(ParamCategoryEnum.BuiltIn, RecordParams.B_SAngle, TimeStamp.Dummy, 0));
                         foreach (GeometryParamCollection storeGeoParam in modeRecord.AdditionalInputs)
                         {
                             ModeRecord fusionMode = new ModeRecord(modeRecord.Kind());
@@ -2035,7 +2034,7 @@ namespace Alsaren.DataManager.FileIO
                             fusionMode.SetParameter(ParamCategoryEnum.Urm, RecordParams.URM_PreAssocParameter, validPmName);
                             fusionMode.SetParameter(ParamCategoryEnum.Urm, RecordParams.URM_ParameterName, validPmName);
 
-                            int rawSampleType = modeRecord.RawInput.GetParameter<int>(ParamCategoryEnum.Builtin, RecordParams.RawInput_SampleType);
+                            int rawSampleType = modeRecord.RawInput.GetParameter<int>(ParamCategoryEnum.BuiltIn, RecordParams.RawInput_SampleType);
                             fusionMode.RawInput.SetSampleType((SampleTypeEnum)rawSampleType);
 
                             foreach (BuiltInParameter builtInParam in storeGeoParam.GetAllParameters())
@@ -2054,9 +2053,9 @@ namespace Alsaren.DataManager.FileIO
                             var urmStoreModeRecord = BuildStoreModeRecord(intervalRecord, intervalTrace, fusionMode, renderRecord, false, forceCopyFrame);
                             urmStoreModeRecord.Add(storeGridSizeParam);
                             StoreModeRecord preRenderModeRecord = new StoreModeRecord(modeRecord.Kind().Name);
-                            preRenderModeRecord.Add(new StoreParameter(ParamCategoryEnum.Builtin, RecordParams.IsPrivate, TimeStamp.Dummy, true));
+                            preRenderModeRecord.Add(new StoreParameter(ParamCategoryEnum.BuiltIn, RecordParams.IsPrivate, TimeStamp.Dummy, true));
                             double sAngle = Convert.ToDouble(storeGeoParam.GetParamter(RecordParams.B_SAngle).Back().Element);
-                            preRenderModeRecord.Add(new StoreParameter(ParamCategoryEnum.Builtin, RecordParams.B_SAngle, TimeStamp.Dummy, sAngle));
+                            preRenderModeRecord.Add(new StoreParameter(ParamCategoryEnum.BuiltIn, RecordParams.B_SAngle, TimeStamp.Dummy, sAngle));
                             List<int> removedFrames = new List<int>();
                             for (int i = 0; i < storeModeRecord.Frames.Count; ++i)
                             {
@@ -2125,7 +2124,7 @@ namespace Alsaren.DataManager.FileIO
             }
 
             BuiltInParameter gridVectorSize = processingCache.BuiltInParams[RecordParams.RawInput_RawLineIncrement];
-            StoreTimeDependentParam(processingCache.Dimensions() <= 1 ? RecordParams.RawInput_PRI : RecordParams.RawInput_RawLineIncrement, gridVectorSize, storeModeRecord, interval.Start, interval.End, ParamCategoryEnum.Builtin);
+            StoreTimeDependentParam(processingCache.Dimensions() <= 1 ? RecordParams.RawInput_PRI : RecordParams.RawInput_RawLineIncrement, gridVectorSize, storeModeRecord, interval.Start, interval.End, ParamCategoryEnum.BuiltIn);
             StoreModeRecordData(modeRecord.RawInput, storeModeRecord, interval, storeTimeMotionInterval, traceCompitible, forceCopyFrame);
             return storeModeRecord;
         }
@@ -2167,7 +2166,7 @@ namespace Alsaren.DataManager.FileIO
                 }
                 else
                 {
-                    StoreTimeDependentParam(metaInfo.Name, bip, dest, firstTime, lastTime, ParamCategoryEnum.Builtin);
+                    StoreTimeDependentParam(metaInfo.Name, bip, dest, firstTime, lastTime, ParamCategoryEnum.BuiltIn);
                 }
             }
         }
@@ -2178,7 +2177,7 @@ namespace Alsaren.DataManager.FileIO
             for (int paramDataIndex = 0; paramDataIndex < builtInParameter.Size(); paramDataIndex++)
             {
                 TimeElement<object> dataElement = builtInParameter.At(paramDataIndex);
-                if (VarParam.VType(dataElement.Element) == VarParamType.V_VSTRING) continue;
+                if (VarParam.VType(dataElement.Element) == VarParamType.StringValue) continue;
 
                 TimeStamp time = dataElement.Time;
                 // 第一帧存储两个符合存储条件的动态参数
@@ -2215,7 +2214,7 @@ namespace Alsaren.DataManager.FileIO
             }
         }
 
-        private void StoreVariantParam(RecordParams name, TimeStamp time, IStoreObject dest, object value, ParamCategoryEnum category = ParamCategoryEnum.Builtin)
+        private void StoreVariantParam(RecordParams name, TimeStamp time, IStoreObject dest, object value, ParamCategoryEnum category = ParamCategoryEnum.BuiltIn)
         {
             dest.Add(new StoreParameter(category, name, time, value));
         }
@@ -2321,7 +2320,7 @@ namespace Alsaren.DataManager.FileIO
                         continue;
                     }
                     double sAngle = double.NaN;
-                    IStoreParameter sAngleParam = curMode.Params.FirstOrDefault(x => x.Category == ParamCategoryEnum.Builtin && x.Name == RecordParams.B_SAngle);
+                    IStoreParameter sAngleParam = curMode.Params.FirstOrDefault(x => x.Category == ParamCategoryEnum.BuiltIn && x.Name == RecordParams.B_SAngle);
                     if (sAngleParam != null)
                     {
                         sAngle = Convert.ToDouble(sAngleParam.Param);
@@ -2405,7 +2404,7 @@ namespace Alsaren.DataManager.FileIO
             IStoreModeRecord bMode = null;
             foreach (IStoreModeRecord storeMode in renderRecord.ModeRecords)
             {
-                var trackThumbNail = storeMode.Params.FirstOrDefault(p => p.Category == ParamCategoryEnum.Builtin && p.Name == RecordParams.A_TrackThumbnail);
+                var trackThumbNail = storeMode.Params.FirstOrDefault(p => p.Category == ParamCategoryEnum.BuiltIn && p.Name == RecordParams.A_TrackThumbnail);
                 if (trackThumbNail != null && Convert.ToBoolean(trackThumbNail.Param))
                 {
                     //跳过缩略图
@@ -2422,7 +2421,7 @@ namespace Alsaren.DataManager.FileIO
                     bodyModeCount++;
                     if (bMode == null)
                     {
-                        IStoreParameter sAgnle = storeMode.Params.FirstOrDefault(p => p.Category == ParamCategoryEnum.Builtin && p.Name == RecordParams.B_SAngle);
+                        IStoreParameter sAgnle = storeMode.Params.FirstOrDefault(p => p.Category == ParamCategoryEnum.BuiltIn && p.Name == RecordParams.B_SAngle);
                         if (sAgnle != null)
                         {
                             if (Convert.ToDouble(sAgnle.Param).NearlyEqual(0))

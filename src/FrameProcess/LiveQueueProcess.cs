@@ -23,29 +23,6 @@ using Alsaren.ScanHq.EventMonitors;
 namespace Alsaren.DataManager.FrameProcess
 {
     /// <summary>
-    /// Lifecycle of the live queue: Ready after LiveSetup, Live after Live(), Freeze after Stop().
-    /// Live() accepts only Ready or Freeze as a starting state.
-    /// </summary>
-    enum LiveQueueProcessState
-    {
-        Ready,
-        Live,
-        Freeze
-    }
-
-    /// <summary>
-    /// Pending values hold a pause request made while the queue is not live. Live() applies it.
-    /// PendingNoPause still counts as paused until then.
-    /// </summary>
-    enum LiveQueueProcessPauseState
-    {
-        Live,
-        Pause,
-        PendingNoPause,
-        PendingPause
-    }
-
-    /// <summary>
     /// Ring-buffer cursor over one heap block. CurrentPos moves forward from RawAddress and returns
     /// to RawAddress when an allocation would cross RawAddress + BufferSize.
     /// </summary>
@@ -291,8 +268,8 @@ namespace Alsaren.DataManager.FrameProcess
                     memStatusEx.ullTotalPhys/toMega,
                     memStatusEx.ullAvailPhys/toMega,
                     memStatusEx.ullAvailVirtual/toMega,
-                    Process.GetCurrentProcess().WorkingSet64/toMega,
-                    Process.GetCurrentProcess().PrivateMemorySize64/toMega);   // Private Bytes
+                    System.Diagnostics.Process.GetCurrentProcess().WorkingSet64/toMega,
+                    System.Diagnostics.Process.GetCurrentProcess().PrivateMemorySize64/toMega);   // Private Bytes
                 allocator.Dump();
 
                 return flush;
@@ -350,7 +327,7 @@ namespace Alsaren.DataManager.FrameProcess
 
         private void OnPauseChange(bool pauseOn)
         {
-            _pauseState = pauseOn ? LiveQueueProcessPauseState.Pause : LiveQueueProcessPauseState.Live;
+            _pauseState = pauseOn ? LiveQueueProcessPauseState.Pause : LiveQueueProcessPauseState.NoPause;
 
             Logger.WriteLineError("DM Debug break 11");
             if (ResourceManager.GetValue("DebugBreaks", "DMCriticalError", false))
@@ -475,7 +452,7 @@ namespace Alsaren.DataManager.FrameProcess
             frame.Time1 = msg.StartTimeOnDM;
 
             double sAngle;
-            if (dataPostProcess.ModeRecord.TryGetParameter(msg.DataNo, RecordParams.SAngle, out sAngle))
+            if (dataPostProcess.ModeRecord.TryGetParameter(msg.DataNo, RecordParams.SAngle, out sAngle, frameTime))
             {
             }
             frame.SetSAngle(sAngle, msg.DataNo);

@@ -7,7 +7,6 @@ using Alsaren.DataManager.Acq;
 using Alsaren.DataManager.API;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
-using Alsaren.DataManager.Enumerations;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;

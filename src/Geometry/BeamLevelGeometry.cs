@@ -59,7 +59,7 @@ namespace Alsaren.DataManager.Geometry
                 // Only "SAngle", free 3D, and "Flow3D" on a linear vector give a 3D kind; "Flow3D"
                 // on a sector probe returns false.
                 if (scanMethod == "SAngle")
-                    SetKind(linear ? BeamLevelGeomEnum.Linear_SA3D : BeamLevelGeomEnum.Sector_SA3D);
+                    SetKind(linear ? BeamLevelGeomEnum.Linear_3DTilt : BeamLevelGeomEnum.Sector_3DTilt);
                 else if (scanMethod == N.FREE3D)
                 {
                     if (linear)
@@ -121,7 +121,7 @@ namespace Alsaren.DataManager.Geometry
                     _tViewCurvedPlane = mode.GetDirectValue(RecordParams.XLogType, string.Empty) == "Curve";
                 }
 
-                _variableVectorSpacing = mode.GetDirectValue(RecordParams.VariableVectorSpacing, time, false);
+                _variableVectorSpacing = mode.GetDirectValue<bool>(RecordParams.VariableVectorSpacing, time, false);
                 if (_variableVectorSpacing)
                 {
                     double[] vectorAngles = mode.GetDirectValue(RecordParams.VectorAngles, time, new double[0],
@@ -161,7 +161,7 @@ namespace Alsaren.DataManager.Geometry
                 _tiltOrigo = processingCache.GetDirectValue(RecordParams.TiltOrigo, time, 0.0, true);
                 _elevationTilt = processingCache.GetDirectValue(RecordParams.ElevationTilt, time, 0.0, true);
                 _elevationWidth = processingCache.GetDirectValue(RecordParams.ElevationWidth, time, 0.0, true);
-                _variableImageSpacing = mode.GetDirectValue(RecordParams.VariableImageSpacing, time, false);
+                _variableImageSpacing = mode.GetDirectValue<bool>(RecordParams.VariableImageSpacing, time, false);
                 _volumeShift = processingCache.GetDirectValue(RecordParams.VolmeShift, time, 0.0, true);
                 _startSweepPos = processingCache.GetDirectValue(RecordParams.StartSweepPos, time, 0, true);
                 if (_variableImageSpacing)

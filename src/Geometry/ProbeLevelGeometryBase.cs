@@ -1,6 +1,5 @@
 using System;
 using Alsaren.DataManager.Data;
-using Alsaren.Utilities;
 
 namespace Alsaren.DataManager.Geometry
 {

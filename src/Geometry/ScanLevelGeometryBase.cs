@@ -1,4 +1,3 @@
-using Alsaren.Utilities;
 
 namespace Alsaren.DataManager.Geometry
 {

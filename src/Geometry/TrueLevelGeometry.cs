@@ -3,7 +3,6 @@ using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Render;
-using Alsaren.Utilities;
 
 namespace Alsaren.DataManager.Geometry
 {

@@ -4,7 +4,6 @@ using Alsaren.DataManager.Utilities;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Interfaces;
 using Alsaren.Models.Base.Parameters;
-using Alsaren.Utilities;
 
 namespace Alsaren.DataManager.Geometry
 {

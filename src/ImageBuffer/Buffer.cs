@@ -190,7 +190,7 @@ namespace Alsaren.DataManager.ImageBuffer
             RecordParams paramType = ParamTypes.VerifyType(ParamTypes.Buffer, name, value);
             switch (paramType)
             {
-                case RecordParams.ParameterInputInvalid:
+                case RecordParams.BadType:
                     return ParameterAccessStatus.WrongType;
 
                 case RecordParams.NotFound:

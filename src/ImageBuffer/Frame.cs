@@ -8,8 +8,6 @@ using Alsaren.DataManager.Lists;
 using Alsaren.DataManager.Memory;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
-using Alsaren.DataManager.Threading;
-using Alsaren.DataManager.Update;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Times;
 

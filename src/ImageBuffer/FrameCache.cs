@@ -4,9 +4,9 @@ using System.Runtime.InteropServices;
 
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Memory;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 using Alsaren.DataManager.Utilities;
 using Alsaren.Infrastructure;
-using Alsaren.Infrastructure.Utilities;
 
 namespace Alsaren.DataManager.ImageBuffer
 {

@@ -4,6 +4,7 @@ using UtilityService;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure.Interfaces;
 using Alsaren.DataManager.Memory;
+using NativeMemory = Alsaren.DataManager.Memory.NativeMemory;
 using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Utilities;

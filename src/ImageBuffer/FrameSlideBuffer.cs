@@ -1,9 +1,9 @@
 using System;
-using Alsaren.DataManager.Acq.AcqAdapter;
+using static Alsaren.DataManager.Acq.AcqAdapter;
+using Alsaren.DataManager.Data;
 using Alsaren.DataManager.FrameProcess;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Memory;
-using Alsaren.DataManager.Model.Image.Setting.Cbi;
 using Alsaren.DataManager.Utilities;
 using Alsaren.Infrastructure;
 using Alsaren.Models.Base;

@@ -1,5 +1,4 @@
 using System;
-using Alsaren.DataManager.Collections;
 using Alsaren.DataManager.Data;
 using Alsaren.Infrastructure;
 using Alsaren.DataTypes;

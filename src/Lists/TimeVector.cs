@@ -164,7 +164,7 @@ namespace Alsaren.DataManager.Lists
                 // changed stays false.
                 if (!Math2.ArrayAwareEquals(element.Element, newValue))
                 {
-                    element = new TimeElement<T>((T)newValue.RentIf(), t);
+                    element = new TimeElement<T>((T)BuiltInParameter.RentIf(newValue), t);
                     Add(element);
                     retValue = true;
                 }
@@ -202,12 +202,12 @@ namespace Alsaren.DataManager.Lists
                             // takes its value from t on.
                             RemoveAt(index + 1);
                             (element.Element as ILargeElement)?.Free();
-                            element.Element = (T)newValue.RentIf();
+                            element.Element = (T)BuiltInParameter.RentIf(newValue);
                         }
                         else
                         {
                             (element.Element as ILargeElement)?.Free();
-                            element.Element = (T)newValue.RentIf();
+                            element.Element = (T)BuiltInParameter.RentIf(newValue);
                         }
                     }
                 }
@@ -215,7 +215,7 @@ namespace Alsaren.DataManager.Lists
                 {
                     if (!Math2.ArrayAwareEquals(newValue, element.Element))
                     {
-                        element = new TimeElement<T>((T)newValue.RentIf(), t);
+                        element = new TimeElement<T>((T)BuiltInParameter.RentIf(newValue), t);
                         retValue = true;
                         Insert(index, element);
                     }

@@ -134,7 +134,7 @@ DCool3 DCOOL3";
             {
                 string oldColormapString = null;
                 string newColormapString = null;
-                var recordParams = new[] { RecordParams.Colormap };
+                var recordParams = new[] { RecordParams.ColorMap };
                 foreach (var para in recordParams)
                 {
                     oldColormapString = model.GetParameter(para, "");

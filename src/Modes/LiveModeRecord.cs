@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Alsaren.Export;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Records;
@@ -361,7 +360,7 @@ namespace Alsaren.DataManager.Modes
                                        GetTimeFlag flag,
                                        TimeIntervalType iType = TimeIntervalType.Union)
         {
-            if((flag & GetTimeFlag.Current) != GetTimeFlag.None)
+            if((flag & GetTimeFlag.Current) != GetTimeFlag.No)
             {
                 // Current time comes from the raw input. First and last come from the base only,
                 // so Current is masked out of that call.

@@ -804,9 +804,9 @@ namespace Alsaren.DataManager.Modes
             RecordParams recordParam = ParamTypes.VerifyType(ParamTypes.ModeRecord, name, value);
             switch (recordParam)
             {
-                case RecordParams.None:
+                case RecordParams.NotFound:
                     break;
-                case RecordParams.Invalid:
+                case RecordParams.BadType:
                     return ParameterAccessStatus.WrongType;
                 case RecordParams.CursorPosTissue:
                 case RecordParams.AsType: return ParameterAccessStatus.Error;

@@ -3,7 +3,6 @@ using Alsaren.DataManager.Data;
 using Alsaren.Infrastructure.DataTypes;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
-using Alsaren.DataManager.Csp;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Process.ProcessUnits;
 using Alsaren.DataManager.Base;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 
-using Alsaren.Core.Utilities;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.FrameProcess;
@@ -16,6 +15,7 @@ using Alsaren.DataManager.Render;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Utilities;
 using Alsaren.Infrastructure;
+using Buffer = Alsaren.DataManager.ImageBuffer.Buffer;
 
 namespace Alsaren.DataManager.Processing
 {
@@ -199,7 +199,7 @@ namespace Alsaren.DataManager.Processing
                 {
                     gridSize = new IVector3D(_iqSampleInterpolationParams[1], gridSize.Beams);
                 }
-                _lastestGridSize.Set(gridSize, time);
+                _lastestGridSize.set(gridSize, time);
                 ret = ParameterAccessStatus.Ok;
             }
             else if (time < _lastestGridSize.Time)

@@ -5,16 +5,13 @@ using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Render;
 using Alsaren.DataManager.Acq;
 
-using Alsaren.Infrastructure.Abstracts;
 using Alsaren.DataManager.Base;
-using Alsaren.Interfaces;
 using Alsaren.DataManager.FrameProcess;
 using System.Diagnostics;
 using Alsaren.DataManager.Memory;
 using Alsaren.Infrastructure.Times;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Interfaces;
-using Alsaren.Infrastructure.Utilities;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Processing;
 using Alsaren.Enums;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Windows.Threading;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.FileIO;
@@ -515,7 +514,7 @@ namespace Alsaren.DataManager.Records
                 case RecordParams.NotFound:
                     fullHandled = false;
                     break;
-                case RecordParams.WrongType:
+                case RecordParams.BadType:
                     return true;
                 default:
                     break;
@@ -646,7 +645,7 @@ namespace Alsaren.DataManager.Records
                 case RecordParams.NotFound:
                     fullHandled = false;
                     break;
-                case RecordParams.WrongType:
+                case RecordParams.BadType:
                     return true;
                 default:
                     break;
@@ -727,7 +726,7 @@ namespace Alsaren.DataManager.Records
 
             switch (newName)
             {
-                case RecordParams.WrongType:
+                case RecordParams.BadType:
                     return ParameterAccessStatus.WrongType;
 
                 //禁写
@@ -773,7 +772,7 @@ namespace Alsaren.DataManager.Records
                         continue;
                     }
                     // 这个是最老代码模式是否可用的判断方式，应该被新方式取代，先保留。
-                    foundParam = modei.TryGetParameter(RecordParams.ModeEnable, out var enable, TimeStamp.LastTime);
+                    foundParam = modei.TryGetParameter(RecordParams.ModeEnable, out bool enable, TimeStamp.LastTime);
                     if (foundParam && enable)
                     {
                         continue;
@@ -863,7 +862,7 @@ namespace Alsaren.DataManager.Records
                         modes.Add(modRecord, modeRecordCopied);
                     }
                     // modeRecordCopied == null
-                    else if (modRecord.TryGetParameter(RecordParams.ActivateLock, out var activateIsLocked, TimeStamp.LastTime) && activateIsLocked)
+                    else if (modRecord.TryGetParameter(RecordParams.ActivateLock, out bool activateIsLocked, TimeStamp.LastTime) && activateIsLocked)
                     {
                         Logger.WriteLineWarning("Failed to copy from mode record {0}",modRecord);
                         renderRecordCopied.Dispose();
@@ -1058,7 +1057,7 @@ namespace Alsaren.DataManager.Records
             // At least two trigger points are needed to form one cycle interval; a missing ECG
             // trace, a failed trigger search or a single point all fall into this branch.
             if (trace == null ||
-                !trace.GetTrigPoints(cycleTimes, trigInterval) ||
+                !trace.GetTrigPoints(cycleTimes, trigInterval, false) ||
                 cycleTimes.Count < 2)
             {
                 // For NoOfCine outInt is only ever set to 0 here and true is returned when there

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Threading;
 using Alsaren.Collections;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
@@ -215,7 +214,7 @@ namespace Alsaren.DataManager.Render
             // reach the record.
             if (_renderRecord != null)
             {
-                ((DataModelBase)_renderRecord).FlushUpdate(new Update(UpdateIdEnum.DatabaseRecordItemDestroy, this));
+                ((DataModelBase)_renderRecord).FlushUpdate(new Update(UpdateIdEnum.DatabaseRecordItemDestroy, this), BroadCastTypeEnum.BroadCast);
                 _renderRecord.RemoveRendering(this);
             }
             base.OnDestroy();
@@ -267,7 +266,7 @@ namespace Alsaren.DataManager.Render
                                 return false;
                             }
                             var readBl = new BeamLevelGeometry(pcFirst, time, kind);
-                            if (TransformResultEnum.Ok != readBl.ScanSpaceToBeamSpace(nameId, pc, ref from2))
+                            if (TransformResultEnum.Success != readBl.ScanSpaceToBeamSpace(nameId, pc, ref from2))
                             {
                                 return false;
                             }
@@ -283,7 +282,7 @@ namespace Alsaren.DataManager.Render
                             }
 
                             var readPl = new ProbeLevelGeometry(pcFirst, time);
-                            if (TransformResultEnum.Ok != readPl.ScanSpaceToProbeSpace(pc, ref from2))
+                            if (TransformResultEnum.Success != readPl.ScanSpaceToProbeSpace(pc, ref from2))
                             {
                                 return false;
                             }
@@ -303,7 +302,7 @@ namespace Alsaren.DataManager.Render
                             return false;
                         }
                         var readBl2 = new BeamLevelGeometry(pcFirst, time, kind);
-                        if (TransformResultEnum.Ok != readBl2.BeamSpaceToScanSpace(pc, ref from2))
+                        if (TransformResultEnum.Success != readBl2.BeamSpaceToScanSpace(pc, ref from2))
                         {
                             return false;
                         }
@@ -317,7 +316,7 @@ namespace Alsaren.DataManager.Render
                             return false;
                         }
                         var readPl2 = new ProbeLevelGeometry(pcFirst, time);
-                        if (TransformResultEnum.Ok != readPl2.ProbeSpaceToScanSpace(pc, ref from2))
+                        if (TransformResultEnum.Success != readPl2.ProbeSpaceToScanSpace(pc, ref from2))
                         {
                             return false;
                         }
@@ -481,7 +480,7 @@ namespace Alsaren.DataManager.Render
                 else if (readPc != null)
                 {
                     count++;
-                    var type = x.Kind();
+                    ModeTypeBase type = x.Kind();
                     if (type == ModeType.Tissue2D && _is3D)
                     {
                         type = ModeType.Tissue3D;
@@ -712,7 +711,7 @@ namespace Alsaren.DataManager.Render
                         }
                         return true;
                     }
-                case RecordParams.Unknown:
+                case RecordParams.NotFound:
                     break;
                 default:
                     return true;
@@ -796,7 +795,7 @@ namespace Alsaren.DataManager.Render
                         value = speedInterval;
                     }
                     return true;
-                case RecordParams.Unknown:
+                case RecordParams.NotFound:
                     break;
                 default:
                     return true;
@@ -912,9 +911,9 @@ namespace Alsaren.DataManager.Render
                         AddUpdate(UpdateIdEnum.EnsureTrueLevelGeometry, TimeStamp.ErrorTime);
                     return authority ? ParameterAccessStatus.Ok :
                         ParameterAccessStatus.NoChange;
-                case RecordParams.WrongType:
+                case RecordParams.BadType:
                     return ParameterAccessStatus.WrongType;
-                case RecordParams.Unknown:
+                case RecordParams.NotFound:
                     break;
                 default:
                     // Recognised render-cache parameters not handled above cannot be set here.

@@ -215,7 +215,7 @@ namespace Alsaren.DataManager.Render
         internal void SetRecord(Record record)
         {
             _record = record;
-            var fastMode = _record.GetDirectValue<Boolean>( RecordParams.BFastScannerStatus, false, inherited: true );
+            var fastMode = _record.GetDirectValue<Boolean>( RecordParams.BFastScannerStatus, false );
             SetDirectValue( RecordParams.BFastScannerStatus, fastMode );
             SetDirectValue( Processing3DParam, _record.GetDirectValue<IVector3D>( Processing3DParam, IVector3D.Zero ) );
         }
@@ -303,7 +303,7 @@ namespace Alsaren.DataManager.Render
 
             if (base.OnGetParameter( name, out value, time ))
                 return true;
-            if (name == Mode)
+            if (name == RecordParams.Mode)
             {
                 if (ResourceManager.GetValue<Boolean>( "DebugBreaks", "DMCriticalError", false ))
                 {
@@ -512,7 +512,7 @@ namespace Alsaren.DataManager.Render
         /// </summary>
         internal void FastRestoreParams(List<IStoreParameter> storeParams)
         {
-            var category = Collection.GetCategory( ParamCategoryEnum.BuiltIn );
+            var category = ((ParameterCollection)Collection).GetCategory( ParamCategoryEnum.BuiltIn );
             foreach (var s in storeParams)
             {
                 var param = category.MapOrNew( s.Name );

@@ -5,7 +5,6 @@ using Alsaren.DataManager.Process.RenderLayouts;
 using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Render;
 using Alsaren.DataManager.Utilities;
-using Alsaren.Math;
 
 namespace Alsaren.DataManager.Render
 {

@@ -14,7 +14,6 @@ using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataManager.Process.ProcessUnits;
 using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Records;
-using Alsaren.DataManager.Render.Extensions;
 using Alsaren.Enums;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Collections;
@@ -23,7 +22,6 @@ using Alsaren.Infrastructure.Times;
 using Alsaren.Models.Base;
 using Alsaren.Models.Base.Modes;
 using Alsaren.Models.Base.Visuals;
-using Alsaren.UtilityService;
 using Logger = Alsaren.Infrastructure.Logger;
 
 namespace Alsaren.DataManager.Render
@@ -130,7 +128,7 @@ namespace Alsaren.DataManager.Render
                     {
                         if (value)
                         {
-                            if (!_processManager.Terminating)
+                            if (!((IDMProcessManager)_processManager).Terminating)
                             {
                                 Setup(_processManager.Description);
                             }
@@ -175,7 +173,7 @@ namespace Alsaren.DataManager.Render
 
             _index = index;
 
-            RenderType = _index == 0 ? RenderTypeEnum.TissueFlow : RenderTypeEnum.MMode;
+            RenderType = _index == 0 ? RenderTypeEnum.TissueFlow : RenderTypeEnum.TimeMotion;
             this.RenderMutex = new MutexObject();
 
             _liveRenderPromoters = new List<IProcessUnit>();
@@ -668,7 +666,7 @@ namespace Alsaren.DataManager.Render
 
                     // The loop reads _runningTasks without taking the lock and checks it once per
                     // millisecond.
-                    while (_runningTasks != 0 && !_processManager.Terminating)
+                    while (_runningTasks != 0 && !((IDMProcessManager)_processManager).Terminating)
                     {
                         Thread.Sleep(1);
                         if (clock.TotalMilliSeconds > timeout)

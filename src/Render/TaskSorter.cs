@@ -124,7 +124,7 @@ namespace Alsaren.DataManager.Render
         /// Creates the unit's queue on first use. Returns false when a cancelable task is refused
         /// because a non-cancelable one is already queued.
         /// </summary>
-        public bool Push(ProcessUnitItem item, ITaskManager manager, bool cancelable)
+        public bool Push(ProcessUnitItem item, ITaskManager manager, bool cancelable = false)
         {
             ExecuteTaskQueue queue;
             lock (((ICollection)_map).SyncRoot)

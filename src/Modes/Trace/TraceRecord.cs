@@ -641,7 +641,7 @@ namespace Alsaren.DataManager.Modes.Trace
                 {
                     // With more than one channel the array is only allocated and res stays true,
                     // so value holds that empty allocation.
-                    object[] valueArray = VarParam.AllocVarArray(value, samplesPerTrace);
+                    object[] valueArray = VarParam.AllocVarArray(ref value, samplesPerTrace);
                 }
              
                 if (!res)

@@ -1,5 +1,3 @@
-using Alsaren.CoreIn;
-using Alsaren.CoreIn.Diagnostics.Logging;
 
 namespace Alsaren.DataManager.Process.Cine
 {

@@ -6,7 +6,6 @@ using Alsaren.Acq;
 using Alsaren.DataManager.Acq;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
-using Alsaren.DataManager.FileIO.Stores;
 using Alsaren.Infrastructure.DataTypes;
 using JetBrains.Annotations;
 using Alsaren.DataManager.Process.RenderLayouts;
@@ -23,7 +22,6 @@ using Alsaren.DataManager.Render;
 using System.Runtime.CompilerServices;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Collections;
-using Alsaren.Infrastructure.Mvvm;
 
 namespace Alsaren.DataManager.Process.ProcessManagers
 {

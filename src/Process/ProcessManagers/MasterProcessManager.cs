@@ -4,33 +4,23 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using System.Windows;
-using System.Windows.Threading;
 using Alsaren.DataManager.API;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
-using Alsaren.DataManager.Display.Droplet;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Infrastructure.Interfaces;
-using Alsaren.DataManager.Io;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process.Cine;
-using Alsaren.DataManager.Process.ModeWork;
-using Alsaren.DataManager.Process.ModeWork.Model3D;
-using Alsaren.DataManager.Process.ModeWork.StrainRateImaging;
 using Alsaren.DataManager.Process.ProcessUnits;
 using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
 using Alsaren.Infrastructure;
-using Alsaren.Infrastructure.Algorithm;
 using Alsaren.Infrastructure.Collections;
 using Alsaren.Infrastructure.DataTypes;
 using Alsaren.Infrastructure.Interfaces;
 using Alsaren.Infrastructure.Times;
 using Alsaren.Models.Base;
-using Alsaren.ScanHq.SDK;
-using Alsaren.Threads;
 
 namespace Alsaren.DataManager.Process.ProcessManagers
 {
@@ -736,7 +726,7 @@ namespace Alsaren.DataManager.Process.ProcessManagers
             // and flow is not suppressed, so the tissue frame does not drive a redraw on its own.
             if (modeRecord.Kind() == ModeType.Tissue2D && !((IDMProcessManager)this).IsFlowSuppressed)
             {
-                var flowMode = modeRecord.Record.FindModeRecord(ModeType.Flow2D);
+                var flowMode = modeRecord.Record.FindModeRecord(ModeType.Flow2D, 0);
                 var flowModeKind = flowMode?.Kind().Description;
                 if (flowModeKind != null && flowModeKind != N.TherapyI && flowModeKind != N.SWEI)
                 {
@@ -991,7 +981,7 @@ namespace Alsaren.DataManager.Process.ProcessManagers
                 cine.CurrentTime = currentTime;
                 foreach (RenderWork renderWork in Renders)
                 {
-                        renderWork.UpdateOnce(new RenderTaskContext(RunModeEnum.Cineloop, currentTime));
+                        renderWork.UpdateOnce(new RenderTaskContext(RunModeEnum.Cineloop, currentTime, 0, 0, null, null));
                 }
                 if (token.IsCancellationRequested)
                 {

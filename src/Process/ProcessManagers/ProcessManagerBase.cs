@@ -12,11 +12,10 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Infrastructure.Interfaces;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process.Cine;
-using Alsaren.DataManager.Process.ProcessMgr;
+using ProcessMgr;
 using Alsaren.DataManager.Process.ProcessUnits;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
-using Alsaren.DataManager.ScanCtrl;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.DataTypes;
 using Alsaren.Models.Base;
@@ -185,19 +184,19 @@ namespace Alsaren.DataManager.Process.ProcessManagers
                     case CineProperty.CineStartTime:
                         if (ctrl != null)
                         {
-                            ProcessUnits.SetParameter(Record, RecordParams.CineStartTime, ctrl.CineStartTime);
+                            ProcessUnits.SetParameter(Record, RecordParams.CineStartTime, ((ICineController)ctrl).CineStartTime);
                         }
                         break;
                     case CineProperty.CineEndTime:
                         if (ctrl != null)
                         {
-                            ProcessUnits.SetParameter(Record, RecordParams.CineEndTime, ctrl.CineEndTime);
+                            ProcessUnits.SetParameter(Record, RecordParams.CineEndTime, ((ICineController)ctrl).CineEndTime);
                         }
                         break;
                     case CineProperty.Speed:
                         if (ctrl != null)
                         {
-                            ProcessUnits.SetParameter(Record, RecordParams.CineSpeed, ctrl.CineSpeed);
+                            ProcessUnits.SetParameter(Record, RecordParams.CineSpeed, ((ICineController)ctrl).CineSpeed);
                         }
                         break;
                 }
@@ -320,7 +319,7 @@ namespace Alsaren.DataManager.Process.ProcessManagers
                 ParamResult succ = ProcessUnitController.SetParameter(dmObject ?? Record, paramId, param);
                 if (ResultCheck.ReturnCodeSet(succ, ParamResult.RDERR_NOTUSE))
                 {
-                    succ = ParamResult.RD_OK;//if parameter set to a useless process cell, don't  return false., in case of clientRender's stopping when waiting for macroEcho.
+                    succ = ParamResult.OK;//if parameter set to a useless process cell, don't  return false., in case of clientRender's stopping when waiting for macroEcho.
                 }
                 return ResultCheck.SUCCEEDED(succ);
             }
@@ -375,7 +374,7 @@ namespace Alsaren.DataManager.Process.ProcessManagers
             lock (Mutex)
             {
                 // Any result other than RD_OK, including partial success codes, yields null.
-                if (ProcessUnitController.GetParameter(dmObject ?? Record, paramId, ref val) == ParamResult.RD_OK)
+                if (ProcessUnitController.GetParameter(dmObject ?? Record, paramId, ref val) == ParamResult.OK)
                 {
                     return val;
                 }

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Alsaren.CoreIn;
-using Alsaren.CoreIn.Diagnostics.Logging;
 using Alsaren.DataManager.API;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Process.Cine;
-using Alsaren.DataManager.Record;
 using Alsaren.DataManager.Render;
 using Alsaren.Models.Base;
 

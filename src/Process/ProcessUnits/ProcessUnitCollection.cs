@@ -6,7 +6,6 @@ using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Render;
-using Alsaren.DataManager.UpdateData;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Collections;
 

@@ -1,7 +1,6 @@
 using Alsaren.Collections;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
-using Alsaren.DataManager.Process.Layout;
 using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Records;
 using System;
@@ -10,7 +9,6 @@ using System.Linq;
 using System.Xml;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Collections;
-using Alsaren.Models.Base.ParamMetas;
 
 namespace Alsaren.DataManager.Process.ProcessUnits
 {

@@ -20,7 +20,6 @@ using Alsaren.Enums;
 using Alsaren.Infrastructure;
 using Alsaren.Infrastructure.Collections;
 using Alsaren.Infrastructure.DataTypes;
-using Alsaren.ScanHq;
 
 #endregion
 
@@ -880,7 +879,7 @@ namespace Alsaren.DataManager.Process.ProcessUnits
             foreach (ProcessUnitItem entry in _processUnits.GetReverseProcessUnitList())
             {
                 RunResult result = entry.ComputeParameter(dmObject, paramName, placement, ref param);
-                if (result == RunResult.OK || (int)result == (int)ParamResult.NoRecord)
+                if (result == RunResult.PROCESS_OK || (int)result == (int)ParamResult.NoRecord)
                 {
                     break;
                 }

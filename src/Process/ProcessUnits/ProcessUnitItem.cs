@@ -176,7 +176,7 @@ namespace Alsaren.DataManager.Process.ProcessUnits
         internal int GetRenderIndex(RunModeEnum runMode)
         {
             // Every run mode other than live mode uses the replay thread index.
-            return (runMode == RunModeEnum.Env_LiveMode) ? _liveThreadIndex : _replayThreadIndex;
+            return (runMode == RunModeEnum.Live) ? _liveThreadIndex : _replayThreadIndex;
         }
 
         /// <summary>
@@ -502,7 +502,7 @@ namespace Alsaren.DataManager.Process.ProcessUnits
             {
                 item.SetParam(dmObject, paramName, param);
             }
-            return ProcessMgr.ParamResult.Success;
+            return ProcessMgr.ParamResult.OK;
         }
 
         public override void PropagateOutputSetting(ModeRecord modeRecord, OutputSetting setting)

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using Alsaren.DataManager.Infrastructure;
-using Alsaren.DataManager.Process.Layout;
 using Alsaren.DataTypes;
 using Alsaren.Enums;
 using Alsaren.Infrastructure;

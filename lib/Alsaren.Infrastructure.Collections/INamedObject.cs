@@ -1,0 +1,10 @@
+namespace Alsaren.Infrastructure.Collections
+{
+    /// <summary>
+    /// An object that a NamedList finds by its name.
+    /// </summary>
+    public interface INamedObject<TKey>
+    {
+        TKey Name { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Alsaren.Infrastructure
+{
+    public static class AlsarenOsPlatformExtension
+    {
+        public static bool IsWin(this AlsarenOsPlatform platform)
+        {
+            return platform == AlsarenOsPlatform.Windows || platform == AlsarenOsPlatform.WindowsCe;
+        }
+    }
+}

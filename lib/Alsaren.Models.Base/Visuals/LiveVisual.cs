@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace Alsaren.Models.Base.Visuals
+{
+    /// <summary>
+    /// The visual that shows live scanning, with the imaging modes it runs.
+    /// </summary>
+    public class LiveVisual : Visual
+    {
+        public IList<object> WorkingModes { get; } = new List<object>();
+
+        /// <summary>
+        /// True while the flow region is being moved quickly.
+        /// </summary>
+        public bool FlowRoiQuickMove { get; set; }
+    }
+}

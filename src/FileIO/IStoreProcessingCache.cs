@@ -1,0 +1,9 @@
+namespace Alsaren.DataManager.FileIO
+{
+    /// <summary>
+    /// Stored processing cache of a mode record.
+    /// </summary>
+    internal interface IStoreProcessingCache : IStoreObject
+    {
+    }
+}

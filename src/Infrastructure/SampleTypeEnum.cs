@@ -1,0 +1,35 @@
+namespace Alsaren.DataManager.Infrastructure
+{
+    /// <summary>
+    /// Sample format of the frames of a mode. Stored in VRD files as a number.
+    /// </summary>
+    public enum SampleTypeEnum
+    {
+        None = 0,
+        Unknown = 1,
+        SampleType_Undefined = 2,
+        SampleType_BMode_U8 = 3,
+        SampleType_BMode_S16 = 4,
+        SampleType_BMode_IQ8T8 = 5,
+        SampleType_BMode_IQ4T8 = 6,
+        SampleType_BMode_IQ8T2 = 7,
+        SampleType_BMode_IQ4T2 = 8,
+        SampleType_BMode_IQ8T16 = 9,
+        SampleType_BMode_IQ16T8 = 10,
+        SampleType_ColorMode_U8 = 11,
+        SampleType_ColorMode_S16 = 12,
+        SampleType_990_720 = 13,
+        SampleType_PowerMode_F32 = 14,
+        SampleType_PowerMode_IQ8T2 = 15,
+        SampleType_VelocityMode_F32 = 16,
+        SampleType_VelocityMode_IQ16T8 = 17,
+        AmplitudeU8 = 18,
+        ColorFlowU8 = 19,
+        ComplexI16Doppler = 20,
+        ForLoopDoppler = 21,
+        TimeU8 = 22,
+        Envelope = 23,
+        Bit16 = 24,
+        TraceFromAcq = 25,
+    }
+}

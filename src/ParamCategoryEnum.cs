@@ -1,0 +1,37 @@
+namespace Alsaren.DataManager
+{
+    /// <summary>
+    /// Parameter categories. The values are written into VRD files, so they must never change.
+    /// BuiltIn is 0, the model's own category; Internal and Default name that same category.
+    /// </summary>
+    public enum ParamCategoryEnum
+    {
+        BuiltIn = 0,
+        Internal = BuiltIn,
+        Default = BuiltIn,
+        None = 1,
+        Input = 2,
+        Output = 3,
+        System = 4,
+        Acq = 5,
+        RawData = 6,
+        BaseOn = 7,
+        ST = 8,
+        Transient = 9,
+        CardiacInput = 10,
+        Use = 11,
+        Ratio = 12,
+        Doppler = 13,
+        Control = 14,
+        Analytics = 15,
+        Intermittently = 16,
+        OtherRealtime = 17,
+        ProcessUnit = 18,
+        Mode = 19,
+        ParamCategoryUltraset = 20,
+        Urm = 21,
+        ProCtrl = 22,
+        Options = 23,
+        Property = 24,
+    }
+}
