@@ -1,0 +1,68 @@
+using Alsaren.Acq;
+using Alsaren.DataManager.Acq;
+using Alsaren.DataManager.Infrastructure.Interfaces;
+using Alsaren.DataManager.Memory;
+using Alsaren.Infrastructure;
+using Alsaren.Models.Base;
+using Alsaren.Models.Base.Visuals;
+
+namespace HostExample
+{
+    /// <summary>
+    /// The host's part: registers the services that the data layer fetches through ServiceManager.
+    /// </summary>
+    public static class Host
+    {
+        private static bool _started;
+
+        public static ExampleProbeManager ProbeManager { get; } = new ExampleProbeManager();
+
+        public static void Start()
+        {
+            if (_started)
+            {
+                return;
+            }
+            _started = true;
+            var services = ServiceManager.Instance;
+            services.RegisterService<IProbeManager>(ProbeManager);
+            services.RegisterService<ISenselessPreStoreManager>(new ExamplePreStoreManager());
+            services.RegisterService<ISystemSettingValues>(new ExampleSystemSettings());
+            services.RegisterService<IAcqReceiver>(AcqAdapter.Instance);
+        }
+    }
+
+    public class ExampleProbeManager : IProbeManager
+    {
+        public ScanImage ScanImage { get; } = new ExampleScanImage();
+    }
+
+    public class ExampleScanImage : ScanImage
+    {
+        public ExampleScanImage()
+        {
+            LiveVisual = new LiveVisual();
+            ActiveVisual = LiveVisual;
+        }
+
+        public override double GetReplayFrameRateStrategy(IProcessManager processManager)
+        {
+            return 0;
+        }
+    }
+
+    public class ExamplePreStoreManager : ISenselessPreStoreManager
+    {
+        public void WaitToFinishSenselessPreStore()
+        {
+        }
+    }
+
+    public class ExampleSystemSettings : ISystemSettingValues
+    {
+        public object GetParameter(string name)
+        {
+            return null;
+        }
+    }
+}
