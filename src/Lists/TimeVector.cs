@@ -243,8 +243,8 @@ namespace Alsaren.DataManager.Lists
             {
                 var te = this[Count - 1];
                 // The kept last value is moved to TimeStamp.Zero so it applies from the start.
-                // Clear frees large payloads first, so this entry's payload is freed too.
                 te.Time = TimeStamp.Zero;
+                base.RemoveAt(Count - 1);
                 Clear();
                 this.Add(te);
             }
