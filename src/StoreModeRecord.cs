@@ -17,7 +17,7 @@ namespace Alsaren.DataManager
         {
             get
             {
-                var parameter = this.Params.FirstOrDefault(x => x.Name == RecordParams.SampleType);
+                var parameter = this.Params.FirstOrDefault(x => x.Name == RecordParams.RawInput_SampleType);
 
                 if (parameter != null)
                 {
@@ -28,7 +28,7 @@ namespace Alsaren.DataManager
             }
             set
             {
-                var parameter = (StoreParameter)this.Params.FirstOrDefault(x => x.Name == RecordParams.SampleType);
+                var parameter = (StoreParameter)this.Params.FirstOrDefault(x => x.Name == RecordParams.RawInput_SampleType);
                 parameter.Update((int)value);//convert sample type to int
             }
         }

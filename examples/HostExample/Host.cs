@@ -1,4 +1,5 @@
 using Alsaren.Acq;
+using Alsaren.DataManager;
 using Alsaren.DataManager.Acq;
 using Alsaren.DataManager.Infrastructure.Interfaces;
 using Alsaren.DataManager.Memory;
@@ -17,6 +18,8 @@ namespace HostExample
 
         public static ExampleProbeManager ProbeManager { get; } = new ExampleProbeManager();
 
+        public static ExampleUnitCreator UnitCreator { get; } = new ExampleUnitCreator();
+
         public static void Start()
         {
             if (_started)
@@ -29,6 +32,8 @@ namespace HostExample
             services.RegisterService<ISenselessPreStoreManager>(new ExamplePreStoreManager());
             services.RegisterService<ISystemSettingValues>(new ExampleSystemSettings());
             services.RegisterService<IAcqReceiver>(AcqAdapter.Instance);
+            Factory.RegisterProcessModuleCreator(UnitCreator);
+            Factory.RegisterImageLutProxyCreator(new ExampleImageLutCreator());
         }
     }
 
@@ -60,9 +65,10 @@ namespace HostExample
 
     public class ExampleSystemSettings : ISystemSettingValues
     {
+        /// <summary>The fit of a linear image reads ShowWholeLinearImage; it is off.</summary>
         public object GetParameter(string name)
         {
-            return null;
+            return name == "ShowWholeLinearImage" ? new Alsaren.Models.Base.Parameters.BoolParameter() : null;
         }
     }
 }

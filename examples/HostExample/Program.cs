@@ -12,6 +12,13 @@ namespace HostExample
         {
             Host.Start();
             Console.WriteLine("DataManager host example");
+            RecordJob.Run();
+            LiveJob.Demo();
+            VrdJob.Run(5, System.IO.Path.Combine(System.IO.Path.GetTempPath(), "HostExample.vrd"));
+            ProcessJob.Run(5);
+            CineJob.Run();
+            GeometryJob.Demo();
+            ScanConversionJob.Run();
             return 0;
         }
     }

@@ -703,7 +703,7 @@ namespace Alsaren.DataManager.Acq
                             time = modeRecord.CurrentTime;
                         }
 
-                        succeed = modeRecord.UpdateAcqParam(id, category, name, _currentTransaction, time);
+                        succeed = modeRecord.UpdateAcqParam(id, category, RecordParams.AcqTransaction, _currentTransaction, time);
 
                         // The callback gets a shallow copy, which is disposed on its own, before
                         // the transaction is disposed and cleared.

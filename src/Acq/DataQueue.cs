@@ -169,10 +169,8 @@ namespace Alsaren.DataManager.Acq
 
         public void Stop()
         {
-            // Enqueues a Stop marker even when the queue is full, because the default Immediate
-            // check is skipped only when the queue is not full; when full, the marker is dropped
-            // and Failed is returned.
-            Send(new DataStatus<T>(default(T), TransferStatus.Stop));
+            // Enqueues a Stop marker even when the queue is full, so the consumers always get it.
+            Send(new DataStatus<T>(default(T), TransferStatus.Stop), TimeoutMode.Forever);
         }
     }
 }

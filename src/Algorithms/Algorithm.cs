@@ -10,7 +10,7 @@ namespace Alsaren.DataManager.Algorithms
         /// <summary>
         /// Returns a fractional index into an angle table sorted either ascending or descending,
         /// e.g. {0,10,20} with 15 gives 1.5. When the angle is not bracketed, the search falls
-        /// through to the end and returns a table angle, not an index.
+        /// through to the end and returns the index of the nearer end.
         /// </summary>
         internal static double InterpolatedIndex(double[] vectorAngles, double angle)
         {
@@ -71,9 +71,9 @@ namespace Alsaren.DataManager.Algorithms
             }
 
             if (idx2 < 0)
-                return vectorAngles[idx1];
+                return idx1;
 
-            return vectorAngles[idx2];
+            return idx2;
         }
 
         internal static void CalculateMinMax(ref DVector3D minPt, ref DVector3D maxPt, DVector3D pt)

@@ -631,7 +631,7 @@ namespace Alsaren.DataManager.Base
 
         public void RemoveParameter(ParamCategoryEnum category, RecordParams name)
         {
-            if (! Succeeded(_collection.SetParameter(category, RecordParams.RemoveParameter, name, TimeStamp.ErrorTime)))
+            if (! Succeeded(_collection.SetParameter(category, RecordParams.SpecificParameterDelete, name, TimeStamp.ErrorTime)))
             {
                 Logger.WriteLineWarning("DataModelBase.RemoveParameter Failed. {0}-{1}", category, name);
             }
@@ -2048,7 +2048,7 @@ namespace Alsaren.DataManager.Base
 
         public void SetTemporary(ParamCategoryEnum category, RecordParams paramName)
         {
-            SetParameter(category, RecordParams.Temporary, paramName);
+            SetParameter(category, RecordParams.SpecificParameterPersistent, paramName);
         }
 
         public bool HasCallbacksInInterval(UpdateIdEnum callbackName, double t1, double t2)
@@ -2060,6 +2060,7 @@ namespace Alsaren.DataManager.Base
             {
                 List<DataManageMessage> messages = GetCallbacksFromIntervalMessages(this,
                     new TimeInterval { Start = new TimeStamp(t1), End = new TimeStamp(t2) });
+                c.found = messages != null && messages.Exists(m => m.Description == c.callbackName);
 
             }
 

@@ -54,9 +54,9 @@ namespace Alsaren.DataManager.Base
             {
                 // Edit-time queries pass the parameter being asked about in value, as an integer,
                 // and get the result back in the same ref.
-                if (name == RecordParams.GetEditTime || name == RecordParams.GetEditTimeCount)
+                if (name == RecordParams.ParamChangeTimes || name == RecordParams.ParamChangeTimesLast)
                 {
-                    var getCount = name == RecordParams.GetEditTimeCount;
+                    var getCount = name == RecordParams.ParamChangeTimesLast;
                     // The owner's change times are tried first, only for the default category; the
                     // stored history is used when the owner reports none.
                     var requested_param = (RecordParams)Convert.ToInt32(value);
@@ -73,8 +73,7 @@ namespace Alsaren.DataManager.Base
                         {
                             if (getCount)
                             {
-                                // The count query returns the Time of the last stored entry, not
-                                // the number of entries.
+                                // The last-change query returns the Time of the last stored entry.
                                 value = paramHolder.Back().Time;
                             }
                             else
@@ -499,6 +498,15 @@ namespace Alsaren.DataManager.Base
             CommandEntry.Make<IVector3D>(RecordParams.BulkVolumeSize),
             CommandEntry.Make<double>(RecordParams.UserLightStrength),
             CommandEntry.Make2(RecordParams.RenderModel),
+            CommandEntry.Make2(RecordParams.TrueSpaceToBeamSpace),
+            CommandEntry.Make2(RecordParams.Crop_TrueLevelToBeamLevel),
+            CommandEntry.Make<IVector3D>(RecordParams.Grid_Out_Size),
+            CommandEntry.Make<IVector3D>(RecordParams.Fit_GridOutSize),
+            CommandEntry.Make2(RecordParams.Fit_TrueSpaceWindowFromMode),
+            CommandEntry.Make2(RecordParams.ScanTransformOrigo),
+            CommandEntry.Make2(RecordParams.ScanTransformXDir),
+            CommandEntry.Make2(RecordParams.ScanTransformYDir),
+            CommandEntry.Make2(RecordParams.ScanCoordMaxValues),
         };
 
         static CommandEntry[] BufferSpecificParams =
@@ -517,7 +525,10 @@ namespace Alsaren.DataManager.Base
             CommandEntry.Make<DVector3D[]>(RecordParams.TransducerCorners),
             CommandEntry.Make<int>(RecordParams.ImagingCentreIndex),
             CommandEntry.Make<int>(RecordParams.FilterType),
-            CommandEntry.Make<int>(RecordParams.FrameSteeringAngle)
+            CommandEntry.Make<int>(RecordParams.FrameSteeringAngle),
+            CommandEntry.Make<int>(RecordParams.NumberOfFrames),
+            CommandEntry.Make<int>(RecordParams.CurrentFrameNo),
+            CommandEntry.Make<int>(RecordParams.FrameNoList)
         };
 
         static CommandEntry[] ModeRecordSpecificParams =
@@ -541,7 +552,11 @@ namespace Alsaren.DataManager.Base
             CommandEntry.Make<int>(RecordParams.FrameIndex),
             CommandEntry.Make<double>(RecordParams.FrameAngle),
             CommandEntry.Make2(RecordParams.FrameCorners),
-            CommandEntry.Make2(RecordParams.RenderModel)
+            CommandEntry.Make2(RecordParams.RenderModel),
+            CommandEntry.Make2(RecordParams.Mode),
+            CommandEntry.Make2(RecordParams.ModeTypeName),
+            CommandEntry.Make2(RecordParams.AcqSeq),
+            CommandEntry.Make2(RecordParams.ProcessSeq)
         };
 
         static CommandEntry[] RenderRecordSpecificParams =
@@ -571,7 +586,16 @@ namespace Alsaren.DataManager.Base
             CommandEntry.Make<int>(RecordParams.ImagingCentreIndex),
             CommandEntry.Make<bool>(RecordParams.IsInterpolated),
             CommandEntry.Make<bool>(RecordParams.TestFlag2),
-            CommandEntry.Make<TimeInterval[]>(RecordParams.MBCubeRegion)
+            CommandEntry.Make<TimeInterval[]>(RecordParams.MBCubeRegion),
+            CommandEntry.Make2(RecordParams.FirstTime),
+            CommandEntry.Make2(RecordParams.LastTime),
+            CommandEntry.Make2(RecordParams.EndTime),
+            CommandEntry.Make2(RecordParams.IsLiveRecord),
+            CommandEntry.Make2(RecordParams.IsModified),
+            CommandEntry.Make2(RecordParams.IsModeActivated),
+            CommandEntry.Make2(RecordParams.Pauses),
+            CommandEntry.Make2(RecordParams.DeviceType),
+            CommandEntry.Make2(RecordParams.NoOfFrames)
         };
 
         static CommandEntry[] ProcessingCacheSpecificParams =
@@ -591,6 +615,7 @@ namespace Alsaren.DataManager.Base
             CommandEntry.Make<int>(RecordParams.ImgScanConversionFinalHeight),
             CommandEntry.Make2(RecordParams.RenderModel),
             CommandEntry.Make2(RecordParams.StraightLineTool),
+            CommandEntry.Make<int>(RecordParams.RawInput_SampleType),
         };
 
         static ParamTypes()

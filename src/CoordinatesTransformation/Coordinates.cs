@@ -72,7 +72,7 @@ namespace Alsaren.DataManager.CoordinatesTransformation
 				return false;
 			}
 			this._orignalRocx = processingOutput.GetDirectValue(RecordParams.RocX, timeStamp, 0.0, true);
-			this._orignalZeroRadius = processingOutput.GetDirectValue(RecordParams.Origo, timeStamp, DVector3D.Zero, true).Y;
+			this._orignalZeroRadius = processingOutput.GetDirectValue(RecordParams.Origo2D, timeStamp, DVector3D.Zero, true).Y;
 			// Zoom runs before angle correction so that, when enabled, the corrected width and
 			// beam position win.
 			this.ReadZoom();

@@ -187,10 +187,10 @@ namespace Alsaren.DataManager.CoordinatesTransformation
                 ProcessingCache processingOutput = this.RenderCache.GetRenderRecord().GetReferenceModes()[0].ProcessingOutput;
                 if (processingOutput != null)
                 {
-                    this._depthEnd = processingOutput.GetDirectValue<double>(RecordParams.DepthEnd, timeStamp, 0.0);
-                    this._depthStart = processingOutput.GetDirectValue<double>(RecordParams.DepthStart, timeStamp, 0.0);
-                    this._width = processingOutput.GetDirectValue<double>(RecordParams.Width, timeStamp, 0.0);
-                    this._origo = processingOutput.GetDirectValue<DVector3D>(RecordParams.Origo, timeStamp, DVector3D.Zero);
+                    this._depthEnd = processingOutput.GetDirectValue<double>(RecordParams.EndDepth, timeStamp, 0.0);
+                    this._depthStart = processingOutput.GetDirectValue<double>(RecordParams.StartDepth, timeStamp, 0.0);
+                    this._width = processingOutput.GetDirectValue<double>(RecordParams.Width2D, timeStamp, 0.0);
+                    this._origo = processingOutput.GetDirectValue<DVector3D>(RecordParams.Origo2D, timeStamp, DVector3D.Zero);
                     this._angle = processingOutput.GetDirectValue<double>(RecordParams.Angle, timeStamp, 0.0);
                     // True origin and the left-top extent come from the render cache, whereas
                     // depth, width and origin come from the processing output.

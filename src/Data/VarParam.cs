@@ -438,6 +438,8 @@ namespace Alsaren.DataManager.Data {
             _complexComTypeMap[typeof(UInt32[])] = VarParamType.UIntArrayValue;
             _complexComTypeMap[typeof(RecordNativeArray)] = VarParamType.RecordNativeArrayValue;
             _complexComTypeMap[typeof(URMPoint[])] = VarParamType.URMPointArrayValue;
+            _complexComTypeMap[typeof(IntPtr)] = VarParamType.__IntPtrValue__;
+            _complexComTypeMap[typeof(object[])] = VarParamType.__VariantArrayValue__;
         }
 
         private static void InitializeComTypeMap()

@@ -138,14 +138,14 @@ namespace Alsaren.DataManager.FileIO
 
         static int SerializeObject(object obj, ref byte[] data, int offset)
         {
-            using (MemoryStream stream = new MemoryStream(data, offset, data.Length - offset, true))
+            using (MemoryStream stream = new MemoryStream())
             {
-                long position = stream.Position;
-
                 BinaryFormatter formatter = new BinaryFormatter();
                 formatter.Serialize(stream, obj);
 
-                return (int)(stream.Position - position);
+                EnsureSize(ref data, (int)stream.Length + offset);
+                Buffer.BlockCopy(stream.GetBuffer(), 0, data, offset, (int)stream.Length);
+                return (int)stream.Length;
             }
         }
 

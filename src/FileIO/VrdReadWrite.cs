@@ -386,7 +386,7 @@ namespace Alsaren.DataManager.FileIO
                             try
                             {
                                 var index = ReadInt();
-                                if (index < _frameList.Count)
+                                if (index < _frameList.Count && _frameList[index] != null)
                                 {
                                     obj.Add(_frameList[index]);
                                 }
@@ -597,9 +597,12 @@ namespace Alsaren.DataManager.FileIO
                         {
                             Logger.WriteLineError("Read frame error:{0}", ex);
                         }
-
-                        CheckNextPosition(ref nextPos);
-                        _stream.Position = nextPos;
+                        finally
+                        {
+                            if (_frameList.Count == i) _frameList.Add(null); // keeps later frame indices
+                            CheckNextPosition(ref nextPos);
+                            _stream.Position = nextPos;
+                        }
                     }
                     ArrayCache.Byte.Return(frameBuffer);
                 }
@@ -679,7 +682,7 @@ namespace Alsaren.DataManager.FileIO
                 _stream.Position = _frameStartTagPostion;
                 if (!ReadAllFrames())
                 {
-                    foreach (var frame in _frameList)
+                    foreach (var frame in _frameList.Where(f => f != null))
                     {
                         _sharedMemory.Free(frame.Address, frame.Length);
                     }
@@ -1190,6 +1193,7 @@ namespace Alsaren.DataManager.FileIO
         public void ReadFromData(IStoreRecord storeRecord, out Record record, bool only4Snapshot)
         {
             if (storeRecord == null) throw new ArgumentNullException(nameof(storeRecord));
+            _fileVersion = Version; // a snapshot is in this version, not in that of the last file read
             ConvertVFusionModes(storeRecord);
             record = BuildRecord(null, storeRecord, only4Snapshot);
         }
@@ -1369,7 +1373,7 @@ namespace Alsaren.DataManager.FileIO
             bool isMode2D = modeRecord.Kind() == ModeType.Tissue2D;
             if (isMode2D)
             {
-                modeRecord.SetParameter(RecordParams.B_2D_Line_Density_Last, RecordParams.B_2D_Line_Density);
+                modeRecord.SetParameter(RecordParams.B_2D_Line_Density_Last, modeRecord.GetParameter<int>(RecordParams.B_2D_Line_Density, TimeStamp.LastTime));
             }
 
             int sampleType = rawInput.GetParameter<int>(RecordParams.RawInput_SampleType, (int)SampleTypeEnum.Unknown);
@@ -1981,10 +1985,10 @@ namespace Alsaren.DataManager.FileIO
                         {
                             continue;
                         }
-                        BuildStoreModeRecord(intervalRecord, intervalTrace, modeRecord, renderRecord, true, forceCopyFrame);
+                        BuildStoreModeRecord(intervalRecord, intervalFrames, intervalTrace, modeRecord, renderRecord, true, forceCopyFrame);
                         traceCompitible = true;
                     }
-                    StoreModeRecord storeModeRecord = BuildStoreModeRecord(intervalRecord, intervalTrace, modeRecord, renderRecord, false, forceCopyFrame);
+                    StoreModeRecord storeModeRecord = BuildStoreModeRecord(intervalRecord, intervalFrames, intervalTrace, modeRecord, renderRecord, false, forceCopyFrame);
                     if (modeRecord.Kind().IsTissue() && storeModeRecord.Frames.Count > 0)
                     {
                         TimeStamp firstFrameTime = storeModeRecord.Frames[0].Time - 0.5;
@@ -2050,7 +2054,7 @@ namespace Alsaren.DataManager.FileIO
                                     target.CopyFrom(builtInParam, intervalRecord);
                                 }
                             }
-                            var urmStoreModeRecord = BuildStoreModeRecord(intervalRecord, intervalTrace, fusionMode, renderRecord, false, forceCopyFrame);
+                            var urmStoreModeRecord = BuildStoreModeRecord(intervalRecord, intervalFrames, intervalTrace, fusionMode, renderRecord, false, forceCopyFrame);
                             urmStoreModeRecord.Add(storeGridSizeParam);
                             StoreModeRecord preRenderModeRecord = new StoreModeRecord(modeRecord.Kind().Name);
                             preRenderModeRecord.Add(new StoreParameter(ParamCategoryEnum.BuiltIn, RecordParams.IsPrivate, TimeStamp.Dummy, true));
@@ -2110,7 +2114,7 @@ namespace Alsaren.DataManager.FileIO
             return storeRecord;
         }
 
-        private StoreModeRecord BuildStoreModeRecord(TimeInterval interval, TimeInterval storeTimeMotionInterval, ModeRecord modeRecord, StoreRenderRecord storeRenderRecord, bool traceCompitible, bool forceCopyFrame)
+        private StoreModeRecord BuildStoreModeRecord(TimeInterval interval, TimeInterval framesInterval, TimeInterval storeTimeMotionInterval, ModeRecord modeRecord, StoreRenderRecord storeRenderRecord, bool traceCompitible, bool forceCopyFrame)
         {
             StoreModeRecord storeModeRecord = new StoreModeRecord(modeRecord.Kind().Name);
             StoreAllParams(modeRecord, storeModeRecord, interval.Start, interval.End);
@@ -2125,7 +2129,7 @@ namespace Alsaren.DataManager.FileIO
 
             BuiltInParameter gridVectorSize = processingCache.BuiltInParams[RecordParams.RawInput_RawLineIncrement];
             StoreTimeDependentParam(processingCache.Dimensions() <= 1 ? RecordParams.RawInput_PRI : RecordParams.RawInput_RawLineIncrement, gridVectorSize, storeModeRecord, interval.Start, interval.End, ParamCategoryEnum.BuiltIn);
-            StoreModeRecordData(modeRecord.RawInput, storeModeRecord, interval, storeTimeMotionInterval, traceCompitible, forceCopyFrame);
+            StoreModeRecordData(modeRecord.RawInput, storeModeRecord, framesInterval, storeTimeMotionInterval, traceCompitible, forceCopyFrame);
             return storeModeRecord;
         }
 

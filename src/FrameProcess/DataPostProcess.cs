@@ -649,9 +649,8 @@ namespace Alsaren.DataManager.FrameProcess
             switch (vectorAlignment)
             {
                 case VectorAlignmentEnum.AlignPower2:
-                    // AlignPower2 yields 0 and not a size, so any caller must handle a zero
-                    // increment itself.
-                    return 0;
+                    // Rounds up to the next power of two, e.g. 100 becomes 128.
+                    return (int)System.Numerics.BitOperations.RoundUpToPowerOf2((uint)vectorSize);
 
                 case VectorAlignmentEnum.Alignment4Bytes:
                     // Rounds up to a multiple of 4 by adding 3 and clearing the low two bits, e.g.

@@ -300,7 +300,7 @@ namespace Alsaren.DataManager.Geometry
 			{
 				// In this test mode the ratio collapses to 0 or 1. Only an exact 0 or 1 stays put,
 				// and any interior value becomes 1.
-				ratio = (ratio > 0 && ratio < 1) ? 1 : 0;
+				ratio = ratio > 0 ? 1 : 0;
 			}
 
 			to.Samples = ratio * (_gridSize.Samples - 1);
@@ -334,7 +334,7 @@ namespace Alsaren.DataManager.Geometry
 
 			if (nameId == RecordParams.Test_MModeSampleTrackSignalFromScanSpaceToBeamSpace)
 			{
-				dash = (dash > 0 && dash < 1) ? 1 : 0;
+				dash = dash > 0 ? 1 : 0;
 			}
 
 			to.Samples = dash * (_gridSize.Samples - 1);

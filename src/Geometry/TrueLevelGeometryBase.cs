@@ -19,7 +19,7 @@ namespace Alsaren.DataManager.Geometry
         /// <summary>
         /// Read once per process; a value that is not a number throws in the type initializer.
         /// </summary>
-        private static readonly double FullScreenMinHeightRatio = double.Parse(ResourceManager.AppSettings("Image", "FullScreenMinHeightRatio", "0.85"));
+        private static readonly double FullScreenMinHeightRatio = double.Parse(ResourceManager.AppSettings("Image", "FullScreenMinHeightRatio", "0.85"), System.Globalization.CultureInfo.InvariantCulture);
 
         private readonly Func<bool> _allowsToClipLinearImage;
         internal DVector3D _origo;

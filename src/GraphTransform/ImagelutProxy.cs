@@ -162,8 +162,7 @@ namespace Alsaren.DataManager.GraphTransform
             }
             catch (Exception e)
             {
-                // The message names GetStaticParameter although this is the set path.
-                Logger.WriteLineError("Callback GetStaticParameter({0},{1}) failed. ex:{2}", section, VName.ToDebug(param), e);
+                Logger.WriteLineError("Callback SetStaticParameter({0},{1}) failed. ex:{2}", section, VName.ToDebug(param), e);
             }
 
             return ProcessMgr.RunResult.RUN_ERROR;

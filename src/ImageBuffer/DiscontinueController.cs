@@ -133,8 +133,7 @@ namespace Alsaren.DataManager.ImageBuffer
                     last = _discontinuities.Last;
                     if (!last.Interval.Contains(i.End))
                     {
-                        var copy = _discontinuities.Last;
-                        copy.Interval.Set(_discontinuities.Last.Interval.Start, i.End);
+                        var copy = new Discontinuity(new TimeInterval(_discontinuities.Last.Interval.Start, i.End));
                         // The stretched entry replaces the old last element, which keeps the queue
                         // sorted and free of overlaps.
                         _discontinuities.RemoveAt(_discontinuities.Count - 1);

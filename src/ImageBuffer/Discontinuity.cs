@@ -16,8 +16,7 @@ namespace Alsaren.DataManager.ImageBuffer
 
         public override bool Equals(object obj)
         {
-            // Calls the Equals(Discontinuity) overload in the other part of this struct.
-            return obj != null && (obj is Discontinuity && Equals((Discontinuity)obj));
+            return obj is Discontinuity && _interval.Equals(((Discontinuity)obj)._interval);
         }
 
         public Discontinuity(TimeInterval i)

@@ -20,7 +20,7 @@ namespace Alsaren.DataManager.Infrastructure
         public const RecordParams DepthChange = RecordParams.DepthChange;
         public const RecordParams DepthOffset = RecordParams.DepthOffset;
         public const RecordParams DepthRangeChange = RecordParams.DepthRangeChange;
-        public const RecordParams Direction = RecordParams.Direction;
+        public const RecordParams Direction = RecordParams.RawInput_SampleType; // the sample type, as VRD files store it
         public const RecordParams ElementPitch = RecordParams.ElementPitch;
         public const RecordParams FieldOfView = RecordParams.FieldOfView;
         public const RecordParams FlipHorizontal = RecordParams.FlipHorizontal;

@@ -23,13 +23,16 @@ namespace Alsaren.DataManager.Infrastructure
         SampleType_PowerMode_IQ8T2 = 15,
         SampleType_VelocityMode_F32 = 16,
         SampleType_VelocityMode_IQ16T8 = 17,
-        AmplitudeU8 = 18,
+        // The live tissue modes' raw input type: one byte a sample, sized as a B-mode U8 sample.
+        AmplitudeU8 = SampleType_BMode_U8,
         ColorFlowU8 = 19,
         ComplexI16Doppler = 20,
         ForLoopDoppler = 21,
-        TimeU8 = 22,
+        // A live trace frame: its grid is in bytes, the trace samples are shorts inside it.
+        TimeU8 = SampleType_BMode_U8,
         Envelope = 23,
         Bit16 = 24,
-        TraceFromAcq = 25,
+        // A loaded trace: one short a trace.
+        TraceFromAcq = SampleType_BMode_S16,
     }
 }

@@ -44,6 +44,13 @@ namespace Alsaren.DataManager.Modes
             ParameterMeta.Create<bool>(RecordParams.CursorChanged, true, true),
             ParameterMeta.Create<bool>(RecordParams.SpaceCorrection, true, true),
             ParameterMeta.Create<string>(RecordParams.ViewType, true, true), 
+            ParameterMeta.Create<bool>(RecordParams.LinearVector, true, true),
+            ParameterMeta.Create<double>(RecordParams.Tilt, true, false),
+            ParameterMeta.Create<double>(RecordParams.Roll, true, false),
+            ParameterMeta.Create<double>(RecordParams.Elevation, true, false),
+            ParameterMeta.Create<DVector3D>(RecordParams.ScanOrigo, true, false),
+            ParameterMeta.Create<bool>(RecordParams.VariableVectorSpacing, true, false),
+            ParameterMeta.Create<double[]>(RecordParams.VectorAngles, true, false),
             // transient values
             ParameterMeta.Create<double>(RecordParams.EdgeMargin, true, false),
             ParameterMeta.Create2(RecordParams.BaseLine, true, false),
@@ -363,6 +370,9 @@ namespace Alsaren.DataManager.Modes
             _routeToProcessCaches.Add(RecordParams.CursorPosTissue);
             _routeToProcessCaches.Add(RecordParams.QFFocusDepth);
             _routeToProcessCaches.Add(RecordParams.BModePointMagPosition);
+            _routeToProcessCaches.Add(RecordParams.NumberOfFrames);
+            _routeToProcessCaches.Add(RecordParams.CurrentFrameNo);
+            _routeToProcessCaches.Add(RecordParams.FrameNoList);
         }
 
         /// <summary>

@@ -47,6 +47,12 @@ namespace Alsaren.DataManager.Processing
             ParameterMeta.Create<double>(DMParam.VCTWidth, true, false),
             ParameterMeta.Create<double>(DMParam.VCTDepth, true, false),
             ParameterMeta.Create<int>(DMParam.CompensationImageFactor, true, false),
+            ParameterMeta.Create<double>(RecordParams.StartDepth, true, false),
+            ParameterMeta.Create<double>(RecordParams.EndDepth, true, false),
+            ParameterMeta.Create<double>(RecordParams.Width2D, true, false),
+            ParameterMeta.Create<DVector3D>(RecordParams.Origo2D, true, false),
+            ParameterMeta.Create<double>(RecordParams.RocX, true, false),
+            ParameterMeta.Create<double>(RecordParams.RawInput_RawLineIncrement, false, false),
         };
 
         private static readonly List<RecordParams> _routeToModeRecord = new List<RecordParams>

@@ -51,6 +51,9 @@ namespace Alsaren.DataManager.Records
             ParameterMeta.Create<double>(RecordParams.StartTime             ,true ,false),
             ParameterMeta.Create<byte[]>(RecordParams.TransducerApplicationMap ,true ,true),
             ParameterMeta.Create<bool    >(RecordParams.Play                     ,true ,false),
+            ParameterMeta.Create<int   >(RecordParams.CurrentModeType      ,true ,true),
+            ParameterMeta.Create2(RecordParams.Profile                      ,true ,false),
+            ParameterMeta.Create<bool  >(RecordParams.StoreImageCache      ,false,true),
         };
 
         private static List<ReadWriteLock> _freeReadWriteLocks = new List<ReadWriteLock>();
@@ -767,13 +770,13 @@ namespace Alsaren.DataManager.Records
                     // 这里开始搜索是否有ActivateLock
                     bool locked;
                     var foundParam = modei.TryGetParameter(RecordParams.ActivateLock, out locked, TimeStamp.LastTime);
-                    if (foundParam && !locked)
+                    if (foundParam && locked)
                     {
                         continue;
                     }
                     // 这个是最老代码模式是否可用的判断方式，应该被新方式取代，先保留。
                     foundParam = modei.TryGetParameter(RecordParams.ModeEnable, out bool enable, TimeStamp.LastTime);
-                    if (foundParam && enable)
+                    if (foundParam && !enable)
                     {
                         continue;
                     }
@@ -782,8 +785,8 @@ namespace Alsaren.DataManager.Records
                 }
             }
 
-            // Modes whose ActivateLock parameter is found and false, or whose ModeEnable parameter
-            // is found and true, are skipped, so index counts only the remaining modes of this
+            // Modes whose ActivateLock parameter is found and true, or whose ModeEnable parameter
+            // is found and false, are skipped, so index counts only the remaining modes of this
             // kind in list order. An index out of range returns null.
             return index >= 0 && index < list.Count ? list[index] : null;
         }
@@ -1060,9 +1063,8 @@ namespace Alsaren.DataManager.Records
                 !trace.GetTrigPoints(cycleTimes, trigInterval, false) ||
                 cycleTimes.Count < 2)
             {
-                // For NoOfCine outInt is only ever set to 0 here and true is returned when there
-                // is no ECG trace or fewer than two trigger points; in every other path NoOfCine
-                // also leaves outInt at 0 and returns false.
+                // For NoOfCine outInt stays 0 and true is returned when there is no ECG trace or
+                // fewer than two trigger points.
                 if (action == ActionTypeEnum.NoOfCine)
                 {
                     return true;
@@ -1100,6 +1102,16 @@ namespace Alsaren.DataManager.Records
                         outInterval = new TimeInterval(cycleTimes[currIndex], cycleTimes[nextIndex]);
                         return true;
                     }
+                }
+                else if (action == ActionTypeEnum.NoOfCine)
+                {
+                    // Counts the cycles that AcceptCineLoop accepts, the ones CineFromInt numbers.
+                    for (; currIndex != 0; currIndex = nextIndex--)
+                    {
+                        if (mg.AcceptCineLoop(new TimeInterval(cycleTimes[currIndex], cycleTimes[nextIndex]), trace))
+                            outInt++;
+                    }
+                    return true;
                 }
                 else if (action == ActionTypeEnum.CineFromInt)
                 {
@@ -1156,7 +1168,6 @@ namespace Alsaren.DataManager.Records
         private int NoOfCineLoops(TimeInterval interval)
         {
             TimeInterval trigInterval = new TimeInterval(TimeStamp.FirstTime, PauseTime());
-            // NoOfCineLoops always returns 0, because the count from AnalyzeCineLoop is always 0.
             trigInterval = trigInterval.Intersect(interval);
 
             int noof = 0;

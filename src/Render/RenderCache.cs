@@ -518,9 +518,8 @@ namespace Alsaren.DataManager.Render
 
         private bool FitToScan(TimeStamp time)
         {
-            // The value read here comes from TM_Left_Right_Change, not Fit_Can_Zoom, and is passed
-            // as the canZoom argument to the fit and crop calls below.
-            var canZoom = GetDirectValue(RecordParams.TM_Left_Right_Change, false, true);
+            // The up/down flip of the fit and crop calls below.
+            var upDown = GetDirectValue(RecordParams.UD_Flip, false, true);
             var hadProbeExtents2D = false;
             var prevGeometry = _trueSpaceGeometry;
             // Recalculate fit depending on the source scan.
@@ -546,9 +545,9 @@ namespace Alsaren.DataManager.Render
                 var aspectRatio = _trueSpaceGeometry.aspectRatio(flipImaging);
                 var justify = JustificationEnum.Center;
                 var geo = new[] { 0.0, 0, 0, 0 };
-                // The ref order here is (top, bottom, left, right) into geo[2], geo[3], geo[0],
-                // geo[1], so geo ends up as {left, right, top, bottom} in the callee's terms;
-                // FitToScan and GetBcBoundary both rely on this index layout.
+                // The ref order here is (left, right, top, bottom) into geo[2], geo[3], geo[0],
+                // geo[1], so geo ends up as {top, bottom, left, right}; FitToScan and
+                // GetBcBoundary both rely on this index layout.
                 hadProbeExtents2D = GetProbeExtents2D(time, ref geo[2], ref geo[3], ref geo[0], ref geo[1]);
                 if (hadProbeExtents2D)
                 {
@@ -585,7 +584,7 @@ namespace Alsaren.DataManager.Render
                             }
                         }
                     }
-                    _trueSpaceGeometry.FitToScan(geo[2], geo[3], geo[0], geo[1], flipView, canZoom, flipImaging, aspectRatio, justify,
+                    _trueSpaceGeometry.FitToScan(geo[0], geo[1], geo[2], geo[3], flipView, upDown, flipImaging, aspectRatio, justify,
                         reverseX, mono, linear);
                 }
                 // Set defaults from scan geometry if we didn't yet crop.
@@ -596,7 +595,7 @@ namespace Alsaren.DataManager.Render
                     // than 1.0 is applied instead, and 1.0 means no crop.
                     if (limits.Length >= 2)
                     {
-                        _trueSpaceGeometry.CropToWindow(limits[0], limits[1], flipView, canZoom, flipImaging, aspectRatio, justify);
+                        _trueSpaceGeometry.CropToWindow(limits[0], limits[1], flipView, upDown, flipImaging, aspectRatio, justify);
                     }
                     else if (!GetDirectValue(RecordParams.Fit_MaxZoom, 0.0, true).NearlyEqual(1.0))
                     {
@@ -663,8 +662,12 @@ namespace Alsaren.DataManager.Render
             var nameId = ParamTypes.VerifyType(ParamTypes.RenderCache, name);
             switch (nameId)
             {
+                case RecordParams.ScanTransformOrigo:
+                case RecordParams.ScanTransformXDir:
+                case RecordParams.ScanTransformYDir:
+                case RecordParams.ScanCoordMaxValues:
                 case RecordParams.Fit_Id:
-                    return GetTrueLevelGeometry(time).GetParameter(RecordParams.Fit_Id, ref value);
+                    return GetTrueLevelGeometry(time).GetParameter(name, ref value);
                 case RecordParams.Linear_Superficial_Depth_Sync:
                     return GetTrueLevelGeometry(time).GetParameter(RecordParams.Linear_Superficial_Depth_Sync, ref value);
                 case RecordParams.Superficial_Sync_Left:

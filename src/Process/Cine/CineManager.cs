@@ -1451,7 +1451,7 @@ namespace Alsaren.DataManager.Process.Cine
             var cineEndTime = cineController.EndTime;
 
             var record = _processManager.Record;
-            TimeInterval[] intervals = record.GetParameter<TimeInterval[]>(ParamCategoryEnum.Intermittently, RecordParams.IntermittentIntervalList);
+            TimeInterval[] intervals = record.GetParameter<TimeInterval[]>(ParamCategoryEnum.Intermittently, RecordParams.IntermittentIntervalList, new TimeInterval[0]);
             double numberOfCurrent = 0;
             double numberOfInterval = 0;
             foreach (var interval in intervals)

@@ -232,7 +232,7 @@ namespace Alsaren.DataManager.Process.ProcessManagers
                 //Cine loop模式切换到实时的时候会导致SweepSpeed变化（主要是孕期的血管内径模式时会更改最小内径的配置），引起黑屏。现在stop一次，重绘一次
                 using (CreateStopper())
                 {
-                    ProcessUnits.SetParameter(Record, RecordParams.XSpeed, CineManager.HorizontalSweep);
+                    ProcessUnits.SetParameter(Record, RecordParams.HorizontalSweep, CineManager.HorizontalSweep);
                     Record.SetParameter(RecordParams.XSpeed, CineManager.HorizontalSweep); //Update the record param
                 }
             }
@@ -817,6 +817,7 @@ namespace Alsaren.DataManager.Process.ProcessManagers
                     OnSenselessSaveEnd(message);
                     break;
                 case UpdateIdEnum.PostProcessFrameGeneratedEvent:
+                case UpdateIdEnum.ImageReady:
                     var frameGenerated = message.Value;
                     OnPostProcessFrameGenerated((ModeRecord)message.SourceObject, frameGenerated);
                     break;

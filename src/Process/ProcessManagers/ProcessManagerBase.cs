@@ -799,7 +799,7 @@ namespace Alsaren.DataManager.Process.ProcessManagers
         {
             get
             {
-                return Convert.ToString(GetParameter(null, RecordParams.ProcessUnitSection));
+                return Convert.ToString(GetParameter(null, RecordParams.SetProcessUnitSection));
             }
         }
 

@@ -1502,8 +1502,8 @@ namespace Alsaren.DataManager.Process.ProcessUnits
 
                     CineInfo cineInfo = _processManager.CineManager.CineInfo;
 
-                    entry.SetParameter(_processManager.Record, RecordParams.CineStart, cineInfo.CineStartTime.Current);
-                    entry.SetParameter(_processManager.Record, RecordParams.CineEnd, cineInfo.CineEndTime.Current);
+                    entry.SetParameter(_processManager.Record, RecordParams.CineStartTime, cineInfo.CineStartTime.Current);
+                    entry.SetParameter(_processManager.Record, RecordParams.CineEndTime, cineInfo.CineEndTime.Current);
                     entry.SetParameter(_processManager.Record, RecordParams.CineSpeed, cineInfo.CineSpeed.Current);
 
                     entry.SetRunMode(_runMode);

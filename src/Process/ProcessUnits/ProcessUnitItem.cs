@@ -204,7 +204,7 @@ namespace Alsaren.DataManager.Process.ProcessUnits
 
         internal virtual void SetConnectionParameter(ProcessorCmdEnum paramId, object value)
         {
-            if (paramId == ProcessorCmdEnum.CommandModeRecord)
+            if (paramId == ProcessorCmdEnum.ProModeRecord)
             {
                 // The mode record is cached here before it is forwarded, so ModeRecord reflects
                 // the last one set through this path.

@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Alsaren.Collections;
+using Alsaren.DataManager.Infrastructure.Interfaces;
+using Alsaren.DataManager.Process;
+
+namespace HostExample
+{
+    /// <summary>
+    /// Job 10: after the live run is frozen, the frozen record's frames are replayed through the
+    /// master's cine controller (the timer-driven cineloop draws each step through the display
+    /// unit), paused, sought, the loop window and speed set; then a scheduled replay renders given
+    /// times once each.
+    /// </summary>
+    public static class CineJob
+    {
+        public class CineResult
+        {
+            public ProcessJob.ProcessResult Process;
+            public List<int> FramesShown = new List<int>();
+            public int DrawsDuringPlay;
+            public int FrameAfterSeek;
+            public int FrameAfterAdjust;
+            public int LoopStartFrame;
+            public int LoopEndFrame;
+            public double LoopStartTime;
+            public double LoopEndTime;
+            public double Speed;
+            public object UnitSpeed;
+            public int Cycle;
+            public int Loops;
+            public List<RunModeEnum> UnitRunModes = new List<RunModeEnum>();
+            public int CineEnds;
+            public List<double> Replayed = new List<double>();
+        }
+
+        /// <summary>
+        /// Plays frames 1..frames-1 at the given speed for playMs, seeks to frame 2, then replays
+        /// the times of frames 3, 1 and 2 by schedule.
+        /// </summary>
+        public static CineResult Run(int frames = 5, double speed = 0.5, int playMs = 800, bool print = true)
+        {
+            var r = new CineResult { Process = ProcessJob.Run(frames, false) };
+            var pm = (IProcessManager)r.Process.Master;
+            ICineController cine = pm.CineController;
+            cine.GetType().GetEvent("ReachCineEnd").AddEventHandler(cine, new EventHandler((s, e) => Interlocked.Increment(ref r.CineEnds)));
+            var display = r.Process.Display;
+
+            cine.Pause();
+            r.UnitRunModes.Add(display.RunMode);
+            cine.CineStartFrame = 1;
+            cine.CineEndFrame = frames - 1;
+            cine.CineSpeed = speed;
+            display.GetParam(null, Alsaren.DataManager.Infrastructure.RecordParams.CineSpeed, out r.UnitSpeed);
+            (r.LoopStartFrame, r.LoopEndFrame, r.LoopStartTime, r.LoopEndTime, r.Speed) =
+                (cine.CineStartFrame, cine.CineEndFrame, cine.CineStartTime, cine.CineEndTime, cine.CineSpeed);
+            (r.Cycle, r.Loops) = (cine.CineCycle, cine.CineLoops);
+
+            int draws = display.Draws;
+            cine.Replay();
+            r.UnitRunModes.Add(display.RunMode);
+            var end = DateTime.Now.AddMilliseconds(playMs);
+            while (DateTime.Now < end)
+            {
+                int f = cine.CurrentFrame;
+                if (r.FramesShown.Count == 0 || r.FramesShown[^1] != f)
+                {
+                    r.FramesShown.Add(f);
+                }
+                Thread.Sleep(2);
+            }
+            cine.Pause();
+            r.UnitRunModes.Add(display.RunMode);
+            r.DrawsDuringPlay = display.Draws - draws;
+
+            cine.CurrentFrame = 2;
+            r.FrameAfterSeek = cine.CurrentFrame;
+            cine.AdjustCurrentTime(LiveJob.Period, false);
+            r.FrameAfterAdjust = cine.CurrentFrame;
+
+            var times = r.Process.Record.Modes[0].RawInput.GetFrameBuffer();
+            var schedule = new VList<double>();
+            foreach (int n in new[] { 3, 1, 2 })
+            {
+                times.GetFrameTime(n, out var t);
+                schedule.Add((double)t);
+            }
+            EventHandler onRender = (s, e) => r.Replayed.Add(cine.CurrentTime);
+            r.Process.Master.TissueRenderUpdated += onRender;
+            r.Process.Master.ReplayByShedule(schedule, new CancellationTokenSource());
+            r.Process.Master.TissueRenderUpdated -= onRender;
+
+            if (print)
+            {
+                Console.WriteLine("cine: played frames [{0}] ({1} draws), ReachCineEnd x{2}; unit run modes {3}",
+                    string.Join(", ", r.FramesShown), r.DrawsDuringPlay, r.CineEnds, string.Join(" -> ", r.UnitRunModes));
+                Console.WriteLine("cine: seek to frame 2 shows {0}, one period on {1}; loop frames {2}..{3} = times {4}..{5}, speed {6} (units told {7}), cycle {8} of {9} loops",
+                    r.FrameAfterSeek, r.FrameAfterAdjust, r.LoopStartFrame, r.LoopEndFrame, r.LoopStartTime, r.LoopEndTime, r.Speed, r.UnitSpeed, r.Cycle, r.Loops);
+                Console.WriteLine("cine: scheduled replay of [{0}] rendered [{1}]", string.Join(", ", schedule), string.Join(", ", r.Replayed));
+            }
+            return r;
+        }
+    }
+}

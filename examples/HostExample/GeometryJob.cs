@@ -1,0 +1,98 @@
+using System;
+using Alsaren.DataManager;
+using Alsaren.DataManager.CoordinatesTransformation;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.Geometry;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Processing;
+using Alsaren.DataManager.Records;
+using Alsaren.DataManager.Render;
+using Alsaren.Enums;
+using Alsaren.Infrastructure.DataTypes;
+
+namespace HostExample
+{
+    /// <summary>
+    /// Job 12: a Tissue2D mode's beam, scan and probe space on a plain record, the display fit of
+    /// its render cache for a viewport, and the coordinate descriptors built from that cache.
+    /// </summary>
+    public static class GeometryJob
+    {
+        public static readonly IVector3D Grid = new IVector3D(64, 32);
+        public static readonly IntRect ViewPort = new IntRect(0, 0, 400, 300);
+
+        public class GeometryResult
+        {
+            public ModeRecord Mode;
+            public RenderCache RenderCache;
+            public BeamLevelGeometry Beam;
+            public ProbeLevelGeometry Probe;
+            public DVector3D BeamPoint, ScanPoint, ProbePoint, BackToProbe, BackToBeam, Corner;
+            public DVector3D FitOrigo, FitMaxValues;
+            public PhysicalCoordinate Descriptor;
+        }
+
+        public static void Demo()
+        {
+            Run(false);
+            Run(true);
+        }
+
+        /// <summary>
+        /// Linear: width in cm, origo (0, 0). Convex: width in radians about an origo above the
+        /// probe face.
+        /// </summary>
+        public static GeometryResult Run(bool convex, bool print = true)
+        {
+            Host.Start();
+            var r = new GeometryResult();
+            var record = (Record)Factory.CreateScannerObject(ModeType.Record, false);
+            r.Mode = record.CreateModeRecord(AcqStreamId.TopTissue, (ModeType)ModeType.Tissue2D);
+            var t = new TimeStamp(1.0);
+            ProcessingCache pc = r.Mode.ProcessingOutput;
+            r.Mode.SetParameter(RecordParams.LinearVector, !convex);
+            r.Mode.SetParameter(RecordParams.Roll, 0.5, t);
+            pc.SetParameter(RecordParams.GridSize, Grid, t);
+            pc.SetParameter(RecordParams.StartDepth, convex ? 1.0 : 0.0, t);
+            pc.SetParameter(RecordParams.EndDepth, 8.0, t);
+            pc.SetParameter(RecordParams.Width2D, convex ? 1.0 : 4.0, t);
+            pc.SetParameter(RecordParams.Origo2D, new DVector3D(0, convex ? -2.0 : 0.0), t);
+            record.SetParameter(RecordParams.Display_Type, convex ? "Convex" : "Linear");
+
+            r.Beam = new BeamLevelGeometry(pc, t, ModeType.Tissue2D);
+            r.Probe = new ProbeLevelGeometry(pc, t);
+            r.BeamPoint = new DVector3D(Grid.Samples - 1, 8);
+            r.Beam.BeamSpaceToScanSpace(r.BeamPoint, ref r.ScanPoint);
+            r.Probe.ScanSpaceToProbeSpace(r.ScanPoint, ref r.ProbePoint);
+            r.Beam.BeamSpaceToScanSpace(new DVector3D(Grid.Samples - 1, Grid.Beams - 1), ref r.Corner);
+            r.Beam.CalculateSampleRadio(r.ScanPoint, out double ratio);
+
+            RenderRecord rr = r.Mode.RenderRecord;
+            rr.ViewPort = ViewPort;
+            rr.ConnectRenderCache(new RenderUnitNode(nameof(ExampleDisplayUnit), string.Empty, Host.UnitCreator), false);
+            r.RenderCache = rr.GetRenderCache(0);
+            r.BackToBeam = r.RenderCache.GetParameter(RecordParams.TrueSpaceToBeamSpace, r.ProbePoint, t);
+            r.BackToProbe = r.RenderCache.GetParameter(RecordParams.Crop_TrueLevelToBeamLevel, r.BackToBeam, t);
+            r.FitOrigo = r.RenderCache.GetParameter<DVector3D>(RecordParams.ScanTransformOrigo, t);
+            r.FitMaxValues = r.RenderCache.GetParameter<DVector3D>(RecordParams.ScanCoordMaxValues, t);
+            var gridOut = r.RenderCache.GetParameter<IVector3D>(RecordParams.Grid_Out_Size, t);
+            r.Descriptor = convex ? new ConvexCoordinate(r.RenderCache, t) : new LinearCoordinate(r.RenderCache, t);
+            if (print)
+            {
+                string kind = convex ? "convex" : "linear";
+                Console.WriteLine("geometry {0}: beam {1} -> scan {2} (sample ratio {3:F2}) -> probe {4} -> beam {5} -> probe {6}; far corner {7}",
+                    kind, Show(r.BeamPoint), Show(r.ScanPoint), ratio, Show(r.ProbePoint), Show(r.BackToBeam), Show(r.BackToProbe), Show(r.Corner));
+                Console.WriteLine("geometry {0}: fit in {1}x{2}: origo {3}, size {4}; {5} depth {6:F2}..{7:F2}, width {8:F2}",
+                    kind, gridOut.X, gridOut.Y, Show(r.FitOrigo), Show(r.FitMaxValues), r.Descriptor.GetType().Name,
+                    r.Descriptor.DepthStart, r.Descriptor.DepthEnd, r.Descriptor.Width);
+            }
+            return r;
+        }
+
+        public static string Show(DVector3D v)
+        {
+            return v.Dim > 2 ? string.Format("({0:F2}, {1:F2}, {2:F2})", v.X, v.Y, v.Z) : string.Format("({0:F2}, {1:F2})", v.X, v.Y);
+        }
+    }
+}

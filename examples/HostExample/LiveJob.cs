@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Alsaren.DataManager;
+using Alsaren.DataManager.Acq;
+using Alsaren.DataManager.API;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.ImageBuffer;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Records;
+using Alsaren.DataManager.Render;
+using Alsaren.Enums;
+
+namespace HostExample
+{
+    /// <summary>
+    /// Jobs 4-6: frames fed through the simulated acquisition source reach the live Tissue2D mode's
+    /// frame buffer, optionally through a real-time handler; freeze; read-back. Other jobs call Run
+    /// to get a frozen live record.
+    /// </summary>
+    public static class LiveJob
+    {
+        public const int Samples = 64;
+        public const int Beams = 32;
+        public const double Period = 0.0625;
+        public const double StartTime = 10;
+
+        public class LiveResult
+        {
+            public LiveRecord Record;
+            public LiveModeRecord Mode;
+            public double[] Times;
+            public long FedChecksum;
+            public long ReadChecksum;
+            public int ImageReadyCount;
+            public int HandledFrames;
+        }
+
+        public static void Demo()
+        {
+            Run(5);
+            Run(3, true);
+        }
+
+        /// <summary>Byte j of frame n is n + j; the real-time handler inverts every byte.</summary>
+        public static byte[] FrameBytes(int n, bool inverted = false)
+        {
+            var bytes = new byte[Samples * Beams];
+            for (int j = 0; j < bytes.Length; j++)
+            {
+                bytes[j] = (byte)(inverted ? 255 - (byte)(n + j) : n + j);
+            }
+            return bytes;
+        }
+
+        public static long Checksum(byte[] bytes)
+        {
+            long sum = 0;
+            foreach (byte b in bytes)
+            {
+                sum = sum * 31 + b;
+            }
+            return sum;
+        }
+
+        public static byte[] Bytes(Frame frame)
+        {
+            var bytes = new byte[Samples * Beams];
+            Marshal.Copy(frame.FrameAddress(), bytes, 0, bytes.Length);
+            return bytes;
+        }
+
+        public static void Transact(int id, RecordParams name, object value)
+        {
+            Transact(id, (name, value));
+        }
+
+        /// <summary>Sends parameters inside one acquisition transaction, as the host does.</summary>
+        public static void Transact(int id, params (RecordParams Name, object Value)[] values)
+        {
+            var acq = AcqAdapter.Instance;
+            acq.OnSetParam(id, RecordParams.TAG_BEGIN, null);
+            foreach (var v in values)
+            {
+                acq.OnSetParam(id, v.Name, v.Value);
+            }
+            acq.OnSetParam(id, RecordParams.TAG_END, null);
+        }
+
+        public static LiveResult Run(int frames, bool realTime = false)
+        {
+            var times = new double[frames];
+            for (int n = 0; n < frames; n++)
+            {
+                times[n] = n * Period;
+            }
+            return Run(times, realTime);
+        }
+
+        /// <summary>
+        /// Live record, Tissue2D mode, frame spec and live start through acquisition transactions;
+        /// frame n fed at StartTime + times[n]; freeze; the frames read back from the buffer.
+        /// </summary>
+        public static LiveResult Run(double[] times, bool realTime = false, VectorAlignmentEnum alignment = VectorAlignmentEnum.NoAlignment)
+        {
+            Host.Start();
+            var result = new LiveResult { Record = LiveRecord.Create() };
+            result.Record.TriggerCallbackEvent += (s, m) =>
+            {
+                if (m.Description == UpdateIdEnum.ImageReady)
+                {
+                    Interlocked.Increment(ref result.ImageReadyCount);
+                }
+            };
+            var mode = result.Mode = (LiveModeRecord)result.Record.CreateModeRecord(AcqStreamId.TissueQA, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
+            if (realTime)
+            {
+                mode.RealtimeProcessing += (s, m) => Invert(mode, m, result);
+            }
+            Transact((int)mode.StreamId, (RecordParams.TransGridSize, new IVector3D(Samples, Beams)),
+                (RecordParams.SampleType, SampleTypeEnum.SampleType_BMode_U8), (RecordParams.VectorAlignment, alignment),
+                (RecordParams.FrameRate, 1 / Period));
+            Transact(LiveRecord.Id, (RecordParams.ImagingModeType, 1));
+            AcqAdapter.Instance.Live();
+
+            IntPtr src = Marshal.AllocHGlobal(Samples * Beams);
+            for (int n = 0; n < times.Length; n++)
+            {
+                var bytes = FrameBytes(n);
+                result.FedChecksum += Checksum(realTime ? FrameBytes(n, true) : bytes);
+                Marshal.Copy(bytes, 0, src, bytes.Length);
+                SimulationAcqAdapter.InterruptSimu((int)mode.StreamId, src, bytes.Length, Samples, Beams, StartTime + times[n], 0);
+            }
+            // Every frame that reaches the post process raises ImageReady, kept or not.
+            var deadline = DateTime.Now.AddSeconds(5);
+            while (result.ImageReadyCount < times.Length && DateTime.Now < deadline)
+            {
+                Thread.Sleep(2);
+            }
+            Marshal.FreeHGlobal(src);
+            Transact(LiveRecord.Id, (RecordParams.RunOffLine, true));
+            AcqAdapter.Instance.Stop();
+
+            FrameBuffer fb = mode.RawInput.GetFrameBuffer();
+            var read = new List<double>();
+            for (int i = 0; i < fb.TotalFrames(); i++)
+            {
+                fb.GetFrameTime(i, out TimeStamp t);
+                read.Add((double)t);
+                result.ReadChecksum += Checksum(Bytes(fb.GetFrame(t)));
+            }
+            result.Times = read.ToArray();
+            Console.WriteLine("live{0}: {1} frames in buffer, times [{2}], checksum {3} (fed {4}), ImageReady x{5}{6}",
+                realTime ? " + real-time" : "", read.Count, string.Join(", ", read), result.ReadChecksum, result.FedChecksum,
+                result.ImageReadyCount, realTime ? ", handler inverted " + result.HandledFrames + " frames" : "");
+            return result;
+        }
+
+        /// <summary>The real-time handler: one thread; each frame comes back with its bytes inverted.</summary>
+        private static void Invert(LiveModeRecord mode, DataManageMessage m, LiveResult result)
+        {
+            if (m.Description == RealtimeProcessUpdate.ThreadedProcessQuery)
+            {
+                m.Value = 1;
+            }
+            else if (m.Description == DataManageUpdate.ProcessFrame)
+            {
+                var frames = (IList<Frame>)m.Value;
+                Frame input = frames[0];
+                byte[] bytes = Bytes(input);
+                for (int j = 0; j < bytes.Length; j++)
+                {
+                    bytes[j] = (byte)(255 - bytes[j]);
+                }
+                Frame output = mode.PostProcess.RealTimeProcess.AllocateFrame(input.FrameTime, input.GridSize, SampleTypeEnum.SampleType_BMode_U8, input.DataId);
+                Marshal.Copy(bytes, 0, output.FrameAddress(), bytes.Length);
+                frames.Clear();
+                frames.Add(output);
+                result.HandledFrames++;
+            }
+        }
+    }
+}

@@ -1,0 +1,122 @@
+using System.Globalization;
+using System.Reflection;
+using Alsaren.DataManager.Algorithms;
+using Alsaren.DataManager.CoordinatesTransformation;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.Geometry;
+using Alsaren.DataManager.Infrastructure;
+using HostExample;
+using Xunit;
+
+namespace Alsaren.DataManager.Tests
+{
+    [Collection("Host")]
+    public class GeometryTests
+    {
+        private static readonly TimeStamp T = new TimeStamp(1.0);
+
+        private static void Near(double expected, double actual)
+        {
+            Assert.Equal(expected, actual, 6);
+        }
+
+        [Fact]
+        public void Job_PointComesBack_CornerOnDepthAndWidth_FitHoldsScan()
+        {
+            foreach (bool convex in new[] { false, true })
+            {
+                var r = GeometryJob.Run(convex, false);
+                Near(r.BeamPoint.X, r.BackToBeam.X);
+                Near(r.BeamPoint.Y, r.BackToBeam.Y);
+                Near(r.ProbePoint.X, r.BackToProbe.X);
+                Near(r.ProbePoint.Z, r.BackToProbe.Z);
+                Assert.NotEqual(r.ScanPoint.X, r.ProbePoint.X);
+                Near(8.0, r.Descriptor.DepthEnd);
+                Near(convex ? 1.0 : 4.0, r.Descriptor.Width);
+                double top = 0, bottom = 0, left = 0, right = 0;
+                Assert.Equal(TransformResultEnum.Success, r.Beam.GetExtents(ref top, ref bottom, ref left, ref right));
+                Assert.True(r.FitOrigo.X <= left && r.FitOrigo.X + r.FitMaxValues.X >= right);
+                Assert.True(r.FitOrigo.Y <= top + 1e-9 && r.FitOrigo.Y + r.FitMaxValues.Y >= bottom - 1e-9);
+                Assert.True(r.FitMaxValues.X / r.FitMaxValues.Y > 1.33 && r.FitMaxValues.X / r.FitMaxValues.Y < 1.34);
+            }
+            var linear = GeometryJob.Run(false, false);
+            Near(2.0, linear.Corner.X);
+            Near(8.0, linear.Corner.Y);
+            var sector = GeometryJob.Run(true, false);
+            // Radius from origo (0, -2): 2 + start depth 1 + 7 = 10, at half the width 0.5 rad.
+            Near(10 * System.Math.Sin(0.5), sector.Corner.X);
+            Near(10 * System.Math.Cos(0.5) - 2, sector.Corner.Y);
+        }
+
+        [Fact]
+        public void ProbeToBeamChain_MatchesRenderCacheTransform()
+        {
+            var r = GeometryJob.Run(true, false);
+            var beam = default(DVector3D);
+            Assert.Equal(TransformResultEnum.Success,
+                r.Beam.ProbeSpaceToBeamSpace(RecordParams.TrueSpaceToBeamSpace, r.Probe, r.ProbePoint, ref beam));
+            Near(r.BackToBeam.X, beam.X);
+            Near(r.BackToBeam.Y, beam.Y);
+            var probe = default(DVector3D);
+            r.Beam.BeamSpaceToProbeSpace(r.Probe, beam, ref probe);
+            Near(r.ProbePoint.X, probe.X);
+        }
+
+        [Fact]
+        public void Fit_LeftRightChangeOfTimeMotionDoesNotTurnTheImage_UdFlipDoes()
+        {
+            var r = GeometryJob.Run(false, false);
+            r.RenderCache.SetParameter(RecordParams.TM_Left_Right_Change, true);
+            Near(1.0, r.RenderCache.GetParameter<DVector3D>(RecordParams.ScanTransformYDir, TimeStamp.LastTime).Y);
+            r.RenderCache.SetParameter(RecordParams.UD_Flip, true);
+            Near(-1.0, r.RenderCache.GetParameter<DVector3D>(RecordParams.ScanTransformYDir, TimeStamp.LastTime).Y);
+        }
+
+        [Fact]
+        public void ConvexDescriptor_ReadsOrigo2D()
+        {
+            var r = GeometryJob.Run(true, false);
+            Near(-2.0, ((ConvexCoordinate)r.Descriptor).OrignalZeroRadius);
+        }
+
+        [Fact]
+        public void InterpolatedIndex_NotBracketed_GivesEndIndex()
+        {
+            Near(1.5, Algorithm.InterpolatedIndex(new[] { 0.0, 10, 20 }, 15));
+            Near(2.0, Algorithm.InterpolatedIndex(new[] { 0.0, 10, 20 }, 25));
+            Near(0.0, Algorithm.InterpolatedIndex(new[] { 0.0, 10, 20 }, -5));
+            Near(0.0, Algorithm.InterpolatedIndex(new[] { 20.0, 10, 0 }, 25));
+        }
+
+        [Fact]
+        public void SampleTrackTest_RatioOfOneStaysOne()
+        {
+            var r = GeometryJob.Run(false, false);
+            var to = default(DVector3D);
+            r.Beam.ScanSpaceToBeamSpace(RecordParams.Test_MModeSampleTrackSignalFromScanSpaceToBeamSpace, new DVector3D(0, 8.0), ref to);
+            Near(GeometryJob.Grid.Samples - 1, to.Samples);
+            r.Beam.ScanSpaceToBeamSpace(RecordParams.Test_MModeSampleTrackSignalFromScanSpaceToBeamSpace, new DVector3D(0, 0.0), ref to);
+            Near(0, to.Samples);
+        }
+
+        [Fact]
+        public void FullScreenMinHeightRatio_ParsedIndependentOfCulture()
+        {
+            var type = typeof(TrueLevelGeometryBase);
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                System.IO.File.WriteAllText("/tmp/g14/cul.txt", double.Parse("0.85").ToString() + " " + CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+                type.TypeInitializer.Invoke(null, null);
+                var field = type.GetField("FullScreenMinHeightRatio", BindingFlags.NonPublic | BindingFlags.Static);
+                Near(0.85, (double)field.GetValue(null));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                type.TypeInitializer.Invoke(null, null);
+            }
+        }
+    }
+}

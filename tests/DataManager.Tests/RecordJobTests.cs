@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using Alsaren.DataManager.Acq;
+using Alsaren.DataManager.Base;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Records;
+using Alsaren.Enums;
+using HostExample;
+using Xunit;
+using Record = Alsaren.DataManager.Records.Record;
+
+namespace Alsaren.DataManager.Tests
+{
+    [Collection("Host")]
+    public class RecordJobTests
+    {
+        public RecordJobTests()
+        {
+            Host.Start();
+        }
+
+        private static ModeRecord NewMode(Record record, ModeTypeBase type)
+        {
+            return record.CreateModeRecord(AcqStreamId.TopTissue, (ModeType)type);
+        }
+
+        private static bool Has(DataModelBase model, RecordParams name)
+        {
+            return model.TryGetParameter(name, out object _, TimeStamp.LastTime, ParamCategoryEnum.Options);
+        }
+
+        [Fact]
+        public void ExampleRunsTheThreeDataModelJobs()
+        {
+            var lines = RecordJob.Run();
+            Assert.Equal(4, lines.Count);
+            Assert.Contains("2 modes, render records 2+1, found B, Doppler found True, after disabling False", lines[0]);
+            Assert.Contains("sound speed 1480, depth at 1.5 42, at 2.5 57, changed at [1,2], unset name found False, wrong type accepted False", lines[1]);
+            Assert.Contains("removed found False; copy has depth False, temporary False, array True", lines[2]);
+            Assert.Contains("live True, sound speed 1500, callbacks [Parameter], cached [Initialize,Parameter], has Parameter True", lines[3]);
+        }
+
+        [Fact]
+        public void RemoveAndTemporaryReachTheCollection()
+        {
+            var record = new Record();
+            var mode = NewMode(record, ModeType.Tissue2D);
+            mode.SetParameter(ParamCategoryEnum.Options, RecordParams.Depth, 7.0);
+            mode.SetParameter(ParamCategoryEnum.Options, RecordParams.FocusNum, 8);
+            mode.SetParameter(ParamCategoryEnum.Options, RecordParams.EndDepth, 9.0);
+            mode.RemoveParameter(RecordParams.Depth);
+            mode.SetTemporary(RecordParams.FocusNum);
+            var copy = NewMode(record, ModeType.Tissue2D);
+            copy.CopyParameters(mode, TimeInterval.WholeTimeAxis);
+            Assert.False(Has(mode, RecordParams.Depth));
+            Assert.True(Has(mode, RecordParams.FocusNum));
+            Assert.False(Has(copy, RecordParams.FocusNum));
+            Assert.True(Has(copy, RecordParams.EndDepth));
+            record.Dispose();
+        }
+
+        [Fact]
+        public void ChangeTimesOfACategorisedParameterAnswer()
+        {
+            var record = new Record();
+            var cat = ParamCategoryEnum.Analytics;
+            record.SetParameter(cat, RecordParams.DisplayDepth, 4, new TimeStamp(1.0));
+            record.SetParameter(cat, RecordParams.DisplayDepth, 6, new TimeStamp(3.0));
+            Assert.True(record.TryGetParameter(RecordParams.ParamChangeTimes, (int)RecordParams.DisplayDepth, out double[] times, TimeStamp.LastTime, cat));
+            Assert.Equal(new[] { 1.0, 3.0 }, times);
+            Assert.True(record.TryGetParameter(RecordParams.ParamChangeTimesLast, (int)RecordParams.DisplayDepth, out TimeStamp last, TimeStamp.LastTime, cat));
+            Assert.Equal(3.0, last.Time);
+            record.Dispose();
+        }
+
+        [Fact]
+        public void ArrayValuesArePersistentAndPointersAreNot()
+        {
+            var record = new Record();
+            record.SetParameter(ParamCategoryEnum.Options, RecordParams.EndDepth, new object[] { 1, "cm" });
+            record.SetParameter(ParamCategoryEnum.Options, RecordParams.Depth, new IntPtr(16));
+            var copy = new Record();
+            copy.CopyParameters(record, TimeInterval.WholeTimeAxis);
+            Assert.True(Has(copy, RecordParams.EndDepth));
+            Assert.False(Has(copy, RecordParams.Depth));
+            Assert.Equal(VarParamType.NotSupportedObject, VarParam.VType(new List<int>()));
+            record.Dispose();
+            copy.Dispose();
+        }
+
+        [Fact]
+        public void FindModeRecordSkipsLockedAndDisabledModes()
+        {
+            var record = new Record();
+            var first = NewMode(record, ModeType.Doppler);
+            var second = NewMode(record, ModeType.Doppler);
+            var third = NewMode(record, ModeType.Doppler);
+            first.SetParameter(RecordParams.ActivateLock, true);
+            second.SetParameter(RecordParams.ModeEnable, false);
+            third.SetParameter(RecordParams.ModeEnable, true);
+            Assert.Same(third, record.FindModeRecord(ModeType.Doppler, 0));
+            Assert.Null(record.FindModeRecord(ModeType.Doppler, 1));
+            Assert.Null(record.FindModeRecord(ModeType.Tissue2D, 0));
+            record.Dispose();
+        }
+
+        [Fact]
+        public void ComputedNamesAreAnsweredAndReadOnly()
+        {
+            var live = (LiveRecord)Factory.CreateScannerObject(ModeType.Record, true);
+            var mode = NewMode(live, ModeType.Tissue2D);
+            Assert.True(live.GetParameter(RecordParams.IsLiveRecord, false));
+            Assert.False(live.SetParameter(RecordParams.LastTime, 5.0));
+            Assert.Equal("B", mode.GetParameter(RecordParams.Mode, "?"));
+            Assert.False(mode.SetParameter(RecordParams.Mode, "X"));
+            DataModelBase.Release(ref live);
+        }
+
+        [Fact]
+        public void NamesAreRefusedForWrongTypeAndPassedOnWhenUnknown()
+        {
+            var record = new Record();
+            var mode = NewMode(record, ModeType.Tissue2D);
+            Assert.Equal(ParameterAccessStatus.WrongType, mode.InnerSetParameter(ParamCategoryEnum.Default, RecordParams.ImagingReferenceDepth, "deep", TimeStamp.LastTime));
+            Assert.Equal(ParameterAccessStatus.ReadOnly, mode.InnerSetParameter(ParamCategoryEnum.Default, RecordParams.ImagingReferenceDepth, 2.0, TimeStamp.LastTime));
+            Assert.False(mode.TryGetParameter(RecordParams.EndDepth, out double _, TimeStamp.LastTime));
+            Assert.True(mode.SetParameter(RecordParams.EndDepth, 12.5));
+            Assert.Equal(12.5, mode.GetParameter(RecordParams.EndDepth, 0.0));
+            Assert.Equal(ParameterAccessStatus.WrongType, record.InnerSetParameter(ParamCategoryEnum.Default, RecordParams.Render3d, "yes", TimeStamp.LastTime));
+            record.Dispose();
+        }
+
+        [Fact]
+        public void TransactionCallbacksAreCachedAtTheirTime()
+        {
+            var live = (LiveRecord)Factory.CreateScannerObject(ModeType.Record, true);
+            var received = new List<UpdateIdEnum>();
+            live.TriggerCallbackEvent += (s, m) => received.Add(m.Description);
+            var transaction = new Transaction(true, 4);
+            transaction.SetParameter(ParamCategoryEnum.Default, RecordParams.ImagingSoundSpeed, 1490.0);
+            Assert.Equal(ParameterAccessStatus.Ok, live.SetTransaction(transaction, new TimeStamp(2.0)));
+            Assert.Equal(new[] { UpdateIdEnum.ParamChanged }, received);
+            Assert.Equal(1490.0, live.GetParameter(RecordParams.ImagingSoundSpeed, 0.0));
+            Assert.True(live.HasCallbacksInInterval(UpdateIdEnum.ParamChanged, 1.5, 2.5));
+            Assert.False(live.HasCallbacksInInterval(UpdateIdEnum.ParamChanged, 3.0, 4.0));
+            Assert.False(live.HasCallbacksInInterval(UpdateIdEnum.Parameter, 1.5, 2.5));
+            Assert.Single(live.CallbacksFromInterval(new TimeStamp(1.0), new TimeStamp(2.0)));
+            DataModelBase.Release(ref live);
+        }
+
+        [Fact]
+        public void TransactionEndWithoutBeginIsRefused()
+        {
+            var live = (LiveRecord)Factory.CreateScannerObject(ModeType.Record, true);
+            var acq = AcqAdapter.Instance;
+            acq.OnSetParam(LiveRecord.Id, RecordParams.TAG_END, null);
+            acq.OnSetParam(LiveRecord.Id, RecordParams.TAG_BEGIN, null);
+            acq.OnSetParam(LiveRecord.Id, RecordParams.TAG_BEGIN, null);
+            acq.OnSetParam(LiveRecord.Id, RecordParams.Xmax, 9.0);
+            Assert.Equal(0, live.GetParameter(RecordParams.Xmax, 0.0, TimeStamp.LastTime, ParamCategoryEnum.ParamCategoryUltraset), 3);
+            acq.OnSetParam(LiveRecord.Id, RecordParams.TAG_END, null);
+            Assert.Equal(9.0, live.GetParameter(RecordParams.Xmax, 0.0, TimeStamp.LastTime, ParamCategoryEnum.ParamCategoryUltraset));
+            DataModelBase.Release(ref live);
+        }
+    }
+}
