@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Alsaren.Collections;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Infrastructure.Interfaces;
 using Alsaren.DataManager.Process;
 
@@ -42,8 +44,8 @@ namespace HostExample
         public static CineResult Run(int frames = 5, double speed = 0.5, int playMs = 800, bool print = true)
         {
             var r = new CineResult { Process = ProcessJob.Run(frames, false) };
-            var pm = (IProcessManager)r.Process.Master;
-            ICineController cine = pm.CineController;
+            ICineController cine = ((IProcessManager)r.Process.Master).CineController;
+            // ReachCineEnd is declared by the internal CineManager only; the host reaches it by reflection.
             cine.GetType().GetEvent("ReachCineEnd").AddEventHandler(cine, new EventHandler((s, e) => Interlocked.Increment(ref r.CineEnds)));
             var display = r.Process.Display;
 
@@ -52,44 +54,57 @@ namespace HostExample
             cine.CineStartFrame = 1;
             cine.CineEndFrame = frames - 1;
             cine.CineSpeed = speed;
-            display.GetParam(null, Alsaren.DataManager.Infrastructure.RecordParams.CineSpeed, out r.UnitSpeed);
+            display.GetParam(null, RecordParams.CineSpeed, out r.UnitSpeed);
             (r.LoopStartFrame, r.LoopEndFrame, r.LoopStartTime, r.LoopEndTime, r.Speed) =
                 (cine.CineStartFrame, cine.CineEndFrame, cine.CineStartTime, cine.CineEndTime, cine.CineSpeed);
             (r.Cycle, r.Loops) = (cine.CineCycle, cine.CineLoops);
 
-            int draws = display.Draws;
+            var buffer = r.Process.Mode.RawInput.GetFrameBuffer();
+            var frameTimes = new List<double>();
+            for (int i = 0; i < buffer.TotalFrames(); i++)
+            {
+                buffer.GetFrameTime(i, out TimeStamp t);
+                frameTimes.Add((double)t);
+            }
+            Action<double> onDraw = t =>
+            {
+                lock (r.FramesShown)
+                {
+                    int f = frameTimes.IndexOf(t);
+                    if (r.FramesShown.Count == 0 || r.FramesShown[^1] != f)
+                    {
+                        r.FramesShown.Add(f);
+                    }
+                    r.DrawsDuringPlay++;
+                }
+            };
+            display.FrameDrawn += onDraw;
             cine.Replay();
             r.UnitRunModes.Add(display.RunMode);
-            var end = DateTime.Now.AddMilliseconds(playMs);
-            while (DateTime.Now < end)
-            {
-                int f = cine.CurrentFrame;
-                if (r.FramesShown.Count == 0 || r.FramesShown[^1] != f)
-                {
-                    r.FramesShown.Add(f);
-                }
-                Thread.Sleep(2);
-            }
+            Thread.Sleep(playMs);
             cine.Pause();
+            display.FrameDrawn -= onDraw;
             r.UnitRunModes.Add(display.RunMode);
-            r.DrawsDuringPlay = display.Draws - draws;
 
             cine.CurrentFrame = 2;
             r.FrameAfterSeek = cine.CurrentFrame;
             cine.AdjustCurrentTime(LiveJob.Period, false);
             r.FrameAfterAdjust = cine.CurrentFrame;
 
-            var times = r.Process.Record.Modes[0].RawInput.GetFrameBuffer();
-            var schedule = new VList<double>();
-            foreach (int n in new[] { 3, 1, 2 })
+            // The slave draws the same chain again after each master pass; it is let go first.
+            r.Process.Master.RemoveSlave(r.Process.Slave);
+            var schedule = new VList<double> { frameTimes[3], frameTimes[1], frameTimes[2] };
+            int caller = Environment.CurrentManagedThreadId;
+            Action<double> onReplay = t =>
             {
-                times.GetFrameTime(n, out var t);
-                schedule.Add((double)t);
-            }
-            EventHandler onRender = (s, e) => r.Replayed.Add(cine.CurrentTime);
-            r.Process.Master.TissueRenderUpdated += onRender;
+                if (Environment.CurrentManagedThreadId == caller)
+                {
+                    r.Replayed.Add(t);
+                }
+            };
+            display.FrameDrawn += onReplay;
             r.Process.Master.ReplayByShedule(schedule, new CancellationTokenSource());
-            r.Process.Master.TissueRenderUpdated -= onRender;
+            display.FrameDrawn -= onReplay;
 
             if (print)
             {

@@ -45,6 +45,9 @@ namespace HostExample
             get { lock (_lock) return _draws; }
         }
 
+        /// <summary>Raised after each draw with the time of the frame drawn.</summary>
+        public event Action<double> FrameDrawn;
+
         /// <summary>Checksum of the canvas last drawn for each frame, in frame time order.</summary>
         public long[] Checksums
         {
@@ -90,7 +93,10 @@ namespace HostExample
                     _canvas = new NativeArray((long)w * h * 4);
                 }
                 _colors?.Dispose();
-                _colors = new ColorTable(GreyRamp(_renderManager?.GammaTable));
+                using (var table = ExampleImageLut.GetColorTable(Mode))
+                {
+                    _colors = new ColorTable(ThroughGamma(table, _renderManager?.GammaTable));
+                }
                 _transformer.SetParameter(RecordParams.RawInput_GridSize, "B", new IVector3D(frame.GridSize.X, frame.GridSize.Y));
                 _transformer.SetParameter(RecordParams.VectorIncrement, "B", frame.VectorIncrement);
                 _transformer.SetParameter(RecordParams.Grid_Out_Size, "B", new IVector3D(w, h));
@@ -105,6 +111,7 @@ namespace HostExample
                     _renderManager.Dirty = true;
                 }
             }
+            FrameDrawn?.Invoke((double)frame.FrameTime);
             return null;
         }
 
@@ -113,16 +120,23 @@ namespace HostExample
             return Update((double)frame.FrameTime);
         }
 
-        /// <summary>Grey pixel per sample value; through the gamma table when there is one.</summary>
-        public static int[] GreyRamp(int[] gamma)
+        /// <summary>The colour table's entries with each channel through the gamma table, when there is one.</summary>
+        public static int[] ThroughGamma(ColorTable table, int[] gamma)
         {
-            var colors = new int[256];
-            for (int v = 0; v < 256; v++)
+            var colors = new int[table.Length];
+            Marshal.Copy(table.Address, colors, 0, colors.Length);
+            for (int i = 0; gamma != null && i < colors.Length; i++)
             {
-                int g = gamma != null && v < gamma.Length ? Math.Clamp(gamma[v], 0, 255) : v;
-                colors[v] = unchecked((int)0xFF000000) | g << 16 | g << 8 | g;
+                int c = colors[i];
+                colors[i] = (int)(c & 0xFF000000) | G(c >> 16, gamma) << 16 | G(c >> 8, gamma) << 8 | G(c, gamma);
             }
             return colors;
+        }
+
+        private static int G(int channel, int[] gamma)
+        {
+            channel &= 0xFF;
+            return channel < gamma.Length ? Math.Clamp(gamma[channel], 0, 255) : channel;
         }
 
         public override RunResult Release()

@@ -50,9 +50,10 @@ namespace HostExample
             ActiveVisual = LiveVisual;
         }
 
+        /// <summary>Cine replay ticks at 100 Hz, the render timer's own default.</summary>
         public override double GetReplayFrameRateStrategy(IProcessManager processManager)
         {
-            return 0;
+            return 100;
         }
     }
 

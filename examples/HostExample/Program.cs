@@ -17,8 +17,10 @@ namespace HostExample
             VrdJob.Run(5, System.IO.Path.Combine(System.IO.Path.GetTempPath(), "HostExample.vrd"));
             ProcessJob.Run(5);
             CineJob.Run();
-            GeometryJob.Demo();
             ScanConversionJob.Run();
+            GeometryJob.Demo();
+            TraceJob.Run(140, System.IO.Path.Combine(System.IO.Path.GetTempPath(), "HostExampleTrace.vrd"));
+            FrameLoaderJob.Run();
             return 0;
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -16,9 +17,9 @@ using Alsaren.Enums;
 namespace HostExample
 {
     /// <summary>
-    /// Job 13: an ECG trace on the live record. Trace set-up by an acquisition transaction, one
-    /// trace frame per sample fed through the simulated source, then samples, trigger points and
-    /// the cine loops between them; the same after a VRD save/load.
+    /// Job 13: an ECG trace on the live record, set up by an acquisition transaction; one trace
+    /// frame a sample fed through the simulated source; samples, trigger points and the cine loops
+    /// between them read back, then again after a VRD save/load.
     /// </summary>
     public static class TraceJob
     {
@@ -29,33 +30,58 @@ namespace HostExample
         public const int TriggerBit = 0;
         public const int Components = 3;
 
+        /// <summary>What the record's ECG trace answers.</summary>
+        public class TraceView
+        {
+            public short[] Samples;
+            public double[] Times;
+            public double[] TrigTimes;
+            public int TriggerCount;
+            public double LastTrigger;
+            public int FirstBeatValue;
+            public TimeInterval[] Loops;
+            public TimeInterval CineWindow;
+
+            public override string ToString()
+            {
+                return string.Format("{0} samples, trigger times [{1}] (count {2}, last {3:0.##}), cine loops [{4}], window [{5:0.##}, {6:0.##}]",
+                    Samples.Length, string.Join(", ", TrigTimes.Select(t => t.ToString("0.##"))), TriggerCount, LastTrigger,
+                    string.Join(", ", Loops.Select(l => string.Format("{0:0.##}-{1:0.##}", l.Start.Time, l.End.Time))),
+                    CineWindow.Start.Time, CineWindow.End.Time);
+            }
+        }
+
         public class TraceResult
         {
             public Record Record;
-            public TraceRecord Trace;
+            public Record Loaded;
             public short[] Fed;
             public double[] BeatTimes;
+            public TraceView Live;
+            public TraceView Load;
         }
 
-        /// <summary>Sample i: a saw tooth in steps of 16; the trigger bit is set at each beat.</summary>
+        /// <summary>Sample i: a saw tooth in steps of 16, a spike with the trigger bit at each beat.</summary>
         public static short Sample(int i)
         {
-            bool beat = i >= FirstBeat && (i - FirstBeat) % BeatSamples == 0;
-            return (short)(16 * ((i + BeatSamples - FirstBeat) % BeatSamples) | (beat ? 1 << TriggerBit : 0));
+            int phase = (i + BeatSamples - FirstBeat) % BeatSamples;
+            return (short)(phase == 0 && i >= FirstBeat ? 1024 | 1 << TriggerBit : 16 * phase);
         }
 
-        public static TraceResult Run(int samples, string path = null)
+        public static TraceResult Run(int samples, string path)
         {
             Host.Start();
             var result = new TraceResult { Record = LiveRecord.Create(), Fed = new short[samples] };
             var mode = (LiveModeRecord)result.Record.CreateModeRecord(Stream, ModeType.CreateInstance(ModeType.Trace, string.Empty));
             int id = (int)mode.StreamId;
             LiveJob.Transact(id, (RecordParams.TransGridSize, new IVector3D(2 * Components)),
-                (RecordParams.SampleType, SampleTypeEnum.TimeU8), (RecordParams.FrameRate, 1 / Period), (RecordParams.TraceECG, "Add"), (RecordParams.TraceComponentType, 0),
-                (RecordParams.TraceComponents, Components), (RecordParams.TraceDefaultTrigger, TriggerBit));
+                (RecordParams.SampleType, SampleTypeEnum.TimeU8), (RecordParams.FrameRate, 1 / Period),
+                (RecordParams.TraceECG, "Add"), (RecordParams.TraceComponentType, 0),
+                (RecordParams.TraceDefaultTrigger, TriggerBit), (RecordParams.TraceComponents, Components));
             LiveJob.Transact(LiveRecord.Id, (RecordParams.ImagingModeType, 1));
             AcqAdapter.Instance.Live();
 
+            // A trace frame holds the components as shorts: the ECG sample, then the sample number.
             IntPtr src = Marshal.AllocHGlobal(2 * Components);
             var frame = new short[Components];
             for (int i = 0; i < samples; i++)
@@ -74,25 +100,39 @@ namespace HostExample
             Marshal.FreeHGlobal(src);
             LiveJob.Transact(LiveRecord.Id, (RecordParams.RunOffLine, true));
             AcqAdapter.Instance.Stop();
-            result.Trace = result.Record.GetTrace("ECG");
-            result.BeatTimes = Enumerable.Range(0, samples).Where(i => (Sample(i) & 1 << TriggerBit) != 0)
-                .Select(i => LiveJob.StartTime + i * Period).ToArray();
-            Console.WriteLine("trace: {0}", Describe(result.Record));
+            result.BeatTimes = Enumerable.Range(0, samples).Where(i => (Sample(i) & 1 << TriggerBit) != 0).Select(i => i * Period).ToArray();
+
+            result.Live = Read(result.Record);
+            Console.WriteLine("trace: {0}", result.Live);
+            result.Record.WriteToFile(path, TimeInterval.WholeTimeAxis, "VRD", new object[0]);
+            result.Loaded = Record.ReadFromFile(path, "VRD", null);
+            result.Load = Read(result.Loaded);
+            Console.WriteLine("trace after save/load ({0} bytes): {1}", new FileInfo(path).Length, result.Load);
             return result;
         }
 
-        /// <summary>Samples count, trigger times and cine loops of the record's ECG trace.</summary>
-        public static string Describe(Record record)
+        /// <summary>Samples, trigger points and cine loops of the record's ECG trace; the cine window set to the second loop.</summary>
+        public static TraceView Read(Record record)
         {
             TraceRecord trace = record.GetTrace("ECG");
-            var samples = new TraceDataInfo[0];
-            var times = new double[0];
-            trace.GetSamples(TimeInterval.WholeTimeAxis, ref samples, ref times, IntervalHandlingEnum.InsideInterval);
-            var trig = trace.GetParameter<double[]>(RecordParams.EcgNotchBits);
-            int loops = record.GetParameter<int>(RecordParams.NoOfCineLoops);
-            var cines = Enumerable.Range(0, loops).Select(i => record.TryGetParameter(RecordParams.CineLoops, i, out TimeInterval t, TimeStamp.LastTime) ? t : TimeInterval.EmptyTimeInterval);
-            return string.Format("{0} samples, trigger times [{1}], {2} cine loops [{3}]", samples.Length,
-                string.Join(", ", trig ?? new double[0]), loops, string.Join(", ", cines));
+            var view = new TraceView { Times = new double[0] };
+            var samples = (TraceDataInfo[])trace.GetParameter<object>(RecordParams.EcgSample);
+            view.Samples = samples.Select(s => s.Value).ToArray();
+            trace.GetTimes(TimeInterval.WholeTimeAxis, ref view.Times, IntervalHandlingEnum.InsideInterval);
+            view.TrigTimes = trace.GetParameter<double[]>(RecordParams.EcgNotchBits);
+            view.TriggerCount = trace.GetParameter<int>(RecordParams.EcgTriggerCount);
+            view.LastTrigger = trace.GetParameter<double>(RecordParams.EcgLastTriggerTime);
+            view.FirstBeatValue = trace.GetParameter<int>(RecordParams.EcgSingleValue, new TimeStamp(view.TrigTimes.FirstOrDefault()));
+            record.TryGetParameter(RecordParams.NoOfCineLoops, TimeInterval.WholeTimeAxis, out int loops, TimeStamp.LastTime);
+            view.Loops = Enumerable.Range(0, loops)
+                .Select(i => record.TryGetParameter(RecordParams.CineLoops, i, out TimeInterval t, TimeStamp.LastTime) ? t : TimeInterval.EmptyTimeInterval).ToArray();
+            if (loops > 1)
+            {
+                record.SetParameter(RecordParams.Xmin, view.Loops[1].Start.Time);
+                record.SetParameter(RecordParams.Xmax, view.Loops[1].End.Time);
+            }
+            view.CineWindow = new TimeInterval(record.GetParameter(RecordParams.Xmin, 0.0), record.GetParameter(RecordParams.Xmax, 0.0));
+            return view;
         }
     }
 }

@@ -1553,8 +1553,7 @@ namespace Alsaren.DataManager.Base
 
         /// <summary>
         /// Returns Count when nothing fits. It looks for the nearest entry at or before t whose
-        /// mask contains the given mask. Index 0 is never tested in the backward scan, so it falls
-        /// back to searching forward.
+        /// mask contains the given mask, and falls back to searching forward.
         /// </summary>
         internal int FindUpdateEntry(UpdateCache updateCache, TimeStamp t, UpdateIdEnum mask)
         {
@@ -1568,7 +1567,7 @@ namespace Alsaren.DataManager.Base
             }
             else
             {
-                while (i > 0)
+                while (i >= 0)
                 {
                     if (updateCache[i].Second.Contains(mask))
                         return i;

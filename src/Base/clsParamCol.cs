@@ -595,7 +595,9 @@ namespace Alsaren.DataManager.Base
             CommandEntry.Make2(RecordParams.IsModeActivated),
             CommandEntry.Make2(RecordParams.Pauses),
             CommandEntry.Make2(RecordParams.DeviceType),
-            CommandEntry.Make2(RecordParams.NoOfFrames)
+            CommandEntry.Make2(RecordParams.NoOfFrames),
+            CommandEntry.Make<int>(RecordParams.NoOfCineLoops),
+            CommandEntry.Make2(RecordParams.CineLoops)
         };
 
         static CommandEntry[] ProcessingCacheSpecificParams =

@@ -439,7 +439,6 @@ namespace Alsaren.DataManager.Data {
             _complexComTypeMap[typeof(RecordNativeArray)] = VarParamType.RecordNativeArrayValue;
             _complexComTypeMap[typeof(URMPoint[])] = VarParamType.URMPointArrayValue;
             _complexComTypeMap[typeof(IntPtr)] = VarParamType.__IntPtrValue__;
-            _complexComTypeMap[typeof(object[])] = VarParamType.__VariantArrayValue__;
         }
 
         private static void InitializeComTypeMap()

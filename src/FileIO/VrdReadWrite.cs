@@ -1399,7 +1399,7 @@ namespace Alsaren.DataManager.FileIO
                 modeRecord.RemoveParameter(ParamCategoryEnum.BuiltIn, RecordParams.RawInput_RawLineIncrement);
 
                 var traceFrequency = 1.0 / storeTrace.TimeIncrement;
-                modeRecord.SetParameter(RecordParams.RawInput_PRI, traceFrequency, firstTime);
+                rawInput.SetParameter(DMParam.FrameRateChange, traceFrequency, firstTime);
 
                 VectorContainer container = new VectorContainer();
                 TimeInterval interval = new TimeInterval(TimeStamp.FirstTime, TimeStamp.LastTime);

@@ -87,7 +87,7 @@ namespace Alsaren.DataManager.Lists
         public ImageBuffer.Frame At(TimeStamp timeStamp)
         {
             int index = Find(timeStamp);
-            if (index >= 0)
+            if (index >= 0 && index < Count)
             {
                 return (this[index]);
             }

@@ -75,7 +75,7 @@ DCool3 DCOOL3";
         static ColorMapAdapter()
         {
             // Change specific color map names after add or delete maps
-            var maps = compatibleMaps.Split(new string[] { "\r\n", " " }, System.StringSplitOptions.RemoveEmptyEntries);
+            var maps = compatibleMaps.Split(new string[] { "\r\n", "\n", " " }, System.StringSplitOptions.RemoveEmptyEntries);
             // Tokens are read in pairs, and a trailing odd token is ignored. A name repeated later
             // overwrites the earlier one.
             for (int i = 0; i < maps.Length / 2; ++i)

@@ -1531,9 +1531,6 @@ namespace Alsaren.DataManager.Records
                 {
                     RecordParams name = tr.Name;
 
-                    if (name == RecordParams.TraceComponents)
-                        name = RecordParams.TraceDefaultTrigger;
-
                     object value = tr.Value;
                     bool toreview = true;
 

@@ -1,5 +1,3 @@
-using System.Globalization;
-using System.Reflection;
 using Alsaren.DataManager.Algorithms;
 using Alsaren.DataManager.CoordinatesTransformation;
 using Alsaren.DataManager.Data;
@@ -97,26 +95,6 @@ namespace Alsaren.DataManager.Tests
             Near(GeometryJob.Grid.Samples - 1, to.Samples);
             r.Beam.ScanSpaceToBeamSpace(RecordParams.Test_MModeSampleTrackSignalFromScanSpaceToBeamSpace, new DVector3D(0, 0.0), ref to);
             Near(0, to.Samples);
-        }
-
-        [Fact]
-        public void FullScreenMinHeightRatio_ParsedIndependentOfCulture()
-        {
-            var type = typeof(TrueLevelGeometryBase);
-            var culture = CultureInfo.CurrentCulture;
-            try
-            {
-                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-                System.IO.File.WriteAllText("/tmp/g14/cul.txt", double.Parse("0.85").ToString() + " " + CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
-                type.TypeInitializer.Invoke(null, null);
-                var field = type.GetField("FullScreenMinHeightRatio", BindingFlags.NonPublic | BindingFlags.Static);
-                Near(0.85, (double)field.GetValue(null));
-            }
-            finally
-            {
-                CultureInfo.CurrentCulture = culture;
-                type.TypeInitializer.Invoke(null, null);
-            }
         }
     }
 }

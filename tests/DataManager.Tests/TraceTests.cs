@@ -1,24 +1,105 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Render;
 using HostExample;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Alsaren.DataManager.Tests
 {
     [Collection("Host")]
     public class TraceTests
     {
-        private readonly ITestOutputHelper _out;
-
-        public TraceTests(ITestOutputHelper output)
+        private static TraceJob.TraceResult Run()
         {
-            _out = output;
+            return TraceJob.Run(140, Path.Combine(Path.GetTempPath(), "TraceTests.vrd"));
+        }
+
+        private static void AssertView(TraceJob.TraceResult r, TraceJob.TraceView v)
+        {
+            Assert.Equal(r.Fed, v.Samples);
+            Assert.Equal(Enumerable.Range(0, 140).Select(i => i * TraceJob.Period), v.Times, new Near());
+            Assert.Equal(r.BeatTimes, v.TrigTimes, new Near());
+            Assert.Equal(4, v.TriggerCount);
+            Assert.Equal(2.5, v.LastTrigger, 6);
+            Assert.Equal(1025, v.FirstBeatValue);
+            Assert.Equal(r.BeatTimes.Take(3), v.Loops.Select(l => l.Start.Time), new Near());
+            Assert.Equal(r.BeatTimes.Skip(1), v.Loops.Select(l => l.End.Time), new Near());
+            Assert.Equal(new[] { 0.9, 1.7 }, new[] { v.CineWindow.Start.Time, v.CineWindow.End.Time }, new Near());
         }
 
         [Fact]
-        public void Proto()
+        public void SamplesTriggersAndCineLoopsAreTheFedOnesBeforeAndAfterSaveLoad()
         {
-            var r = TraceJob.Run(140);
-            _out.WriteLine(TraceJob.Describe(r.Record));
+            var r = Run();
+            AssertView(r, r.Live);
+            AssertView(r, r.Load);
+        }
+
+        /// <summary>NoOfCineLoops counted nothing, and the record did not route it nor CineLoops.</summary>
+        [Fact]
+        public void NoOfCineLoopsCountsTheCyclesBetweenTriggers()
+        {
+            var r = Run();
+            Assert.True(r.Record.TryGetParameter(RecordParams.NoOfCineLoops, new TimeInterval(0.5, 3), out int n, TimeStamp.LastTime));
+            Assert.Equal(2, n);
+        }
+
+        /// <summary>A TraceComponents entry after the trigger bit was taken as the trigger bit.</summary>
+        [Fact]
+        public void TraceComponentsEntryLeavesTheTriggerBit()
+        {
+            var trace = Run().Record.GetTrace("ECG");
+            Assert.Equal((short)(1 << TraceJob.TriggerBit), trace.GetTrigMask("Default"));
+        }
+
+        /// <summary>EcgSample answered the unfilled array it first allocated.</summary>
+        [Fact]
+        public void EcgSampleAnswersTheSamplesFromTheTime()
+        {
+            var trace = Run().Record.GetTrace("ECG");
+            var samples = trace.GetParameter<TraceDataInfo[]>(RecordParams.EcgSample, new TimeStamp(2.0));
+            Assert.Equal(new short[] { 16 * 35, 1 }, new[] { samples[0].Value, samples[0].Value1 == 100 ? (short)1 : (short)0 });
+            Assert.Equal(40, samples.Length);
+        }
+
+        /// <summary>The loaded trace's rate went to the mode, not to its raw input: an open time span.</summary>
+        [Fact]
+        public void LoadedTraceKeepsItsRate()
+        {
+            var loaded = Run().Loaded.GetTrace("ECG");
+            Assert.Equal(140 * TraceJob.Period, loaded.GetTimeInterval(TimeIntervalType.Union).End.Time, 6);
+        }
+
+        [Fact]
+        public void CineLoopsNeedEveryTriggerPointOnlyOneGivesTheNewest()
+        {
+            var trace = Run().Record.GetTrace("ECG");
+            var all = new List<TimeStamp>();
+            var one = new List<TimeStamp>();
+            Assert.True(trace.GetTrigPoints(all, TimeInterval.WholeTimeAxis, false));
+            Assert.True(trace.GetTrigPoints(one, TimeInterval.WholeTimeAxis, true));
+            Assert.Equal(new[] { 2.5, 1.7, 0.9, 0.1 }, all.Select(t => t.Time), new Near());
+            Assert.Equal(new[] { 2.5 }, one.Select(t => t.Time), new Near());
+        }
+
+        [Fact]
+        public void AfterTheDataThereIsNoSampleAndNoTime()
+        {
+            var trace = Run().Record.GetTrace("ECG");
+            Assert.False(trace.TryGetParameter(RecordParams.EcgSample, out object value, new TimeStamp(100)));
+            var times = new double[0];
+            trace.GetTimes(new TimeInterval(100, 101), ref times, IntervalHandlingEnum.InsideInterval);
+            Assert.Empty(times);
+        }
+
+        private class Near : IEqualityComparer<double>
+        {
+            public bool Equals(double a, double b) => System.Math.Abs(a - b) < 1e-6;
+
+            public int GetHashCode(double d) => 0;
         }
     }
 }

@@ -636,6 +636,7 @@ namespace Alsaren.DataManager.Modes.Trace
                     TraceDataInfo[] samples = VarParam.AsEcgDataInfoArray(ref value, samplesPerTrace);
                     double[] times = new double[0];
                     res = GetSamples(dt, ref samples, ref times, IntervalHandlingEnum.InsideInterval);
+                    value = samples;
                 }
                 else
                 {

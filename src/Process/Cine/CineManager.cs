@@ -606,10 +606,9 @@ namespace Alsaren.DataManager.Process.Cine
                     timeAtLeftEdge = _timeAtLeftEdge;
                     _setTimeAtLeftEdge = false;
                 }
-                // These checks read the stored edge, not the local value chosen above.
-                if (_timeAtLeftEdge > dataManagerTimeStamp)
+                if (timeAtLeftEdge > dataManagerTimeStamp)
                     timeAtLeftEdge = dataManagerTimeStamp;
-                if (TimeAtRightEdge < dataManagerTimeStamp)
+                if (timeAtLeftEdge + _horizontalSweep < dataManagerTimeStamp)
                     timeAtLeftEdge = dataManagerTimeStamp - _horizontalSweep;
 
                 // With left alignment the window never starts before the first data; without it
@@ -881,7 +880,7 @@ namespace Alsaren.DataManager.Process.Cine
                     changedCineProperties.Add(CineProperty.CineEndTime);
                     _cineChanged = true;
                 }
-                if (this.CineInfo.SweepSpeed.Dirty)
+                if (this.CineInfo.CineSpeed.Dirty)
                 {
                     changedCineProperties.Add(CineProperty.Speed);
                 }
@@ -933,11 +932,11 @@ namespace Alsaren.DataManager.Process.Cine
             {
                 // Live mode keeps no saved frame time; in replay the current frame is saved so
                 // ReadSavedVar can restore it.
-                _processManager.Record.RemoveParameter(ParamCategoryEnum.Intermittently, RecordParams.BackupCurrentFrameTimeTmp);
+                _processManager.Record.RemoveParameter(ParamCategoryEnum.OtherRealtime, RecordParams.BackupCurrentFrameTimeTmp);
             }
             else
             {
-                _processManager.Record.SetParameter(RecordParams.BackupCurrentFrameTimeTmp,
+                _processManager.Record.SetParameter(ParamCategoryEnum.OtherRealtime, RecordParams.BackupCurrentFrameTimeTmp,
                     _currentTime, TimeStamp.ErrorTime);
             }
             _processManager.Record.SetParameter(RecordParams.DisplayIntervalSaved, displayInterval, TimeStamp.ErrorTime);
@@ -1240,7 +1239,7 @@ namespace Alsaren.DataManager.Process.Cine
                 {
                     time = _currentTime;
                 }
-                mr.TryGetParameter(RecordParams.CurrentFrameNo, out result, new TimeStamp(time), ParamCategoryEnum.OtherRealtime);
+                mr.TryGetParameter(RecordParams.CurrentFrameNo, out result, new TimeStamp(time));
             }
             return result;
         }

@@ -1,0 +1,48 @@
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.Lists;
+using Alsaren.DataManager.Modes;
+using Record = Alsaren.DataManager.Records.Record;
+using HostExample;
+using Xunit;
+
+namespace Alsaren.DataManager.Tests
+{
+    [Collection("Host")]
+    public class DataModelRulesTests
+    {
+        public DataModelRulesTests()
+        {
+            Host.Start();
+        }
+
+        [Fact]
+        public void UpdateEntryIsFoundAtTheFirstIndexToo()
+        {
+            var record = (Record)Factory.CreateScannerObject(ModeType.Record, false);
+            var cache = new UpdateCache(record);
+            cache.Add(new Base.DataModelBase.UpdateEntry(1.0, UpdateIdEnum.GeometryInfo));
+            cache.Add(new Base.DataModelBase.UpdateEntry(2.0, UpdateIdEnum.Parameter));
+
+            Assert.Equal(0, record.FindUpdateEntry(cache, 1.5, UpdateIdEnum.GeometryInfo));
+            Assert.Equal(1, record.FindUpdateEntry(cache, 2.5, UpdateIdEnum.Parameter));
+            Assert.Equal(cache.Count, record.FindUpdateEntry(cache, 2.5, UpdateIdEnum.Ecg));
+        }
+
+        [Fact]
+        public void EmptyFrameContainerHasNoFrameAtAnyTime()
+        {
+            var frames = new FrameContainer(4);
+            Assert.Null(frames.At(TimeStamp.LastTime));
+            Assert.Null(frames.At(TimeStamp.ErrorTime));
+        }
+
+        [Fact]
+        public void OldColourMapNamesOnEveryLineAreRenamed()
+        {
+            Assert.Equal("BSmooth2", ColorMapAdapter.ConvertColormap("BGRAY2"));
+            Assert.Equal("DCool3", ColorMapAdapter.ConvertColormap("DCOOL3"));
+            Assert.Equal("CFPure3", ColorMapAdapter.ConvertColormap("CFI3"));
+            Assert.Equal("Unknown", ColorMapAdapter.ConvertColormap("Unknown"));
+        }
+    }
+}
