@@ -84,10 +84,11 @@ namespace HostExample
             {
                 Console.WriteLine("frame loaders: strategy picks {0} for {1} bytes, {2} for 1 GiB; record checksum {3}",
                     r.SmallChoice, total, r.LargeChoice, r.RecordChecksum);
-                foreach (var c in new[] { r.Chosen, r.Loaded, r.OnDemand })
+                string grid = " at grid " + Grid.X + "x" + Grid.Y;
+                foreach (var (c, how) in new[] { (r.Chosen, " (picked)"), (r.Loaded, grid), (r.OnDemand, grid) })
                 {
-                    Console.WriteLine("frame loaders: {0} collected {1} frames of {2} bytes at [{3}], checksum {4}",
-                        c.Kind, c.Frames.Count, c.Frames.Count > 0 ? c.Frames[0].Length : 0, string.Join(", ", c.Times), c.Checksum);
+                    Console.WriteLine("frame loaders: {0}{1} collected {2} frames of {3} bytes at [{4}], checksum {5}",
+                        c.Kind, how, c.Frames.Count, c.Frames.Count > 0 ? c.Frames[0].Length : 0, string.Join(", ", c.Times), c.Checksum);
                 }
                 Console.WriteLine("frame loaders: disposed after 2 of {0} frames, then holds {1}", times.Count, r.AfterDispose);
             }

@@ -74,7 +74,7 @@ namespace HostExample
             var result = new TraceResult { Record = LiveRecord.Create(), Fed = new short[samples] };
             var mode = (LiveModeRecord)result.Record.CreateModeRecord(Stream, ModeType.CreateInstance(ModeType.Trace, string.Empty));
             int id = (int)mode.StreamId;
-            LiveJob.Transact(id, (RecordParams.TransGridSize, new IVector3D(2 * Components)),
+            LiveJob.Transact(id, (RecordParams.TransGridSize, new IVector3D(Components)),
                 (RecordParams.SampleType, SampleTypeEnum.TimeU8), (RecordParams.FrameRate, 1 / Period),
                 (RecordParams.TraceECG, "Add"), (RecordParams.TraceComponentType, 0),
                 (RecordParams.TraceDefaultTrigger, TriggerBit), (RecordParams.TraceComponents, Components));

@@ -28,8 +28,8 @@ namespace Alsaren.DataManager.Infrastructure
         ColorFlowU8 = 19,
         ComplexI16Doppler = 20,
         ForLoopDoppler = 21,
-        // A live trace frame: its grid is in bytes, the trace samples are shorts inside it.
-        TimeU8 = SampleType_BMode_U8,
+        // A trace sample: one short a component; a loaded trace keeps this type, one short a trace.
+        TimeU8 = SampleType_BMode_S16,
         Envelope = 23,
         Bit16 = 24,
         // A loaded trace: one short a trace.

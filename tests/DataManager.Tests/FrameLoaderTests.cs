@@ -12,7 +12,10 @@ namespace Alsaren.DataManager.Tests
     [Collection("Host")]
     public class FrameLoaderTests
     {
-        /// <summary>Frame n of the live job at the job's grid, nearest neighbour: every second sample of every second beam.</summary>
+        /// <summary>
+        /// Frame n of the live job at the job's grid by nearest neighbour: every second sample of
+        /// every second beam.
+        /// </summary>
         private static byte[] Resized(int n)
         {
             byte[] src = LiveJob.FrameBytes(n);
@@ -66,6 +69,22 @@ namespace Alsaren.DataManager.Tests
             Assert.Empty(FrameLoaderJob.Load(loader, p.Display, 2).Frames);
             Assert.Equal(2, drawn);
             Assert.True(loader.IsFrameProcessed);
+        }
+
+        [Fact]
+        public void AFailedPreloadReportsAnErrorAndLaterReplaysAddNothing()
+        {
+            var p = FrameLoaderJob.Replayable(3);
+            var pm = (IProcessManager)p.Master;
+            var failed = new LoadedFrameLoader(pm, p.Mode.ProcessingOutput, null, false, IVector3D.Zero);
+            Assert.Empty(FrameLoaderJob.Load(failed).Frames);
+            Assert.True(failed.FrameError);
+            using (var next = new OnDemandFrameLoader(pm, p.Mode.ProcessingOutput, new VList<double> { 0, 0.0625 }, false, IVector3D.Zero))
+            {
+                Assert.Equal(2, FrameLoaderJob.Load(next).Frames.Count);
+            }
+            Assert.Empty(failed.GetFrames(null));
+            failed.Dispose();
         }
     }
 }

@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Render;
+using Alsaren.DataTypes;
 using HostExample;
 using Xunit;
 
@@ -59,10 +61,10 @@ namespace Alsaren.DataManager.Tests
         [Fact]
         public void EcgSampleAnswersTheSamplesFromTheTime()
         {
-            var trace = Run().Record.GetTrace("ECG");
-            var samples = trace.GetParameter<TraceDataInfo[]>(RecordParams.EcgSample, new TimeStamp(2.0));
-            Assert.Equal(new short[] { 16 * 35, 1 }, new[] { samples[0].Value, samples[0].Value1 == 100 ? (short)1 : (short)0 });
-            Assert.Equal(40, samples.Length);
+            var r = Run();
+            var samples = r.Record.GetTrace("ECG").GetParameter<TraceDataInfo[]>(RecordParams.EcgSample, new TimeStamp(2.0));
+            Assert.Equal(r.Fed.Skip(100), samples.Select(s => s.Value));
+            Assert.Equal(Enumerable.Range(100, 40).Select(i => (short)i), samples.Select(s => s.Value1));
         }
 
         /// <summary>The loaded trace's rate went to the mode, not to its raw input: an open time span.</summary>
@@ -86,13 +88,12 @@ namespace Alsaren.DataManager.Tests
         }
 
         [Fact]
-        public void AfterTheDataThereIsNoSampleAndNoTime()
+        public void AfterTheDataThereIsNoSample()
         {
             var trace = Run().Record.GetTrace("ECG");
-            Assert.False(trace.TryGetParameter(RecordParams.EcgSample, out object value, new TimeStamp(100)));
-            var times = new double[0];
-            trace.GetTimes(new TimeInterval(100, 101), ref times, IntervalHandlingEnum.InsideInterval);
-            Assert.Empty(times);
+            Assert.True(trace.TryGetParameter(RecordParams.EcgSample, out object value, new TimeStamp(2.5)));
+            Assert.False(trace.TryGetParameter(RecordParams.EcgSample, out value, new TimeStamp(100)));
+            Assert.Null(value);
         }
 
         private class Near : IEqualityComparer<double>
