@@ -33,10 +33,23 @@ namespace HostExample
             public PhysicalCoordinate Descriptor;
         }
 
+        public class TimeMotionResult
+        {
+            public GeometryResult Convex;
+            public TissueTimeMotionCoordinate Tissue;
+            public DopplerTimeMotionCoordinate Doppler;
+            public PwvTimeMotionCoordinate Pwv;
+            public StrainRateTimeMotionCoordinate StrainRate;
+            public double[] ScreenPoints;
+            public double FlowVNyquist, AmbiguousPosition;
+            public TimeInterval Range;
+        }
+
         public static void Demo()
         {
             Run(false);
             Run(true);
+            RunTimeMotion();
         }
 
         /// <summary>
@@ -86,6 +99,56 @@ namespace HostExample
                 Console.WriteLine("geometry {0}: fit in {1}x{2}: origo {3}, size {4}; {5} depth {6:F2}..{7:F2}, width {8:F2}",
                     kind, gridOut.X, gridOut.Y, Show(r.FitOrigo), Show(r.FitMaxValues), r.Descriptor.GetType().Name,
                     r.Descriptor.DepthStart, r.Descriptor.DepthEnd, r.Descriptor.Width);
+            }
+            return r;
+        }
+
+        /// <summary>
+        /// The time-motion descriptors on the convex cache (sweep speed, pulse frequency, value
+        /// range set by the host), the scan-converted beam corners in pixels, and the Doppler math
+        /// of a PW mode (Nyquist velocity 0.5, span 1, PRF 4 kHz) and of a live flow mode that
+        /// gets its transmit frequency and PRF by acquisition transaction.
+        /// </summary>
+        public static TimeMotionResult RunTimeMotion(bool print = true)
+        {
+            var r = new TimeMotionResult { Convex = Run(true, false) };
+            var t = new TimeStamp(1.0);
+            RenderCache rc = r.Convex.RenderCache;
+            rc.SetParameter(RecordParams.SweepSpeed, 2.0f);
+            rc.SetParameter(RecordParams.PulseFrequency, 4000f);
+            rc.SetParameter(RecordParams.Value_Range, new DRect(0.5, -3, 2.0, 6));
+            r.Tissue = new TissueTimeMotionCoordinate(rc, t);
+            r.Pwv = new PwvTimeMotionCoordinate(rc, t);
+            r.StrainRate = new StrainRateTimeMotionCoordinate(rc, t);
+            var c = (ConvexCoordinate)r.Convex.Descriptor;
+            r.ScreenPoints = CoordinateTransform.GetScanConvScreenPixelPoints(rc.GetParameter<IVector3D>(RecordParams.Grid_Out_Size, t),
+                Grid, c.DepthStart, c.DepthEnd, c.OrignalZeroRadius, c.Angle, c.Width, c.OrignalRocx, false, r.Convex.FitOrigo,
+                rc.GetParameter<DVector3D>(RecordParams.ScanTransformXDir, t), rc.GetParameter<DVector3D>(RecordParams.ScanTransformYDir, t), r.Convex.FitMaxValues);
+
+            var record = (Record)Factory.CreateScannerObject(ModeType.Record, false);
+            var pw = record.CreateModeRecord(AcqStreamId.TopTissue, (ModeType)ModeType.Doppler);
+            pw.SetParameter(RecordParams.VNyquist, 0.5, t);
+            pw.SetParameter(RecordParams.VOffset, 1.0, t);
+            pw.SetParameter(RecordParams.PRF, 4000.0, t);
+            pw.SetParameter(RecordParams.BaseLine, 0.5, t);
+            r.Range = pw.GetParameter<TimeInterval>(RecordParams.Range, t);
+            pw.TryGetParameter(RecordParams.AmbiguousPosition, out r.AmbiguousPosition, t);
+            pw.RenderRecord.ViewPort = ViewPort;
+            pw.RenderRecord.ConnectRenderCache(new RenderUnitNode(nameof(ExampleDisplayUnit), string.Empty, Host.UnitCreator), false);
+            r.Doppler = new DopplerTimeMotionCoordinate(pw.RenderRecord.GetRenderCache(0), t);
+
+            var live = LiveRecord.Create();
+            var flow = (LiveModeRecord)live.CreateModeRecord(AcqStreamId.TopTissue, (ModeType)ModeType.Flow2D);
+            LiveJob.Transact((int)flow.StreamId, (RecordParams.BModeTransmitFrequency, 5e6), (RecordParams.PRF, 4000.0));
+            r.FlowVNyquist = flow.GetParameter(RecordParams.VNyquist, 0.0);
+            Alsaren.DataManager.Base.DataModelBase.Release(ref live);
+            if (print)
+            {
+                Console.WriteLine("geometry time motion: sweep {0:F1} depth {1:F2}..{2:F2}; pwv wave range {3:F6}; strain rate {4:F1}..{5:F1} from {6:F1} s; first beam end at pixel ({7:F1}, {8:F1})",
+                    r.Tissue.SweepSpeed, r.Tissue.DepthStart, r.Tissue.DepthEnd, r.Pwv.WaveRange, r.StrainRate.Min, r.StrainRate.Max,
+                    r.StrainRate.StartTime, r.ScreenPoints[2], r.ScreenPoints[3]);
+                Console.WriteLine("geometry doppler: range {0:F3}..{1:F3} m/s, descriptor baseline {2:F2}, ambiguous at {3:F4} m; flow v_nyquist {4:F3} m/s",
+                    r.Range.Start.Time, r.Range.End.Time, r.Doppler.Baseline, r.AmbiguousPosition, r.FlowVNyquist);
             }
             return r;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Alsaren.Acq;
 using Alsaren.DataManager;
 using Alsaren.DataManager.Acq;
 using Alsaren.DataManager.API;
@@ -42,6 +43,7 @@ namespace HostExample
         {
             Run(5);
             Run(3, true);
+            Run(new[] { 0, Period }, affiliates: true);
         }
 
         /// <summary>Byte j of frame n is n + j; the real-time handler inverts every byte.</summary>
@@ -101,9 +103,14 @@ namespace HostExample
 
         /// <summary>
         /// Live record, Tissue2D mode, frame spec and live start through acquisition transactions;
-        /// frame n fed at StartTime + times[n]; freeze; the frames read back from the buffer.
+        /// frame n fed at StartTime + times[n]; freeze; the frames read back from the buffer. With
+        /// affiliates, frames go through the host's direct path, IAcqReceiver.OnFrameData, each with
+        /// an affiliate frame (its bytes inverted, half a period later) that follows it (the frame stays,
+        /// disabled); the
+        /// real-time handler throws on frame failFrame.
         /// </summary>
-        public static LiveResult Run(double[] times, bool realTime = false, VectorAlignmentEnum alignment = VectorAlignmentEnum.NoAlignment)
+        public static LiveResult Run(double[] times, bool realTime = false, VectorAlignmentEnum alignment = VectorAlignmentEnum.NoAlignment,
+            bool affiliates = false, int failFrame = -1)
         {
             Host.Start();
             var result = new LiveResult { Record = LiveRecord.Create() };
@@ -117,7 +124,7 @@ namespace HostExample
             var mode = result.Mode = (LiveModeRecord)result.Record.CreateModeRecord(AcqStreamId.TissueQA, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
             if (realTime)
             {
-                mode.RealtimeProcessing += (s, m) => Invert(mode, m, result);
+                mode.RealtimeProcessing += (s, m) => Invert(mode, m, result, failFrame < 0 ? -1 : times[failFrame]);
             }
             Transact((int)mode.StreamId, (RecordParams.TransGridSize, new IVector3D(Samples, Beams)),
                 (RecordParams.SampleType, SampleTypeEnum.SampleType_BMode_U8), (RecordParams.VectorAlignment, alignment),
@@ -126,20 +133,29 @@ namespace HostExample
             AcqAdapter.Instance.Live();
 
             IntPtr src = Marshal.AllocHGlobal(Samples * Beams);
+            IntPtr aff = Marshal.AllocHGlobal(Samples * Beams);
             for (int n = 0; n < times.Length; n++)
             {
                 var bytes = FrameBytes(n);
-                result.FedChecksum += Checksum(realTime ? FrameBytes(n, true) : bytes);
+                result.FedChecksum += n == failFrame ? 0 : Checksum(realTime || affiliates ? FrameBytes(n, true) : bytes) + (affiliates ? Checksum(bytes) : 0);
                 Marshal.Copy(bytes, 0, src, bytes.Length);
+                if (affiliates)
+                {
+                    Marshal.Copy(FrameBytes(n, true), 0, aff, bytes.Length);
+                    var affiliate = new AffiliateFrame { FrameAddress = aff, SampleSize = 1, SampleType = SampleTypeEnum.SampleType_BMode_U8, TimeOffset = Period / 2 };
+                    ((IAcqReceiver)AcqAdapter.Instance).OnFrameData((int)mode.StreamId, StartTime + times[n], src, bytes.Length, Samples, Beams, 0, new[] { affiliate });
+                    continue;
+                }
                 SimulationAcqAdapter.InterruptSimu((int)mode.StreamId, src, bytes.Length, Samples, Beams, StartTime + times[n], 0);
             }
             // Every frame that reaches the post process raises ImageReady, kept or not.
             var deadline = DateTime.Now.AddSeconds(5);
-            while (result.ImageReadyCount < times.Length && DateTime.Now < deadline)
+            while (result.ImageReadyCount < times.Length - (failFrame < 0 ? 0 : 1) && DateTime.Now < deadline)
             {
                 Thread.Sleep(2);
             }
             Marshal.FreeHGlobal(src);
+            Marshal.FreeHGlobal(aff);
             Transact(LiveRecord.Id, (RecordParams.RunOffLine, true));
             AcqAdapter.Instance.Stop();
 
@@ -159,7 +175,7 @@ namespace HostExample
         }
 
         /// <summary>The real-time handler: one thread; each frame comes back with its bytes inverted.</summary>
-        private static void Invert(LiveModeRecord mode, DataManageMessage m, LiveResult result)
+        private static void Invert(LiveModeRecord mode, DataManageMessage m, LiveResult result, double failTime)
         {
             if (m.Description == RealtimeProcessUpdate.ThreadedProcessQuery)
             {
@@ -169,6 +185,10 @@ namespace HostExample
             {
                 var frames = (IList<Frame>)m.Value;
                 Frame input = frames[0];
+                if ((double)input.FrameTime == failTime)
+                {
+                    throw new InvalidOperationException("handler fails on this frame");
+                }
                 byte[] bytes = Bytes(input);
                 for (int j = 0; j < bytes.Length; j++)
                 {

@@ -38,7 +38,7 @@ namespace HostExample
 
         public static readonly IntRect Window = new IntRect(10, 20, 320, 240);
 
-        public static ProcessResult Run(int frames, bool print = true)
+        public static ProcessResult Run(int frames, bool print = true, Action<ProcessResult> beforeFrames = null)
         {
             Host.Start();
             var r = new ProcessResult { Window = Window };
@@ -60,6 +60,7 @@ namespace HostExample
             master.SetParameter(null, RecordParams.TissueDynamicRange, 60);
             r.ParameterReadBack = master.GetParameter(null, RecordParams.TissueDynamicRange);
 
+            beforeFrames?.Invoke(r);
             var acq = AcqAdapter.Instance;
             int sid = (int)r.Mode.StreamId;
             acq.OnSetParam(sid, RecordParams.TransGridSize, new IVector3D(LiveJob.Samples, LiveJob.Beams));

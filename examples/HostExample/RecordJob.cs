@@ -60,16 +60,20 @@ namespace HostExample
             acq.OnSetParam(LiveRecord.Id, RecordParams.ImagingSoundSpeed, 1500.0);
             acq.OnSetParam(LiveRecord.Id, RecordParams.TAG_END, null);
             var cached = live.CallbacksFromInterval(TimeStamp.FirstTime, TimeStamp.LastTime) ?? new List<Alsaren.DataManager.API.DataManageMessage>();
-            lines.Add(string.Format("transaction: live {0}, sound speed {1}, callbacks [{2}], cached [{3}], has Parameter {4}, interval B {5}",
+            lines.Add(string.Format("transaction: live {0}, sound speed {1}, callbacks [{2}], cached [{3}], has Parameter {4}",
                 live.GetParameter(RecordParams.IsLiveRecord, false),
                 live.GetParameter(RecordParams.ImagingSoundSpeed, 0.0, TimeStamp.LastTime, ParamCategoryEnum.ParamCategoryUltraset),
                 string.Join(",", received), string.Join(",", cached.Select(m => m.Description)),
-                live.HasCallbacksInInterval(UpdateIdEnum.Parameter, -1e9, 1e9), live.GetTimeInterval("B")));
+                live.HasCallbacksInInterval(UpdateIdEnum.Parameter, -1e9, 1e9)));
 
             DataModelBase.Release(ref copy);
             DataModelBase.Release(ref render);
             DataModelBase.Release(ref record);
             DataModelBase.Release(ref live);
+            // The time query answers on a record that holds frames: the live record after live frames.
+            var fed = LiveJob.Run(3).Record;
+            lines.Add("time query: interval B " + fed.GetTimeInterval("B"));
+            DataModelBase.Release(ref fed);
             lines.ForEach(Console.WriteLine);
             return lines;
         }

@@ -377,6 +377,7 @@ namespace Alsaren.DataManager.Acq
                 // Cleared on every Live so that the first frame is not flagged as out of sequence
                 // against the last run.
                 _lastFrameIndex = -1; // This is used to expect next valid frame index, should be reset when Live is called
+                Array.Fill(_lastFrameNo, -1); // so the first frame is number 0, as DataPostProcess expects
                 NativeMemory.MemZero(_frameContextBuffer.Start, _frameContextBuffer.Length);
                 // Perf improvement : create thread only on Live mode.
                 _receiveThread = ThreadManager.Create("MidProcessReceiver", OnReceiveData, null, ThreadPriority.Highest);
@@ -399,7 +400,7 @@ namespace Alsaren.DataManager.Acq
         public void OnFrameData(int dataId, double time, System.IntPtr frameAddress, int frameSize, int samples, 
                 int beams, int volumePos, AffiliateFrame[] affiliateFrames = null)
         {
-            OnFrameData(dataId, time, frameAddress, frameSize, samples, beams, volumePos, 0, null);
+            OnFrameData(dataId, time, frameAddress, frameSize, samples, beams, volumePos, 0, affiliateFrames);
         }
 
         private void OnFrameData(int dataId, double time, System.IntPtr frameAddress, int frameSize,
@@ -755,9 +756,9 @@ namespace Alsaren.DataManager.Acq
                         LiveModeRecord liveMode = dataModelBase as LiveModeRecord;
                         if (liveMode != null)
                         {
-                            // Frame-spec values taken up by post-processing skip the normal
-                            // parameter path and its callback.
-                            processed = liveMode.PostProcess.UpdateFrameSpec(name, value);
+                            // Frame-spec values go to post-processing and still take the normal
+                            // parameter path (UpdateFrameSpec answers "need recreate").
+                            liveMode.PostProcess.UpdateFrameSpec(name, value);
                         }
 
                         if (!processed)

@@ -2162,7 +2162,7 @@ namespace Alsaren.DataManager.Base
 
             Record keepAlive = dataModel as Record;
             if (keepAlive != null
-                && keepAlive.GetParameter(RecordParams.scanning, true))
+                && keepAlive.GetParameter(RecordParams.IsLive, false))
             {
                 Logger.WriteLineError(
                     "DataManagerImpl.Release, release Record while still in scanning mode. CallStack:{0}.",

@@ -555,6 +555,8 @@ namespace Alsaren.DataManager.Base
             CommandEntry.Make2(RecordParams.RenderModel),
             CommandEntry.Make2(RecordParams.Mode),
             CommandEntry.Make2(RecordParams.ModeTypeName),
+            CommandEntry.Make2(RecordParams.Range),
+            CommandEntry.Make2(RecordParams.AmbiguousPosition),
             CommandEntry.Make2(RecordParams.AcqSeq),
             CommandEntry.Make2(RecordParams.ProcessSeq)
         };

@@ -66,10 +66,10 @@ namespace Alsaren.DataManager.FileIO
         {
             if (version == 0)
             {
-                return ReadWrites.LastOrDefault(x => x.Format == format);
+                return ReadWrites.LastOrDefault(x => string.Equals(x.Format, format, StringComparison.OrdinalIgnoreCase));
             }
 
-            return ReadWrites.LastOrDefault(x => x.Format == format && x.Version / 10 == version / 10);
+            return ReadWrites.LastOrDefault(x => string.Equals(x.Format, format, StringComparison.OrdinalIgnoreCase) && x.Version / 10 == version / 10);
         }
 
         public static int GetFileVersion(string filePath, string format)

@@ -544,7 +544,7 @@ namespace Alsaren.DataManager.FrameProcess
             if (ModeRecord.ScanPaused)
                 return 0;  // ignore streams that are ACQ paused
 
-            var transferSampleType = ModeRecord.RawInput.GetParameter(RecordParams.SampleType, SampleTypeEnum.Unknown);
+            var transferSampleType = ModeRecord.RawInput.GetParameter(DMParam.Direction, SampleTypeEnum.Unknown);
             if (transferSampleType == SampleTypeEnum.Unknown)
             {
                 return 0;  // ignore streams that not sending data (unknown processing state)

@@ -686,6 +686,7 @@ namespace Alsaren.DataManager.FrameProcess
             {
                 process.Dispose();
             }
+            InvalidPostProcessingCache(); // the disposed processes must not be found again
         }
 
         public void ResetFrameSlideBuffer()

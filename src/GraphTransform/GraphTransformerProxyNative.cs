@@ -203,10 +203,6 @@ namespace Alsaren.DataManager.GraphTransform
         }
 
 
-        /// <summary>
-        /// These three PMVI imports name GraphTransformer.dll, not the Linux library, so they
-        /// resolve against that file name at run time.
-        /// </summary>
         public void SetPMVIAccFirst(IntPtr stream, IntPtr outaccfirst, int width, int height)
         {
             var ret = PIA_SetAccFirst(_handler, stream, outaccfirst, width, height);
@@ -476,7 +472,7 @@ namespace Alsaren.DataManager.GraphTransform
                 IntRect dirtyRect);
 
 
-        [DllImport(dllName: "GraphTransformer.dll")]
+        [DllImport(dllName: "libAlsaren_GraphTransformer_Native.so")]
         static extern bool PIA_SetAccFirst(
             IntPtr p,
             IntPtr stream,
@@ -485,7 +481,7 @@ namespace Alsaren.DataManager.GraphTransform
             int height
         );
 
-        [DllImport(dllName: "GraphTransformer.dll")]
+        [DllImport(dllName: "libAlsaren_GraphTransformer_Native.so")]
         static extern bool PIA_GetAccdifference(
             IntPtr p,
             IntPtr stream,
@@ -493,7 +489,7 @@ namespace Alsaren.DataManager.GraphTransform
             IntPtr outacc
         );
 
-        [DllImport(dllName: "GraphTransformer.dll")]
+        [DllImport(dllName: "libAlsaren_GraphTransformer_Native.so")]
         static extern bool PIA_GetPMVITimeIndex(
                 IntPtr p,
                 IntPtr stream,

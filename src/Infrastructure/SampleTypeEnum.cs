@@ -25,8 +25,10 @@ namespace Alsaren.DataManager.Infrastructure
         SampleType_VelocityMode_IQ16T8 = 17,
         // The live tissue modes' raw input type: one byte a sample, sized as a B-mode U8 sample.
         AmplitudeU8 = SampleType_BMode_U8,
-        ColorFlowU8 = 19,
-        ComplexI16Doppler = 20,
+        // The live flow modes' raw input type: velocity and power bytes, sized as a colour U8 sample.
+        ColorFlowU8 = SampleType_ColorMode_U8,
+        // The live Doppler modes' raw input type: I and Q shorts, sized as a 4-byte IQ sample.
+        ComplexI16Doppler = SampleType_BMode_IQ8T16,
         ForLoopDoppler = 21,
         // A trace sample: one short a component; a loaded trace keeps this type, one short a trace.
         TimeU8 = SampleType_BMode_S16,

@@ -78,6 +78,9 @@ namespace Alsaren.DataManager.Modes
 
         private bool _changeGeomOnQuickMove = true;
 
+        // This record's own copies of updates that it changes (quick move), over the shared map.
+        private readonly Dictionary<RecordParams, Update> _ownUpdates = new Dictionary<RecordParams, Update>();
+
         public LiveModeRecord(ModeType type, AcqStreamId streamId)
             : base(type, false)
         {
@@ -272,7 +275,7 @@ namespace Alsaren.DataManager.Modes
             {
                 // Every mode in this method uses the same 1e21 value for the sample type.
                 RawInput.SetSampleType(SampleTypeEnum.AmplitudeU8, 1e21);
-                PostProcess.UpdateFrameSpec(RecordParams.TransformType, SampleTypeEnum.AmplitudeU8);
+                PostProcess.UpdateFrameSpec(RecordParams.SampleType, SampleTypeEnum.AmplitudeU8);
             }
             else if(type == ModeType.Flow2D || type == ModeType.Flow3D || type == ModeType.FlowM || type == ModeType.FlowMAM)
                 RawInput.SetSampleType(SampleTypeEnum.ColorFlowU8, 1e21);
@@ -409,6 +412,11 @@ namespace Alsaren.DataManager.Modes
         public bool PostProcessingReady { get; set; }
         internal TimeStamp LastTransactionTime { get; private set; }
 
+        internal override Update GetUpdate(RecordParams parameterName)
+        {
+            return _ownUpdates.TryGetValue(parameterName, out Update update) ? update : base.GetUpdate(parameterName);
+        }
+
         protected override bool DoTransaction(Transaction transaction, TimeStamp time)
         {
             // for visual state. Takes a risk that visual state might flicker in some corner case.
@@ -450,11 +458,11 @@ namespace Alsaren.DataManager.Modes
                         else
                         {
                             // Roi move doesn't need to be reseted.
-                            var update = GetUpdate(name);
+                            var update = _ownUpdates[name] = new Update(GetUpdate(name).Masks);
                             var masks = update.Masks;
                             // With quick move on and geometry change on quick move disabled,
-                            // DataRecalc is cleared from this parameter's update mask, so later
-                            // changes to it no longer invalidate frames.
+                            // DataRecalc is cleared from this record's copy of the parameter's
+                            // update mask, so later changes to it no longer invalidate its frames.
                             masks[UpdateIdEnum.DataRecalc] = false;//ignore the geometry update, mostly changing roi position.
                             update.Reset(masks);
                         }
@@ -497,7 +505,8 @@ namespace Alsaren.DataManager.Modes
 
         protected override bool SetParameterInAcqTransaction(Infrastructure.RecordParams name, object value)
         {
-            return PostProcess.UpdateFrameSpec(name, value);
+            PostProcess.UpdateFrameSpec(name, value); // answers "need recreate", not "consumed"
+            return false;
         }
 
         public override Alsaren.Infrastructure.Collections.IReadableList<int> GetTotalInputIds()

@@ -55,6 +55,7 @@ namespace Alsaren.DataManager.Modes
             ParameterMeta.Create<double>(RecordParams.EdgeMargin, true, false),
             ParameterMeta.Create2(RecordParams.BaseLine, true, false),
             ParameterMeta.Create<double>(RecordParams.VDBIPosition, true, false),
+            ParameterMeta.Create<int>(RecordParams.BiopsyImagingMode),
             ParameterMeta.Create<double>(RecordParams.VDBIInterval, true, false),
             ParameterMeta.Create<double>(RecordParams.DepthMargin, true,  false),
             ParameterMeta.Create<double>(RecordParams.VDBIIntervalCorrected, true, false),
@@ -90,6 +91,7 @@ namespace Alsaren.DataManager.Modes
             ParameterMeta.Create<double>(RecordParams.PointMagDepth, true, false),
             ParameterMeta.Create<TimeStamp>(RecordParams.ReleasedTime, true, false),
             ParameterMeta.Create<int>(RecordParams.FvFrameCount, true, false),
+            ParameterMeta.Create<int>(RecordParams.TraceChannels, true, false),
             ParameterMeta.Create<double>(RecordParams.RotationAngle3DV, true, false),
             ParameterMeta.Create<double>(RecordParams.AngleIncrement3DV, true, false),
             ParameterMeta.Create<bool>(RecordParams.Is4DFrame, true, false),
@@ -732,7 +734,7 @@ namespace Alsaren.DataManager.Modes
                         break;
                     case RecordParams.AmbiguousPosition:
                         if (IsDoppler()) value = Algorithms.Algorithm.
-                            CalculateAmbiguousPosition(GetRecord().GetDirectValue<double>(RecordParams.RawDataMeanGridSpacing, 0, true), this.GetDirectValue<double>(RecordParams.BModeTransmitFrequency, time, 0, true));
+                            CalculateAmbiguousPosition(GetRecord().GetDirectValue<double>(RecordParams.TissueSoundSpeed, 0, true), GetParameter(RecordParams.PRF, 0.0, time));
                         else found = false;
                         break;
                     // expDepthMax always succeeds. Without RawInput it returns 0.
@@ -893,13 +895,13 @@ namespace Alsaren.DataManager.Modes
                     if (IsFlow())
                     {
                         double txFreq = transaction.Get<double>(RecordParams.BModeTransmitFrequency, 0);
-                        double acousticVelocity = GetRecord().GetDirectValue<double>(RecordParams.SoundSpeed, 0, true);
-                        double meanGridSpacing = transaction.Get<double>(RecordParams.DepthMarginCorrected, 0);
-                        // VNyquist is recalculated only when both transmit frequency and grid
-                        // spacing are above 1e-4. Otherwise the previous value stays in place.
-                        if (txFreq > 0.0001 && meanGridSpacing > 0.0001)
+                        double acousticVelocity = GetRecord().GetDirectValue<double>(RecordParams.TissueSoundSpeed, 0, true);
+                        double prf = transaction.Get<double>(RecordParams.PRF, 0);
+                        // VNyquist is recalculated only when both transmit frequency and PRF are
+                        // above 1e-4. Otherwise the previous value stays in place.
+                        if (txFreq > 0.0001 && prf > 0.0001)
                         {
-                            double vNyquist = Algorithms.Algorithm.CalculateVNyquist(acousticVelocity, txFreq, meanGridSpacing);
+                            double vNyquist = Algorithms.Algorithm.CalculateVNyquist(acousticVelocity, prf, txFreq);
                             SetDirectValue(RecordParams.VNyquist, time, vNyquist, ValueInsertRuleEnum.RemoveEqual);
                         }
                     }

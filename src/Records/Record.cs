@@ -243,6 +243,7 @@ namespace Alsaren.DataManager.Records
                     var srcInterval = result[i];
                     if (TryUnion(ref srcInterval, newInterval))
                     {
+                        result[i] = srcInterval;
                         return true;
                     }
                 }
@@ -252,8 +253,7 @@ namespace Alsaren.DataManager.Records
             }
         }
         /// <summary>
-        /// The overlap test includes touching ends. source is a copy of the list entry, so the
-        /// widened bounds are not written back into the list.
+        /// The overlap test includes touching ends. source is widened to the union.
         /// </summary>
         private bool TryUnion(ref TimeInterval source, TimeInterval des)
         {

@@ -1,12 +1,19 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Alsaren.DataManager.Data;
+using Alsaren.DataManager.ImageBuffer;
+using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Infrastructure.Interfaces;
+using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Process;
 using Alsaren.DataManager.Process.Cine;
 using Alsaren.DataManager.Process.ProcessManagers;
+using Alsaren.DataTypes;
+using Alsaren.Enums;
 using HostExample;
 using Xunit;
+using Record = Alsaren.DataManager.Records.Record;
 
 namespace Alsaren.DataManager.Tests
 {
@@ -93,6 +100,33 @@ namespace Alsaren.DataManager.Tests
             cine.SweepSpeed = 2;
             cine.ComputeReplayDisplayRange(9, 0, 10);
             Assert.Equal(8, cine.TimeAtLeftEdge);
+            master.Record = null;
+        }
+
+        [Fact]
+        public void AnUnalignedTimeMotionWindowEndsAtTheLastDataAndStaysThere()
+        {
+            // The left edge was set to the right edge: the window left the current time, then
+            // flipped back and forth on every roll.
+            Host.Start();
+            var record = new Record();
+            var mode = record.CreateModeRecord(AcqStreamId.TissueQA, (ModeType)ModeType.Doppler);
+            var frames = new FrameBuffer(mode.RawInput, true, false);
+            for (int n = 0; n < 5; n++)
+            {
+                frames.InsertFrame(new TimeStamp(n * 0.0625), record.Allocator.Allocate(16), 16, new IVector3D(16), 1, SampleTypeEnum.SampleType_BMode_U8);
+            }
+            record.SetParameter(RecordParams.AlignTimeMotionLeft, false);
+            record.SetParameter(RecordParams.HorizontalSweep, 1.0);
+            var master = (IMasterProcessManager)ProcessManagerFactory.CreateProcessManager(Host.ProbeManager, false, false);
+            master.Record = record;
+            var cine = ((MasterProcessManager)master).CineManager;
+            ((ICineController)cine).CurrentTime = 0.125;
+            for (int i = 0; i < 3; i++)
+            {
+                cine.Roll(0);
+                Assert.Equal(record.GetTimeInterval("").End.Time, ((ICineController)cine).TimeMotionInterval.End.Time, 6);
+            }
             master.Record = null;
         }
 

@@ -3,6 +3,9 @@ using Alsaren.DataManager.CoordinatesTransformation;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Geometry;
 using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Records;
+using Alsaren.Enums;
 using HostExample;
 using Xunit;
 
@@ -44,6 +47,49 @@ namespace Alsaren.DataManager.Tests
             // Radius from origo (0, -2): 2 + start depth 1 + 7 = 10, at half the width 0.5 rad.
             Near(10 * System.Math.Sin(0.5), sector.Corner.X);
             Near(10 * System.Math.Cos(0.5) - 2, sector.Corner.Y);
+        }
+
+        [Fact]
+        public void TimeMotionJob_DescriptorsReadTheCache_BeamCornerLandsOnItsPixel_DopplerMath()
+        {
+            var r = GeometryJob.RunTimeMotion(false);
+            Assert.Equal(2.0f, r.Tissue.SweepSpeed);
+            Near(8.0, r.Tissue.DepthEnd);
+            Near(0.5 / 4000, r.Pwv.WaveRange);
+            Assert.Equal(-3.0f, r.StrainRate.Min);
+            Assert.Equal(3.0f, r.StrainRate.Max);
+            var g = r.Convex;
+            var size = g.RenderCache.GetParameter<IVector3D>(RecordParams.Grid_Out_Size, T);
+            Near((g.Corner.X - g.FitOrigo.X) * (size.X - 1) / g.FitMaxValues.X, r.ScreenPoints[6]);
+            Near((g.Corner.Y - g.FitOrigo.Y) * (size.Y - 1) / g.FitMaxValues.Y, r.ScreenPoints[7]);
+            Near(-0.5, r.Range.Start.Time);
+            Near(0.5, r.Range.End.Time);
+            Near(1540.0 / (2 * 4000), r.AmbiguousPosition);
+            Near(1540.0 * 4000 / (4 * 5e6), r.FlowVNyquist);
+        }
+
+        [Fact]
+        public void LiveFlowMode_NyquistIsSoundSpeedTimesPrfOverFourTransmitFrequencies()
+        {
+            var live = LiveRecord.Create();
+            var flow = (LiveModeRecord)live.CreateModeRecord(AcqStreamId.TopTissue, (ModeType)ModeType.Flow2D);
+            LiveJob.Transact((int)flow.StreamId, (RecordParams.BModeTransmitFrequency, 2e6), (RecordParams.PRF, 1000.0));
+            Near(1540.0 * 1000 / (4 * 2e6), flow.GetParameter(RecordParams.VNyquist, 0.0));
+            Base.DataModelBase.Release(ref live);
+        }
+
+        [Fact]
+        public void DopplerMode_RangeAndAmbiguousPositionAreServed()
+        {
+            var record = (Records.Record)Factory.CreateScannerObject(ModeType.Record, false);
+            var pw = record.CreateModeRecord(AcqStreamId.TopTissue, (ModeType)ModeType.Doppler);
+            pw.SetParameter(RecordParams.VNyquist, 0.4, T);
+            pw.SetParameter(RecordParams.VOffset, 1.0, T);
+            pw.SetParameter(RecordParams.PRF, 2000.0, T);
+            Assert.True(pw.TryGetParameter(RecordParams.Range, out TimeInterval range, T));
+            Near(0.8, range.Length());
+            Assert.True(pw.TryGetParameter(RecordParams.AmbiguousPosition, out double position, T));
+            Near(1540.0 / (2 * 2000), position);
         }
 
         [Fact]

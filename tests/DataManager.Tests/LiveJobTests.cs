@@ -1,4 +1,10 @@
+using System;
+using System.IO;
 using System.Threading.Tasks;
+using Alsaren.DataManager.Modes;
+using Alsaren.DataManager.Records;
+using Alsaren.Enums;
+using Alsaren.Infrastructure;
 using Alsaren.DataManager.Acq;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
@@ -109,6 +115,130 @@ namespace Alsaren.DataManager.Tests
             var stop = Task.Run(() => queue.Receive(true));
             Assert.True(stop.Wait(2000));
             Assert.Equal(TransferStatus.Stop, stop.Result.Status);
+        }
+
+        // UpdateFrameSpec answers "need recreate"; its callers took true for "consumed", so the
+        // vector alignment never reached the mode's parameters.
+        [Fact]
+        public void FrameSpecVectorAlignmentReachesTheMode()
+        {
+            var r = LiveJob.Run(new double[] { 0 }, false, VectorAlignmentEnum.AlignPower2);
+            Assert.Equal(VectorAlignmentEnum.AlignPower2, r.Mode.GetParameter(RecordParams.VectorAlignment,
+                VectorAlignmentEnum.NoAlignment, TimeStamp.LastTime, ParamCategoryEnum.ParamCategoryUltraset));
+        }
+
+        // GetTransferRate asked the raw input for its sample type under a name it doesn't answer,
+        // and read the int frame rate as a double with no conversion, so the rate (and the live
+        // buffer time made from it) was 0.
+        [Fact]
+        public void LiveBufferTimeComesFromTheTransferRate()
+        {
+            var r = LiveJob.Run(1);
+            r.Mode.SetParameter(RecordParams.FrameRate, 16);
+            Assert.Equal(6 * 1024000 / (2048 * 16.0), (double)r.Mode.RawInput.GetParameter(RecordParams.LiveBuffersTime, TimeStamp.Zero));
+        }
+
+        // Init gave the Tissue2D default sample type under a name UpdateFrameSpec ignores, so a
+        // frame spec without one dropped every frame.
+        [Fact]
+        public void Tissue2DFramesLandWithoutASampleTypeInTheFrameSpec()
+        {
+            Host.Start();
+            var mode = (LiveModeRecord)LiveRecord.Create().CreateModeRecord(AcqStreamId.TissueQA, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
+            LiveJob.Transact((int)mode.StreamId, RecordParams.TransGridSize, new IVector3D(LiveJob.Samples, LiveJob.Beams));
+            Assert.Equal(1, Feed(mode, LiveRecord.Id).RawInput.GetFrameBuffer().TotalFrames());
+        }
+
+        // The public OnFrameData dropped its affiliate frames.
+        [Fact]
+        public void AffiliateFramesOfTheDirectFramePathLand()
+        {
+            var r = LiveJob.Run(new[] { 0, 0.0625 }, affiliates: true);
+            Assert.Equal(new[] { 0, 0.03125, 0.0625, 0.09375 }, r.Times);
+            Assert.Equal(r.FedChecksum, r.ReadChecksum);
+        }
+
+        // The acquisition's frame counter ran on across live runs (and started at 1), so the post
+        // process, which expects 0 at every start, logged a mismatch.
+        [Fact]
+        public void EveryLiveRunNumbersItsFramesFromZero()
+        {
+            var err = Console.Error;
+            var log = new StringWriter();
+            var level = Logger.LogLevel;
+            Console.SetError(log);
+            Logger.LogLevel = LogLevelEnum.Warning;
+            try
+            {
+                LiveJob.Run(2);
+                LiveJob.Run(2);
+            }
+            finally
+            {
+                Console.SetError(err);
+                Logger.LogLevel = level;
+            }
+            Assert.DoesNotContain("*** expect", log.ToString());
+        }
+
+        // A handler exception was rethrown on the worker thread, which ended it (and the process);
+        // Stop then waited for a queue nobody drained.
+        [Fact]
+        public void HandlerExceptionLosesOnlyItsFrame()
+        {
+            var run = Task.Run(() => LiveJob.Run(new[] { 0, 0.0625, 0.125 }, true, failFrame: 1));
+            Assert.True(run.Wait(5000));
+            Assert.Equal(new[] { 0, 0.125 }, run.Result.Times);
+            Assert.Equal(run.Result.FedChecksum, run.Result.ReadChecksum);
+        }
+
+        // Switching the live queue to another record disposed the old record's processes but kept
+        // finding them, so the new record's frames landed in the old record's mode.
+        [Fact]
+        public void FramesOfTheNextLiveRecordLandInItsOwnMode()
+        {
+            Host.Start();
+            var first = LiveRecord.Create();
+            var mode = (LiveModeRecord)first.CreateModeRecord(AcqStreamId.TissueQA, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
+            LiveJob.Transact((int)mode.StreamId, RecordParams.TransGridSize, new IVector3D(LiveJob.Samples, LiveJob.Beams));
+            var other = LiveJob.Run(2, true);
+            // Live on the first record disposes the other record's real-time process.
+            var run = Task.Run(() => Feed(mode, first));
+            Assert.True(run.Wait(5000));
+            Assert.Equal(1, mode.RawInput.GetFrameBuffer().TotalFrames());
+            Assert.Equal(2, other.Mode.RawInput.GetFrameBuffer().TotalFrames());
+        }
+
+        /// <summary>Live on the record (by transaction, or by id), one frame, freeze.</summary>
+        private static LiveModeRecord Feed(LiveModeRecord mode, object record)
+        {
+            Live(record, RecordParams.ImagingModeType, 1);
+            AcqAdapter.Instance.Live();
+            var src = System.Runtime.InteropServices.Marshal.AllocHGlobal(LiveJob.Samples * LiveJob.Beams);
+            SimulationAcqAdapter.InterruptSimu((int)mode.StreamId, src, LiveJob.Samples * LiveJob.Beams, LiveJob.Samples, LiveJob.Beams, 10, 0);
+            for (int i = 0; i < 500 && mode.RawInput.GetFrameBuffer().TotalFrames() == 0; i++)
+            {
+                System.Threading.Thread.Sleep(2);
+            }
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(src);
+            Live(record, RecordParams.RunOffLine, true);
+            AcqAdapter.Instance.Stop();
+            return mode;
+        }
+
+        private static void Live(object record, RecordParams name, object value)
+        {
+            if (record is LiveRecord live)
+            {
+                var t = new Transaction(true, 1);
+                t.SetIsAcqTransaction();
+                t.SetParameter(ParamCategoryEnum.ParamCategoryUltraset, name, value);
+                live.SetTransaction(t, TimeStamp.LastTime);
+            }
+            else
+            {
+                LiveJob.Transact((int)record, name, value);
+            }
         }
     }
 }

@@ -1,4 +1,10 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Infrastructure.Interfaces;
 using Alsaren.DataManager.Modes;
@@ -33,6 +39,8 @@ namespace Alsaren.DataManager.Tests
             var r = ProcessJob.Run(5, false);
             // The first frame alone spans no time, so the cine has no current time until the second.
             Assert.Equal(4, r.Display.Drawn);
+            // A slave without units redrew all the master's units, so each frame was drawn twice.
+            Assert.Equal(4, r.Display.Draws);
             Assert.Equal(4, r.Display.Checksums.Distinct().Count());
             Assert.Equal(ProcessJob.Window.Width, r.Display.ViewPort.Width);
             Assert.Equal(ProcessJob.Window.Height, r.Display.ViewPort.Height);
@@ -75,6 +83,88 @@ namespace Alsaren.DataManager.Tests
             var mode = record.CreateModeRecord(AcqStreamId.TopTissue, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
             var node = new ProcessUnitNode("NoSuchUnit", null, Host.UnitCreator, null);
             Assert.Null(node.GenerateProcessModule(mode, "NoSuchUnit"));
+        }
+
+        [Fact]
+        public void DisplayFormatAndPrioritySurviveAVrdRoundTrip()
+        {
+            // The master saved them under ProcessUnit; the controller read them back under ProCtrl.
+            var (master, _) = Bind();
+            var record = master.Record;
+            master.SetParameter(null, RecordParams.DispFormat, 3);
+            master.SetParameter(null, RecordParams.DispPriority, 2);
+            string path = Path.Combine(Path.GetTempPath(), "ProcessJobState.vrd");
+            record.DoTriggerCallback(UpdateIdEnum.SaveStarted, record);
+            record.WriteToFile(path, TimeInterval.WholeTimeAxis, "VRD", new object[0]);
+            record.DoTriggerCallback(UpdateIdEnum.SaveEnded, record, TimeInterval.WholeTimeAxis);
+            master.Record = null;
+            var loaded = (IMasterProcessManager)ProcessManagerFactory.CreateProcessManager(Host.ProbeManager, false, false);
+            loaded.Record = Records.Record.ReadFromFile(path, "VRD", null);
+            Assert.Equal(3, loaded.GetParameter(null, RecordParams.DispFormat));
+            Assert.Equal(2, loaded.GetParameter(null, RecordParams.DispPriority));
+            loaded.Record = null;
+        }
+
+        [Fact]
+        public void ASlaveWithItsOwnUnitsHearsTheSweepSpeedUnderTheMastersName()
+        {
+            // The slave passed sweep changes on as RENDERDATA_SWEEP_SPEED, its units' first value as HorizontalSweep.
+            Host.Start();
+            var record = LiveRecord.Create();
+            var mode = record.CreateModeRecord(AcqStreamId.TopTissue, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
+            mode.RenderRecord.SetParameter(ParamCategoryEnum.Property, RecordParams.OtherPropertyIsSlave, true);
+            var master = (IMasterProcessManager)ProcessManagerFactory.CreateProcessManager(Host.ProbeManager, false, false);
+            master.Record = record;
+            master.AddSlave((ISlaveProcessManager)ProcessManagerFactory.CreateProcessManager(Host.ProbeManager, true, false));
+            var display = Host.UnitCreator.Created.OfType<ExampleDisplayUnit>().Last(u => u.Mode == mode);
+            master.SetParameter(null, RecordParams.XSpeed, 2.5);
+            display.GetParam(null, RecordParams.HorizontalSweep, out object sweep);
+            Assert.Equal(2.5, sweep);
+            master.Record = null;
+        }
+
+        [Fact]
+        public void ASlaveAddedDuringARenderPassDoesNotStallIt()
+        {
+            // AddSlave held the slave lock while its stopper waited for the pass, which waited on
+            // that lock to redraw the slaves: 1 s and more, and a critical error.
+            var slave = (ISlaveProcessManager)ProcessManagerFactory.CreateProcessManager(Host.ProbeManager, true, false);
+            Task<double> add = null;
+            var r = ProcessJob.Run(3, false, p => p.Display.FrameDrawn += t =>
+            {
+                if (add == null)
+                {
+                    add = Task.Run(() => Time(() => p.Master.AddSlave(slave)));
+                    Thread.Sleep(100);
+                }
+            });
+            Assert.True(add.Wait(10000));
+            Assert.InRange(add.Result, 0, 600);
+            r.Master.Record = null;
+        }
+
+        [Fact]
+        public void ATimeMotionModeLaysTheDisplayOutByTheDisplayFormat()
+        {
+            // The layout was told of a time-motion view only for merged 2D areas, which never occur.
+            Host.Start();
+            var record = new Records.Record();
+            var mode = record.CreateModeRecord(AcqStreamId.TopTissue, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
+            record.CreateModeRecord(AcqStreamId.Undefined, ModeType.CreateInstance(ModeType.Doppler, string.Empty));
+            var master = (IMasterProcessManager)ProcessManagerFactory.CreateProcessManager(Host.ProbeManager, false, false);
+            master.Record = record;
+            ((IProcessManager)master).Activate(true);
+            ((IProcessManager)master).SetWindow(ProcessJob.Window);
+            var display = Host.UnitCreator.Created.OfType<ExampleDisplayUnit>().Last(u => u.Mode == mode);
+            Assert.Equal((int)(ProcessJob.Window.Height * 0.6), display.ViewPort.Height);
+            master.Record = null;
+        }
+
+        private static double Time(Action action)
+        {
+            var clock = Stopwatch.StartNew();
+            action();
+            return clock.Elapsed.TotalMilliseconds;
         }
     }
 }

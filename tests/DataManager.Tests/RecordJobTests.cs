@@ -35,11 +35,12 @@ namespace Alsaren.DataManager.Tests
         public void ExampleRunsTheThreeDataModelJobs()
         {
             var lines = RecordJob.Run();
-            Assert.Equal(4, lines.Count);
+            Assert.Equal(5, lines.Count);
             Assert.Contains("2 modes, render records 2+1, found B, Doppler found True, after disabling False", lines[0]);
             Assert.Contains("sound speed 1480, depth at 1.5 42, at 2.5 57, changed at [1,2], unset name found False, wrong type accepted False", lines[1]);
             Assert.Contains("removed found False; copy has depth False, temporary False, array True", lines[2]);
             Assert.Contains("live True, sound speed 1500, callbacks [Parameter], cached [Initialize,Parameter], has Parameter True", lines[3]);
+            Assert.Equal("time query: interval B [0, 0.125]", lines[4]);
         }
 
         [Fact]
@@ -148,6 +149,46 @@ namespace Alsaren.DataManager.Tests
             Assert.False(live.HasCallbacksInInterval(UpdateIdEnum.Parameter, 1.5, 2.5));
             Assert.Single(live.CallbacksFromInterval(new TimeStamp(1.0), new TimeStamp(2.0)));
             DataModelBase.Release(ref live);
+        }
+
+        // Mends: TryAdd writes the merged interval back; a release asks IsLive, not the unset "scanning".
+        [Fact]
+        public void OverlappingModeIntervalsAreJoined()
+        {
+            var live = LiveRecord.Create();
+            var times = new[] { new[] { 1.0, 2.0 }, new[] { 1.5, 3.0 } };
+            foreach (var modeTimes in times)
+            {
+                var fb = NewMode(live, ModeType.Tissue2D).RawInput.GetFrameBuffer();
+                foreach (double t in modeTimes)
+                {
+                    fb.InsertFrame(t, IntPtr.Zero, 0, new IVector3D(4, 4), 1, SampleTypeEnum.SampleType_BMode_U8);
+                }
+            }
+            var union = Assert.Single(live.GetTimeIntervals());
+            Assert.Equal(1.0, union.Start.Time);
+            Assert.InRange(union.End.Time, 3.0, 3.1);
+            DataModelBase.Release(ref live);
+        }
+
+        [Fact]
+        public void ReleaseReportsOnlyARecordThatIsLive()
+        {
+            var log = new System.IO.StringWriter();
+            var error = Console.Error;
+            Console.SetError(log);
+            try
+            {
+                var frozen = LiveJob.Run(1).Record;
+                var record = new Record();
+                DataModelBase.Release(ref frozen);
+                DataModelBase.Release(ref record);
+            }
+            finally
+            {
+                Console.SetError(error);
+            }
+            Assert.DoesNotContain("scanning mode", log.ToString());
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Runtime.Loader;
 using Alsaren.DataManager.GraphTransform;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Modes;
@@ -73,6 +75,31 @@ namespace Alsaren.DataManager.Tests
                 Assert.Throws<InvalidOperationException>(() =>
                     gt.Transform2DFrameOnly(par, 8, image, new IntRect(0, 0, 2, 2), IntPtr.Zero));
             }
+        }
+
+        /// <summary>Resolves the library's imports as a Linux machine without GraphTransformer.dll does.</summary>
+        private class LinuxOnlyContext : AssemblyLoadContext
+        {
+            protected override IntPtr LoadUnmanagedDll(string name) =>
+                name == "GraphTransformer.dll" ? throw new DllNotFoundException(name) : IntPtr.Zero;
+        }
+
+        /// <summary>The PMVI calls were imported from GraphTransformer.dll, not the Linux library.</summary>
+        [Fact]
+        public void PmviCallsNeedOnlyTheLinuxLibrary()
+        {
+            var library = new LinuxOnlyContext().LoadFromAssemblyPath(typeof(GraphTransformerProxyNative).Assembly.Location);
+            object imagePP = Activator.CreateInstance(library.GetType(typeof(ImagePP).Namespace + ".ImagePPNative"), true);
+            dynamic gt = Activator.CreateInstance(library.GetType(typeof(GraphTransformerProxyNative).FullName), imagePP);
+            IntPtr first = Marshal.AllocHGlobal(4), next = Marshal.AllocHGlobal(4);
+            Marshal.WriteInt32(first, 0x01010101);
+            Marshal.WriteInt32(next, 0x01090101);
+            gt.SetPMVIAccFirst(first, IntPtr.Zero, 2, 2);
+            gt.GetPMVIAccFrame(next, 7, IntPtr.Zero);
+            Assert.Equal(7, (int)gt.GetPMVITimeIndex(next, 0, 1));
+            gt.Dispose();
+            Marshal.FreeHGlobal(first);
+            Marshal.FreeHGlobal(next);
         }
 
         /// <summary>ImagelutProxy.cs:166 logged a failed set as GetStaticParameter.</summary>

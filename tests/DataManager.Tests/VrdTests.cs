@@ -139,6 +139,15 @@ namespace Alsaren.DataManager.Tests
             Assert.Null(Record.ReadFromFile(_path, "VRD", null));
         }
 
+        /// <summary>The file version was read for "vrd" but the reader was looked up case-sensitively.</summary>
+        [Fact]
+        public void FormatNameIsMatchedWhateverItsCase()
+        {
+            MakeRecord(1, 2).WriteToFile(_path, TimeInterval.WholeTimeAxis, "vrd", new object[0]);
+
+            Assert.Equal("10:0 10.5:1", Frames(Record.ReadFromFile(_path, "vrd", null).Modes[0]));
+        }
+
         [Fact]
         public void ParameterKindsRoundTripThroughSmallCache()
         {

@@ -707,7 +707,7 @@ namespace Alsaren.DataManager.Process.Cine
                             var delta = _timeAtLeftEdge;
                             _timeAtLeftEdge = firstTime;
                             if (!_alignTimeMotionLeft)
-                                _timeAtLeftEdge = Math.Min(TimeAtRightEdge, lastTime);
+                                TimeAtRightEdge = Math.Min(TimeAtRightEdge, lastTime);
                             return Math.Abs(delta - _timeAtLeftEdge) > Tolerance;
                         }
                     }

@@ -307,11 +307,10 @@ namespace Alsaren.DataManager.Process.ProcessManagers
 
         void IMasterProcessManager.AddSlave(ISlaveProcessManager slave)
         {
+            slave.SetMaster(this);
             using (new MonitorWait(SlaveMutex, "MPM.AddSlave"))
             {
                 _slaves.Add(slave);
-
-                slave.SetMaster(this);
             }
         }
 

@@ -91,7 +91,7 @@ namespace Alsaren.DataManager.Process.ProcessManagers
             if (eventArgs.ChangedProperties.Any(x => x == CineProperty.SweepSpeed))
             {
                 using (CreateStopper(RenderUpdateState.RenderDone))
-                    ProcessUnits.SetParameter(Record, RecordParams.RENDERDATA_SWEEP_SPEED, CineManager.HorizontalSweep);
+                    ProcessUnits.SetParameter(Record, RecordParams.HorizontalSweep, CineManager.HorizontalSweep);
             }
         }
 

@@ -1077,7 +1077,7 @@ namespace Alsaren.DataManager.Process.ProcessUnits
                 foreach (ProcessUnitItem unit in visualizers)
                 {
                     IntRect outViewPort;
-                    ParamResult result = _renderLayout.ComputeLayout(unit.Name, m_2DMerge, out outViewPort);
+                    ParamResult result = _renderLayout.ComputeLayout(unit.Name, m_2DMerge || _processManager.TimeMotionDisplay, out outViewPort);
                     // Units the layout cannot place keep their previous viewport and get no format
                     // update.
                     if (result != ParamResult.OK)
@@ -1614,10 +1614,10 @@ namespace Alsaren.DataManager.Process.ProcessUnits
 
             _stateRestored = true;
 
-            bool forLoad = _processManager.Record.TryGetStaticParameter(ParamCategoryEnum.ProCtrl, RecordParams.DispFormat, out object param);
+            bool forLoad = _processManager.Record.TryGetStaticParameter(ParamCategoryEnum.ProcessUnit, RecordParams.DispFormat, out object param);
             if (forLoad)
                 _dispFormat = (int)param;
-            forLoad = _processManager.Record.TryGetStaticParameter(ParamCategoryEnum.ProCtrl, RecordParams.DispPriority, out param);
+            forLoad = _processManager.Record.TryGetStaticParameter(ParamCategoryEnum.ProcessUnit, RecordParams.DispPriority, out param);
             if (forLoad)
                 _dispPriority = (int)param;
 
