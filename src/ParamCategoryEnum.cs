@@ -2,7 +2,8 @@ namespace Alsaren.DataManager
 {
     /// <summary>
     /// Parameter categories. The values are written into VRD files, so they must never change.
-    /// BuiltIn is 0, the model's own category; Internal and Default name that same category.
+    /// BuiltIn is 0, the model's own category; Internal, Default and ParamCategoryUltraset (the
+    /// category of the parameters that the acquisition sends) name that same category.
     /// </summary>
     public enum ParamCategoryEnum
     {
@@ -28,7 +29,7 @@ namespace Alsaren.DataManager
         OtherRealtime = 17,
         ProcessUnit = 18,
         Mode = 19,
-        ParamCategoryUltraset = 20,
+        ParamCategoryUltraset = BuiltIn,
         Urm = 21,
         ProCtrl = 22,
         Options = 23,

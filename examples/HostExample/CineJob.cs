@@ -38,10 +38,10 @@ namespace HostExample
         }
 
         /// <summary>
-        /// Plays frames 1..frames-1 at the given speed for playMs, seeks to frame 2, then replays
-        /// the times of frames 3, 1 and 2 by schedule.
+        /// Plays frames 1..frames-1 at the given speed until the loop has wrapped back to frame 1
+        /// (at most playMs), seeks to frame 2, then replays the times of frames 3, 1 and 2 by schedule.
         /// </summary>
-        public static CineResult Run(int frames = 5, double speed = 0.5, int playMs = 800, bool print = true)
+        public static CineResult Run(int frames = 5, double speed = 0.5, int playMs = 10000, bool print = true)
         {
             var r = new CineResult { Process = ProcessJob.Run(frames, false) };
             ICineController cine = ((IProcessManager)r.Process.Master).CineController;
@@ -81,7 +81,11 @@ namespace HostExample
             display.FrameDrawn += onDraw;
             cine.Replay();
             r.UnitRunModes.Add(display.RunMode);
-            Thread.Sleep(playMs);
+            var played = System.Diagnostics.Stopwatch.StartNew();
+            while (played.ElapsedMilliseconds < playMs && !Wrapped(r))
+            {
+                Thread.Sleep(5);
+            }
             cine.Pause();
             display.FrameDrawn -= onDraw;
             r.UnitRunModes.Add(display.RunMode);
@@ -115,6 +119,14 @@ namespace HostExample
                 Console.WriteLine("cine: scheduled replay of [{0}] rendered [{1}]", string.Join(", ", schedule), string.Join(", ", r.Replayed));
             }
             return r;
+        }
+
+        private static bool Wrapped(CineResult r)
+        {
+            lock (r.FramesShown)
+            {
+                return r.CineEnds >= 1 && r.FramesShown.LastIndexOf(1) > r.FramesShown.IndexOf(1);
+            }
         }
     }
 }

@@ -37,6 +37,7 @@ namespace HostExample
             public long ReadChecksum;
             public int ImageReadyCount;
             public int HandledFrames;
+            public List<byte[]> Packets = new List<byte[]>();
         }
 
         public static void Demo()
@@ -44,6 +45,7 @@ namespace HostExample
             Run(5);
             Run(3, true);
             Run(new[] { 0, Period }, affiliates: true);
+            RunMta(8, 4, 1);
         }
 
         /// <summary>Byte j of frame n is n + j; the real-time handler inverts every byte.</summary>
@@ -171,6 +173,71 @@ namespace HostExample
             Console.WriteLine("live{0}: {1} frames in buffer, times [{2}], checksum {3} (fed {4}), ImageReady x{5}{6}",
                 realTime ? " + real-time" : "", read.Count, string.Join(", ", read), result.ReadChecksum, result.FedChecksum,
                 result.ImageReadyCount, realTime ? ", handler inverted " + result.HandledFrames + " frames" : "");
+            return result;
+        }
+
+        /// <summary>
+        /// A live Mpdi flow mode with EnableMta set: frame n (its bytes n + j) is one packet, and the
+        /// slide buffer combines duration packets a window, moving on by interval packets. Returns
+        /// the windows that land: their times, and in Packets the packet each slice came from.
+        /// </summary>
+        public static LiveResult RunMta(int frames, int duration, int interval)
+        {
+            Host.Start();
+            var result = new LiveResult { Record = LiveRecord.Create() };
+            result.Record.TriggerCallbackEvent += (s, m) =>
+            {
+                if (m.Description == UpdateIdEnum.ImageReady)
+                {
+                    Interlocked.Increment(ref result.ImageReadyCount);
+                }
+            };
+            var mode = result.Mode = (LiveModeRecord)result.Record.CreateModeRecord(AcqStreamId.TissueQA, ModeType.Flow2D.CreateInstance(N.Mpdi));
+            Transact((int)mode.StreamId, (RecordParams.TransGridSize, new IVector3D(Samples, Beams)),
+                (RecordParams.SampleType, SampleTypeEnum.SampleType_ColorMode_U8),
+                (RecordParams.EnableMta, true), (RecordParams.SlideWindowDuration, duration));
+            // The slide interval is read in the BaseOn category, which the acquisition doesn't send.
+            mode.SetParameter(ParamCategoryEnum.BaseOn, RecordParams.SlideWindowInterval, interval);
+            Transact(LiveRecord.Id, (RecordParams.ImagingModeType, 1));
+            AcqAdapter.Instance.Live();
+            int size = Samples * Beams * 2; // two bytes a colour sample
+            var bytes = new byte[size];
+            IntPtr src = Marshal.AllocHGlobal(size);
+            for (int n = 0; n < frames; n++)
+            {
+                for (int j = 0; j < size; j++)
+                {
+                    bytes[j] = (byte)(n + j);
+                }
+                Marshal.Copy(bytes, 0, src, size);
+                SimulationAcqAdapter.InterruptSimu((int)mode.StreamId, src, size, Samples, Beams, StartTime + n * Period, 0);
+            }
+            // After the first full window, every interval packets complete one more.
+            var deadline = DateTime.Now.AddSeconds(5);
+            while (result.ImageReadyCount < (frames - duration) / interval && DateTime.Now < deadline)
+            {
+                Thread.Sleep(2);
+            }
+            Marshal.FreeHGlobal(src);
+            Transact(LiveRecord.Id, (RecordParams.RunOffLine, true));
+            AcqAdapter.Instance.Stop();
+
+            FrameBuffer fb = mode.RawInput.GetFrameBuffer();
+            result.Times = new double[fb.TotalFrames()];
+            for (int i = 0; i < result.Times.Length; i++)
+            {
+                fb.GetFrameTime(i, out TimeStamp t);
+                result.Times[i] = t;
+                Marshal.Copy(fb.GetFrame(t).FrameAddress(), bytes, 0, size);
+                var packets = new byte[duration];
+                for (int k = 0; k < duration; k++)
+                {
+                    packets[k] = bytes[k * size / duration];
+                }
+                result.Packets.Add(packets);
+            }
+            Console.WriteLine("live Mpdi + MTA ({0} packets, slide {1}): {2} windows, times [{3}], packets [{4}]", duration, interval,
+                result.Times.Length, string.Join(", ", result.Times), string.Join(" | ", result.Packets.ConvertAll(p => string.Join(" ", p))));
             return result;
         }
 

@@ -60,11 +60,11 @@ namespace HostExample
             acq.OnSetParam(LiveRecord.Id, RecordParams.ImagingSoundSpeed, 1500.0);
             acq.OnSetParam(LiveRecord.Id, RecordParams.TAG_END, null);
             var cached = live.CallbacksFromInterval(TimeStamp.FirstTime, TimeStamp.LastTime) ?? new List<Alsaren.DataManager.API.DataManageMessage>();
-            lines.Add(string.Format("transaction: live {0}, sound speed {1}, callbacks [{2}], cached [{3}], has Parameter {4}",
+            lines.Add(string.Format("transaction: live {0}, sound speed {1}, callbacks [{2}], cached [{3}], has ParamChanged {4}",
                 live.GetParameter(RecordParams.IsLiveRecord, false),
-                live.GetParameter(RecordParams.ImagingSoundSpeed, 0.0, TimeStamp.LastTime, ParamCategoryEnum.ParamCategoryUltraset),
+                live.GetParameter(RecordParams.ImagingSoundSpeed, 0.0),
                 string.Join(",", received), string.Join(",", cached.Select(m => m.Description)),
-                live.HasCallbacksInInterval(UpdateIdEnum.Parameter, -1e9, 1e9)));
+                live.HasCallbacksInInterval(UpdateIdEnum.ParamChanged, -1e9, 1e9)));
 
             DataModelBase.Release(ref copy);
             DataModelBase.Release(ref render);

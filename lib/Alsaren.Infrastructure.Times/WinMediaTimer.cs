@@ -1,23 +1,25 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 
 namespace Alsaren.Infrastructure.Times
 {
     /// <summary>
-    /// A periodic timer on System.Threading.Timer, in place of the Windows multimedia timer. It
-    /// starts disabled; a tick that comes while the callback still runs is skipped, and a
-    /// callback exception is logged.
+    /// A periodic timer in place of the Windows multimedia timer: like it, the callback runs on a
+    /// thread of the timer's own, so ticks never wait for a busy thread pool. It starts disabled;
+    /// enabling it or setting the period starts a period anew; ticks missed while the callback
+    /// still runs are skipped, and a callback exception is logged.
     /// </summary>
     public sealed class WinMediaTimer : IDisposable
     {
         private readonly TimerCallback _callback;
         private readonly object _state;
         private readonly object _sync = new object();
-        private readonly Timer _timer;
+        private readonly Stopwatch _clock = Stopwatch.StartNew();
         private int _interval;
         private volatile bool _enable;
         private bool _disposed;
-        private int _running;
+        private long _due;
 
         public WinMediaTimer(TimerCallback callback, object state, int interval)
         {
@@ -25,7 +27,7 @@ namespace Alsaren.Infrastructure.Times
             _callback = callback;
             _state = state;
             _interval = Math.Max(1, interval);
-            _timer = new Timer(OnTick, null, Timeout.Infinite, Timeout.Infinite);
+            new Thread(Work) { IsBackground = true, Name = "WinMediaTimer", Priority = ThreadPriority.Highest }.Start();
         }
 
         /// <summary>
@@ -63,35 +65,50 @@ namespace Alsaren.Infrastructure.Times
             {
                 _enable = false;
                 _disposed = true;
-                _timer.Dispose();
+                Monitor.Pulse(_sync);
             }
         }
 
         private void Apply()
         {
-            if (!_disposed)
+            _due = _clock.ElapsedMilliseconds + _interval;
+            Monitor.Pulse(_sync);
+        }
+
+        private void Work()
+        {
+            while (WaitForTick())
             {
-                _timer.Change(_enable ? _interval : Timeout.Infinite, _enable ? _interval : Timeout.Infinite);
+                try
+                {
+                    _callback(_state);
+                }
+                catch (Exception e)
+                {
+                    Logger.WriteLineError("WinMediaTimer callback failed. {0}", e);
+                }
             }
         }
 
-        private void OnTick(object unused)
+        /// <summary>
+        /// Waits for the next due tick and returns true, or returns false once disposed.
+        /// </summary>
+        private bool WaitForTick()
         {
-            if (!_enable || Interlocked.Exchange(ref _running, 1) == 1)
+            lock (_sync)
             {
-                return;
-            }
-            try
-            {
-                _callback(_state);
-            }
-            catch (Exception e)
-            {
-                Logger.WriteLineError("WinMediaTimer callback failed. {0}", e);
-            }
-            finally
-            {
-                Volatile.Write(ref _running, 0);
+                while (!_disposed)
+                {
+                    long now = _clock.ElapsedMilliseconds;
+                    if (_enable && now >= _due)
+                    {
+                        // The next tick is the first period boundary after now.
+                        _due = now + _interval - (now - _due) % _interval;
+                        return true;
+                    }
+                    Monitor.Wait(_sync, _enable ? (int)(_due - now) : Timeout.Infinite);
+                }
+                return false;
             }
         }
     }

@@ -132,7 +132,7 @@ namespace Alsaren.DataManager.ImageBuffer
                 int interval = Math.Max(totalPacket, slide);
                 var frame = process.AllocateFrame(curTime, msg.DataNo, msg.Focus);
 
-                if (AddFrame(msg, frame, interval, totalPacket))
+                if (AddFrame(msg, frame, interval, slide))
                 {
                     LiveVisual.RequestNormalFlowRender();
                     return true;

@@ -6,7 +6,8 @@ namespace Alsaren.DataManager.Infrastructure
     public enum SearchTypeEnum
     {
         ThisFrame = 0,
-        Next = 1,
+        // The next frame in time: the newer neighbour.
+        Next = Neighbour_Newer,
         Neighbour_Newer = 2,
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
@@ -11,6 +12,7 @@ using Alsaren.DataManager.Process.Cine;
 using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataTypes;
 using Alsaren.Enums;
+using Alsaren.Infrastructure.Times;
 using HostExample;
 using Xunit;
 using Record = Alsaren.DataManager.Records.Record;
@@ -35,7 +37,7 @@ namespace Alsaren.DataManager.Tests
         [Fact]
         public void AfterFreezePlayWrapsThroughTheLoopSeekLandsAndScheduledTimesRenderOnce()
         {
-            var r = CineJob.Run(5, 0.5, 500, false);
+            var r = CineJob.Run(5, 0.5, 10000, false);
             Assert.Equal(new[] { RunModeEnum.Freeze, RunModeEnum.Cineloop, RunModeEnum.Freeze }, r.UnitRunModes);
             Assert.Equal((1, 4), (r.LoopStartFrame, r.LoopEndFrame));
             // The loop time wraps before the end frame's own time, so frames 1, 2, 3 repeat.
@@ -46,6 +48,20 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal(0.5, r.UnitSpeed);
             Assert.Equal(new[] { 0.1875, 0.0625, 0.125 }, r.Replayed);
             r.Process.Master.Record = null;
+        }
+
+        [Fact]
+        public void TheRenderTimerTicksOnAThreadOfItsOwn()
+        {
+            // The timer ticked on the thread pool: where the host keeps the pool's few threads
+            // blocked (a test host on two cores) the cine's ticks came late, frames went undrawn.
+            bool onPool = true;
+            using var ticked = new ManualResetEventSlim();
+            using (new WinMediaTimer(_ => { onPool = Thread.CurrentThread.IsThreadPoolThread; ticked.Set(); }, null, 1) { Enable = true })
+            {
+                Assert.True(ticked.Wait(2000));
+            }
+            Assert.False(onPool);
         }
 
         [Fact]

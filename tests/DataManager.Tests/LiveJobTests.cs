@@ -209,6 +209,16 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal(2, other.Mode.RawInput.GetFrameBuffer().TotalFrames());
         }
 
+        // Mpdi with EnableMta: the slide buffer moved on by the window's whole length instead of
+        // the slide interval, so a window landed only every fourth packet.
+        [Fact]
+        public void MtaWindowsMoveOnByTheSlideInterval()
+        {
+            var r = LiveJob.RunMta(8, 4, 1);
+            Assert.Equal(new[] { 0.25, 0.3125, 0.375, 0.4375 }, r.Times);
+            Assert.Equal(new byte[][] { new byte[] { 1, 2, 3, 4 }, new byte[] { 2, 3, 4, 5 }, new byte[] { 3, 4, 5, 6 }, new byte[] { 4, 5, 6, 7 } }, r.Packets);
+        }
+
         /// <summary>Live on the record (by transaction, or by id), one frame, freeze.</summary>
         private static LiveModeRecord Feed(LiveModeRecord mode, object record)
         {

@@ -39,7 +39,7 @@ namespace Alsaren.DataManager.Tests
             Assert.Contains("2 modes, render records 2+1, found B, Doppler found True, after disabling False", lines[0]);
             Assert.Contains("sound speed 1480, depth at 1.5 42, at 2.5 57, changed at [1,2], unset name found False, wrong type accepted False", lines[1]);
             Assert.Contains("removed found False; copy has depth False, temporary False, array True", lines[2]);
-            Assert.Contains("live True, sound speed 1500, callbacks [Parameter], cached [Initialize,Parameter], has Parameter True", lines[3]);
+            Assert.Contains("live True, sound speed 1500, callbacks [ParamChanged], cached [Initialize,ParamChanged], has ParamChanged True", lines[3]);
             Assert.Equal("time query: interval B [0, 0.125]", lines[4]);
         }
 
@@ -204,6 +204,19 @@ namespace Alsaren.DataManager.Tests
             acq.OnSetParam(LiveRecord.Id, RecordParams.TAG_END, null);
             Assert.Equal(9.0, live.GetParameter(RecordParams.Xmax, 0.0, TimeStamp.LastTime, ParamCategoryEnum.ParamCategoryUltraset));
             DataModelBase.Release(ref live);
+        }
+
+        // CopyInterval walks on with SearchTypeEnum.Next, which stepped to the older neighbour, so
+        // only the interval's first frame was copied.
+        [Fact]
+        public void CopyRecordCopiesEveryFrameOfTheInterval()
+        {
+            var live = LiveJob.Run(3).Record;
+            var copy = Record.CopyRecord(live, new TimeInterval(0, 0.125), string.Empty, 0);
+            var frames = ((ModeRecord)copy.Modes[0]).RawInput;
+            Assert.Equal(new TimeStamp[] { 0, 0.0625, 0.125 }, frames.GetFrameTimes(0, 1));
+            Assert.Equal(LiveJob.FrameBytes(1), LiveJob.Bytes(frames.GetFrame(0.0625)));
+            DataModelBase.Release(ref copy);
         }
     }
 }
