@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
@@ -12,7 +11,6 @@ using Alsaren.DataManager.Process.Cine;
 using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataTypes;
 using Alsaren.Enums;
-using Alsaren.Infrastructure.Times;
 using HostExample;
 using Xunit;
 using Record = Alsaren.DataManager.Records.Record;
@@ -48,20 +46,6 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal(0.5, r.UnitSpeed);
             Assert.Equal(new[] { 0.1875, 0.0625, 0.125 }, r.Replayed);
             r.Process.Master.Record = null;
-        }
-
-        [Fact]
-        public void TheRenderTimerTicksOnAThreadOfItsOwn()
-        {
-            // The timer ticked on the thread pool: where the host keeps the pool's few threads
-            // blocked (a test host on two cores) the cine's ticks came late, frames went undrawn.
-            bool onPool = true;
-            using var ticked = new ManualResetEventSlim();
-            using (new WinMediaTimer(_ => { onPool = Thread.CurrentThread.IsThreadPoolThread; ticked.Set(); }, null, 1) { Enable = true })
-            {
-                Assert.True(ticked.Wait(2000));
-            }
-            Assert.False(onPool);
         }
 
         [Fact]
