@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Alsaren.Collections;
-using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Infrastructure.Interfaces;
 using Alsaren.DataManager.Process;
@@ -38,11 +37,13 @@ namespace HostExample
         }
 
         /// <summary>
-        /// Plays frames 1..frames-1 at the given speed until the loop has wrapped back to frame 1
-        /// (at most playMs), seeks to frame 2, then replays the times of frames 3, 1 and 2 by schedule.
+        /// Plays frames 1..4 of 5 at half speed until the loop has wrapped back to frame 1 (at most
+        /// 10 s), seeks to frame 2, then replays the times of frames 3, 1 and 2 by schedule.
         /// </summary>
-        public static CineResult Run(int frames = 5, double speed = 0.5, int playMs = 10000, bool print = true)
+        public static CineResult Run(bool print = true)
         {
+            const int frames = 5, playMs = 10000;
+            const double speed = 0.5;
             var r = new CineResult { Process = ProcessJob.Run(frames, false) };
             ICineController cine = ((IProcessManager)r.Process.Master).CineController;
             // ReachCineEnd is declared by the internal CineManager only; the host reaches it by reflection.
@@ -59,13 +60,7 @@ namespace HostExample
                 (cine.CineStartFrame, cine.CineEndFrame, cine.CineStartTime, cine.CineEndTime, cine.CineSpeed);
             (r.Cycle, r.Loops) = (cine.CineCycle, cine.CineLoops);
 
-            var buffer = r.Process.Mode.RawInput.GetFrameBuffer();
-            var frameTimes = new List<double>();
-            for (int i = 0; i < buffer.TotalFrames(); i++)
-            {
-                buffer.GetFrameTime(i, out TimeStamp t);
-                frameTimes.Add((double)t);
-            }
+            var frameTimes = new List<double>(LiveJob.FrameTimes(r.Process.Mode.RawInput.GetFrameBuffer()));
             Action<double> onDraw = t =>
             {
                 lock (r.FramesShown)

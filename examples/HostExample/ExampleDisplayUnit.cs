@@ -121,7 +121,7 @@ namespace HostExample
         }
 
         /// <summary>The colour table's entries with each channel through the gamma table, when there is one.</summary>
-        public static int[] ThroughGamma(ColorTable table, int[] gamma)
+        private static int[] ThroughGamma(ColorTable table, int[] gamma)
         {
             var colors = new int[table.Length];
             Marshal.Copy(table.Address, colors, 0, colors.Length);

@@ -43,20 +43,19 @@ namespace HostExample
             public int AfterDispose;
         }
 
-        public static FrameLoaderResult Run(int frames = 5, bool print = true)
+        public static FrameLoaderResult Run(bool print = true)
         {
-            var r = new FrameLoaderResult { Process = Replayable(frames) };
+            var r = new FrameLoaderResult { Process = Replayable(5) };
             var pm = (IProcessManager)r.Process.Master;
             ProcessingCache output = r.Process.Mode.ProcessingOutput;
             FrameBuffer fb = r.Process.Mode.RawInput.GetFrameBuffer();
+            r.FrameTimes = LiveJob.FrameTimes(fb);
             var times = new VList<double>();
-            for (int i = 0; i < fb.TotalFrames(); i++)
+            foreach (double t in r.FrameTimes)
             {
-                fb.GetFrameTime(i, out TimeStamp t);
-                times.Add((double)t);
+                times.Add(t);
                 r.RecordChecksum = r.RecordChecksum * 31 + LiveJob.Checksum(LiveJob.Bytes(fb.GetFrame(t)));
             }
-            r.FrameTimes = times.ToArray();
 
             ulong total = (ulong)(times.Count * LiveJob.Samples * LiveJob.Beams);
             using (var loader = FrameLoaderBase.ParseFrameLoadStrategy(pm, output, total, times))

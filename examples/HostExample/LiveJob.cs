@@ -49,9 +49,9 @@ namespace HostExample
         }
 
         /// <summary>Byte j of frame n is n + j; the real-time handler inverts every byte.</summary>
-        public static byte[] FrameBytes(int n, bool inverted = false)
+        public static byte[] FrameBytes(int n, bool inverted = false, int size = Samples * Beams)
         {
-            var bytes = new byte[Samples * Beams];
+            var bytes = new byte[size];
             for (int j = 0; j < bytes.Length; j++)
             {
                 bytes[j] = (byte)(inverted ? 255 - (byte)(n + j) : n + j);
@@ -74,6 +74,33 @@ namespace HostExample
             var bytes = new byte[Samples * Beams];
             Marshal.Copy(frame.FrameAddress(), bytes, 0, bytes.Length);
             return bytes;
+        }
+
+        /// <summary>The times of the frames in a buffer, oldest first.</summary>
+        public static double[] FrameTimes(FrameBuffer fb)
+        {
+            var times = new double[fb.TotalFrames()];
+            for (int i = 0; i < times.Length; i++)
+            {
+                fb.GetFrameTime(i, out TimeStamp t);
+                times[i] = t;
+            }
+            return times;
+        }
+
+        /// <summary>A new live record whose ImageReady callbacks are counted.</summary>
+        private static LiveResult NewResult()
+        {
+            Host.Start();
+            var result = new LiveResult { Record = LiveRecord.Create() };
+            result.Record.TriggerCallbackEvent += (s, m) =>
+            {
+                if (m.Description == UpdateIdEnum.ImageReady)
+                {
+                    Interlocked.Increment(ref result.ImageReadyCount);
+                }
+            };
+            return result;
         }
 
         public static void Transact(int id, RecordParams name, object value)
@@ -114,15 +141,7 @@ namespace HostExample
         public static LiveResult Run(double[] times, bool realTime = false, VectorAlignmentEnum alignment = VectorAlignmentEnum.NoAlignment,
             bool affiliates = false, int failFrame = -1)
         {
-            Host.Start();
-            var result = new LiveResult { Record = LiveRecord.Create() };
-            result.Record.TriggerCallbackEvent += (s, m) =>
-            {
-                if (m.Description == UpdateIdEnum.ImageReady)
-                {
-                    Interlocked.Increment(ref result.ImageReadyCount);
-                }
-            };
+            var result = NewResult();
             var mode = result.Mode = (LiveModeRecord)result.Record.CreateModeRecord(AcqStreamId.TissueQA, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
             if (realTime)
             {
@@ -162,16 +181,13 @@ namespace HostExample
             AcqAdapter.Instance.Stop();
 
             FrameBuffer fb = mode.RawInput.GetFrameBuffer();
-            var read = new List<double>();
-            for (int i = 0; i < fb.TotalFrames(); i++)
+            result.Times = FrameTimes(fb);
+            foreach (double t in result.Times)
             {
-                fb.GetFrameTime(i, out TimeStamp t);
-                read.Add((double)t);
                 result.ReadChecksum += Checksum(Bytes(fb.GetFrame(t)));
             }
-            result.Times = read.ToArray();
             Console.WriteLine("live{0}: {1} frames in buffer, times [{2}], checksum {3} (fed {4}), ImageReady x{5}{6}",
-                realTime ? " + real-time" : "", read.Count, string.Join(", ", read), result.ReadChecksum, result.FedChecksum,
+                realTime ? " + real-time" : "", result.Times.Length, string.Join(", ", result.Times), result.ReadChecksum, result.FedChecksum,
                 result.ImageReadyCount, realTime ? ", handler inverted " + result.HandledFrames + " frames" : "");
             return result;
         }
@@ -183,15 +199,7 @@ namespace HostExample
         /// </summary>
         public static LiveResult RunMta(int frames, int duration, int interval)
         {
-            Host.Start();
-            var result = new LiveResult { Record = LiveRecord.Create() };
-            result.Record.TriggerCallbackEvent += (s, m) =>
-            {
-                if (m.Description == UpdateIdEnum.ImageReady)
-                {
-                    Interlocked.Increment(ref result.ImageReadyCount);
-                }
-            };
+            var result = NewResult();
             var mode = result.Mode = (LiveModeRecord)result.Record.CreateModeRecord(AcqStreamId.TissueQA, ModeType.Flow2D.CreateInstance(N.Mpdi));
             Transact((int)mode.StreamId, (RecordParams.TransGridSize, new IVector3D(Samples, Beams)),
                 (RecordParams.SampleType, SampleTypeEnum.SampleType_ColorMode_U8),
@@ -205,11 +213,7 @@ namespace HostExample
             IntPtr src = Marshal.AllocHGlobal(size);
             for (int n = 0; n < frames; n++)
             {
-                for (int j = 0; j < size; j++)
-                {
-                    bytes[j] = (byte)(n + j);
-                }
-                Marshal.Copy(bytes, 0, src, size);
+                Marshal.Copy(FrameBytes(n, false, size), 0, src, size);
                 SimulationAcqAdapter.InterruptSimu((int)mode.StreamId, src, size, Samples, Beams, StartTime + n * Period, 0);
             }
             // After the first full window, every interval packets complete one more.
@@ -223,11 +227,9 @@ namespace HostExample
             AcqAdapter.Instance.Stop();
 
             FrameBuffer fb = mode.RawInput.GetFrameBuffer();
-            result.Times = new double[fb.TotalFrames()];
-            for (int i = 0; i < result.Times.Length; i++)
+            result.Times = FrameTimes(fb);
+            foreach (double t in result.Times)
             {
-                fb.GetFrameTime(i, out TimeStamp t);
-                result.Times[i] = t;
                 Marshal.Copy(fb.GetFrame(t).FrameAddress(), bytes, 0, size);
                 var packets = new byte[duration];
                 for (int k = 0; k < duration; k++)

@@ -30,7 +30,6 @@ namespace HostExample
             public LiveModeRecord Mode;
             public ExampleProcessUnit ProcessUnit;
             public ExampleDisplayUnit Display;
-            public IntRect Window;
             public object ParameterReadBack;
             public int RenderBegins;
             public int TissueRenderUpdates;
@@ -41,7 +40,7 @@ namespace HostExample
         public static ProcessResult Run(int frames, bool print = true, Action<ProcessResult> beforeFrames = null)
         {
             Host.Start();
-            var r = new ProcessResult { Window = Window };
+            var r = new ProcessResult();
             r.Record = LiveRecord.Create();
             r.Mode = (LiveModeRecord)r.Record.CreateModeRecord(AcqStreamId.TopTissue, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
             var master = (IMasterProcessManager)ProcessManagerFactory.CreateProcessManager(Host.ProbeManager, false, false);
@@ -73,7 +72,7 @@ namespace HostExample
             {
                 var bytes = LiveJob.FrameBytes(n);
                 Marshal.Copy(bytes, 0, src, bytes.Length);
-                SimulationAcqAdapter.InterruptSimu(sid, src, bytes.Length, LiveJob.Samples, LiveJob.Beams, 10 + n * LiveJob.Period, 0);
+                SimulationAcqAdapter.InterruptSimu(sid, src, bytes.Length, LiveJob.Samples, LiveJob.Beams, LiveJob.StartTime + n * LiveJob.Period, 0);
                 var deadline = DateTime.Now.AddSeconds(1);
                 while (r.Display.Drawn < n && DateTime.Now < deadline)
                 {

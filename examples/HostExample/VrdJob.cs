@@ -21,9 +21,7 @@ namespace HostExample
     {
         public class VrdResult
         {
-            public Record Saved;
             public Record Loaded;
-            public Record Snapshot;
             public string Saves;
             public string Loads;
             public string SnapshotLoads;
@@ -56,12 +54,11 @@ namespace HostExample
                 mode.SetParameter(ParamCategoryEnum.Urm, p.Item1, p.Item2, TimeStamp.StaticTime);
             }
             var writer = record.WriteToFile(path, TimeInterval.WholeTimeAxis, "VRD", new object[0]);
-            var result = new VrdResult { Saved = record, Saves = Describe(record) };
+            var result = new VrdResult { Saves = Describe(record) };
             result.Loaded = Record.ReadFromFile(path, "VRD", null);
             result.Loads = Describe(result.Loaded);
             record.WriteToData(TimeInterval.WholeTimeAxis, TimeInterval.Error, TimeInterval.Error, "VRD", out IStoreRecordData data);
-            result.Snapshot = Record.ReadFromData(data, "VRD", false);
-            result.SnapshotLoads = Describe(result.Snapshot);
+            result.SnapshotLoads = Describe(Record.ReadFromData(data, "VRD", false));
             Console.WriteLine("vrd: saved {0} bytes ({1}): {2}", new FileInfo(path).Length, writer == null ? "sync" : "async", result.Saves);
             Console.WriteLine("vrd: file round trip matches {0}, snapshot matches {1}",
                 result.Loads == result.Saves, result.SnapshotLoads == result.Saves);
@@ -80,14 +77,12 @@ namespace HostExample
                 + (record.GetParameter(RecordParams.Product, "") == Product ? 1 : 0);
             FrameBuffer fb = mode.RawInput.GetFrameBuffer();
             long sum = 0;
-            var times = new double[fb.TotalFrames()];
-            for (int i = 0; i < times.Length; i++)
+            double[] times = LiveJob.FrameTimes(fb);
+            foreach (double t in times)
             {
-                fb.GetFrameTime(i, out TimeStamp t);
                 Frame f = fb.GetFrame(t);
                 var bytes = new byte[f.AllocatedSize()];
                 Marshal.Copy(f.FrameAddress(), bytes, 0, bytes.Length);
-                times[i] = (double)f.FrameTime;
                 sum = sum * 7 + LiveJob.Checksum(bytes);
             }
             return string.Format("modes [{0}], {1}/{2} parameters, {3} frames at [{4}], checksum {5}",

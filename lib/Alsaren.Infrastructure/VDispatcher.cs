@@ -39,7 +39,7 @@ namespace Alsaren.Infrastructure
         public void BeginInvoke(VDispatcherPriority priority, Delegate method, params object[] args)
         {
             if (method == null) throw new ArgumentNullException("method");
-            int index = Math.Max(0, Math.Min((int)priority, _queues.Length - 1));
+            int index = Math.Clamp((int)priority, 0, _queues.Length - 1);
             lock (_queues)
             {
                 _queues[index].Enqueue(new KeyValuePair<Delegate, object[]>(method, args));

@@ -22,14 +22,7 @@ namespace Alsaren.DataManager.Memory
         public static unsafe void MemZero(IntPtr address, long length)
         {
             if (length <= 0 || address == IntPtr.Zero) return;
-            byte* p = (byte*)address;
-            while (length > 0)
-            {
-                int chunk = (int)Math.Min(length, int.MaxValue);
-                new Span<byte>(p, chunk).Clear();
-                p += chunk;
-                length -= chunk;
-            }
+            System.Runtime.InteropServices.NativeMemory.Clear(address.ToPointer(), (nuint)length);
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace Alsaren.DataManager.Utilities
         public void Resize(long length)
         {
             if (length < 0) throw new ArgumentOutOfRangeException(nameof(length));
-            if (length == Length && (_start != IntPtr.Zero || length == 0)) return;
+            if (length == Length) return;
             if (length == 0)
             {
                 Release();

@@ -35,7 +35,7 @@ namespace Alsaren.DataManager.Tests
         [Fact]
         public void AfterFreezePlayWrapsThroughTheLoopSeekLandsAndScheduledTimesRenderOnce()
         {
-            var r = CineJob.Run(5, 0.5, 10000, false);
+            var r = CineJob.Run(false);
             Assert.Equal(new[] { RunModeEnum.Freeze, RunModeEnum.Cineloop, RunModeEnum.Freeze }, r.UnitRunModes);
             Assert.Equal((1, 4), (r.LoopStartFrame, r.LoopEndFrame));
             // The loop time wraps before the end frame's own time, so frames 1, 2, 3 repeat.

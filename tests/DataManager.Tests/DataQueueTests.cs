@@ -48,6 +48,19 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal(TransferStatus.Stop, receiver.Result.Status);
         }
 
+        // The stop marker was dropped when the queue was full, and receivers waited forever.
+        [Fact]
+        public void StopReachesTheReceiverOfAFullQueue()
+        {
+            var queue = new DataQueue<int>(1, "test");
+            queue.Send(new DataStatus<int>(7));
+            queue.Stop();
+            Assert.Equal(7, queue.Receive(true).Data);
+            var stop = Task.Run(() => queue.Receive(true));
+            Assert.True(stop.Wait(2000));
+            Assert.Equal(TransferStatus.Stop, stop.Result.Status);
+        }
+
         [Fact]
         public void ClearAllHandsEachDroppedPayloadToTheAction()
         {

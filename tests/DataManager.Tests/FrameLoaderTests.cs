@@ -34,7 +34,7 @@ namespace Alsaren.DataManager.Tests
         [Fact]
         public void OnePlayCollectsTheRecordsFramesResizedWhereAGridIsGiven()
         {
-            var r = FrameLoaderJob.Run(5, false);
+            var r = FrameLoaderJob.Run(false);
             ulong total = 5 * LiveJob.Samples * LiveJob.Beams;
             bool roomy = NativeMemory.GlobalMemoryStatus().ullAvailPhys > total + (3UL << 30);
             Assert.Equal(roomy ? nameof(LoadedFrameLoader) : nameof(OnDemandFrameLoader), r.SmallChoice);

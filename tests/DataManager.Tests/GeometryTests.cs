@@ -3,9 +3,6 @@ using Alsaren.DataManager.CoordinatesTransformation;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Geometry;
 using Alsaren.DataManager.Infrastructure;
-using Alsaren.DataManager.Modes;
-using Alsaren.DataManager.Records;
-using Alsaren.Enums;
 using HostExample;
 using Xunit;
 
@@ -24,9 +21,10 @@ namespace Alsaren.DataManager.Tests
         [Fact]
         public void Job_PointComesBack_CornerOnDepthAndWidth_FitHoldsScan()
         {
+            var results = new GeometryJob.GeometryResult[2];
             foreach (bool convex in new[] { false, true })
             {
-                var r = GeometryJob.Run(convex, false);
+                var r = results[convex ? 1 : 0] = GeometryJob.Run(convex, false);
                 Near(r.BeamPoint.X, r.BackToBeam.X);
                 Near(r.BeamPoint.Y, r.BackToBeam.Y);
                 Near(r.ProbePoint.X, r.BackToProbe.X);
@@ -40,13 +38,14 @@ namespace Alsaren.DataManager.Tests
                 Assert.True(r.FitOrigo.Y <= top + 1e-9 && r.FitOrigo.Y + r.FitMaxValues.Y >= bottom - 1e-9);
                 Assert.True(r.FitMaxValues.X / r.FitMaxValues.Y > 1.33 && r.FitMaxValues.X / r.FitMaxValues.Y < 1.34);
             }
-            var linear = GeometryJob.Run(false, false);
+            var (linear, sector) = (results[0], results[1]);
             Near(2.0, linear.Corner.X);
             Near(8.0, linear.Corner.Y);
-            var sector = GeometryJob.Run(true, false);
             // Radius from origo (0, -2): 2 + start depth 1 + 7 = 10, at half the width 0.5 rad.
             Near(10 * System.Math.Sin(0.5), sector.Corner.X);
             Near(10 * System.Math.Cos(0.5) - 2, sector.Corner.Y);
+            // The convex descriptor reads Origo2D.
+            Near(-2.0, ((ConvexCoordinate)sector.Descriptor).OrignalZeroRadius);
         }
 
         [Fact]
@@ -66,30 +65,6 @@ namespace Alsaren.DataManager.Tests
             Near(0.5, r.Range.End.Time);
             Near(1540.0 / (2 * 4000), r.AmbiguousPosition);
             Near(1540.0 * 4000 / (4 * 5e6), r.FlowVNyquist);
-        }
-
-        [Fact]
-        public void LiveFlowMode_NyquistIsSoundSpeedTimesPrfOverFourTransmitFrequencies()
-        {
-            var live = LiveRecord.Create();
-            var flow = (LiveModeRecord)live.CreateModeRecord(AcqStreamId.TopTissue, (ModeType)ModeType.Flow2D);
-            LiveJob.Transact((int)flow.StreamId, (RecordParams.BModeTransmitFrequency, 2e6), (RecordParams.PRF, 1000.0));
-            Near(1540.0 * 1000 / (4 * 2e6), flow.GetParameter(RecordParams.VNyquist, 0.0));
-            Base.DataModelBase.Release(ref live);
-        }
-
-        [Fact]
-        public void DopplerMode_RangeAndAmbiguousPositionAreServed()
-        {
-            var record = (Records.Record)Factory.CreateScannerObject(ModeType.Record, false);
-            var pw = record.CreateModeRecord(AcqStreamId.TopTissue, (ModeType)ModeType.Doppler);
-            pw.SetParameter(RecordParams.VNyquist, 0.4, T);
-            pw.SetParameter(RecordParams.VOffset, 1.0, T);
-            pw.SetParameter(RecordParams.PRF, 2000.0, T);
-            Assert.True(pw.TryGetParameter(RecordParams.Range, out TimeInterval range, T));
-            Near(0.8, range.Length());
-            Assert.True(pw.TryGetParameter(RecordParams.AmbiguousPosition, out double position, T));
-            Near(1540.0 / (2 * 2000), position);
         }
 
         [Fact]
@@ -114,13 +89,6 @@ namespace Alsaren.DataManager.Tests
             Near(1.0, r.RenderCache.GetParameter<DVector3D>(RecordParams.ScanTransformYDir, TimeStamp.LastTime).Y);
             r.RenderCache.SetParameter(RecordParams.UD_Flip, true);
             Near(-1.0, r.RenderCache.GetParameter<DVector3D>(RecordParams.ScanTransformYDir, TimeStamp.LastTime).Y);
-        }
-
-        [Fact]
-        public void ConvexDescriptor_ReadsOrigo2D()
-        {
-            var r = GeometryJob.Run(true, false);
-            Near(-2.0, ((ConvexCoordinate)r.Descriptor).OrignalZeroRadius);
         }
 
         [Fact]

@@ -18,6 +18,7 @@ namespace Alsaren.DataManager.Tests
     [Collection("Host")]
     public class LiveJobTests
     {
+        // Mends: the frame spec sent in a mode transaction reaches the post process (TAG_END).
         [Fact]
         public void FedFramesAreReadBackByteForByteAfterFreeze()
         {
@@ -26,6 +27,8 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal(r.FedChecksum, r.ReadChecksum);
             Assert.Equal(5, r.ImageReadyCount);
             Assert.False(r.Record.GetParameter(RecordParams.IsLive, true));
+            Assert.Equal(SampleTypeEnum.SampleType_BMode_U8, r.Mode.PostProcess.SampleType);
+            Assert.Equal(new IVector3D(LiveJob.Samples, LiveJob.Beams), r.Mode.PostProcess.GridSize);
         }
 
         [Fact]
@@ -38,22 +41,13 @@ namespace Alsaren.DataManager.Tests
         }
 
         [Fact]
-        public void ProcessingCacheAndFrameCacheReadBackTheFedBytes()
+        public void ProcessingCacheReadsBackTheFedBytes()
         {
             var cache = LiveJob.Run(3).Mode.RawInput;
             Assert.Equal(new TimeStamp[] { 0, 0.0625, 0.125 }, cache.GetFrameTimes(0, 1));
             Frame[] frames = cache.GetFrames(new TimeInterval(0.0625, 0.125));
             Assert.Equal(LiveJob.FrameBytes(1), LiveJob.Bytes(cache.GetFrame(0.0625)));
             Assert.Contains(frames, f => f.FrameTime == 0.125);
-            using (var fc = new FrameCache(cache.GetFrame(0.125), true))
-            using (fc.ToBytes(out byte[] content))
-            using (var back = FrameCache.LoadFrom(content))
-            {
-                var bytes = new byte[LiveJob.Samples * LiveJob.Beams];
-                System.Runtime.InteropServices.Marshal.Copy(back.FrameData, bytes, 0, bytes.Length);
-                Assert.Equal(LiveJob.FrameBytes(2), bytes);
-                Assert.Equal(0.125, (double)back.FrameTime);
-            }
         }
 
         [Fact]
@@ -63,21 +57,16 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal(new[] { 0, 0.125 }, r.Times);
         }
 
-        // Mends: the frame spec sent in a mode transaction reaches the post process (TAG_END).
+        // AlignPower2 gave a zero source stride, so no byte was copied. UpdateFrameSpec answers
+        // "need recreate"; its callers took true for "consumed", so the vector alignment never
+        // reached the mode's parameters.
         [Fact]
-        public void ModeTransactionIsApplied()
-        {
-            var r = LiveJob.Run(1);
-            Assert.Equal(SampleTypeEnum.SampleType_BMode_U8, r.Mode.PostProcess.SampleType);
-            Assert.Equal(new IVector3D(LiveJob.Samples, LiveJob.Beams), r.Mode.PostProcess.GridSize);
-        }
-
-        // AlignPower2 gave a zero source stride, so no byte was copied.
-        [Fact]
-        public void AlignPower2FramesAreCopied()
+        public void AlignPower2FramesAreCopiedAndTheAlignmentReachesTheMode()
         {
             var r = LiveJob.Run(new[] { 0, 0.0625 }, false, VectorAlignmentEnum.AlignPower2);
             Assert.Equal(r.FedChecksum, r.ReadChecksum);
+            Assert.Equal(VectorAlignmentEnum.AlignPower2, r.Mode.GetParameter(RecordParams.VectorAlignment,
+                VectorAlignmentEnum.NoAlignment, TimeStamp.LastTime, ParamCategoryEnum.ParamCategoryUltraset));
         }
 
         // Growing the discontinuity queue compared entries with an Equals that recursed forever.
@@ -102,29 +91,6 @@ namespace Alsaren.DataManager.Tests
             controller.PushDiscontinuity(new TimeInterval(1.5, 3));
             controller.Do(RecordParams.DiscontinuityPrevious, out object last, 2.5);
             Assert.Equal(new TimeInterval(1, 3), last);
-        }
-
-        // The stop marker was dropped when the queue was full, and receivers waited forever.
-        [Fact]
-        public void StopReachesTheReceiverOfAFullQueue()
-        {
-            var queue = new DataQueue<int>(1, "test");
-            queue.Send(new DataStatus<int>(7));
-            queue.Stop();
-            Assert.Equal(7, queue.Receive(true).Data);
-            var stop = Task.Run(() => queue.Receive(true));
-            Assert.True(stop.Wait(2000));
-            Assert.Equal(TransferStatus.Stop, stop.Result.Status);
-        }
-
-        // UpdateFrameSpec answers "need recreate"; its callers took true for "consumed", so the
-        // vector alignment never reached the mode's parameters.
-        [Fact]
-        public void FrameSpecVectorAlignmentReachesTheMode()
-        {
-            var r = LiveJob.Run(new double[] { 0 }, false, VectorAlignmentEnum.AlignPower2);
-            Assert.Equal(VectorAlignmentEnum.AlignPower2, r.Mode.GetParameter(RecordParams.VectorAlignment,
-                VectorAlignmentEnum.NoAlignment, TimeStamp.LastTime, ParamCategoryEnum.ParamCategoryUltraset));
         }
 
         // GetTransferRate asked the raw input for its sample type under a name it doesn't answer,

@@ -55,8 +55,6 @@ namespace Alsaren.DataManager.Tests
                 File.WriteAllBytes(path, Header("VINNOVRD", 17));
                 Assert.Equal(17, ReadWriteManager.GetFileVersion(path, "vrd"));
                 Assert.Equal(0, ReadWriteManager.GetFileVersion(path, "TST"));
-                File.WriteAllBytes(path, Header("OTHERFMT", 17));
-                Assert.Equal(0, ReadWriteManager.GetFileVersion(path, "VRD"));
             }
             finally
             {

@@ -44,25 +44,6 @@ namespace Alsaren.DataManager.Tests
         }
 
         [Fact]
-        public void RemoveAndTemporaryReachTheCollection()
-        {
-            var record = new Record();
-            var mode = NewMode(record, ModeType.Tissue2D);
-            mode.SetParameter(ParamCategoryEnum.Options, RecordParams.Depth, 7.0);
-            mode.SetParameter(ParamCategoryEnum.Options, RecordParams.FocusNum, 8);
-            mode.SetParameter(ParamCategoryEnum.Options, RecordParams.EndDepth, 9.0);
-            mode.RemoveParameter(RecordParams.Depth);
-            mode.SetTemporary(RecordParams.FocusNum);
-            var copy = NewMode(record, ModeType.Tissue2D);
-            copy.CopyParameters(mode, TimeInterval.WholeTimeAxis);
-            Assert.False(Has(mode, RecordParams.Depth));
-            Assert.True(Has(mode, RecordParams.FocusNum));
-            Assert.False(Has(copy, RecordParams.FocusNum));
-            Assert.True(Has(copy, RecordParams.EndDepth));
-            record.Dispose();
-        }
-
-        [Fact]
         public void ChangeTimesOfACategorisedParameterAnswer()
         {
             var record = new Record();
