@@ -2,8 +2,9 @@ namespace Alsaren.DataManager
 {
     /// <summary>
     /// Parameter categories. The values are written into VRD files, so they must never change.
-    /// BuiltIn is 0, the model's own category; Internal, Default and ParamCategoryUltraset (the
-    /// category of the parameters that the acquisition sends) name that same category.
+    /// BuiltIn is 0, the model's own category; Internal, Default, ParamCategoryUltraset (the
+    /// category of the parameters that the acquisition sends) and Ratio (the display values that
+    /// the coordinate descriptors read from a render cache) name that same category.
     /// </summary>
     public enum ParamCategoryEnum
     {
@@ -21,7 +22,7 @@ namespace Alsaren.DataManager
         Transient = 9,
         CardiacInput = 10,
         Use = 11,
-        Ratio = 12,
+        Ratio = BuiltIn,
         Doppler = 13,
         Control = 14,
         Analytics = 15,

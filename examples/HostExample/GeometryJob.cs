@@ -147,8 +147,8 @@ namespace HostExample
                 Console.WriteLine("geometry time motion: sweep {0:F1} depth {1:F2}..{2:F2}; pwv wave range {3:F6}; strain rate {4:F1}..{5:F1} from {6:F1} s; first beam end at pixel ({7:F1}, {8:F1})",
                     r.Tissue.SweepSpeed, r.Tissue.DepthStart, r.Tissue.DepthEnd, r.Pwv.WaveRange, r.StrainRate.Min, r.StrainRate.Max,
                     r.StrainRate.StartTime, r.ScreenPoints[2], r.ScreenPoints[3]);
-                Console.WriteLine("geometry doppler: range {0:F3}..{1:F3} m/s, descriptor baseline {2:F2}, ambiguous at {3:F4} m; flow v_nyquist {4:F3} m/s",
-                    r.Range.Start.Time, r.Range.End.Time, r.Doppler.Baseline, r.AmbiguousPosition, r.FlowVNyquist);
+                Console.WriteLine("geometry doppler: range {0:F3}..{1:F3} m/s, descriptor {2:F3}..{3:F3} m/s at baseline {4:F2}, ambiguous at {5:F4} m; flow v_nyquist {6:F3} m/s",
+                    r.Range.Start.Time, r.Range.End.Time, r.Doppler.Interval.Start.Time, r.Doppler.Interval.End.Time, r.Doppler.Baseline, r.AmbiguousPosition, r.FlowVNyquist);
             }
             return r;
         }

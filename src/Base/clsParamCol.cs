@@ -507,6 +507,7 @@ namespace Alsaren.DataManager.Base
             CommandEntry.Make2(RecordParams.ScanTransformXDir),
             CommandEntry.Make2(RecordParams.ScanTransformYDir),
             CommandEntry.Make2(RecordParams.ScanCoordMaxValues),
+            CommandEntry.Make2(RecordParams.Fit_DopplerSpeedInterval),
         };
 
         static CommandEntry[] BufferSpecificParams =

@@ -288,7 +288,7 @@ namespace Alsaren.DataManager.CoordinatesTransformation
 				var parameter = default(TimeInterval);
 				// A failed lookup leaves the default interval, which is stored even though it is
 				// only logged as empty.
-				renderCache.TryGetParameter(RecordParams.SpeedInterval, out parameter, timeStamp, ParamCategoryEnum.Ratio);
+				renderCache.TryGetParameter(RecordParams.Fit_DopplerSpeedInterval, out parameter, timeStamp, ParamCategoryEnum.Ratio);
 				if (parameter.IsEmpty())
 				{
 					// The message is written only when DebugCoordinate is set.

@@ -63,6 +63,9 @@ namespace Alsaren.DataManager.Tests
             Near((g.Corner.Y - g.FitOrigo.Y) * (size.Y - 1) / g.FitMaxValues.Y, r.ScreenPoints[7]);
             Near(-0.5, r.Range.Start.Time);
             Near(0.5, r.Range.End.Time);
+            // The descriptor read a speed interval under a name and a category that nothing answers.
+            Near(-1.0, r.Doppler.Interval.Start.Time);
+            Near(0.0, r.Doppler.Interval.End.Time);
             Near(1540.0 / (2 * 4000), r.AmbiguousPosition);
             Near(1540.0 * 4000 / (4 * 5e6), r.FlowVNyquist);
         }
