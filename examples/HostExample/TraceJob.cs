@@ -7,8 +7,10 @@ using Alsaren.DataManager;
 using Alsaren.DataManager.Acq;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Infrastructure.Interfaces;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Modes.Trace;
+using Alsaren.DataManager.Process.ProcessManagers;
 using Alsaren.DataManager.Records;
 using Alsaren.DataManager.Render;
 using Alsaren.DataTypes;
@@ -19,7 +21,7 @@ namespace HostExample
     /// <summary>
     /// Job 13: an ECG trace on the live record, set up by an acquisition transaction; one trace
     /// frame a sample fed through the simulated source; samples, trigger points and the cine loops
-    /// between them read back, then again after a VRD save/load.
+    /// between them read back, then again after a VRD save/load; a master's cine controller on them.
     /// </summary>
     public static class TraceJob
     {
@@ -59,6 +61,10 @@ namespace HostExample
             public double[] BeatTimes;
             public TraceView Live;
             public TraceView Load;
+            public ICineController Cine;
+            public int CineLoops;
+            public TimeInterval CineWindow;
+            public double CycleEnd;
         }
 
         /// <summary>Sample i: a saw tooth in steps of 16, a spike with the trigger bit at each beat.</summary>
@@ -108,6 +114,18 @@ namespace HostExample
             result.Loaded = Record.ReadFromFile(path, "VRD", null);
             result.Load = Read(result.Loaded);
             Console.WriteLine("trace after save/load ({0} bytes): {1}", new FileInfo(path).Length, result.Load);
+
+            // A master bound to the frozen record: its cine controller sees the ECG loops, starts on
+            // loop 0, and setting a cycle moves the current time to that loop's end.
+            var master = ProcessManagerFactory.CreateProcessManager(Host.ProbeManager, false, false);
+            ((IMasterProcessManager)master).Record = result.Record;
+            var cine = result.Cine = ((IProcessManager)master).CineController;
+            result.CineLoops = cine.CineLoops;
+            result.CineWindow = new TimeInterval(cine.CineStartTime, cine.CineEndTime);
+            cine.CineCycle = 1;
+            result.CycleEnd = cine.CurrentTime;
+            Console.WriteLine("trace: cine controller loops {0}, window [{1:0.##}, {2:0.##}], cycle 1 ends at {3:0.##}",
+                result.CineLoops, result.CineWindow.Start.Time, result.CineWindow.End.Time, result.CycleEnd);
             return result;
         }
 

@@ -38,6 +38,18 @@ namespace Alsaren.DataManager.Tests
             var r = Run();
             AssertView(r, r.Live);
             AssertView(r, r.Load);
+            Assert.Equal(3, r.CineLoops);
+            Assert.Equal(new[] { 0.1, 0.9, 1.7 }, new[] { r.CineWindow.Start.Time, r.CineWindow.End.Time, r.CycleEnd }, new Near());
+        }
+
+        /// <summary>The cine controller asked for its cycles under names the record does not answer,
+        /// and for a cycle's interval without the cycle number.</summary>
+        [Fact]
+        public void CineCyclePastTheLastGoesToTheEndOfTheLastLoop()
+        {
+            var cine = Run().Cine;
+            cine.CineCycle = 7;
+            Assert.Equal(2.5, cine.CurrentTime, 6);
         }
 
         /// <summary>NoOfCineLoops counted nothing, and the record did not route it nor CineLoops.</summary>

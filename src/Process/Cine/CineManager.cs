@@ -1126,7 +1126,7 @@ namespace Alsaren.DataManager.Process.Cine
                 cycleNo = cycles - numCycles;
 
             object o;
-            if (!_processManager.Record.TryGetParameter(RecordParams.CineCycleTimes, null, out o))
+            if (!_processManager.Record.TryGetParameter(RecordParams.CineLoops, cycleNo, out o))
             {
                 //no cine cycles
                 return;
@@ -1139,7 +1139,7 @@ namespace Alsaren.DataManager.Process.Cine
             if (numCycles > 1)
             {
                 object obj = cycleNo + numCycles - 1;
-                if (_processManager.Record.TryGetParameter(RecordParams.CineCycleTimes, obj, out obj))
+                if (_processManager.Record.TryGetParameter(RecordParams.CineLoops, obj, out obj))
                 {
                     interval = (TimeInterval)obj;
                     newLimit.End = interval.End;
@@ -1247,7 +1247,7 @@ namespace Alsaren.DataManager.Process.Cine
         private int GetCineLoops()
         {
             object o = null;
-            if (!_processManager.Record.TryGetParameter(RecordParams.NumberOfCinesTimes, null, out o))
+            if (!_processManager.Record.TryGetParameter(RecordParams.NoOfCineLoops, null, out o))
             {
                 o = 0;
             }
