@@ -122,30 +122,68 @@ namespace HostExample
 
         public static LiveResult Run(int frames, bool realTime = false)
         {
+            return Run(PeriodTimes(frames), realTime);
+        }
+
+        /// <summary>Frame n at n periods.</summary>
+        public static double[] PeriodTimes(int frames)
+        {
             var times = new double[frames];
             for (int n = 0; n < frames; n++)
             {
                 times[n] = n * Period;
             }
-            return Run(times, realTime);
+            return times;
+        }
+
+        /// <summary>
+        /// Feeds frame n (bytes(n), samples x beams) at StartTime + times[n] through the simulated
+        /// source on the stream, or through send when given; after each frame waits up to 5 s until
+        /// landed(n); then freezes the live record and stops the acquisition.
+        /// </summary>
+        public static void Feed(int stream, double[] times, Func<int, byte[]> bytes, int samples, int beams, Func<int, bool> landed,
+            Action<int, IntPtr, int> send = null)
+        {
+            IntPtr src = IntPtr.Zero;
+            for (int n = 0; n < times.Length; n++)
+            {
+                var b = bytes(n);
+                src = src == IntPtr.Zero ? Marshal.AllocHGlobal(b.Length) : src;
+                Marshal.Copy(b, 0, src, b.Length);
+                if (send != null)
+                {
+                    send(n, src, b.Length);
+                }
+                else
+                {
+                    SimulationAcqAdapter.InterruptSimu(stream, src, b.Length, samples, beams, StartTime + times[n], 0);
+                }
+                var deadline = DateTime.Now.AddSeconds(5);
+                while (!landed(n) && DateTime.Now < deadline)
+                {
+                    Thread.Sleep(2);
+                }
+            }
+            Marshal.FreeHGlobal(src);
+            Transact(LiveRecord.Id, (RecordParams.RunOffLine, true));
+            AcqAdapter.Instance.Stop();
         }
 
         /// <summary>
         /// Live record, Tissue2D mode, frame spec and live start through acquisition transactions;
         /// frame n fed at StartTime + times[n]; freeze; the frames read back from the buffer. With
         /// affiliates, frames go through the host's direct path, IAcqReceiver.OnFrameData, each with
-        /// an affiliate frame (its bytes inverted, half a period later) that follows it (the frame stays,
-        /// disabled); the
-        /// real-time handler throws on frame failFrame.
+        /// an affiliate frame (its bytes inverted, half a period later) that follows it (the frame
+        /// stays, disabled).
         /// </summary>
         public static LiveResult Run(double[] times, bool realTime = false, VectorAlignmentEnum alignment = VectorAlignmentEnum.NoAlignment,
-            bool affiliates = false, int failFrame = -1)
+            bool affiliates = false)
         {
             var result = NewResult();
             var mode = result.Mode = (LiveModeRecord)result.Record.CreateModeRecord(AcqStreamId.TissueQA, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
             if (realTime)
             {
-                mode.RealtimeProcessing += (s, m) => Invert(mode, m, result, failFrame < 0 ? -1 : times[failFrame]);
+                mode.RealtimeProcessing += (s, m) => Invert(mode, m, result);
             }
             Transact((int)mode.StreamId, (RecordParams.TransGridSize, new IVector3D(Samples, Beams)),
                 (RecordParams.SampleType, SampleTypeEnum.SampleType_BMode_U8), (RecordParams.VectorAlignment, alignment),
@@ -153,32 +191,20 @@ namespace HostExample
             Transact(LiveRecord.Id, (RecordParams.ImagingModeType, 1));
             AcqAdapter.Instance.Live();
 
-            IntPtr src = Marshal.AllocHGlobal(Samples * Beams);
-            IntPtr aff = Marshal.AllocHGlobal(Samples * Beams);
             for (int n = 0; n < times.Length; n++)
             {
-                var bytes = FrameBytes(n);
-                result.FedChecksum += n == failFrame ? 0 : Checksum(realTime || affiliates ? FrameBytes(n, true) : bytes) + (affiliates ? Checksum(bytes) : 0);
-                Marshal.Copy(bytes, 0, src, bytes.Length);
-                if (affiliates)
-                {
-                    Marshal.Copy(FrameBytes(n, true), 0, aff, bytes.Length);
-                    var affiliate = new AffiliateFrame { FrameAddress = aff, SampleSize = 1, SampleType = SampleTypeEnum.SampleType_BMode_U8, TimeOffset = Period / 2 };
-                    ((IAcqReceiver)AcqAdapter.Instance).OnFrameData((int)mode.StreamId, StartTime + times[n], src, bytes.Length, Samples, Beams, 0, new[] { affiliate });
-                    continue;
-                }
-                SimulationAcqAdapter.InterruptSimu((int)mode.StreamId, src, bytes.Length, Samples, Beams, StartTime + times[n], 0);
+                result.FedChecksum += Checksum(FrameBytes(n, realTime || affiliates)) + (affiliates ? Checksum(FrameBytes(n)) : 0);
             }
-            // Every frame that reaches the post process raises ImageReady, kept or not.
-            var deadline = DateTime.Now.AddSeconds(5);
-            while (result.ImageReadyCount < times.Length - (failFrame < 0 ? 0 : 1) && DateTime.Now < deadline)
+            IntPtr aff = Marshal.AllocHGlobal(Samples * Beams);
+            Action<int, IntPtr, int> direct = (n, src, length) =>
             {
-                Thread.Sleep(2);
-            }
-            Marshal.FreeHGlobal(src);
+                Marshal.Copy(FrameBytes(n, true), 0, aff, length);
+                var affiliate = new AffiliateFrame { FrameAddress = aff, SampleSize = 1, SampleType = SampleTypeEnum.SampleType_BMode_U8, TimeOffset = Period / 2 };
+                ((IAcqReceiver)AcqAdapter.Instance).OnFrameData((int)mode.StreamId, StartTime + times[n], src, length, Samples, Beams, 0, new[] { affiliate });
+            };
+            // Every frame that reaches the post process raises ImageReady, kept or not.
+            Feed((int)mode.StreamId, times, n => FrameBytes(n), Samples, Beams, n => result.ImageReadyCount > n, affiliates ? direct : null);
             Marshal.FreeHGlobal(aff);
-            Transact(LiveRecord.Id, (RecordParams.RunOffLine, true));
-            AcqAdapter.Instance.Stop();
 
             FrameBuffer fb = mode.RawInput.GetFrameBuffer();
             result.Times = FrameTimes(fb);
@@ -210,21 +236,9 @@ namespace HostExample
             AcqAdapter.Instance.Live();
             int size = Samples * Beams * 2; // two bytes a colour sample
             var bytes = new byte[size];
-            IntPtr src = Marshal.AllocHGlobal(size);
-            for (int n = 0; n < frames; n++)
-            {
-                Marshal.Copy(FrameBytes(n, false, size), 0, src, size);
-                SimulationAcqAdapter.InterruptSimu((int)mode.StreamId, src, size, Samples, Beams, StartTime + n * Period, 0);
-            }
             // After the first full window, every interval packets complete one more.
-            var deadline = DateTime.Now.AddSeconds(5);
-            while (result.ImageReadyCount < (frames - duration) / interval && DateTime.Now < deadline)
-            {
-                Thread.Sleep(2);
-            }
-            Marshal.FreeHGlobal(src);
-            Transact(LiveRecord.Id, (RecordParams.RunOffLine, true));
-            AcqAdapter.Instance.Stop();
+            Feed((int)mode.StreamId, PeriodTimes(frames), n => FrameBytes(n, false, size), Samples, Beams,
+                n => n < frames - 1 || result.ImageReadyCount >= (frames - duration) / interval);
 
             FrameBuffer fb = mode.RawInput.GetFrameBuffer();
             result.Times = FrameTimes(fb);
@@ -244,7 +258,7 @@ namespace HostExample
         }
 
         /// <summary>The real-time handler: one thread; each frame comes back with its bytes inverted.</summary>
-        private static void Invert(LiveModeRecord mode, DataManageMessage m, LiveResult result, double failTime)
+        private static void Invert(LiveModeRecord mode, DataManageMessage m, LiveResult result)
         {
             if (m.Description == RealtimeProcessUpdate.ThreadedProcessQuery)
             {
@@ -254,10 +268,6 @@ namespace HostExample
             {
                 var frames = (IList<Frame>)m.Value;
                 Frame input = frames[0];
-                if ((double)input.FrameTime == failTime)
-                {
-                    throw new InvalidOperationException("handler fails on this frame");
-                }
                 byte[] bytes = Bytes(input);
                 for (int j = 0; j < bytes.Length; j++)
                 {

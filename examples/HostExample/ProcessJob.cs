@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using Alsaren.DataManager;
 using Alsaren.DataManager.Acq;
@@ -67,21 +66,7 @@ namespace HostExample
             acq.OnSetParam(sid, RecordParams.FrameRate, 1 / LiveJob.Period);
             LiveJob.Transact(LiveRecord.Id, RecordParams.ImagingModeType, 1);
             acq.Live();
-            IntPtr src = Marshal.AllocHGlobal(LiveJob.Samples * LiveJob.Beams);
-            for (int n = 0; n < frames; n++)
-            {
-                var bytes = LiveJob.FrameBytes(n);
-                Marshal.Copy(bytes, 0, src, bytes.Length);
-                SimulationAcqAdapter.InterruptSimu(sid, src, bytes.Length, LiveJob.Samples, LiveJob.Beams, LiveJob.StartTime + n * LiveJob.Period, 0);
-                var deadline = DateTime.Now.AddSeconds(1);
-                while (r.Display.Drawn < n && DateTime.Now < deadline)
-                {
-                    Thread.Sleep(2);
-                }
-            }
-            LiveJob.Transact(LiveRecord.Id, RecordParams.RunOffLine, true);
-            acq.Stop();
-            Marshal.FreeHGlobal(src);
+            LiveJob.Feed(sid, LiveJob.PeriodTimes(frames), n => LiveJob.FrameBytes(n), LiveJob.Samples, LiveJob.Beams, n => r.Display.Drawn > n);
 
             if (print)
             {

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
-using System.Threading;
 using Alsaren.DataManager;
 using Alsaren.DataManager.Acq;
 using Alsaren.DataManager.Data;
@@ -83,29 +81,20 @@ namespace HostExample
             LiveJob.Transact(id, (RecordParams.TransGridSize, new IVector3D(Components)),
                 (RecordParams.SampleType, SampleTypeEnum.TimeU8), (RecordParams.FrameRate, 1 / Period),
                 (RecordParams.TraceECG, "Add"), (RecordParams.TraceComponentType, 0),
-                (RecordParams.TraceDefaultTrigger, TriggerBit), (RecordParams.TraceComponents, Components));
+                (RecordParams.TraceDefaultTrigger, TriggerBit));
             LiveJob.Transact(LiveRecord.Id, (RecordParams.ImagingModeType, 1));
             AcqAdapter.Instance.Live();
 
             // A trace frame holds the components as shorts: the ECG sample, then the sample number.
-            IntPtr src = Marshal.AllocHGlobal(2 * Components);
-            var frame = new short[Components];
-            for (int i = 0; i < samples; i++)
-            {
-                frame[0] = result.Fed[i] = Sample(i);
-                frame[1] = (short)i;
-                Marshal.Copy(frame, 0, src, Components);
-                SimulationAcqAdapter.InterruptSimu(id, src, 2 * Components, Components, 1, LiveJob.StartTime + i * Period, 0);
-            }
             var fb = mode.RawInput.GetFrameBuffer();
-            var deadline = DateTime.Now.AddSeconds(5);
-            while (fb.TotalFrames() < samples && DateTime.Now < deadline)
+            LiveJob.Feed(id, Enumerable.Range(0, samples).Select(i => i * Period).ToArray(), i =>
             {
-                Thread.Sleep(2);
-            }
-            Marshal.FreeHGlobal(src);
-            LiveJob.Transact(LiveRecord.Id, (RecordParams.RunOffLine, true));
-            AcqAdapter.Instance.Stop();
+                result.Fed[i] = Sample(i);
+                var frame = new byte[2 * Components];
+                BitConverter.GetBytes(result.Fed[i]).CopyTo(frame, 0);
+                BitConverter.GetBytes((short)i).CopyTo(frame, 2);
+                return frame;
+            }, Components, 1, i => i < samples - 1 || fb.TotalFrames() >= samples);
             result.BeatTimes = Enumerable.Range(0, samples).Where(i => (Sample(i) & 1 << TriggerBit) != 0).Select(i => i * Period).ToArray();
 
             result.Live = Read(result.Record);

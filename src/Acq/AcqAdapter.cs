@@ -692,40 +692,45 @@ namespace Alsaren.DataManager.Acq
 
                 using (WaitFor.Create(dataModelBase.GetRecord().GetLock(), WaitKindEnum.WaitForObject))
                 {
-                    Logger.WriteLineInfo("AcqAdapter.DoTransaction");
-
-                    if (modeRecord != null)
+                    try
                     {
-                        TimeStamp time = TimeStamp.LastTime;
-                        // A non-master id in the mode gets the mode's current time rather than the
-                        // last time.
-                        if ((int) modeRecord.StreamId != id)
+                        Logger.WriteLineInfo("AcqAdapter.DoTransaction");
+
+                        if (modeRecord != null)
                         {
-                            time = modeRecord.CurrentTime;
+                            TimeStamp time = TimeStamp.LastTime;
+                            // A non-master id in the mode gets the mode's current time rather than the
+                            // last time.
+                            if ((int) modeRecord.StreamId != id)
+                            {
+                                time = modeRecord.CurrentTime;
+                            }
+
+                            succeed = modeRecord.UpdateAcqParam(id, category, RecordParams.AcqTransaction, _currentTransaction, time);
+
+                            // The callback gets a shallow copy, which is disposed on its own, before
+                            // the transaction is disposed and cleared.
+                            Transaction transaction = _currentTransaction.ShallowCopy();
+                            modeRecord.OnAcqParameterCallBack(category, name, transaction,
+                                modeRecord.LastTransactionTime, id);
+                            transaction.Dispose();
                         }
-
-                        succeed = modeRecord.UpdateAcqParam(id, category, RecordParams.AcqTransaction, _currentTransaction, time);
-
-                        // The callback gets a shallow copy, which is disposed on its own, before
-                        // the transaction is disposed and cleared.
-                        Transaction transaction = _currentTransaction.ShallowCopy();
-                        modeRecord.OnAcqParameterCallBack(category, name, transaction,
-                            modeRecord.LastTransactionTime, id);
-                        transaction.Dispose();
+                        else
+                        {
+                            ParameterAccessStatus txnStatus =
+                                dataModelBase.SetTransaction(_currentTransaction,
+                                    TimeStamp.LastTime);
+                            succeed = DataModelBase.Succeeded(txnStatus);
+                        }
                     }
-                    else
+                    finally
                     {
-                        ParameterAccessStatus txnStatus =
-                            dataModelBase.SetTransaction(_currentTransaction,
-                                TimeStamp.LastTime);
-                        succeed = DataModelBase.Succeeded(txnStatus);
+                        // State is cleared however TAG_END ends, so a failed transaction doesn't
+                        // keep the next begin out.
+                        _currentTransaction.Dispose();
+                        _currentTransaction = null;
+                        _id = 0;
                     }
-
-                    // State is cleared only when TAG_END completes; if an exception is thrown
-                    // earlier, the transaction stays open and the next begin is refused.
-                    _currentTransaction.Dispose();
-                    _currentTransaction = null;
-                    _id = 0;
                 }
             }
             else if (name == RecordParams.ECG_TRACE)
@@ -756,9 +761,9 @@ namespace Alsaren.DataManager.Acq
                         LiveModeRecord liveMode = dataModelBase as LiveModeRecord;
                         if (liveMode != null)
                         {
-                            // Frame-spec values go to post-processing and still take the normal
-                            // parameter path (UpdateFrameSpec answers "need recreate").
-                            liveMode.PostProcess.UpdateFrameSpec(name, value);
+                            // Frame-spec values taken up by post-processing skip the normal
+                            // parameter path and its callback.
+                            processed = liveMode.PostProcess.UpdateFrameSpec(name, value);
                         }
 
                         if (!processed)

@@ -194,11 +194,11 @@ namespace Alsaren.DataManager.CoordinatesTransformation
                     this._angle = processingOutput.GetDirectValue<double>(RecordParams.Angle, timeStamp, 0.0);
                     // True origin and the left-top extent come from the render cache, whereas
                     // depth, width and origin come from the processing output.
-                    this._trueOrigo = this.RenderCache.GetParameter<DVector3D>(RecordParams.Origo, timeStamp);
+                    this._trueOrigo = this.RenderCache.GetParameter<DVector3D>(RecordParams.ScanTransformOrigo, timeStamp);
                     this._beamPosition = processingOutput.GetParameter<double>(RecordParams.Movement);
-                    this._maxValues = this.RenderCache.GetParameter<DVector3D>(RecordParams.LeftTop, timeStamp);
-                    this._leftRight = this.RenderCache.GetParameter<bool>(RecordParams.MirrorLeftRight, timeStamp);
-                    this._upDown = this.RenderCache.GetParameter<bool>(RecordParams.MirrorUpDown, timeStamp);
+                    this._maxValues = this.RenderCache.GetParameter<DVector3D>(RecordParams.ScanCoordMaxValues, timeStamp);
+                    this._leftRight = this.RenderCache.GetParameter<bool>(RecordParams.LR_Flip, timeStamp);
+                    this._upDown = this.RenderCache.GetParameter<bool>(RecordParams.UD_Flip, timeStamp);
                     double originX = this._trueOrigo.X;
                     double sx = this._maxValues.X;
                     double originY = this._trueOrigo.Y;

@@ -4,7 +4,7 @@ namespace Alsaren.DataManager.Data
 {
     /// <summary>
     /// A span [Start, End] on the time axis. A blittable value type (two doubles), so copies are
-    /// independent and it can be marshaled as raw bytes. It is empty unless End is after Start.
+    /// independent and it can be marshaled as raw bytes. It is empty when End is before Start (or not a number); [t, t] is one point.
     /// </summary>
     [Serializable]
     public struct TimeInterval : IEquatable<TimeInterval>
@@ -42,7 +42,7 @@ namespace Alsaren.DataManager.Data
 
         public double Length() => _end - _start;
 
-        public bool IsEmpty() => !(_end > _start);
+        public bool IsEmpty() => !(_end >= _start);
 
         public bool Contains(TimeStamp t) => t.Time >= _start && t.Time <= _end;
 

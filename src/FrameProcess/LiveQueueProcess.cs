@@ -798,9 +798,7 @@ namespace Alsaren.DataManager.FrameProcess
                         while (true)
                         {
                             frameAddress = first.FrameAddress().ToInt64();
-                            // The end check uses < rather than <=, so a frame that starts exactly
-                            // at the cut end is also dropped.
-                            if (startCutAddress > frameAddress || (startCutAddress + size) < frameAddress)
+                            if (startCutAddress > frameAddress || (startCutAddress + size) <= frameAddress)
                             {
                                 // No intersect with cut area, don't drop this frame
                                 break;

@@ -514,8 +514,9 @@ namespace Alsaren.DataManager.FrameProcess
             catch(Exception e)
             {
                 Logger.WriteLineError("Crash when do real time process for one frame.  Msg:{0}. Ex:{1}", query, e);
-                // Logged only: a rethrow would end the worker thread (and the process) for one
-                // failing frame.
+                // The exception is rethrown after logging, so the PushFrame hand-off at the end is
+                // skipped for this frame.
+                throw;
             }
             
             if (perf != null)

@@ -351,7 +351,6 @@ namespace Alsaren.DataManager.ImageBuffer
                 }
 
                 // search last frame index
-                last = _frames.Count - 1;
                 for (int i = _frames.Count - 1; i >= 0; --i)
                 {
                     if (_frames[i].FrameTime <= toTime)

@@ -78,9 +78,6 @@ namespace Alsaren.DataManager.Modes
 
         private bool _changeGeomOnQuickMove = true;
 
-        // This record's own copies of updates that it changes (quick move), over the shared map.
-        private readonly Dictionary<RecordParams, Update> _ownUpdates = new Dictionary<RecordParams, Update>();
-
         public LiveModeRecord(ModeType type, AcqStreamId streamId)
             : base(type, false)
         {
@@ -412,11 +409,6 @@ namespace Alsaren.DataManager.Modes
         public bool PostProcessingReady { get; set; }
         internal TimeStamp LastTransactionTime { get; private set; }
 
-        internal override Update GetUpdate(RecordParams parameterName)
-        {
-            return _ownUpdates.TryGetValue(parameterName, out Update update) ? update : base.GetUpdate(parameterName);
-        }
-
         protected override bool DoTransaction(Transaction transaction, TimeStamp time)
         {
             // for visual state. Takes a risk that visual state might flicker in some corner case.
@@ -458,11 +450,11 @@ namespace Alsaren.DataManager.Modes
                         else
                         {
                             // Roi move doesn't need to be reseted.
-                            var update = _ownUpdates[name] = new Update(GetUpdate(name).Masks);
+                            var update = GetUpdate(name);
                             var masks = update.Masks;
                             // With quick move on and geometry change on quick move disabled,
-                            // DataRecalc is cleared from this record's copy of the parameter's
-                            // update mask, so later changes to it no longer invalidate its frames.
+                            // DataRecalc is cleared from this parameter's update mask, so later
+                            // changes to it no longer invalidate frames.
                             masks[UpdateIdEnum.DataRecalc] = false;//ignore the geometry update, mostly changing roi position.
                             update.Reset(masks);
                         }
@@ -505,8 +497,7 @@ namespace Alsaren.DataManager.Modes
 
         protected override bool SetParameterInAcqTransaction(Infrastructure.RecordParams name, object value)
         {
-            PostProcess.UpdateFrameSpec(name, value); // answers "need recreate", not "consumed"
-            return false;
+            return PostProcess.UpdateFrameSpec(name, value);
         }
 
         public override Alsaren.Infrastructure.Collections.IReadableList<int> GetTotalInputIds()

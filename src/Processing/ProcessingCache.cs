@@ -881,7 +881,7 @@ namespace Alsaren.DataManager.Processing
                 if (tTime.End == TimeStamp.LastTime) tTime.End = fb.GetLastTime(true);
                 if (tTime.End < tTime.Start)
                 {
-                    throw new CallApiException("GetFrames({0}}). out of range", time);
+                    throw new CallApiException("GetFrames({0}). out of range", time);
                 }
                 frames = fb?.GetFrames(tTime, IntervalHandlingEnum.BeyondInterval, GeomChangeEnum.IgnoreGeomChanges) ?? frames;
 

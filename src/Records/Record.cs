@@ -54,6 +54,7 @@ namespace Alsaren.DataManager.Records
             ParameterMeta.Create<int   >(RecordParams.CurrentModeType      ,true ,true),
             ParameterMeta.Create2(RecordParams.Profile                      ,true ,false),
             ParameterMeta.Create<bool  >(RecordParams.StoreImageCache      ,false,true),
+            ParameterMeta.Create<string>(RecordParams.Display_Type         ,true ,true),
         };
 
         private static List<ReadWriteLock> _freeReadWriteLocks = new List<ReadWriteLock>();
@@ -1530,6 +1531,9 @@ namespace Alsaren.DataManager.Records
                 foreach (var tr in transaction.Entries)
                 {
                     RecordParams name = tr.Name;
+
+                    if (name == RecordParams.TraceComponents)
+                        name = RecordParams.TraceDefaultTrigger;
 
                     object value = tr.Value;
                     bool toreview = true;

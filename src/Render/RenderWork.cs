@@ -741,7 +741,7 @@ namespace Alsaren.DataManager.Render
         /// <summary>
         /// Runs one update pass. Forced items take priority; they skip the sorter and do not
         /// restrict the pass to post-processing. Next come interpolation items, which restrict the
-        /// pass to post-processing. With no list given, the full unit list runs. Returns false when the
+        /// pass to post-processing. Otherwise the full unit list runs. Returns false when the
         /// manager is inactive, after a critical error, or when the sorter reports a wait, and then
         /// no render event is raised.
         /// </summary>
@@ -763,7 +763,7 @@ namespace Alsaren.DataManager.Render
             var frameInterpolation = false;
             var onlyRenderPostProcess = _liveRenderPromoters.Count > 0 && _cineManager.RunMode == RunModeEnum.Cineloop;
             List<ProcessUnitItem> executeItems;
-            if (coerciveExecuteItems != null)
+            if (coerciveExecuteItems != null && coerciveExecuteItems.Count > 0)
             {
                 executeItems = coerciveExecuteItems;
                 onlyRenderPostProcess = false;

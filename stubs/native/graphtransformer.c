@@ -1,5 +1,4 @@
-/* Stand-in for the scan converter libraries GraphTransformer.dll (built with -DGT_WIN: the Windows
- * parameter struct and entry points) and libAlsaren_GraphTransformer_Native.so. A plain
+/* Stand-in for the scan converter library libAlsaren_GraphTransformer_Native.so. A plain
  * nearest-neighbour converter: beams map linearly to x, samples to y, and each 8-bit sample goes
  * through the stream's colour table (32-bit pixels). Parameter ids are RecordParams values. */
 #include <stdlib.h>
@@ -28,10 +27,6 @@ typedef struct
     const char *streamType;
     const unsigned char *stream;
     const unsigned int *colorTable;
-#ifdef GT_WIN
-    unsigned char isSecondary;
-    double adjustGain;
-#endif
 } TP;
 
 typedef struct
@@ -222,27 +217,7 @@ int PIA_Initialize(GT *g)
     return g && find(g, P_RAW_GRID_SIZE, "", 0) && find(g, P_GRID_OUT_SIZE, "", 0);
 }
 
-#ifdef GT_WIN
-int PIA_InitializeTissueOnly(GT *g)
-{
-    return PIA_Initialize(g);
-}
-
-/* The Windows proxy passes VARIANTs, which .NET marshals on Windows only. */
-int PIA_SetParameter(GT *g, int id, const char *mode, void *variant)
-{
-    return 0;
-}
-
-int PIA_GetParameter(GT *g, int id, const char *mode, void *variant)
-{
-    return 0;
-}
-
-int PIA_Transform2DFrameOnly(GT *g, TP par, int pitch, unsigned char *dst, Rect r, void *needleMask, int needleEnhance)
-#else
 int PIA_Transform2DFrameOnly(GT *g, TP par, int pitch, unsigned char *dst, Rect r)
-#endif
 {
     return draw(g, &par, NULL, 0, pitch, dst, r);
 }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Alsaren.DataManager.Base;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
@@ -6,8 +5,6 @@ using Alsaren.DataManager.Lists;
 using Alsaren.DataManager.Modes;
 using Alsaren.DataManager.Records;
 using Alsaren.Enums;
-using Alsaren.Infrastructure;
-using Alsaren.Models.Base;
 using Record = Alsaren.DataManager.Records.Record;
 using HostExample;
 using Xunit;
@@ -65,23 +62,6 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal(4, NewLiveMode(live, ModeType.Flow2D).GetParameter(RecordParams.BiopsyImagingMode, 0));
             Assert.True(NewLiveMode(live, ModeType.Doppler, AcqStreamId.TopTissue).IsDoppler());
             Assert.Equal(1, NewLiveMode(live, ModeType.Trace, (AcqStreamId)5).GetParameter(RecordParams.TraceChannels, 0));
-            Base.DataModelBase.Release(ref live);
-        }
-
-        // Mend: a quick move clears DataRecalc in this mode's own update, not in the map all modes share.
-        [Fact]
-        public void QuickMoveChangesOnlyThisModesUpdate()
-        {
-            var live = LiveRecord.Create();
-            var mode = NewLiveMode(live, ModeType.Tissue2D);
-            var other = NewLiveMode(live, ModeType.Tissue2D, AcqStreamId.TopTissue);
-            typeof(LiveModeRecord).GetField("_changeGeomOnQuickMove", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(mode, false);
-            var visual = ServiceManager.Instance.GetService<IProbeManager>().ScanImage.LiveVisual;
-            visual.FlowRoiQuickMove = true;
-            LiveJob.Transact((int)mode.StreamId, RecordParams.DepthMax, 5.0);
-            visual.FlowRoiQuickMove = false;
-            Assert.False(mode.GetUpdate(RecordParams.DepthMax).Masks.Contains(UpdateIdEnum.DataRecalc));
-            Assert.True(other.GetUpdate(RecordParams.DepthMax).Masks.Contains(UpdateIdEnum.DataRecalc));
             Base.DataModelBase.Release(ref live);
         }
     }

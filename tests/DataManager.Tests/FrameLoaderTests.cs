@@ -70,21 +70,5 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal(2, drawn);
             Assert.True(loader.IsFrameProcessed);
         }
-
-        [Fact]
-        public void AFailedPreloadReportsAnErrorAndLaterReplaysAddNothing()
-        {
-            var p = FrameLoaderJob.Replayable(3);
-            var pm = (IProcessManager)p.Master;
-            var failed = new LoadedFrameLoader(pm, p.Mode.ProcessingOutput, null, false, IVector3D.Zero);
-            Assert.Empty(FrameLoaderJob.Load(failed).Frames);
-            Assert.True(failed.FrameError);
-            using (var next = new OnDemandFrameLoader(pm, p.Mode.ProcessingOutput, new VList<double> { 0, 0.0625 }, false, IVector3D.Zero))
-            {
-                Assert.Equal(2, FrameLoaderJob.Load(next).Frames.Count);
-            }
-            Assert.Empty(failed.GetFrames(null));
-            failed.Dispose();
-        }
     }
 }

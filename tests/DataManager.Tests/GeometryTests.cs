@@ -84,14 +84,34 @@ namespace Alsaren.DataManager.Tests
             Near(r.ProbePoint.X, probe.X);
         }
 
+        // Display_Type set on the record never reached the fit, so a linear scan was fitted by
+        // height and cut at the sides; the descriptors read the fit under names nothing answers.
         [Fact]
-        public void Fit_LeftRightChangeOfTimeMotionDoesNotTurnTheImage_UdFlipDoes()
+        public void LinearScanIsFittedToTheWindowWidth_DescriptorReadsTheFit()
         {
-            var r = GeometryJob.Run(false, false);
-            r.RenderCache.SetParameter(RecordParams.TM_Left_Right_Change, true);
-            Near(1.0, r.RenderCache.GetParameter<DVector3D>(RecordParams.ScanTransformYDir, TimeStamp.LastTime).Y);
-            r.RenderCache.SetParameter(RecordParams.UD_Flip, true);
-            Near(-1.0, r.RenderCache.GetParameter<DVector3D>(RecordParams.ScanTransformYDir, TimeStamp.LastTime).Y);
+            Host.Start();
+            var record = (Records.Record)Factory.CreateScannerObject(Modes.ModeType.Record, false);
+            var mode = record.CreateModeRecord(Alsaren.Enums.AcqStreamId.TopTissue, (Modes.ModeType)Modes.ModeType.Tissue2D);
+            var pc = mode.ProcessingOutput;
+            mode.SetParameter(RecordParams.LinearVector, true);
+            pc.SetParameter(RecordParams.GridSize, GeometryJob.Grid, T);
+            pc.SetParameter(RecordParams.StartDepth, 0.5, T);
+            pc.SetParameter(RecordParams.EndDepth, 6.5, T);
+            pc.SetParameter(RecordParams.Width2D, 3.8, T);
+            pc.SetParameter(RecordParams.Origo2D, new DVector3D(0, 0), T);
+            record.SetParameter(RecordParams.Display_Type, "Linear");
+            mode.RenderRecord.ViewPort = new Alsaren.Infrastructure.DataTypes.IntRect(0, 0, 200, 400);
+            mode.RenderRecord.ConnectRenderCache(new Processing.RenderUnitNode(nameof(ExampleDisplayUnit), string.Empty, Host.UnitCreator), false);
+            var rc = mode.RenderRecord.GetRenderCache(0);
+            rc.SetParameter(RecordParams.LR_Flip, true);
+            var origo = rc.GetParameter<DVector3D>(RecordParams.ScanTransformOrigo, T);
+            var size = rc.GetParameter<DVector3D>(RecordParams.ScanCoordMaxValues, T);
+            Near(3.8, size.X);
+            Near(7.6, size.Y);
+            var c = new LinearCoordinate(rc, T);
+            Assert.Equal(origo, c.TrueOrigo);
+            Assert.Equal(size, c.MaxValues);
+            Assert.True(c.LeftRight);
         }
 
         [Fact]

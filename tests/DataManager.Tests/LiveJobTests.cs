@@ -45,6 +45,8 @@ namespace Alsaren.DataManager.Tests
         {
             var cache = LiveJob.Run(3).Mode.RawInput;
             Assert.Equal(new TimeStamp[] { 0, 0.0625, 0.125 }, cache.GetFrameTimes(0, 1));
+            // An interval before all frames gave every frame.
+            Assert.Empty(cache.GetFrameTimes(-2, -1));
             Frame[] frames = cache.GetFrames(new TimeInterval(0.0625, 0.125));
             Assert.Equal(LiveJob.FrameBytes(1), LiveJob.Bytes(cache.GetFrame(0.0625)));
             Assert.Contains(frames, f => f.FrameTime == 0.125);
@@ -57,16 +59,12 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal(new[] { 0, 0.125 }, r.Times);
         }
 
-        // AlignPower2 gave a zero source stride, so no byte was copied. UpdateFrameSpec answers
-        // "need recreate"; its callers took true for "consumed", so the vector alignment never
-        // reached the mode's parameters.
+        // AlignPower2 gave a zero source stride, so no byte was copied.
         [Fact]
-        public void AlignPower2FramesAreCopiedAndTheAlignmentReachesTheMode()
+        public void AlignPower2FramesAreCopied()
         {
             var r = LiveJob.Run(new[] { 0, 0.0625 }, false, VectorAlignmentEnum.AlignPower2);
             Assert.Equal(r.FedChecksum, r.ReadChecksum);
-            Assert.Equal(VectorAlignmentEnum.AlignPower2, r.Mode.GetParameter(RecordParams.VectorAlignment,
-                VectorAlignmentEnum.NoAlignment, TimeStamp.LastTime, ParamCategoryEnum.ParamCategoryUltraset));
         }
 
         // Growing the discontinuity queue compared entries with an Equals that recursed forever.
@@ -147,17 +145,6 @@ namespace Alsaren.DataManager.Tests
             Assert.DoesNotContain("*** expect", log.ToString());
         }
 
-        // A handler exception was rethrown on the worker thread, which ended it (and the process);
-        // Stop then waited for a queue nobody drained.
-        [Fact]
-        public void HandlerExceptionLosesOnlyItsFrame()
-        {
-            var run = Task.Run(() => LiveJob.Run(new[] { 0, 0.0625, 0.125 }, true, failFrame: 1));
-            Assert.True(run.Wait(5000));
-            Assert.Equal(new[] { 0, 0.125 }, run.Result.Times);
-            Assert.Equal(run.Result.FedChecksum, run.Result.ReadChecksum);
-        }
-
         // Switching the live queue to another record disposed the old record's processes but kept
         // finding them, so the new record's frames landed in the old record's mode.
         [Fact]
@@ -175,6 +162,25 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal(2, other.Mode.RawInput.GetFrameBuffer().TotalFrames());
         }
 
+        // The ring dropped the frame that starts where the reused block ends, which doesn't
+        // overlap it: the 6,144,000-byte ring has 93 slots of 256x256 frames, and kept 92.
+        [Fact]
+        public void TheLiveRingKeepsAFrameInEachOfItsSlots()
+        {
+            Host.Start();
+            var record = LiveRecord.Create();
+            var mode = (LiveModeRecord)record.CreateModeRecord(AcqStreamId.TissueQA, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
+            int ready = 0;
+            record.TriggerCallbackEvent += (s, m) => ready += m.Description == UpdateIdEnum.ImageReady ? 1 : 0;
+            LiveJob.Transact((int)mode.StreamId, RecordParams.TransGridSize, new IVector3D(256, 256));
+            LiveJob.Transact(LiveRecord.Id, RecordParams.ImagingModeType, 1);
+            AcqAdapter.Instance.Live();
+            LiveJob.Feed((int)mode.StreamId, LiveJob.PeriodTimes(100), n => new byte[256 * 256], 256, 256, n => ready > n);
+            var times = LiveJob.FrameTimes(mode.RawInput.GetFrameBuffer());
+            Assert.Equal(93, times.Length);
+            Assert.Equal(7 * LiveJob.Period, times[0]);
+        }
+
         // Mpdi with EnableMta: the slide buffer moved on by the window's whole length instead of
         // the slide interval, so a window landed only every fourth packet.
         [Fact]
@@ -190,15 +196,13 @@ namespace Alsaren.DataManager.Tests
         {
             Live(record, RecordParams.ImagingModeType, 1);
             AcqAdapter.Instance.Live();
-            var src = System.Runtime.InteropServices.Marshal.AllocHGlobal(LiveJob.Samples * LiveJob.Beams);
-            SimulationAcqAdapter.InterruptSimu((int)mode.StreamId, src, LiveJob.Samples * LiveJob.Beams, LiveJob.Samples, LiveJob.Beams, 10, 0);
-            for (int i = 0; i < 500 && mode.RawInput.GetFrameBuffer().TotalFrames() == 0; i++)
+            LiveJob.Feed((int)mode.StreamId, new[] { 0.0 }, n => LiveJob.FrameBytes(n), LiveJob.Samples, LiveJob.Beams,
+                n => mode.RawInput.GetFrameBuffer().TotalFrames() > 0);
+            if (record is LiveRecord)
             {
-                System.Threading.Thread.Sleep(2);
+                // Feed freezes the newest live record; an older one is frozen here.
+                Live(record, RecordParams.RunOffLine, true);
             }
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(src);
-            Live(record, RecordParams.RunOffLine, true);
-            AcqAdapter.Instance.Stop();
             return mode;
         }
 

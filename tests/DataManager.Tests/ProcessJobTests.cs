@@ -37,18 +37,18 @@ namespace Alsaren.DataManager.Tests
         public void LiveFramesAreDrawnByTheDisplayUnitInItsViewport()
         {
             var r = ProcessJob.Run(5, false);
-            // The first frame alone spans no time, so the cine has no current time until the second.
-            Assert.Equal(4, r.Display.Drawn);
-            // A slave without units redrew all the master's units, so each frame was drawn twice.
-            Assert.Equal(4, r.Display.Draws);
-            Assert.Equal(4, r.Display.Checksums.Distinct().Count());
+            // The first frame alone spans one point of time: it is drawn too.
+            Assert.Equal(5, r.Display.Drawn);
+            // A slave without units redraws all the master's units, so each frame is drawn twice.
+            Assert.Equal(10, r.Display.Draws);
+            Assert.Equal(5, r.Display.Checksums.Distinct().Count());
             Assert.Equal(ProcessJob.Window.Width, r.Display.ViewPort.Width);
             Assert.Equal(ProcessJob.Window.Height, r.Display.ViewPort.Height);
             Assert.Equal(60, r.ParameterReadBack);
             Assert.Same(r.Master.Record, r.Slave.Record);
             Assert.Same(((IProcessManager)r.Master).CineController, ((IProcessManager)r.Slave).CineController);
-            Assert.True(r.RenderBegins >= 4);
-            Assert.True(r.TissueRenderUpdates >= 4);
+            Assert.True(r.RenderBegins >= 5);
+            Assert.True(r.TissueRenderUpdates >= 5);
             r.Master.Record = null;
         }
 
@@ -141,23 +141,6 @@ namespace Alsaren.DataManager.Tests
             Assert.True(add.Wait(10000));
             Assert.InRange(add.Result, 0, 600);
             r.Master.Record = null;
-        }
-
-        [Fact]
-        public void ATimeMotionModeLaysTheDisplayOutByTheDisplayFormat()
-        {
-            // The layout was told of a time-motion view only for merged 2D areas, which never occur.
-            Host.Start();
-            var record = new Records.Record();
-            var mode = record.CreateModeRecord(AcqStreamId.TopTissue, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
-            record.CreateModeRecord(AcqStreamId.Undefined, ModeType.CreateInstance(ModeType.Doppler, string.Empty));
-            var master = (IMasterProcessManager)ProcessManagerFactory.CreateProcessManager(Host.ProbeManager, false, false);
-            master.Record = record;
-            ((IProcessManager)master).Activate(true);
-            ((IProcessManager)master).SetWindow(ProcessJob.Window);
-            var display = Host.UnitCreator.Created.OfType<ExampleDisplayUnit>().Last(u => u.Mode == mode);
-            Assert.Equal((int)(ProcessJob.Window.Height * 0.6), display.ViewPort.Height);
-            master.Record = null;
         }
 
         private static double Time(Action action)

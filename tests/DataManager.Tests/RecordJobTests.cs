@@ -187,6 +187,18 @@ namespace Alsaren.DataManager.Tests
             DataModelBase.Release(ref live);
         }
 
+        // A wrong-typed value threw at TAG_END before the open transaction was cleared, so every
+        // later begin was refused and every later value went into the dead transaction.
+        [Fact]
+        public void ATransactionThatFailsAtItsEndLeavesTheChannelOpenForTheNext()
+        {
+            var live = (LiveRecord)Factory.CreateScannerObject(ModeType.Record, true);
+            LiveJob.Transact(LiveRecord.Id, (RecordParams.ImagingSoundSpeed, "fast"), (RecordParams.HeartRate, 80));
+            LiveJob.Transact(LiveRecord.Id, (RecordParams.HeartRate, 66));
+            Assert.Equal(66, live.GetParameter(RecordParams.HeartRate, 0));
+            DataModelBase.Release(ref live);
+        }
+
         // CopyInterval walks on with SearchTypeEnum.Next, which stepped to the older neighbour, so
         // only the interval's first frame was copied.
         [Fact]

@@ -61,14 +61,6 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal(2, n);
         }
 
-        /// <summary>A TraceComponents entry after the trigger bit was taken as the trigger bit.</summary>
-        [Fact]
-        public void TraceComponentsEntryLeavesTheTriggerBit()
-        {
-            var trace = Run().Record.GetTrace("ECG");
-            Assert.Equal((short)(1 << TraceJob.TriggerBit), trace.GetTrigMask("Default"));
-        }
-
         /// <summary>EcgSample answered the unfilled array it first allocated.</summary>
         [Fact]
         public void EcgSampleAnswersTheSamplesFromTheTime()

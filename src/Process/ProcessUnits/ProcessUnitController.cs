@@ -1077,7 +1077,7 @@ namespace Alsaren.DataManager.Process.ProcessUnits
                 foreach (ProcessUnitItem unit in visualizers)
                 {
                     IntRect outViewPort;
-                    ParamResult result = _renderLayout.ComputeLayout(unit.Name, m_2DMerge || _processManager.TimeMotionDisplay, out outViewPort);
+                    ParamResult result = _renderLayout.ComputeLayout(unit.Name, m_2DMerge, out outViewPort);
                     // Units the layout cannot place keep their previous viewport and get no format
                     // update.
                     if (result != ParamResult.OK)
