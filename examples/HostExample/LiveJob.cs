@@ -89,7 +89,7 @@ namespace HostExample
         }
 
         /// <summary>A new live record whose ImageReady callbacks are counted.</summary>
-        private static LiveResult NewResult()
+        public static LiveResult NewResult()
         {
             Host.Start();
             var result = new LiveResult { Record = LiveRecord.Create() };
@@ -125,13 +125,13 @@ namespace HostExample
             return Run(PeriodTimes(frames), realTime);
         }
 
-        /// <summary>Frame n at n periods.</summary>
-        public static double[] PeriodTimes(int frames)
+        /// <summary>Frame n at n periods (the live job's period unless another is given).</summary>
+        public static double[] PeriodTimes(int frames, double period = Period)
         {
             var times = new double[frames];
             for (int n = 0; n < frames; n++)
             {
-                times[n] = n * Period;
+                times[n] = n * period;
             }
             return times;
         }

@@ -87,7 +87,7 @@ namespace HostExample
 
             // A trace frame holds the components as shorts: the ECG sample, then the sample number.
             var fb = mode.RawInput.GetFrameBuffer();
-            LiveJob.Feed(id, Enumerable.Range(0, samples).Select(i => i * Period).ToArray(), i =>
+            LiveJob.Feed(id, LiveJob.PeriodTimes(samples, Period), i =>
             {
                 result.Fed[i] = Sample(i);
                 var frame = new byte[2 * Components];

@@ -167,15 +167,12 @@ namespace Alsaren.DataManager.Tests
         [Fact]
         public void TheLiveRingKeepsAFrameInEachOfItsSlots()
         {
-            Host.Start();
-            var record = LiveRecord.Create();
-            var mode = (LiveModeRecord)record.CreateModeRecord(AcqStreamId.TissueQA, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
-            int ready = 0;
-            record.TriggerCallbackEvent += (s, m) => ready += m.Description == UpdateIdEnum.ImageReady ? 1 : 0;
+            var r = LiveJob.NewResult();
+            var mode = (LiveModeRecord)r.Record.CreateModeRecord(AcqStreamId.TissueQA, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
             LiveJob.Transact((int)mode.StreamId, RecordParams.TransGridSize, new IVector3D(256, 256));
             LiveJob.Transact(LiveRecord.Id, RecordParams.ImagingModeType, 1);
             AcqAdapter.Instance.Live();
-            LiveJob.Feed((int)mode.StreamId, LiveJob.PeriodTimes(100), n => new byte[256 * 256], 256, 256, n => ready > n);
+            LiveJob.Feed((int)mode.StreamId, LiveJob.PeriodTimes(100), n => new byte[256 * 256], 256, 256, n => r.ImageReadyCount > n);
             var times = LiveJob.FrameTimes(mode.RawInput.GetFrameBuffer());
             Assert.Equal(93, times.Length);
             Assert.Equal(7 * LiveJob.Period, times[0]);
