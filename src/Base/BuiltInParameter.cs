@@ -7,6 +7,7 @@ namespace Alsaren.DataManager.Base
     using Alsaren.DataManager.Lists;
     using Alsaren.DataManager.Utilities;
     using System.Linq;
+    using System.Threading;
     using Alsaren.Infrastructure.Collections;
 
     /// <summary>
@@ -51,6 +52,9 @@ namespace Alsaren.DataManager.Base
         internal static TimeElement<object> _dummySample = new TimeElement<object>();
 
         private TimeVector<Object> _samples = new TimeVector<Object>(4);
+
+        private static long _nextLockOrder;
+        private readonly long _lockOrder = Interlocked.Increment(ref _nextLockOrder);
 
         internal BuiltInParameter(ParameterMeta meta) : base(meta)
         {
@@ -155,11 +159,12 @@ namespace Alsaren.DataManager.Base
         /// <param name="interval"></param>
         internal void CopyFrom(BuiltInParameter pval, TimeInterval interval)
         {
-            lock (_samples.SyncRoot)
+            object firstLock = _lockOrder <= pval._lockOrder ? _samples.SyncRoot : pval._samples.SyncRoot;
+            object secondLock = _lockOrder <= pval._lockOrder ? pval._samples.SyncRoot : _samples.SyncRoot;
+            lock (firstLock)
             {
-                // Locks this list then the source; two copies running in opposite directions can
-                // block each other.
-                lock (pval._samples.SyncRoot)
+                // Both lists are locked in creation order of their parameters.
+                lock (secondLock)
                 {
                     if (pval._samples.Count == 0) return;
 
