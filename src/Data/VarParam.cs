@@ -129,10 +129,9 @@ namespace Alsaren.DataManager.Data {
             }
             catch (Exception ex)
             {
-                // A null value that must be converted throws again here, because value.GetType()
-                // is called inside the handler.
+                // A null value that must be converted is logged with the type name "null".
                 Logger.WriteLineError("VarParam try convert val:{0}. type {1} to type {2} failed. ex:{3}"
-                                    , value, value.GetType().Name, expectType, ex.Message);
+                                    , value, value == null ? "null" : value.GetType().Name, expectType, ex.Message);
                 return false;
             }
         }
