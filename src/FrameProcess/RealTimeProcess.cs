@@ -443,6 +443,7 @@ namespace Alsaren.DataManager.FrameProcess
             DataManageMessage query = _processPool.CreateFrameProcessMessage(thread, frame);
             CpuClock clk = new CpuClock();
             bool framesGenerated = false;
+            bool pushTurnTaken = false;
             try
             {
                 // Handing GetMsg on first lets the next thread receive its frame while this one
@@ -451,6 +452,7 @@ namespace Alsaren.DataManager.FrameProcess
                 _postProcess.ModeRecord.DoRealTimeFrameProcessing(query);
                 // Waiting here keeps output frames in queue order across threads.
                 _processPool.Wait(ProcessThreadPool.Stage.PushFrame, thread);
+                pushTurnTaken = true;
                 IReadableList<Frame> outputFrames = (IReadableList<Frame>)query.Value;
                 if (outputFrames.Count > 0)
                 {
@@ -514,9 +516,14 @@ namespace Alsaren.DataManager.FrameProcess
             catch(Exception e)
             {
                 Logger.WriteLineError("Crash when do real time process for one frame.  Msg:{0}. Ex:{1}", query, e);
-                // The exception is rethrown after logging, so the PushFrame hand-off at the end is
-                // skipped for this frame.
-                throw;
+                // Without worker threads the exception is rethrown to the caller. On a worker the
+                // PushFrame turn is passed on so the other threads keep running.
+                if (_realtimeProcessThreadCount <= 0)
+                    throw;
+                if (!pushTurnTaken)
+                    _processPool.Wait(ProcessThreadPool.Stage.PushFrame, thread);
+                _processPool.RunNextTo(ProcessThreadPool.Stage.PushFrame);
+                return;
             }
             
             if (perf != null)

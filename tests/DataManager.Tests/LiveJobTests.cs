@@ -178,6 +178,25 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal(7 * LiveJob.Period, times[0]);
         }
 
+        // A frame the real-time handler threw on was rethrown on the worker thread, which ended
+        // it, and the process with it.
+        [Fact]
+        public void AFrameTheRealTimeHandlerThrowsOnIsSkippedAndTheNextLands()
+        {
+            var r = LiveJob.NewResult();
+            var mode = (LiveModeRecord)r.Record.CreateModeRecord(AcqStreamId.TissueQA, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
+            mode.RealtimeProcessing += (s, m) =>
+            {
+                if (m.Description == DataManageUpdate.ProcessFrame && r.HandledFrames++ == 0) throw new InvalidOperationException();
+            };
+            LiveJob.Transact((int)mode.StreamId, RecordParams.TransGridSize, new IVector3D(LiveJob.Samples, LiveJob.Beams));
+            LiveJob.Transact(LiveRecord.Id, RecordParams.ImagingModeType, 1);
+            AcqAdapter.Instance.Live();
+            LiveJob.Feed((int)mode.StreamId, LiveJob.PeriodTimes(2), n => LiveJob.FrameBytes(n), LiveJob.Samples, LiveJob.Beams,
+                n => n == 0 ? r.HandledFrames > 0 : r.ImageReadyCount > 0);
+            Assert.Equal(new[] { LiveJob.Period }, LiveJob.FrameTimes(mode.RawInput.GetFrameBuffer()));
+        }
+
         // Mpdi with EnableMta: the slide buffer moved on by the window's whole length instead of
         // the slide interval, so a window landed only every fourth packet.
         [Fact]
