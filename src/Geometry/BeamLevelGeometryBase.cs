@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Alsaren.DataManager.Algorithms;
 using Alsaren.DataManager.Data;
 using Alsaren.DataManager.Infrastructure;
@@ -155,14 +156,14 @@ namespace Alsaren.DataManager.Geometry
 			if (a._tViewCurvedPlane != b._tViewCurvedPlane) return false;
 			if (!a._probeOrigo.NearlyEqual(b._probeOrigo)) return false;
 			if (a._variableVectorSpacing != b._variableVectorSpacing) return false;
-			if (a._variableVectorSpacing && a._vectorAngles != b._vectorAngles) return false;
+			if (a._variableVectorSpacing && !a._vectorAngles.SequenceEqual(b._vectorAngles)) return false;
 			if (a.Dimensions() == 3)
 			{
 				if (!a._elevationTilt.NearlyEqual(b._elevationTilt)) return false;
 				if (!a._elevationWidth.NearlyEqual(b._elevationWidth)) return false;
 				if (!a._tiltOrigo.NearlyEqual(b._tiltOrigo)) return false;
 				if (a._variableImageSpacing != b._variableImageSpacing) return false;
-				if (a._variableImageSpacing && a._imageAngles != b._imageAngles) return false;
+				if (a._variableImageSpacing && !a._imageAngles.SequenceEqual(b._imageAngles)) return false;
 			}
 			return true;
 		}
@@ -757,14 +758,14 @@ namespace Alsaren.DataManager.Geometry
 		}
 
         /// <summary>
-        /// For kinds other than Sector and Linear, this returns Fail with a ratio of 1.0. Only the
-        /// linear branch clamps its ratio to 0..1.
+        /// For kinds other than the sector and linear kinds, this returns Fail with a ratio of 1.0. Only
+        /// the linear branch clamps its ratio to 0..1.
         /// </summary>
         public TransformResultEnum CalculateSampleRadio(DVector3D from, out double sampleRatio)
         {
             sampleRatio = 1.0;
             var result = TransformResultEnum.Fail;
-            if (_kind == BeamLevelGeomEnum.Sector)
+            if (_kind == BeamLevelGeomEnum.Sector || _kind == BeamLevelGeomEnum.DopplerSector || _kind == BeamLevelGeomEnum.Sector_3DTilt)
             {
                 DVector3D v = new DVector3D(from.X - _origo.X, from.Y - _origo.Y);
                 double a;
@@ -789,7 +790,7 @@ namespace Alsaren.DataManager.Geometry
                 }
                 result = TransformResultEnum.Success;
             }
-            else if (_kind == BeamLevelGeomEnum.Linear)
+            else if (_kind == BeamLevelGeomEnum.Linear || _kind == BeamLevelGeomEnum.DopplerLinear || _kind == BeamLevelGeomEnum.Linear_3DTilt)
             {
                 DVector3D vec = new DVector3D(from.X, from.Y - _origo.Y);
                 double cos = Math.Cos(_tilt);

@@ -114,6 +114,22 @@ namespace Alsaren.DataManager.Tests
             Assert.True(c.LeftRight);
         }
 
+        // The Doppler kinds had no sample ratio, so every point mapped to the last sample.
+        [Fact]
+        public void DopplerGeometryMapsDepthAsItsScanDoes()
+        {
+            foreach (bool convex in new[] { false, true })
+            {
+                var r = GeometryJob.Run(convex, false);
+                var doppler = new BeamLevelGeometry(r.Mode.ProcessingOutput, T, Modes.ModeType.Doppler);
+                DVector3D point = new DVector3D(0, 4.0), scan = default, dopplerScan = default;
+                r.Beam.ScanSpaceToBeamSpace(RecordParams.TrueSpaceToBeamSpace, point, ref scan);
+                doppler.ScanSpaceToBeamSpace(RecordParams.TrueSpaceToBeamSpace, point, ref dopplerScan);
+                Assert.InRange(scan.Samples, 1, GeometryJob.Grid.Samples - 2);
+                Near(scan.Samples, dopplerScan.Samples);
+            }
+        }
+
         [Fact]
         public void InterpolatedIndex_NotBracketed_GivesEndIndex()
         {
