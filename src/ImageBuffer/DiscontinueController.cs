@@ -219,6 +219,8 @@ namespace Alsaren.DataManager.ImageBuffer
                     return;
 
                 ProcessingCache owner = _buffer.Owner;
+                if (owner == null)
+                    return;
 
                 lock (_discontinuities.SyncRoot)
                 {
