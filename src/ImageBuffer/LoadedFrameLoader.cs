@@ -141,9 +141,15 @@ namespace Alsaren.DataManager.ImageBuffer
             // The handler is attached only for the duration of the replay, so later renders do not
             // add frames.
             manager.TissueRenderUpdated += ManagerOnTissueRenderUpdated;
-            manager.ReplayByShedule(_frameTimes, proxy.CancellTokenSource
-            );
-            manager.TissueRenderUpdated -= ManagerOnTissueRenderUpdated;
+            try
+            {
+                manager.ReplayByShedule(_frameTimes, proxy.CancellTokenSource
+                );
+            }
+            finally
+            {
+                manager.TissueRenderUpdated -= ManagerOnTissueRenderUpdated;
+            }
         }
     }
 }
