@@ -242,7 +242,7 @@ namespace Alsaren.DataManager.Lists
                 // is computed but the shown base method never reads it.
                 if (Count >= _list.Length)
                 {
-                    UpdateCapacity(-1, item.Time > _list[_list.Length - 1].Time);
+                    UpdateCapacity(-1, _list.Length > 0 && item.Time > _list[_list.Length - 1].Time);
                 }
                 // When the window has drifted to the end because of front removals, sliding it
                 // down frees room without growing the array.
