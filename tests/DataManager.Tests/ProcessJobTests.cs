@@ -75,6 +75,15 @@ namespace Alsaren.DataManager.Tests
             master.Record = null;
         }
 
+        // The list getter handed its default in as the output, so it answered an empty list.
+        [Fact]
+        public void AnAbsentListConfigValueGivesTheDefault()
+        {
+            var (master, _) = Bind();
+            Assert.Equal(new[] { 1.0, 2.0 }, ((IProcessManager)master).GetConfigValue("Example", "NoSuchList", new[] { 1.0, 2.0 }));
+            master.Record = null;
+        }
+
         [Fact]
         public void AUnitNameTheCreatorDoesNotKnowIsReportedNotThrown()
         {
