@@ -495,10 +495,10 @@ namespace Alsaren.DataManager.Process.ProcessUnits
                     // Children of a ProcessUnit become nested nodes that have no children of their
                     // own. Only one level of nesting is read.
                     var childUnits = new NotificationList<ProcessUnitNode>(null, 4);
-                    // Every child node is read for an "n" attribute. A comment or text node inside
-                    // a ProcessUnit has no attributes, so each child must be an element carrying
+                    // Every child element is read for an "n" attribute. Comment and text nodes
+                    // inside a ProcessUnit are skipped, so each child element must carry
                     // "n".
-                    foreach (var cNode in unit.ChildNodes.OfType<XmlNode>())
+                    foreach (var cNode in unit.ChildNodes.OfType<XmlElement>())
                     {
                         var cKey = cNode.Attributes["n"].Value;
                         string cOptionKey = null;
