@@ -792,14 +792,14 @@ namespace Alsaren.DataManager.Process.ProcessUnits
 
         /// <summary>
         /// Queued values take precedence, so a read inside a transaction returns the value just set
-        /// even though the units have not yet received it. The first match in the queue wins.
+        /// even though the units have not yet received it. The last match in the queue wins.
         /// </summary>
         private ParamResult GetParameterProcessUnits(DataModelBase dmObject, RecordParams paramName, out object param)
         {
             ParamResult result;
             if (_paramList.Count != 0)
             {
-                foreach (ParamEntry entry in _paramList)
+                foreach (ParamEntry entry in Enumerable.Reverse(_paramList))
                 {
                     if (entry.DataManagerObject == dmObject && entry.ParamName == paramName)
                     {
