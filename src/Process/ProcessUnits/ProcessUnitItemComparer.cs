@@ -69,7 +69,7 @@ namespace Alsaren.DataManager.Process.ProcessUnits
             }
             if (obj.Options != null)
             {
-                return obj.Name.GetHashCode() ^ obj.Options.GetHashCode();
+                return obj.Name.GetHashCode() ^ obj.Options.Count;
             }
             return obj.Name.GetHashCode();
         }
