@@ -143,9 +143,9 @@ namespace Alsaren.DataManager.Processing
                 base.GetTime(ref first, ref last, ref current, flag, iType);
             }
             
-            if (getCurrent && _dataProcess != null)
+            if (getCurrent && _dataProcess != null && _dataProcess.LiveQueueProcess != null)
             {
-                // This assumes LiveQueueProcess is set whenever a post process is attached.
+                // Current is taken from the live queue only when one is available.
                 current = _dataProcess.LiveQueueProcess.CurrentTime();
             }
         }
