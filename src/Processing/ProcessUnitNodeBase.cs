@@ -153,8 +153,17 @@ namespace Alsaren.DataManager.Processing
 
         public override int GetHashCode()
         {
-            // This mixes in the hash of the option list object, not of its items.
-            return Name.GetHashCode() ^ Options.GetHashCode();
+            // This mixes in the hash of each option, in order.
+            unchecked
+            {
+                int hash = Name.GetHashCode();
+                for (int i = 0; i < _options.Count; i++)
+                {
+                    hash = hash * 31 + _options[i].GetHashCode();
+                }
+
+                return hash;
+            }
         }
 
         public static bool operator ==(ProcessUnitNodeBase node1, ProcessUnitNodeBase node2)
