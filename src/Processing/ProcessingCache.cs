@@ -336,6 +336,11 @@ namespace Alsaren.DataManager.Processing
                         {
                             return false;
                         }
+
+                        if (!ret)
+                        {
+                            return false;
+                        }
                     }
 
                     /////////////////////////////
