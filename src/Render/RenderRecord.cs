@@ -328,7 +328,7 @@ namespace Alsaren.DataManager.Render
                 var indexOf = s.IndexOf( suffix, StringComparison.Ordinal );
                 if (indexOf >= 0 && indexOf == s.Length - suffix.Length)
                 {
-                    s = s.Substring( 0, suffix.Length );
+                    s = s.Substring( 0, indexOf );
                 }
                 isDebugBreak = s == "MMode" || s == N.FM || s == "B" || s == N.CFI || s == "Flow" || s == N.PWD || s == N.CWD || s == "Doppler" || s == N.Trace;
                 if (isDebugBreak)
@@ -385,7 +385,7 @@ namespace Alsaren.DataManager.Render
             var indexOf = s.IndexOf( suffix, StringComparison.Ordinal );
             if (indexOf >= 0 && indexOf == s.Length - suffix.Length)
             {
-                s = s.Substring( 0, suffix.Length );
+                s = s.Substring( 0, indexOf );
             }
             isDebugBreak = s == "MMode" || s == N.FM || s == "B" || s == N.CFI || s == "Flow" || s == N.PWD || s == N.CWD || s == "Doppler" || s == N.Trace;
             if (isDebugBreak)
