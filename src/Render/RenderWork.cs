@@ -732,9 +732,17 @@ namespace Alsaren.DataManager.Render
             //逻辑提示: 水平注释和垂直标尺共享一个绘制线程(_isSharingThread ), 这会导致多视图卡顿, 放开会导致竖线不停闪烁
             //temporary solution for vertical marker mash
             threads = Math.Max(1, threads);
-            if (_maxThreads != threads)
+            lock (_threadLifeCycle)
             {
-                _maxThreads = threads;
+                var created = _updateThreads;
+                if (created != null)
+                {
+                    threads = Math.Min(threads, created.Length);
+                }
+                if (_maxThreads != threads)
+                {
+                    _maxThreads = threads;
+                }
             }
         }
 
