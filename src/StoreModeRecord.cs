@@ -29,7 +29,7 @@ namespace Alsaren.DataManager
             set
             {
                 var parameter = (StoreParameter)this.Params.FirstOrDefault(x => x.Name == RecordParams.RawInput_SampleType);
-                parameter.Update((int)value);//convert sample type to int
+                parameter?.Update((int)value);//convert sample type to int
             }
         }
 
