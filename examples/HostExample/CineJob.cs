@@ -9,7 +9,7 @@ using Alsaren.DataManager.Process;
 namespace HostExample
 {
     /// <summary>
-    /// Job 10: after the live run is frozen, the frozen record's frames are replayed through the
+    /// After the live run is frozen, the frozen record's frames are replayed through the
     /// master's cine controller (the timer-driven cineloop draws each step through the display
     /// unit), paused, sought, the loop window and speed set; then a scheduled replay renders given
     /// times once each.

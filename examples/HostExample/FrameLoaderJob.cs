@@ -14,7 +14,7 @@ using UtilityService;
 namespace HostExample
 {
     /// <summary>
-    /// Job 14: replay frame loaders on the frozen record. The chain's output (each drawn frame,
+    /// Replay frame loaders on the frozen record. The chain's output (each drawn frame,
     /// copied into the mode's processing cache) is collected by the loader the strategy picks, and
     /// by each loader kind made directly with a smaller target grid; a dispose mid-load stops it.
     /// </summary>

@@ -14,7 +14,7 @@ using Alsaren.Infrastructure.DataTypes;
 namespace HostExample
 {
     /// <summary>
-    /// Job 12: a Tissue2D mode's beam, scan and probe space on a plain record, the display fit of
+    /// A Tissue2D mode's beam, scan and probe space on a plain record, the display fit of
     /// its render cache for a viewport, and the coordinate descriptors built from that cache.
     /// </summary>
     public static class GeometryJob

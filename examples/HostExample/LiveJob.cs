@@ -17,7 +17,7 @@ using Alsaren.Enums;
 namespace HostExample
 {
     /// <summary>
-    /// Jobs 4-6: frames fed through the simulated acquisition source reach the live Tissue2D mode's
+    /// Frames fed through the simulated acquisition source reach the live Tissue2D mode's
     /// frame buffer, optionally through a real-time handler; freeze; read-back. Other jobs call Run
     /// to get a frozen live record.
     /// </summary>

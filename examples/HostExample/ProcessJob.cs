@@ -15,7 +15,7 @@ using Alsaren.Infrastructure.DataTypes;
 namespace HostExample
 {
     /// <summary>
-    /// Jobs 8 and 9: a master process manager on the live record builds the chain that
+    /// A master process manager on the live record builds the chain that
     /// PostProcess.xml names, lays it out in a window, takes parameters, shares its record and cine
     /// with a slave, and draws each live frame through its render works into the display unit.
     /// </summary>

@@ -12,7 +12,7 @@ using Alsaren.ProcessUnits.DisplayLib;
 namespace HostExample
 {
     /// <summary>
-    /// Job 11: a live frame scan-converted by GraphTransformerProxyNative through the colour table
+    /// A live frame scan-converted by GraphTransformerProxyNative through the colour table
     /// of the registered ImagelutProxy; the two-stream transforms with a "C" stream that is 200 on
     /// the first half of the beams; time-motion lines in columns 5 and 6; PMVI accumulation.
     /// </summary>

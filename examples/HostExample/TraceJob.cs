@@ -17,7 +17,7 @@ using Alsaren.Enums;
 namespace HostExample
 {
     /// <summary>
-    /// Job 13: an ECG trace on the live record, set up by an acquisition transaction; one trace
+    /// An ECG trace on the live record, set up by an acquisition transaction; one trace
     /// frame a sample fed through the simulated source; samples, trigger points and the cine loops
     /// between them read back, then again after a VRD save/load; a master's cine controller on them.
     /// </summary>

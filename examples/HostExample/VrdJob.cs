@@ -14,7 +14,7 @@ using Alsaren.Models.Base.ImageStorage;
 namespace HostExample
 {
     /// <summary>
-    /// Job 7: saves the frozen live record (of LiveJob) to a VRD file and loads it back, then does
+    /// Saves the frozen live record (of LiveJob) to a VRD file and loads it back, then does
     /// the same through an in-memory snapshot; compares modes, parameters and frame checksums.
     /// </summary>
     public static class VrdJob
