@@ -519,8 +519,8 @@ namespace Alsaren.DataManager.Render
         private bool FitToScan(TimeStamp time)
         {
             // The value read here comes from TM_Left_Right_Change, not Fit_Can_Zoom, and is passed
-            // as the canZoom argument to the fit and crop calls below.
-            var canZoom = GetDirectValue(RecordParams.TM_Left_Right_Change, false, true);
+            // as the upDown argument to the fit and crop calls below.
+            var upDown = GetDirectValue(RecordParams.TM_Left_Right_Change, false, true);
             var hadProbeExtents2D = false;
             var prevGeometry = _trueSpaceGeometry;
             // Recalculate fit depending on the source scan.
@@ -585,7 +585,7 @@ namespace Alsaren.DataManager.Render
                             }
                         }
                     }
-                    _trueSpaceGeometry.FitToScan(geo[0], geo[1], geo[2], geo[3], flipView, canZoom, flipImaging, aspectRatio, justify,
+                    _trueSpaceGeometry.FitToScan(geo[0], geo[1], geo[2], geo[3], flipView, upDown, flipImaging, aspectRatio, justify,
                         reverseX, mono, linear);
                 }
                 // Set defaults from scan geometry if we didn't yet crop.
@@ -596,7 +596,7 @@ namespace Alsaren.DataManager.Render
                     // than 1.0 is applied instead, and 1.0 means no crop.
                     if (limits.Length >= 2)
                     {
-                        _trueSpaceGeometry.CropToWindow(limits[0], limits[1], flipView, canZoom, flipImaging, aspectRatio, justify);
+                        _trueSpaceGeometry.CropToWindow(limits[0], limits[1], flipView, upDown, flipImaging, aspectRatio, justify);
                     }
                     else if (!GetDirectValue(RecordParams.Fit_MaxZoom, 0.0, true).NearlyEqual(1.0))
                     {
