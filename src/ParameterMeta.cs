@@ -30,8 +30,7 @@ namespace Alsaren.DataManager
         /// </summary>
         public static ParameterMeta Create<T>(RecordParams name, bool persistent = true, bool isSimple = true)
         {
-            var ret = new ParameterMeta(name, typeof(T), persistent, isSimple);
-            return ret;
+            return new ParameterMeta(name, typeof(T), persistent, isSimple);
         }
         /// <summary>
         /// Builds metadata whose type is EmptyType.Type instead of a real value type.

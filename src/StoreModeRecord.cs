@@ -24,7 +24,7 @@ namespace Alsaren.DataManager
                     return (SampleTypeEnum)Convert.ToInt32(parameter.Param);
                 }
 
-                return 0;
+                return SampleTypeEnum.None;
             }
             set
             {

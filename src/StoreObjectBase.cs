@@ -1,5 +1,4 @@
 using System.Linq;
-using NativeMemory = Alsaren.DataManager.Memory.ISharedMemory;
 using System;
 using Alsaren.DataManager.Infrastructure;
 using Alsaren.DataManager.Memory;
@@ -9,7 +8,7 @@ namespace Alsaren.DataManager
 {
     internal class StoreObjectBase : IStoreObject
     {
-        internal static readonly NativeMemory SharedMemory = SharedMemoryFactory.VRD;
+        internal static readonly ISharedMemory SharedMemory = SharedMemoryFactory.VRD;
 
         private readonly IndexableList<IStoreFrame> _frames;
         private readonly IndexableList<IStoreParameter> _params;

@@ -25,7 +25,7 @@ namespace Alsaren.DataManager
             {
                 string result = ((int)this.Name).ToString(CultureInfo.InvariantCulture);
 
-                if (this.Category != 0)
+                if (this.Category != ParamCategoryEnum.BuiltIn)
                 {
                     result = $"{(int) this.Category}.{result}";
                 }
@@ -47,7 +47,7 @@ namespace Alsaren.DataManager
         {
             string fullName = $"{this.Name}";
 
-            if (this.Category != 0)
+            if (this.Category != ParamCategoryEnum.BuiltIn)
             {
                 fullName = $"{this.Category}.{fullName}";
             }

@@ -8,11 +8,11 @@ namespace Alsaren.DataManager
         {
             base.Add(item);
 
-            IIndexedObject indexedFrame = item as IIndexedObject;
+            IIndexedObject indexedTrace = item as IIndexedObject;
 
-            if (indexedFrame != null)
+            if (indexedTrace != null)
             {
-                indexedFrame.Index = this.Count - 1;
+                indexedTrace.Index = this.Count - 1;
             }
         }
     }

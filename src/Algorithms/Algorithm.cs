@@ -39,8 +39,7 @@ namespace Alsaren.DataManager.Algorithms
                     {
                         // Linear position between the two bracketing entries; equal neighbours
                         // would divide by zero.
-                        double idx = idxT + (angle - vectorAngles[idxT]) / (vectorAngles[idxT + 1] - vectorAngles[idxT]);
-                        return idx;
+                        return idxT + (angle - vectorAngles[idxT]) / (vectorAngles[idxT + 1] - vectorAngles[idxT]);
                     }
                 }
             }
@@ -64,8 +63,7 @@ namespace Alsaren.DataManager.Algorithms
                     }
                     else
                     {
-                        double idx = idxT + (angle - vectorAngles[idxT]) / (vectorAngles[idxT + 1] - vectorAngles[idxT]);
-                        return idx;
+                        return idxT + (angle - vectorAngles[idxT]) / (vectorAngles[idxT + 1] - vectorAngles[idxT]);
                     }
                 }
             }

@@ -11,13 +11,13 @@ namespace Alsaren.DataManager.Algorithms
         /// Each entry is one column of the matrix, so element (row, col) is the row-th component of
         /// column col.
         /// </summary>
-        private readonly DVector3D[] _points = new DVector3D[3];
+        private readonly DVector3D[] _columns = new DVector3D[3];
 
         public Matrix3D(DVector3D c0, DVector3D c1, DVector3D c2)
         {
-            _points[0] = c0;
-            _points[1] = c1;
-            _points[2] = c2;
+            _columns[0] = c0;
+            _columns[1] = c1;
+            _columns[2] = c2;
         }
 
         /// <summary>
@@ -36,9 +36,9 @@ namespace Alsaren.DataManager.Algorithms
 
         private double GetElement(int row, int column)
         {
-            return row > 1 ? _points[column].Z :
-                row > 0 ? _points[column].Y :
-                _points[column].X;
+            return row > 1 ? _columns[column].Z :
+                row > 0 ? _columns[column].Y :
+                _columns[column].X;
         }
 
         private DVector3D Row(int row)
@@ -54,13 +54,13 @@ namespace Alsaren.DataManager.Algorithms
         /// 3行3列矩阵点乘
         /// </summary>
         /// <param name="a">矩阵</param>
-        /// <param name="colume">向量</param>
+        /// <param name="vector">向量</param>
         /// <returns></returns>
-        public static DVector3D operator *(Matrix3D a, DVector3D colume)
+        public static DVector3D operator *(Matrix3D a, DVector3D vector)
         {
             // Each result component is a row dotted with the vector, assuming DVector3D *
             // DVector3D is the dot product.
-            return new DVector3D(a.Row(0) * colume, a.Row(1) * colume, a.Row(2) * colume);
+            return new DVector3D(a.Row(0) * vector, a.Row(1) * vector, a.Row(2) * vector);
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace Alsaren.DataManager.Algorithms
         {
             // Column j of the product is a applied to column j of m, which is ordinary matrix
             // multiplication a·m.
-            return new Matrix3D(a * m._points[0], a * m._points[1], a * m._points[2]);
+            return new Matrix3D(a * m._columns[0], a * m._columns[1], a * m._columns[2]);
         }
     }
 }

@@ -186,12 +186,12 @@ namespace Alsaren.DataManager.Base
         /// </summary>
         /// <param name="value">the value of the inserted timeElement</param>
         /// <param name="time">the TimeStamp of the inserted timeElement</param>
-        /// <param name="packEqual">the ValueInsertRule of the inserted timeElement</param>
+        /// <param name="insertRule">the ValueInsertRule of the inserted timeElement</param>
         /// <returns>whether the insertion  succeed</returns>
-        internal bool InsertValue(object value, TimeStamp time, ValueInsertRuleEnum packEqual)
+        internal bool InsertValue(object value, TimeStamp time, ValueInsertRuleEnum insertRule)
         {
             bool isChanged = false;
-            return this.InsertValue(value, time, packEqual, false, ref isChanged);
+            return this.InsertValue(value, time, insertRule, false, ref isChanged);
         }
 
         /// <summary>
@@ -199,11 +199,11 @@ namespace Alsaren.DataManager.Base
         /// </summary>
         /// <param name="value"></param>
         /// <param name="time"></param>
-        /// <param name="packEqual"></param>
+        /// <param name="insertRule"></param>
         /// <param name="checkChanged"></param>
         /// <param name="changed"></param>
         /// <param name="needCompareArray"></param>
-        internal bool InsertValue(object value, TimeStamp time, ValueInsertRuleEnum packEqual, bool checkChanged, ref bool changed, bool needCompareArray=true)
+        internal bool InsertValue(object value, TimeStamp time, ValueInsertRuleEnum insertRule, bool checkChanged, ref bool changed, bool needCompareArray=true)
         {
             lock (_samples.SyncRoot)
             {
@@ -244,7 +244,7 @@ namespace Alsaren.DataManager.Base
                 }
                 else
                 {
-                    _samples.Insert(value, time, packEqual, out bChanged);
+                    _samples.Insert(value, time, insertRule, out bChanged);
                 }
 
                 if (checkChanged)
@@ -360,8 +360,7 @@ namespace Alsaren.DataManager.Base
                 {
                     return _samples.Last();
                 }
-                TimeElement<object> seek = _samples.At(t);
-                return seek;
+                return _samples.At(t);
             }
         }
         private IReadableList<TimeElement<T>> Seek<T>(TimeInterval timeInterval)

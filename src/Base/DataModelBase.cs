@@ -254,14 +254,14 @@ namespace Alsaren.DataManager.Base
         /// Only time-stamped built-ins are accepted. Unknown names and simple parameters return
         /// false.
         /// </summary>
-        internal bool SetDirectValue(RecordParams paramName, TimeStamp time, object value, ValueInsertRuleEnum packEqual = ValueInsertRuleEnum.RemoveEqual)
+        internal bool SetDirectValue(RecordParams paramName, TimeStamp time, object value, ValueInsertRuleEnum insertRule = ValueInsertRuleEnum.RemoveEqual)
         {
             try
             {
                 BuiltInParameter p = _builtInParameters.TryGetItem(paramName);
                 if (p != null && !p.IsSimple)
                 {
-                    return p.InsertValue(value, time, packEqual);
+                    return p.InsertValue(value, time, insertRule);
                 }
                 return false;
             }
@@ -640,8 +640,7 @@ namespace Alsaren.DataManager.Base
         public void RemoveTimeoutParameter(ParamCategoryEnum category, RecordParams name)
         {
             double lastTime = GetParameter<double>(RecordParams.LastTime);
-            TimeStamp convert = new TimeStamp(lastTime);
-            _collection.RemoveBefore(category, name, convert);
+            _collection.RemoveBefore(category, name, new TimeStamp(lastTime));
         }
 
 
@@ -1121,8 +1120,7 @@ namespace Alsaren.DataManager.Base
                 }
                 else
                 {
-                    var element = p.Get(time.IsError() ? TimeStamp.LastTime : time);
-                    value = element.Element;
+                    value = p.Get(time.IsError() ? TimeStamp.LastTime : time).Element;
                 }
                 return true;
             }
@@ -1398,7 +1396,7 @@ namespace Alsaren.DataManager.Base
 
             // The previous callback-thread id is saved and restored at the end, so nested
             // callbacks leave GivingCallback true until the outermost one returns.
-            int origionalIsCallbackin = _givingCallbackThread;
+            int previousCallbackThread = _givingCallbackThread;
             _givingCallbackThread = Thread.CurrentThread.ManagedThreadId;
             List<UpdateIdEnum> cbids = new List<UpdateIdEnum>(12);
 
@@ -1459,15 +1457,14 @@ namespace Alsaren.DataManager.Base
             {
                 locker.PushWrite(w);
             }
-            _givingCallbackThread = origionalIsCallbackin;
+            _givingCallbackThread = previousCallbackThread;
         }
 
         public void DoTriggerCallback(UpdateIdEnum msg, ObjectBase src, object tag = null)
         {
             try
             {
-                DataManageMessage a = new DataManageMessage(src, msg, tag);
-                DoTriggerCallback(a);
+                DoTriggerCallback(new DataManageMessage(src, msg, tag));
             }
             catch (Exception e)
             {
@@ -1879,17 +1876,17 @@ namespace Alsaren.DataManager.Base
             interval = TimeInterval.EmptyTimeInterval;
 
             bool isTrace = options.Contains(N.Trace) || options.Contains("Ecg");
-            bool isElastisity = options.Contains("B");
+            bool isBMode = options.Contains(N.B);
             bool isFrame     = options.Contains("Frame");
             bool isMMode = options.Contains("MMode");
-            bool isColorFlow = options.Contains(N.PWD) || options.Contains(N.CWD) || options.Contains("Doppler");
+            bool isDoppler = options.Contains(N.PWD) || options.Contains(N.CWD) || options.Contains("Doppler");
             bool isTimeMotion = options.Contains("TimeMotion");
-            bool isBinding = isTrace || isElastisity || isMMode || isColorFlow || isTimeMotion||isFrame;
+            bool isBinding = isTrace || isBMode || isMMode || isDoppler || isTimeMotion||isFrame;
 
-            bool isSvd = options.Any(x => x.StartsWith("Cycle", StringComparison.Ordinal));
+            bool isCycle = options.Any(x => x.StartsWith("Cycle", StringComparison.Ordinal));
             // Cycle-based spans always use the intersection, because trigger points are only
             // meaningful where every bound view has data.
-            var intersection = options.Contains("Intersection") || isSvd;
+            var intersection = options.Contains("Intersection") || isCycle;
             var union = options.Contains("Union");
 
             // When both Intersection and Union are requested, union wins.
@@ -1923,8 +1920,8 @@ namespace Alsaren.DataManager.Base
                         // PwvTm render records always match regardless of the options, and
                         // Tissue2D records match whenever FreezeUnBoundTrace is set.
                         bool matched = (kinds.Contains(ModeType.TissueM) && (isMMode || isTimeMotion))
-                                       || (kinds.Contains(ModeType.Tissue2D) && isElastisity)
-                                       || (kinds.Contains(ModeType.Doppler) && (isColorFlow || isTimeMotion))
+                                       || (kinds.Contains(ModeType.Tissue2D) && isBMode)
+                                       || (kinds.Contains(ModeType.Doppler) && (isDoppler || isTimeMotion))
                                        || (dim >= 2 && isFrame)
                                        || (kinds.Contains(ModeType.Trace) && isTrace)
                                        || (kinds.Contains(ModeType.Tissue2D) && freezeUnboundTrace)
@@ -1975,7 +1972,7 @@ namespace Alsaren.DataManager.Base
             double[] dTriggerPoints = null;
             if (!interval.IsEmpty())
             {
-                if (isSvd)
+                if (isCycle)
                 {
                     object va = null;
                     // Trigger points are read from the trace record. This relies on the object
@@ -2160,9 +2157,9 @@ namespace Alsaren.DataManager.Base
         {
             Record record = dataModel.GetRecord();
 
-            Record keepAlive = dataModel as Record;
-            if (keepAlive != null
-                && keepAlive.GetParameter(RecordParams.IsLive, false))
+            Record modelAsRecord = dataModel as Record;
+            if (modelAsRecord != null
+                && modelAsRecord.GetParameter(RecordParams.IsLive, false))
             {
                 Logger.WriteLineError(
                     "DataManagerImpl.Release, release Record while still in scanning mode. CallStack:{0}.",

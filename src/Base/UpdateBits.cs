@@ -162,8 +162,8 @@ namespace Alsaren.DataManager.Base
         {
             if (_vector.Data == 0)
             {
-                // Casting -1 prints the enum's name for "no flag" when all bits are clear.
-                return $"{(UpdateIdEnum)(-1)}";
+                // UpdateIdEnum.None prints the enum's name for "no flag" when all bits are clear.
+                return $"{UpdateIdEnum.None}";
             }
 
             var retStr = new StringBuilder();

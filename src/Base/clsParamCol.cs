@@ -56,13 +56,13 @@ namespace Alsaren.DataManager.Base
                 // and get the result back in the same ref.
                 if (name == RecordParams.ParamChangeTimes || name == RecordParams.ParamChangeTimesLast)
                 {
-                    var getCount = name == RecordParams.ParamChangeTimesLast;
+                    var onlyLast = name == RecordParams.ParamChangeTimesLast;
                     // The owner's change times are tried first, only for the default category; the
                     // stored history is used when the owner reports none.
                     var requested_param = (RecordParams)Convert.ToInt32(value);
                     //record didn't have change time
                     if (!(IsDefaultCategory(category) &&
-                        _owner.GetParamChangeTimes(requested_param, ref value, getCount)))
+                        _owner.GetParamChangeTimes(requested_param, ref value, onlyLast)))
                     {
                         BuiltInParameter paramHolder;
                         if (!cat.TryGetValue(requested_param, out paramHolder))
@@ -71,7 +71,7 @@ namespace Alsaren.DataManager.Base
                         }
                         else
                         {
-                            if (getCount)
+                            if (onlyLast)
                             {
                                 // The last-change query returns the Time of the last stored entry.
                                 value = paramHolder.Back().Time;

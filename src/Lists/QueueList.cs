@@ -43,7 +43,7 @@ namespace Alsaren.DataManager.Lists
 
         public int Capacity
         {
-            [TargetedPatchingOptOut("No problem to inline")]
+            [TargetedPatchingOptOut(Constants.SafeInline)]
             get
             {
                 lock (SyncRoot)
@@ -65,7 +65,7 @@ namespace Alsaren.DataManager.Lists
 
         public object SyncRoot
         {
-            [TargetedPatchingOptOut("No problem to inline")]
+            [TargetedPatchingOptOut(Constants.SafeInline)]
             get { return _sync; }
         }
 

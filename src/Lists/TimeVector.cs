@@ -77,7 +77,7 @@ namespace Alsaren.DataManager.Lists
             if (from.Count == 0) return; // nothing to copy
             // Tracks the last source entry before the interval while nothing has been copied yet,
             // so the value in effect at interval start can be prepended.
-            var copyedByFrom = -1; // FROM index if we decide to copy
+            var precedingIndex = -1; // FROM index if we decide to copy
             for (var index = 0; index < from.Count; index++)
             {
                 var te = from[index];
@@ -91,16 +91,16 @@ namespace Alsaren.DataManager.Lists
                 // copy the first before start if needed
                 if (Count == 0)
                 {
-                    copyedByFrom = index;
+                    precedingIndex = index;
                 }
             }
-            if ((copyedByFrom >= 0) && (Count > 0))
+            if ((precedingIndex >= 0) && (Count > 0))
             {
                 // The earlier value is prepended only if the first copied item starts after
                 // interval start, so the result covers the start.
                 if (this[0].Time > interval.Start)
                 {
-                    var te = from[copyedByFrom];
+                    var te = from[precedingIndex];
                     TimeElement<T> element = new TimeElement<T>();
                     element.CopyFrom(te);
                     Insert(0, element);
@@ -110,9 +110,9 @@ namespace Alsaren.DataManager.Lists
             {
                 // If nothing fell inside the interval, copy the latest value before Start, or else
                 // the first source entry, so the result is never empty.
-                var earliestTime = from.FindLast(x => x.Time < interval.Start);
+                var lastBeforeStart = from.FindLast(x => x.Time < interval.Start);
                 TimeElement<T> element = new TimeElement<T>();
-                var teToCopy = earliestTime ?? from[0];
+                var teToCopy = lastBeforeStart ?? from[0];
                 element.CopyFrom(teToCopy);
                 Add(element);
             }
