@@ -135,7 +135,7 @@ namespace Alsaren.DataManager.Acq
         private readonly int[] _lastFrameNo = new int[MaxDataNum];
 
         // Prevent multiple threads trying to setup (e.g. change Doppler frequency) at the same time and to avoid setups happening
-        // in the middle of a transaction (setup/update consistency). BugFix 21335.
+        // in the middle of a transaction (setup/update consistency).
         private object _inputSync = new object();
 
         private static AcqAdapter _instance;
@@ -533,7 +533,7 @@ namespace Alsaren.DataManager.Acq
             if (_receiveThread != null)
             {
                 // No timeout. It will terminate itself if _stopped == true
-                ThreadManager.WaitFor(_receiveThread, -1); // wait forever until the thread completes.
+                ThreadManager.WaitFor(_receiveThread, Timeout.Infinite); // wait forever until the thread completes.
                 _receiveThread = null;
             }
         }
@@ -823,14 +823,14 @@ namespace Alsaren.DataManager.Acq
             // earlier Live session.
             _streamReceivedTimes = new double[MaxDataNum];
 
-            IRuntimePerformance profger = ServiceManager.Instance.GetService<IRuntimePerformance>();
+            IRuntimePerformance perf = ServiceManager.Instance.GetService<IRuntimePerformance>();
             DMFrameContext* frameContext = (DMFrameContext*)_frameContextBuffer.Start;
             _framesAfterScanning = 0;
             while (!_stopped)
             {
                 int currentTicks = Environment.TickCount;
-                int loopTime1 = 0;
-                int loopTime2 = 0;
+                int probedSlots = 0;
+                int drainedFrames = 0;
                 DMFrameContext* context = frameContext + _nextIndex;
                 lock (_dmaMutex)
                 {
@@ -856,7 +856,7 @@ namespace Alsaren.DataManager.Acq
                             break;
                         }
 
-                        loopTime1++;
+                        probedSlots++;
                     }
 
                     // No ready slot anywhere in the ring: sleep briefly and rescan. The continue
@@ -873,10 +873,10 @@ namespace Alsaren.DataManager.Acq
                     while (!_stopped && context->Mask == 0x7F007F7E && context->Mask2 == 0x7F007F7E)
                     {
                         Logger.ForceWriteLineIf(_debugAcqAdapter, "AcqAdapter.OnFrameData[{0}]({1},{2:F4})), localIndex:{3}, loops:{4},{5}",
-                                        context->Index, context->stream, context->timetag, _nextIndex, loopTime1, loopTime2);
+                                        context->Index, context->stream, context->timetag, _nextIndex, probedSlots, drainedFrames);
 
                         // record stream callback time as performance tracing of dataflow start time.
-                        if (profger != null)
+                        if (perf != null)
                         {
                             double current = CpuClock.Current;
                             int dataId = context->stream;
@@ -889,13 +889,13 @@ namespace Alsaren.DataManager.Acq
                                 if (_streamReceivedTimes[dataId] == 0)
                                 {
                                     _streamReceivedTimes[dataId] = current;
-                                    profger.Report($"ReceiveData[{dataId}]", 20, true);
+                                    perf.Report($"ReceiveData[{dataId}]", 20, true);
                                 }
                                 else
                                 {
                                     double last = _streamReceivedTimes[dataId];
                                     _streamReceivedTimes[dataId] = current;
-                                    profger.Report($"ReceiveData[{dataId}]", (current - last) * 1000, true);
+                                    perf.Report($"ReceiveData[{dataId}]", (current - last) * 1000, true);
                                 }
                             }
                         }
@@ -949,7 +949,7 @@ namespace Alsaren.DataManager.Acq
                         }
 
                         context = frameContext + _nextIndex;
-                        loopTime2++;
+                        drainedFrames++;
                     }
                 }
 
@@ -957,7 +957,7 @@ namespace Alsaren.DataManager.Acq
                 if (spentTime >= 1000)
                 {
                     Logger.WriteLineError("OnReceiveData slow, loop1:{0}, loop2:{1}, spent time: {2} ms",
-                        loopTime1, loopTime2, spentTime);
+                        probedSlots, drainedFrames, spentTime);
                 }
 
                 int start = Environment.TickCount;
@@ -977,7 +977,7 @@ namespace Alsaren.DataManager.Acq
             if (_receiveThread != null)
             {
                 _stopped = true;
-                ThreadManager.WaitFor(_receiveThread, -1); // wait forever until the thread completes.
+                ThreadManager.WaitFor(_receiveThread, Timeout.Infinite); // wait forever until the thread completes.
                 _receiveThread = null;
                 Logger.ForceWriteLineIf(_debugAcqAdapter, "AcqAdapter.Terminate");
             }
@@ -992,7 +992,7 @@ namespace Alsaren.DataManager.Acq
                 // prevent running into quickupdate enabled.
                 liveMode.LiveSetup(false);
 
-                // Prevent abnormal slide display. BugFix 50238
+                // Prevent abnormal slide display.
                 if (liveMode.IsFlow())
                 {
                     var lRecord = liveMode.Record as LiveRecord;

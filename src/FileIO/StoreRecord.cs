@@ -28,8 +28,8 @@ namespace Alsaren.DataManager.FileIO
         {
             // Render records are cleared before the base object, each with the same freeFrame
             // flag.
-            foreach (var j in _renderRecords)
-                ((IStoreObject)j).Clear(freeFrame);
+            foreach (var renderRecord in _renderRecords)
+                renderRecord.Clear(freeFrame);
 
             base.Clear(freeFrame);
         }

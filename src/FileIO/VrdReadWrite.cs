@@ -314,8 +314,7 @@ namespace Alsaren.DataManager.FileIO
                             return false;
                         }
                         Logger.WriteLineInfoIf(_debugRead, "VrdReadWrite.ReadProcessingCaches start");
-                        var result = ReadProcessingCaches(modeRecord);
-                        if (!result)
+                        if (!ReadProcessingCaches(modeRecord))
                         {
                             renderRecord.Clear(false);
                             return false;
@@ -875,7 +874,7 @@ namespace Alsaren.DataManager.FileIO
                 int length = 0;
                 WriteInt(length);
                 var lineFrame = frame as IStoreLineFrame;
-                length += (lineFrame != null) ? WriteByte(1) : WriteByte(0);
+                length += (lineFrame != null) ? WriteByte((byte)FrameDataType.LineFrame) : WriteByte((byte)FrameDataType.Normal);
                 length += WriteDouble(frame.Time.Time);
                 length += WriteInt(frame.Length);
                 if (lineFrame != null)
@@ -1441,8 +1440,7 @@ namespace Alsaren.DataManager.FileIO
             }
             else
             {
-                bool autoAlloc = true;
-                FrameBuffer frameBuffer = new FrameBuffer(rawInput, autoAlloc, false)
+                FrameBuffer frameBuffer = new FrameBuffer(rawInput, true, false)
                                           {
                                               MinimumCopyCount = modeRecord.GetTotalInputIds().Count
                                           };
@@ -1458,8 +1456,8 @@ namespace Alsaren.DataManager.FileIO
                     {
                         IntPtr address = lineFrame.Address + i * lineFrame.LineLength;
                         time = new TimeStamp(lineFrame.LineTimeMarks[i]);
-                        IVector3D grandSize = gridSizes.At(time).Element;
-                        long requiredLength = (long)grandSize.Samples * sampleSize * Math.Max(1, grandSize.Beams);
+                        IVector3D gridSize = gridSizes.At(time).Element;
+                        long requiredLength = (long)gridSize.Samples * sampleSize * Math.Max(1, gridSize.Beams);
                         if (requiredLength < 0 || requiredLength > lineFrame.LineLength)
                         {
                             Logger.WriteLineError("DebugBreak at RestoreModeRecordData, calculated frame size is larger than store value.");
@@ -1471,7 +1469,7 @@ namespace Alsaren.DataManager.FileIO
                         IntPtr temp = alloc.Allocate(length);
                         Memory.NativeMemory.Copy(temp, address, length);
                         int key = lineFrame.DataId;
-                        var frame = frameBuffer.InsertFrame(time, temp, length, grandSize, sampleSize, (SampleTypeEnum)sampleType);
+                        var frame = frameBuffer.InsertFrame(time, temp, length, gridSize, sampleSize, (SampleTypeEnum)sampleType);
                         if (modeRecord.TryGetParameter(key, RecordParams.B_SAngle, out double startAngle, TimeStamp.LastTime))
                         {
                             frame.SetSAngle(startAngle, key);
@@ -1503,17 +1501,17 @@ namespace Alsaren.DataManager.FileIO
                         time = firstFrame.Time;
                         int length = firstFrame.Length;
                         IntPtr address = firstFrame.Address;
-                        var grandSize = gridSizes.At(time).Element;
+                        var gridSize = gridSizes.At(time).Element;
                         if ((VectorAlignmentEnum) vectorAlignment != VectorAlignmentEnum.NoAlignment)
                         {
-                            if (grandSize.Dim == 3)
+                            if (gridSize.Dim == 3)
                             {
                                 throw new NotSupportedException(@"3D volume data is not supported to change VectorAlignment.");
                             }
-                            int expectedSize = grandSize.Samples * sampleSize;
+                            int expectedSize = gridSize.Samples * sampleSize;
                             int vectorIncrement = DataPostProcess.VectorIncrementFromSize(expectedSize, (VectorAlignmentEnum)vectorAlignment);
-                            long sourceLength = grandSize.Beams > 0 ? (long)vectorIncrement * (grandSize.Beams - 1) + expectedSize : 0;
-                            long targetLength = (long)expectedSize * Math.Max(1, grandSize.Beams);
+                            long sourceLength = gridSize.Beams > 0 ? (long)vectorIncrement * (gridSize.Beams - 1) + expectedSize : 0;
+                            long targetLength = (long)expectedSize * Math.Max(1, gridSize.Beams);
                             if (expectedSize < 0 || vectorIncrement < 0 || sourceLength > length || targetLength > int.MaxValue)
                             {
                                 Logger.WriteLineError("RestoreModeRecordData, calculated frame size is larger than store value.");
@@ -1521,7 +1519,7 @@ namespace Alsaren.DataManager.FileIO
                             }
                             length = (int)targetLength;
                             IntPtr temp = alloc.Allocate(length);
-                            Frame.CopyData(temp, expectedSize, address, vectorIncrement, grandSize.Beams);
+                            Frame.CopyData(temp, expectedSize, address, vectorIncrement, gridSize.Beams);
                             address = temp;
                         }
                         else
@@ -1535,7 +1533,7 @@ namespace Alsaren.DataManager.FileIO
                             }
                         }
                         int key = firstFrame.DataId;
-                        var frame = frameBuffer.InsertFrame(time, address, length, grandSize, sampleSize, (SampleTypeEnum)sampleType);
+                        var frame = frameBuffer.InsertFrame(time, address, length, gridSize, sampleSize, (SampleTypeEnum)sampleType);
                         frame.Set(FrameFlagsEnum.AllocatedData, vectorCopied);
 
                         if (modeRecord.TryGetParameter(key, RecordParams.B_SAngle, out double startAngle, TimeStamp.LastTime))
@@ -1681,13 +1679,13 @@ namespace Alsaren.DataManager.FileIO
             if (!processingCache.IsEcg() && !processingCache.ModeType.IsTimeMotion()) return true;
 
 
-            object holdDuringRecovering;
+            object pwvActiveValue;
             var rec = processingCache.ModeRecord.Record;
             if (rec.Version >= 19010 &&
-                processingCache.ModeRecord.Record.TryGetStaticParameter(ParamCategoryEnum.BuiltIn, RecordParams.M_TM_PWVActive, out holdDuringRecovering))
+                processingCache.ModeRecord.Record.TryGetStaticParameter(ParamCategoryEnum.BuiltIn, RecordParams.M_TM_PWVActive, out pwvActiveValue))
             {
-                bool hold = (bool)holdDuringRecovering;
-                if (hold)
+                bool pwvActive = (bool)pwvActiveValue;
+                if (pwvActive)
                 {
                     if (!processingCache.IsEcg())
                     {
@@ -1735,7 +1733,7 @@ namespace Alsaren.DataManager.FileIO
                     var sampleType = modeRecord.ProcessingOutput.GetParameter<SampleTypeEnum>(RecordParams.RawInput_SampleType, frameTime);
                     StoreVariantParam(RecordParams.RawInput_SampleType, TimeStamp.StaticTime, storeModeRecord, sampleType);
                     var totalSize = frameCache.VectorIncrement * frameCache.GridSize.Beams;
-                    if (totalSize != rawFrame.Length - 48)
+                    if (totalSize != rawFrame.Length - FrameCache.HeaderLength)
                     {
                         Debugger.Break();
                     }
@@ -1844,7 +1842,7 @@ namespace Alsaren.DataManager.FileIO
                         Buffer.VectorPointer last = container.LastOrDefault();
                         if (first != null && last != null)
                         {
-                            int vectorSize = processingCache.GetSampleSize();
+                            int sampleSize = processingCache.GetSampleSize();
                             int maxBytesOfVector = 0;
                             foreach (Buffer.VectorPointer vectorPointer in container)
                             {
@@ -1874,7 +1872,7 @@ namespace Alsaren.DataManager.FileIO
                             foreach (Buffer.VectorPointer vectorPointer in container)
                             {
                                 times[index] = vectorPointer.time.Time;
-                                int curVectorSize = vectorPointer.VectorSize / vectorSize;
+                                int curVectorSize = vectorPointer.VectorSize / sampleSize;
                                 if (lastVectorSize != curVectorSize)
                                 {
                                     lastVectorSize = curVectorSize;
@@ -2404,7 +2402,7 @@ namespace Alsaren.DataManager.FileIO
             {
                 return null;
             }
-            int bodyModeCount = 0;
+            int bModeCount = 0;
             IStoreModeRecord bMode = null;
             foreach (IStoreModeRecord storeMode in renderRecord.ModeRecords)
             {
@@ -2422,7 +2420,7 @@ namespace Alsaren.DataManager.FileIO
                 }
                 if (storeMode.Name == N.B && !storeMode.IsPrivate)
                 {
-                    bodyModeCount++;
+                    bModeCount++;
                     if (bMode == null)
                     {
                         IStoreParameter sAgnle = storeMode.Params.FirstOrDefault(p => p.Category == ParamCategoryEnum.BuiltIn && p.Name == RecordParams.B_SAngle);
@@ -2435,7 +2433,7 @@ namespace Alsaren.DataManager.FileIO
                         }
                     }
 
-                    if (bodyModeCount > 1)
+                    if (bModeCount > 1)
                     {
                         if (bMode != null)
                         {

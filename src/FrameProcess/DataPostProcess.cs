@@ -29,7 +29,7 @@ namespace Alsaren.DataManager.FrameProcess
         private static bool DebugMe = false;
 
         private readonly LiveModeRecord _modeRecord;
-        private TraceRecord _trigPointEcgRecrod;
+        private TraceRecord _trigPointEcgRecord;
         private readonly LiveQueueProcess _liveQueueProcess;
 
         public event EventHandler Disposing;
@@ -108,8 +108,7 @@ namespace Alsaren.DataManager.FrameProcess
                     break;
                 case RecordParams.SubVolumeGridSize:
                     {
-                        IVector3D[] gridSize = (IVector3D[])value;
-                        SubGridSize = gridSize;
+                        SubGridSize = (IVector3D[])value;
                     }
                     break;
                 case RecordParams.SampleType:
@@ -157,8 +156,8 @@ namespace Alsaren.DataManager.FrameProcess
                         Frame frame = frameBuffer.PopFrame();
                         _frameManager.ReleaseFrame(frame);
                     }
-                    if (_trigPointEcgRecrod != null)
-                        _trigPointEcgRecrod.CacheTrigPoint(null, TimeStamp.LastTime);
+                    if (_trigPointEcgRecord != null)
+                        _trigPointEcgRecord.CacheTrigPoint(null, TimeStamp.LastTime);
                 }
             }
         }
@@ -218,8 +217,8 @@ namespace Alsaren.DataManager.FrameProcess
 
             if (ModeRecord.Kind().IsEcg())
             {
-                if (_trigPointEcgRecrod == null)
-                    _trigPointEcgRecrod = ModeRecord.Record.GetTrace("ECG");
+                if (_trigPointEcgRecord == null)
+                    _trigPointEcgRecord = ModeRecord.Record.GetTrace("ECG");
             }
             // Flushing happens last, after the frame period and ECG trace are set, so the reset
             // state matches the new setup.
@@ -359,8 +358,7 @@ namespace Alsaren.DataManager.FrameProcess
 
         public bool ReleaseFrame(Frame frame)
         {
-            bool rettrn = _frameManager.ReleaseFrame(frame);
-            return rettrn;
+            return _frameManager.ReleaseFrame(frame);
         }
 
         private bool CheckDiscontinuity(Frame frame)
@@ -464,7 +462,7 @@ namespace Alsaren.DataManager.FrameProcess
                     _frameEventSuccesses++;
                 }
             }
-            if (_trigPointEcgRecrod != null) _trigPointEcgRecrod.CacheTrigPoint(frame, FirstDataTime);
+            if (_trigPointEcgRecord != null) _trigPointEcgRecord.CacheTrigPoint(frame, FirstDataTime);
             LiveRecord liveRecord = ModeRecord.GetRecord() as LiveRecord;
             if (liveRecord != null)
             {

@@ -250,9 +250,9 @@ namespace Alsaren.DataManager.FrameProcess
                 }
                 AcqAdapter.Instance.Flush(flush);
 
-                foreach (var notRealTimeProcess in GetAllPostProcesses())
+                foreach (var postProcess in GetAllPostProcesses())
                 {
-                    notRealTimeProcess.LiveSetup(flush);
+                    postProcess.LiveSetup(flush);
                 }
                 State = LiveQueueProcessState.Ready;
 
@@ -304,20 +304,20 @@ namespace Alsaren.DataManager.FrameProcess
 
                 var processes = GetAllPostProcesses();
                 // 1. handle rtp preStop:
-                foreach (var notRealTimeProcess in processes)
+                foreach (var postProcess in processes)
                 {
-                    if (notRealTimeProcess.RealTimeProcess != null)
+                    if (postProcess.RealTimeProcess != null)
                     {
-                        notRealTimeProcess.RealTimeProcess.PreStop();
+                        postProcess.RealTimeProcess.PreStop();
                     }
                 }
 
                 // 2. handle rtp stop:
-                foreach (var notRealTimeProcess in processes)
+                foreach (var postProcess in processes)
                 {
-                    if (notRealTimeProcess.RealTimeProcess != null)
+                    if (postProcess.RealTimeProcess != null)
                     {
-                        notRealTimeProcess.RealTimeProcess.Stop();
+                        postProcess.RealTimeProcess.Stop();
                     }
                 }
 
@@ -364,8 +364,7 @@ namespace Alsaren.DataManager.FrameProcess
                  // For MTA or MTAV flow modes, packets are combined in the slide buffer. Until a
                  // full frame is ready, the message is consumed and only the expected frame number
                  // advances.
-                 bool b= _frameSlideBuffer.SlideCombinePacket(msg,dataPostProcess.ModeRecord, postProcess);
-                if (!b)
+                if (!_frameSlideBuffer.SlideCombinePacket(msg,dataPostProcess.ModeRecord, postProcess))
                 {
                     dataPostProcess.ExpectedFrameNumber = msg.FrameNo + 1;
                     return false;
@@ -549,8 +548,7 @@ namespace Alsaren.DataManager.FrameProcess
                     }
                 }
             }
-            var ret = postProcess.FrameEvent(frame);
-            return ret;
+            return postProcess.FrameEvent(frame);
         }
         #endregion
 
@@ -571,10 +569,10 @@ namespace Alsaren.DataManager.FrameProcess
         internal double MaxDopplerTime()
         {
             var totalRate = 0.0;
-            foreach (var notRealTimeProcess in GetAllPostProcesses())
+            foreach (var postProcess in GetAllPostProcesses())
             {
-                if (notRealTimeProcess.ModeRecord.IsDoppler())
-                    totalRate += notRealTimeProcess.GetTransferRate();
+                if (postProcess.ModeRecord.IsDoppler())
+                    totalRate += postProcess.GetTransferRate();
             }
             return totalRate == 0 ? 0 : _dopplerContext.BufferSize / totalRate;
         }
@@ -782,9 +780,9 @@ namespace Alsaren.DataManager.FrameProcess
         /// frame that does not intersect, because frames are stored in allocation order. A first
         /// frame below the cut start means nothing is dropped.
         /// </summary>
-        private void RearrangeFrameList(DataPostProcess notRealTimeProcess, IntPtr address, long size, ref TimeStamp firstDataTime)
+        private void RearrangeFrameList(DataPostProcess postProcess, IntPtr address, long size, ref TimeStamp firstDataTime)
         {
-            var fb = notRealTimeProcess.ModeRecord.RawInput.GetFrameBuffer();
+            var fb = postProcess.ModeRecord.RawInput.GetFrameBuffer();
             var startCutAddress = address.ToInt64();
 
             lock (fb.SyncRoot)
@@ -810,7 +808,7 @@ namespace Alsaren.DataManager.FrameProcess
                             {
                                 Logger.WriteLineInfo("NotRealTimeProcess frame queue is full, release frame: {0}, {1}.", frame, frame.GetHashCode());
                             }
-                            notRealTimeProcess.ReleaseFrame(frame);
+                            postProcess.ReleaseFrame(frame);
 
                             if (fb.TotalFrames() == 0)
                                 break;
@@ -826,7 +824,7 @@ namespace Alsaren.DataManager.FrameProcess
                     {
                         firstDataTime = itemFirstDataTime;
                     }
-                    notRealTimeProcess.FirstDataTime = itemFirstDataTime;
+                    postProcess.FirstDataTime = itemFirstDataTime;
 
                     fb.Discontinue.DeleteOldDiscontinuities();
                 }
@@ -837,11 +835,11 @@ namespace Alsaren.DataManager.FrameProcess
         {
             var totalRate = 0.0;
 
-            foreach (var notRealTimeProcess in GetAllPostProcesses())
+            foreach (var postProcess in GetAllPostProcesses())
             {
-                if (notRealTimeProcess == null || (tissueOnly && notRealTimeProcess.ModeRecord.IsDoppler())) continue;
+                if (postProcess == null || (tissueOnly && postProcess.ModeRecord.IsDoppler())) continue;
 
-                totalRate += notRealTimeProcess.GetTransferRate();
+                totalRate += postProcess.GetTransferRate();
             }
             return totalRate;
         }
@@ -939,9 +937,9 @@ namespace Alsaren.DataManager.FrameProcess
                 _wrappedAround = false;
                 _performanceTimer.Reset(false);
                 _queueFullOccured = false;
-                foreach (var notRealTimeProcess in GetAllPostProcesses())
+                foreach (var postProcess in GetAllPostProcesses())
                 {
-                    notRealTimeProcess.FlushMemory();
+                    postProcess.FlushMemory();
                 }
             }
         }

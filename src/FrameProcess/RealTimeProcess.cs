@@ -223,7 +223,6 @@ namespace Alsaren.DataManager.FrameProcess
             // center line
             if (dataId == 14) scanPacketLevel = 1;
             int sampleSize = DataPostProcess.SampleSizeFromType(_postProcess.SampleType, scanPacketLevel);
-            SampleTypeEnum sampleType = _postProcess.SampleType;
             if (_postProcess.ModeRecord.GetParameter<bool>(RecordParams.Comb4Cc) && (dataId == 16 || dataId == 13))
                 sampleSize *= 4;
             else if (_postProcess.ModeRecord.GetParameter<bool>(RecordParams.Comb4Cf) && (dataId == 0 || dataId == 1 || dataId == 2))
@@ -363,15 +362,15 @@ namespace Alsaren.DataManager.FrameProcess
         }
 
         /// <summary>
-        /// Worker loop run by every pool thread; ptr is the thread's index in the pool. With more
+        /// Worker loop run by every pool thread; threadIndex is the thread's index in the pool. With more
         /// than one thread, the threads take turns: each waits for its GetMsg token before
         /// receiving, so frames are taken off the queue in round-robin order.
         /// </summary>
-        internal uint DoFrameProcessing(object ptr)
+        internal uint DoFrameProcessing(object threadIndex)
         {
             Thread.CurrentThread.Priority = ThreadPriority.Highest;
             int oldCounter=0;
-            int thread = (int)ptr;
+            int thread = (int)threadIndex;
             while (true)
             {
                 // Returns false only after Stop has set the stopped flag, which lets every waiting
@@ -539,20 +538,20 @@ namespace Alsaren.DataManager.FrameProcess
                 Logger.WriteLineError("RealTimeProcess.ProcessOneFrame spent too much time. {0:F3} ms", clk.TotalMilliSeconds);
             }
 
-            LiveRecord m = _postProcess.ModeRecord.GetRecord() as LiveRecord;
+            LiveRecord liveRecord = _postProcess.ModeRecord.GetRecord() as LiveRecord;
             
             // When nothing was pushed, the raw-frame callback still fires, and the setup or
             // first-frame state advances to ready for post process. Exceptions from the callback
             // are swallowed so the worker keeps running.
-            if (!framesGenerated && m != null)
+            if (!framesGenerated && liveRecord != null)
             {
                 try
                 {
-                    if (m.ProcessState == FrameProcessState.FrameSetupReady || m.ProcessState == FrameProcessState.FirstFrameReady)
+                    if (liveRecord.ProcessState == FrameProcessState.FrameSetupReady || liveRecord.ProcessState == FrameProcessState.FirstFrameReady)
                     {
-                        m.ProcessState = FrameProcessState.FrameForPostProcessReady;
+                        liveRecord.ProcessState = FrameProcessState.FrameForPostProcessReady;
                     }
-                    m.DoTriggerCallback(DataManageUpdate.RawframeEvent, _postProcess.ModeRecord, frame.FrameTime.Time);
+                    liveRecord.DoTriggerCallback(DataManageUpdate.RawframeEvent, _postProcess.ModeRecord, frame.FrameTime.Time);
                 }
                 catch
                 {

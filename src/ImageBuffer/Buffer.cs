@@ -127,8 +127,7 @@ namespace Alsaren.DataManager.ImageBuffer
 
         protected Buffer CommonCopyInterval(TimeInterval interval, ProcessingCache dataCache, bool shallow)
         {
-            Buffer copyData = CloneMe(dataCache);
-            return copyData;
+            return CloneMe(dataCache);
         }
 
         #region ObjectBase implementation

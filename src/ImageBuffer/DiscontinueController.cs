@@ -227,19 +227,18 @@ namespace Alsaren.DataManager.ImageBuffer
                     ProcessingCache cache = _buffer.Owner;
                     // The default is 2.5 frame periods. With a 20 ms period, a step of more than
                     // 50 ms counts as missing frames.
-                    double disContinumityThreshold = 2.5;
+                    double discontinuityThreshold = 2.5;
                     if (cache != null)
                     {
-                        disContinumityThreshold = cache.ModeRecord.GetDiscontinuityThreshold();
+                        discontinuityThreshold = cache.ModeRecord.GetDiscontinuityThreshold();
                     }
 
-                    int n = 0;
                     var updateCache = owner.GetUpdateCache();
                     lock (updateCache.SyncRoot)
                     {
                         // it points to the next FramePeriod update after the current frame time
                         // and moves forward as the scan proceeds.
-                        int it = DataModelBase.FindNextUpdateEntry(updateCache, n,
+                        int it = DataModelBase.FindNextUpdateEntry(updateCache, 0,
                             UpdateIdEnum.FramePeriod);
                         // pFrame trails f by one frame. The first pair is the first frame with
                         // itself and never forms a gap.
@@ -266,7 +265,7 @@ namespace Alsaren.DataManager.ImageBuffer
                                     f.GetTime(),
                                     ParamCategoryEnum.Use);
                             bool foundGap = false;
-                            if (time + disContinumityThreshold * modePeriod < f.GetTime())
+                            if (time + discontinuityThreshold * modePeriod < f.GetTime())
                             {
                                 foundGap = true; //  Missing frame: end - start > threshold * modeperiod
                             }

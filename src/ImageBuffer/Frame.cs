@@ -461,7 +461,7 @@ namespace Alsaren.DataManager.ImageBuffer
         internal void Initialize(IntPtr adr,
             int allocatedSize,
             TimeStamp time,
-            FrameBuffer ptr,
+            FrameBuffer frameBuffer,
             IVector3D gridSize,
             int sampleSize,
             SampleTypeEnum sampleType)
@@ -472,7 +472,7 @@ namespace Alsaren.DataManager.ImageBuffer
             }
 
             _time = time;
-            FrameBuffer = ptr;
+            FrameBuffer = frameBuffer;
             _rawAddress = adr;
             _allocatedSize = allocatedSize;
             _beeingFreed = false;
@@ -719,8 +719,7 @@ namespace Alsaren.DataManager.ImageBuffer
         public unsafe void Dump(string folderPath, int frameSize)
         {
             // Boolean.Parse throws if the setting is missing or is not "true" or "false".
-            var b = Boolean.Parse(ResourceManager.GetNativeValue("MiddleProcessing-Simu", "EnableMiddleProcessSimu"));
-            if(!b)
+            if(!Boolean.Parse(ResourceManager.GetNativeValue("MiddleProcessing-Simu", "EnableMiddleProcessSimu")))
                 return;
             if (!Directory.Exists(folderPath))
             {

@@ -10,8 +10,6 @@ using Alsaren.DataManager.Processing;
 using Alsaren.DataManager.Render;
 using Alsaren.Infrastructure;
 
-using _Container = Alsaren.DataManager.Lists.FrameContainer;
-
 namespace Alsaren.DataManager.ImageBuffer
 {
     /// <summary>
@@ -107,7 +105,7 @@ namespace Alsaren.DataManager.ImageBuffer
         /// Frames are kept in time order; Find, First, Last and the index-range logic below depend
         /// on that order.
         /// </summary>
-        private readonly _Container _frames = new _Container(0);
+        private readonly FrameContainer _frames = new FrameContainer(0);
 
         private static readonly bool DebugFrames = false;
 
@@ -469,8 +467,7 @@ namespace Alsaren.DataManager.ImageBuffer
         /// </summary>
         public override int VectorIncrement(TimeStamp t)
         {
-            int vecInc = Owner.GetGridSize(t).Samples * Owner.GetSampleSize();
-            return vecInc;
+            return Owner.GetGridSize(t).Samples * Owner.GetSampleSize();
         }
 
         /// <summary>

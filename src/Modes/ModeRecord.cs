@@ -513,7 +513,7 @@ namespace Alsaren.DataManager.Modes
         /// The copy gets its render record before the caches are copied, and the additional inputs
         /// are rebuilt to the same count with parameters limited to dt.
         /// </summary>
-        internal ModeRecord CopyInterval(TimeInterval dt, RenderRecord m, bool shallow, int auxObjectMask)
+        internal ModeRecord CopyInterval(TimeInterval dt, RenderRecord renderRecord, bool shallow, int auxObjectMask)
         {
             ModeRecord c = new ModeRecord(_modeType);
             c.CopyParameters(this, dt);
@@ -528,7 +528,7 @@ namespace Alsaren.DataManager.Modes
                 }
             }
 
-            c.SetRenderRecord(m);
+            c.SetRenderRecord(renderRecord);
             RawInput.CopyInterval(dt, c.RawInput, shallow, true, auxObjectMask);
             ProcessingOutput.CopyInterval(dt, c.ProcessingOutput, shallow, true, auxObjectMask);
 
@@ -601,8 +601,7 @@ namespace Alsaren.DataManager.Modes
                     case RecordParams.LinearArrayImageType:
                     case RecordParams.CompoundNumberTableAcq:
                     case RecordParams.OtherTransmit:
-                        bool res = RawInput.OnGetParameter(name, input, out value, time);
-                        return res;
+                        return RawInput.OnGetParameter(name, input, out value, time);
                 }
 
                 if (VName.ToDesc(name) == _modeType.Name)
@@ -714,8 +713,8 @@ namespace Alsaren.DataManager.Modes
                         if (IsDoppler()) value = depthInterval(time).Length();
                         else if (IsFlow())
                         {
-                            double pulseRepetition;
-                            if (!TryGetDirectValue<double>(RecordParams.VDBIPosition, time, out pulseRepetition))
+                            double vdbiPosition;
+                            if (!TryGetDirectValue<double>(RecordParams.VDBIPosition, time, out vdbiPosition))
                             {
                                 return false;
                             }
@@ -728,7 +727,7 @@ namespace Alsaren.DataManager.Modes
                             // With spacing 0.3 and position 1.5 this gives 0.3 / 4.243 ≈ 0.0707.
                             // The call fails when VDBIPosition is unset or zero (TryGetDirectValue
                             // treats 0 as missing) or when the spacing is NaN.
-                            value = meanGridSpacing / (2 * Math.Sqrt(2) * pulseRepetition);
+                            value = meanGridSpacing / (2 * Math.Sqrt(2) * vdbiPosition);
                         }
                         else found = false;
                         break;

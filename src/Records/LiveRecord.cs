@@ -122,8 +122,7 @@ namespace Alsaren.DataManager.Records
         public LiveRecord()
         {
             _sharedMemory = SharedMemoryFactory.Shared;
-            var t = TransferManager.Instance;
-            t.InsertRecord(this);
+            TransferManager.Instance.InsertRecord(this);
             _liveQueueProcess = TransferManager.Instance.LiveQueueProcesss;
 
             _needsFlush = true;
@@ -131,7 +130,7 @@ namespace Alsaren.DataManager.Records
             RunState = RecordRunState.Freeze;
 
             // An empty message list at start.
-            _liveStateMsg[0] = (UpdateIdEnum)(-1);
+            _liveStateMsg[0] = UpdateIdEnum.None;
 
             UseUpdateCache(true);
 
@@ -150,8 +149,7 @@ namespace Alsaren.DataManager.Records
         /// <returns></returns>
         public static LiveRecord Create()
         {
-             var record = (LiveRecord) Factory.CreateScannerObject(ModeType.Record, true);
-            return record;
+            return (LiveRecord) Factory.CreateScannerObject(ModeType.Record, true);
         }
 
         /// <summary>
@@ -533,7 +531,7 @@ namespace Alsaren.DataManager.Records
                     _liveStateMsg[n++] = UpdateIdEnum.TMFreeze;
                 _liveState = state;
             }
-            _liveStateMsg[n] = (UpdateIdEnum)(-1);
+            _liveStateMsg[n] = UpdateIdEnum.None;
         }
 
         /// <summary>
@@ -545,8 +543,8 @@ namespace Alsaren.DataManager.Records
             for (int i = 0; i < liveStateMsg.Length && i < _liveStateMsg.Length; i++)
             {
                 liveStateMsg[i] = _liveStateMsg[i];
-                _liveStateMsg[i] = (UpdateIdEnum)(-1);
-                if (liveStateMsg[i] == (UpdateIdEnum)(-1))
+                _liveStateMsg[i] = UpdateIdEnum.None;
+                if (liveStateMsg[i] == UpdateIdEnum.None)
                     return;
             }
         }
@@ -562,8 +560,8 @@ namespace Alsaren.DataManager.Records
             bool needParamChangedMessage = false;
             bool start = false;
             bool stop = false;
-            bool wasFreeze = false;
-            bool isFreeze = false;
+            bool isTmFreeze = false;
+            bool isTwoDFreeze = false;
             bool hasFreezeState = false;
             bool needsFlush = _needsFlush;
             bool timeMotionSwitchRequired = false;
@@ -584,14 +582,13 @@ namespace Alsaren.DataManager.Records
                                 stop = true;
                             else if (item.Name == RecordParams.IsTwoDFreeze)
                             {
-                                isFreeze = (bool)(item.Value);
+                                isTwoDFreeze = (bool)(item.Value);
                                 hasFreezeState = true;
                             }
                             else if (item.Name == RecordParams.IsTmFreeze)
                             {
-                                // IsTmFreeze is stored in wasFreeze. It later selects TMFreeze and
-                                // decides the TM flush.
-                                wasFreeze = (bool)(item.Value);
+                                // It later selects TMFreeze and decides the TM flush.
+                                isTmFreeze = (bool)(item.Value);
                                 hasFreezeState = true;
                             }
                             else if(item.Name == RecordParams.TransferredWithRecord)
@@ -626,7 +623,7 @@ namespace Alsaren.DataManager.Records
                     // When leaving TM freeze, either flush, which can make TM flicker while the TM
                     // gate depth is being set, or only send TmSwitchChanged. The choice is reread
                     // from settings each time.
-                    if (IsInTmFreeze(LiveState) && !wasFreeze)
+                    if (IsInTmFreeze(LiveState) && !isTmFreeze)
                     {
                         //如果是FlushSwitch == true,目前设置TM选通深度时会造成TM频闪
                         //如果是FlushSwitch == false,目前设置TM选通深度时候不会频闪
@@ -648,9 +645,9 @@ namespace Alsaren.DataManager.Records
                     if (start)
                     {
                         // 2D freeze takes priority over TM freeze when both are set.
-                        if (isFreeze)
+                        if (isTwoDFreeze)
                             SetLiveState(LiveState.TwoDFreeze);
-                        else if (wasFreeze)
+                        else if (isTmFreeze)
                             SetLiveState(LiveState.TMFreeze);
                         else
                             SetLiveState(LiveState.Live);
@@ -668,7 +665,7 @@ namespace Alsaren.DataManager.Records
                     for (int i = 0; i < liveStateMsg.Length; i++)
                     {
                         UpdateIdEnum id = liveStateMsg[i];
-                        if (id == (UpdateIdEnum)(-1))
+                        if (id == UpdateIdEnum.None)
                         {
                             break;
                         }

@@ -185,8 +185,7 @@ namespace Alsaren.DataManager.Records
         /// </summary>
         private void OnModesChanged(object sender, EventArgs e)
         {
-            var newList = new NotificationList<ModeRecord>(_modes);
-            Modes = newList;
+            Modes = new NotificationList<ModeRecord>(_modes);
         }
 
         /// <summary>
@@ -224,7 +223,7 @@ namespace Alsaren.DataManager.Records
         /// </summary>
         private int OnCompare(TimeInterval x, TimeInterval y)
         {
-            return (int)(double)((x.Start - y.Start) * 10000);
+            return (int)((x.Start - y.Start) * 10000);
         }
         /// <summary>
         /// Merges a new interval into the first one it overlaps, otherwise adds it. The result is
@@ -1050,11 +1049,11 @@ namespace Alsaren.DataManager.Records
         /// inside trigInterval and, depending on action, finds the cycle that contains t or the
         /// cineNo-th accepted cycle. outInterval is left unchanged when nothing is found.
         /// </summary>
-        static bool AnalyzeCineLoop(Record mg, ActionTypeEnum action, int cineNo, TimeStamp t, TimeInterval trigInterval, out int outInt, ref TimeInterval outInterval)
+        static bool AnalyzeCineLoop(Record record, ActionTypeEnum action, int cineNo, TimeStamp t, TimeInterval trigInterval, out int outInt, ref TimeInterval outInterval)
         {
             outInt = 0;
 
-            var trace = mg.GetTrace("ECG");
+            var trace = record.GetTrace("ECG");
 
             var cycleTimes = new List<TimeStamp>(30);
 
@@ -1094,7 +1093,7 @@ namespace Alsaren.DataManager.Records
                             continue;
                         }
 
-                        if (!mg.AcceptCineLoop(new TimeInterval(cycleTimes[currIndex], cycleTimes[nextIndex]), trace))
+                        if (!record.AcceptCineLoop(new TimeInterval(cycleTimes[currIndex], cycleTimes[nextIndex]), trace))
                         {
                             outInterval = default(TimeInterval);
                             return false;
@@ -1109,7 +1108,7 @@ namespace Alsaren.DataManager.Records
                     // Counts the cycles that AcceptCineLoop accepts, the ones CineFromInt numbers.
                     for (; currIndex != 0; currIndex = nextIndex--)
                     {
-                        if (mg.AcceptCineLoop(new TimeInterval(cycleTimes[currIndex], cycleTimes[nextIndex]), trace))
+                        if (record.AcceptCineLoop(new TimeInterval(cycleTimes[currIndex], cycleTimes[nextIndex]), trace))
                             outInt++;
                     }
                     return true;
@@ -1118,7 +1117,7 @@ namespace Alsaren.DataManager.Records
                 {
                     while (currIndex != 0)
                     {
-                        if (mg.AcceptCineLoop(new TimeInterval(cycleTimes[currIndex], cycleTimes[nextIndex]), trace))
+                        if (record.AcceptCineLoop(new TimeInterval(cycleTimes[currIndex], cycleTimes[nextIndex]), trace))
                         {
                             if (cineNo == 0)
                             {
@@ -1248,14 +1247,14 @@ namespace Alsaren.DataManager.Records
             TimeStamp first = dt.Start;
             TimeStamp last = dt.End;
 
-            TimeInterval record = GetTimeInterval(TimeIntervalType.Union);
+            TimeInterval recordInterval = GetTimeInterval(TimeIntervalType.Union);
 
             // Open ends (FirstTime and LastTime) are resolved to the record's actual union span
             // before the intervals are built.
             if (first == TimeStamp.FirstTime)
-                first = record.Start;
+                first = recordInterval.Start;
             if (last == TimeStamp.LastTime)
-                last = record.End;
+                last = recordInterval.End;
 
             TimeInterval dataI = new TimeInterval(first, last);
             TimeInterval traceI = new TimeInterval(first, last);
@@ -1448,15 +1447,15 @@ namespace Alsaren.DataManager.Records
                 interval.Set(t, t);
             }
 
-            // The copy is shallow unless options contain "MoveData". options must not be null,
+            // The copy is shallow when options contain "MoveData". options must not be null,
             // because Contains throws on null.
-            bool move = !options.Contains("MoveData");
+            bool shallow = options.Contains("MoveData");
             int mask = 0;
 
             // BeginSave and EndSave surround the copy. EndSave is not reached when CopyInterval
             // throws, and a null result raises CallApiException only after EndSave.
             record.UpdateClients(UpdateIdEnum.BeginSave, interval);
-            var newRecord = record.CopyInterval(interval, !move, mask);
+            var newRecord = record.CopyInterval(interval, shallow, mask);
 
             if (newRecord != null)
                 newRecord.ParamRestoreComplete();

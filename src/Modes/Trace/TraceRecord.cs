@@ -206,21 +206,21 @@ namespace Alsaren.DataManager.Modes.Trace
             }
             else
             {
-                var b = (FrameBuffer)buffer;
+                var frameBuffer = (FrameBuffer)buffer;
 
-                lock (b.SyncRoot)
+                lock (frameBuffer.SyncRoot)
                 {
                     // Scans frames from the newest back to the first time; with onlyOne it stops 3
                     // seconds before the last frame time.
-                    long end = b.End() - 1;
-                    var firstTime = b.GetFirstTime();
+                    long end = frameBuffer.End() - 1;
+                    var firstTime = frameBuffer.GetFirstTime();
 
-                    var p = b.Frames.At(TimeStamp.LastTime);
-                    int vectorIncrement = p.VectorIncrement;
-                    FrameContainer frames = b.Frames;
+                    var lastFrame = frameBuffer.Frames.At(TimeStamp.LastTime);
+                    int vectorIncrement = lastFrame.VectorIncrement;
+                    FrameContainer frames = frameBuffer.Frames;
 
                     if (onlyOne && !firstTime.IsError())
-                        firstTime = b.GetLastTime(true) - 3.0;
+                        firstTime = frameBuffer.GetLastTime(true) - 3.0;
 
                     int allCounter = 0;
 
@@ -259,10 +259,9 @@ namespace Alsaren.DataManager.Modes.Trace
             lock (_trigPointCache.SyncRoot)
             {
                 _trigPointCache.Clear();
-                UpdateCache tmp = _trigPointCache;
                 // Capacity is the union interval length in seconds plus 3, but never below the
                 // current count.
-                tmp.Capacity = Math.Max(tmp.Count, (int)(GetTimeInterval(TimeIntervalType.Union).Length() + 3.0));
+                _trigPointCache.Capacity = Math.Max(_trigPointCache.Count, (int)(GetTimeInterval(TimeIntervalType.Union).Length() + 3.0));
                 VectorContainer v = new VectorContainer();
                 // Search as much data as the buffer has
                 TimeInterval searchInterval = TimeInterval.WholeTimeAxis;
@@ -279,7 +278,7 @@ namespace Alsaren.DataManager.Modes.Trace
                 {
                     pData = v[i].address;
                     if (CalculateTrig(pData) != 0)
-                        tmp.Add(new UpdateEntry(v[i].time + s_delay, UpdateIdEnum.EcgNotchBits));
+                        _trigPointCache.Add(new UpdateEntry(v[i].time + s_delay, UpdateIdEnum.EcgNotchBits));
                     if (maskNo >= 0 && CalculateTrig(pData, maskNo) != 0)
                         looksLikeFrames = true;
                 }
@@ -748,7 +747,7 @@ namespace Alsaren.DataManager.Modes.Trace
             {
                 var triggerTime = (double)value;
                 var offsetCorrection = 0.005;
-                if (CurrentTime>=(double)value)
+                if (CurrentTime>=triggerTime)
                 {
                     DoTriggerCallback(UpdateIdEnum.DataChanged, this , null);
                     _modeRecord.OnSetParameter(name, value, new TimeStamp(triggerTime + offsetCorrection));
@@ -918,8 +917,7 @@ namespace Alsaren.DataManager.Modes.Trace
 
                 short val1 = Math.Max(_ecgAbsMin, Math.Min(_ecgAbsMax, p[channel + 1]));
                 short val2 = Math.Max(_ecgAbsMin, Math.Min(_ecgAbsMax, p[channel + 2]));
-                TraceDataInfo ret = new TraceDataInfo(val, val1, val2);
-                return (ret);
+                return new TraceDataInfo(val, val1, val2);
 			}
 		}
     }
