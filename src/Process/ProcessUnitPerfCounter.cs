@@ -59,15 +59,15 @@ namespace Alsaren.DataManager.Process
 
             // The unit is expected to overwrite RequestRun while running; if it is still
             // RequestRun at Dispose the run is counted as failed.
-            var isRun = ProcessUnitRunResult.RequestRun;
+            var runState = ProcessUnitRunResult.RequestRun;
             var threadedUnit = entry as ParallelProcessUnitItem;
             if (threadedUnit != null)
             {
-                threadedUnit.SetConnectionParameter(ProcessorCmdEnum.UnitRunState, threadIndex, (int)isRun);
+                threadedUnit.SetConnectionParameter(ProcessorCmdEnum.UnitRunState, threadIndex, (int)runState);
             }
             else
             {
-                entry.SetConnectionParameter(ProcessorCmdEnum.UnitRunState, (int)isRun);
+                entry.SetConnectionParameter(ProcessorCmdEnum.UnitRunState, (int)runState);
             }
 
 
@@ -84,7 +84,7 @@ namespace Alsaren.DataManager.Process
         public void Dispose()
         {
             if (_discard) return;
-            ProcessUnitRunResult isRun;
+            ProcessUnitRunResult runState;
             object val;
             var threadedUnit = _entry as ParallelProcessUnitItem;
             if (threadedUnit != null)
@@ -98,15 +98,15 @@ namespace Alsaren.DataManager.Process
             // A missing or non-int state is treated as None, and None is not counted at all.
             if (val is int)
             {
-                isRun = (ProcessUnitRunResult)(int)val;
+                runState = (ProcessUnitRunResult)(int)val;
             }
             else
             {
-                isRun = ProcessUnitRunResult.None;
+                runState = ProcessUnitRunResult.None;
             }
-            if (isRun != ProcessUnitRunResult.None)
+            if (runState != ProcessUnitRunResult.None)
             {
-                if (isRun == ProcessUnitRunResult.RequestRun)
+                if (runState == ProcessUnitRunResult.RequestRun)
                 {
                     runCounter.Failed++;
                 }

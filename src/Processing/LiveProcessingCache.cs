@@ -53,7 +53,7 @@ namespace Alsaren.DataManager.Processing
                 }
                 else if (name == RecordParams.LiveBuffersSize)
                 {
-                    value = _dataProcess.LiveQueueProcess.MaxNumberOfFrames((ModeRecord)ModeRecord);
+                    value = _dataProcess.LiveQueueProcess.MaxNumberOfFrames(ModeRecord);
                 }
                 else
                 {
@@ -86,7 +86,7 @@ namespace Alsaren.DataManager.Processing
                 }
                 else if (name == RecordParams.LiveBuffersSize)
                 {
-                    value = _dataProcess.LiveQueueProcess.MaxNumberOfFrames((ModeRecord)ModeRecord);
+                    value = _dataProcess.LiveQueueProcess.MaxNumberOfFrames(ModeRecord);
                 }
                 else
                 {

@@ -206,8 +206,7 @@ namespace Alsaren.DataManager.Processing
 
         public bool IsFrameProcessingCandicate()
         {
-            bool result = Options.Contains(ProcessUnitOptions.IsFrameProcessingCandicate);
-            return result;
+            return Options.Contains(ProcessUnitOptions.IsFrameProcessingCandicate);
         }
 
         /// <summary>

@@ -266,8 +266,7 @@ namespace Alsaren.DataManager.Processing
 
         public double GetFrameRate(TimeStamp time)
         {
-            var ret = GetDirectValue(DMParam.FrameRateChange, time, 0.0, true);
-            return ret;
+            return GetDirectValue(DMParam.FrameRateChange, time, 0.0, true);
         }
 
         internal ProcessingCache CopyInterval(TimeInterval dt, ProcessingCache target, bool shallow, bool copyData, int auxObjectMask)

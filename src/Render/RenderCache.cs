@@ -73,8 +73,8 @@ namespace Alsaren.DataManager.Render
             var modeRecord = GetDopplerModeRecord(0);
             if (modeRecord != null)
             {
-                var durationScale = _renderRecord.GetDirectValue(RecordParams.UiLineNumber, 0.0, true);
-                SetDirectValue(RecordParams.BaseLine, durationScale);
+                var baseLine = _renderRecord.GetDirectValue(RecordParams.UiLineNumber, 0.0, true);
+                SetDirectValue(RecordParams.BaseLine, baseLine);
             }
 
             // Direct values that remain the same as render record (same types and value).
@@ -214,7 +214,7 @@ namespace Alsaren.DataManager.Render
             // reach the record.
             if (_renderRecord != null)
             {
-                ((DataModelBase)_renderRecord).FlushUpdate(new Update(UpdateIdEnum.DatabaseRecordItemDestroy, this), BroadCastTypeEnum.BroadCast);
+                _renderRecord.FlushUpdate(new Update(UpdateIdEnum.DatabaseRecordItemDestroy, this), BroadCastTypeEnum.BroadCast);
                 _renderRecord.RemoveRendering(this);
             }
             base.OnDestroy();
@@ -458,7 +458,7 @@ namespace Alsaren.DataManager.Render
         [Obsolete("Use out param")]
         private bool GetProbeExtents2D(TimeStamp time, ref double left, ref double right, ref double top, ref double bottom)
         {
-            // 16.8.3 change from averaging to maximum probe extents slice
+            // Uses the maximum probe extents over all slices, not their average.
             var count = 0;
             var modes = _renderRecord.GetReferenceModes();
             // When a URM mode is present and its MB switch is off, only the URM mode contributes
@@ -466,7 +466,7 @@ namespace Alsaren.DataManager.Render
             if (IsUrmAndUnSync(modes, out var urmModeRecord))
             {
                 var a = new VList<ModeRecord>();
-                ((List<ModeRecord>)a).Add(urmModeRecord);
+                a.Add(urmModeRecord);
                 modes = a;
             }
             foreach (var x in modes)

@@ -249,7 +249,7 @@ namespace Alsaren.DataManager.Render
             var isCurrent = ( flag & GetTimeFlag.Current ) != 0;
             if (isCurrent)
                 _record.GetTime( ref TimeStamp.Dummy, ref TimeStamp.Dummy, ref current, GetTimeFlag.Current );
-            var completedV = true;
+            var isFirstMode = true;
 
             // Starts from inverted sentinels, first at LastTime and last at FirstTime. With no
             // referenced modes the result stays inverted, which marks an empty range.
@@ -266,9 +266,9 @@ namespace Alsaren.DataManager.Render
                 {
                     d.GetTime( ref tmpStart, ref tmpEnd, ref TimeStamp.Dummy, flag & GetTimeFlag.FirstLast );
                     // The first mode's range is taken as is, and later modes are folded into it.
-                    if (completedV)
+                    if (isFirstMode)
                     {
-                        completedV = false;
+                        isFirstMode = false;
                         if (isFirst)
                             first = tmpStart;
                         if (isLast)
@@ -444,11 +444,11 @@ namespace Alsaren.DataManager.Render
         /// </summary>
         internal override Boolean GetBroadCastor(BroadCastor p)
         {
-            foreach (var rsCaceh in _renderCaches)
+            foreach (var renderCache in _renderCaches)
             {
-                if (InsertItem( p, rsCaceh ))
+                if (InsertItem( p, renderCache ))
                 {
-                    rsCaceh.GetBroadCastor( p );
+                    renderCache.GetBroadCastor( p );
                 }
             }
             foreach (var mode in GetReferenceModes())

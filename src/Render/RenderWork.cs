@@ -924,10 +924,10 @@ namespace Alsaren.DataManager.Render
                     {
                         // Update exceptions are logged at most once every 5 s, and the pass goes
                         // on to the next unit.
-                        if (Math.Abs(Logger.ErrorMonitorClock.TotalMilliSeconds - _lasTick) >= 5000)
+                        if (Math.Abs(Logger.ErrorMonitorClock.TotalMilliSeconds - _lastErrorLogTime) >= 5000)
                         {
                             Logger.WriteLineError("RenderWork do update fail:{0}.", e);
-                            _lasTick = Logger.ErrorMonitorClock.TotalMilliSeconds;
+                            _lastErrorLogTime = Logger.ErrorMonitorClock.TotalMilliSeconds;
                         }
                     }
                     finally
@@ -1035,15 +1035,15 @@ namespace Alsaren.DataManager.Render
         /// </summary>
         private void ExecuteTimer(int taskIndex)
         {
-            using (var _pm = new PerformanceMonitor("RenderWork.ExecuteTimer2", _oldTick2))
+            using (var monitor = new PerformanceMonitor("RenderWork.ExecuteTimer2", _oldTick2))
             {
-                _pm.Commit();
+                monitor.Commit();
                 _oldTick2 = CpuClock.Current;
             }
 
 
 
-            using (var _pm = new PerformanceMonitor("RenderWork.ExecuteTimer1", CpuClock.Current))
+            using (var monitor = new PerformanceMonitor("RenderWork.ExecuteTimer1", CpuClock.Current))
             {
                 //this check depsendencies on DrawScanLine etc.
                 if (_processManager.PauseCount.IsSet)
@@ -1082,7 +1082,7 @@ namespace Alsaren.DataManager.Render
                         // by the render itself do not leave the manager dirty.
                         _processManager.RenderManager.Dirty = false; //update may dirty rm ... for file loading
                         _processManager.BeginRender(RenderType, null);
-                        _pm.Commit();
+                        monitor.Commit();
                         _processManager.RenderManager.Dirty = false;
                     }
                 }
@@ -1097,7 +1097,7 @@ namespace Alsaren.DataManager.Render
 
         private TaskProxy _liveSetupTask;
         private static readonly bool PreemptiveFrameUpdate;
-        private double _lasTick = 0;
+        private double _lastErrorLogTime = 0;
 
         /// <summary>
         /// Runs on an update thread. OnTaskFinished must always follow, so that _runningTasks
@@ -1209,10 +1209,10 @@ namespace Alsaren.DataManager.Render
                 // PWDWindow按照时间轴滚动是人为故意的,工程师关心PW的移动速度,希望PWD的移动速度与探头参数.
                 // 建议外部控制渲染跳帧,内部不做控制
                 //运动目标显示优化 修改PW按时间轴滚动导致的动态拖痕（改为强制绘图）
-                Logger.ForceWriteLineIf(_debugMe, $"RenderWork: delta:{timeDelta:F3}, FrameInterval:{frameInterval:F3}, ignored");
+                Logger.ForceWriteLineIf(_debugMaxRenderRate, $"RenderWork: delta:{timeDelta:F3}, FrameInterval:{frameInterval:F3}, ignored");
                 return false;
             }
-            Logger.ForceWriteLineIf(_debugMe, $"RenderWork: delta:{timeDelta:F3}, FrameInterval:{frameInterval:F3}, accept");
+            Logger.ForceWriteLineIf(_debugMaxRenderRate, $"RenderWork: delta:{timeDelta:F3}, FrameInterval:{frameInterval:F3}, accept");
             _lastFrameTime = curTime;
             return true;
         }
@@ -1245,7 +1245,7 @@ namespace Alsaren.DataManager.Render
             }
         }
 
-        private bool _debugMe = ResourceManager.GetValue("DebugLog", "DebugMaxRenderRate", false);
+        private bool _debugMaxRenderRate = ResourceManager.GetValue("DebugLog", "DebugMaxRenderRate", false);
 
         /// <summary>
         /// The timer runs in cineloop, in live while a promoter is registered, or always when

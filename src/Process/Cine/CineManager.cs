@@ -358,15 +358,15 @@ namespace Alsaren.DataManager.Process.Cine
             // The elapsed wall time is scaled by the cine speed and wrapped into the loop length.
             // Example: speed 2, delta 3.5 s, loop [10,12]: 7 % 2 = 1, so the time is 11.
             var cineTime = deltaTime * (double)this.CineInfo.CineSpeed;
-            double rscnt = 0;
+            double loopFraction = 0;
             double interval = (double)this.CineInfo.CineEndTime - (double)this.CineInfo.CineStartTime;
             // Loops shorter than 1 ms are not wrapped; the result stays at the loop start, which
             // also avoids a modulo by zero.
             if (interval >= 0.001)
             {
-                rscnt = cineTime % interval / interval;
+                loopFraction = cineTime % interval / interval;
             }
-            return ((double)this.CineInfo.CineEndTime - (double)this.CineInfo.CineStartTime) * rscnt
+            return ((double)this.CineInfo.CineEndTime - (double)this.CineInfo.CineStartTime) * loopFraction
                     + (double)this.CineInfo.CineStartTime;
 
         }
@@ -544,10 +544,10 @@ namespace Alsaren.DataManager.Process.Cine
         /// </summary>
         private double TimeLength(double time, TimeInterval interval)
         {
-            var end = time - interval.Start;
-            var start = time - interval.End;
-            if (end < 0) return end;
-            if (start > 0) return start;
+            var sinceStart = time - interval.Start;
+            var sinceEnd = time - interval.End;
+            if (sinceStart < 0) return sinceStart;
+            if (sinceEnd > 0) return sinceEnd;
             return 0;
         }
 
@@ -662,26 +662,26 @@ namespace Alsaren.DataManager.Process.Cine
             // time, never before the first data.
             if (dataManagerTimeStamp < LeftScrollTime)
             {
-                var deltaOld = _timeAtLeftEdge;
+                var oldLeftEdge = _timeAtLeftEdge;
                 _timeAtLeftEdge = dataManagerTimeStamp;
                 _timeAtLeftEdge = Math.Max(_timeAtLeftEdge, firstTime);
                 if (!_alignTimeMotionLeft)
                     TimeAtRightEdge = Math.Min(TimeAtRightEdge, lastTime);
 
-                return Math.Abs(deltaOld - _timeAtLeftEdge) > Tolerance;
+                return Math.Abs(oldLeftEdge - _timeAtLeftEdge) > Tolerance;
             }
 
             // The current time left the window on the right: the window ends at that time, but
             // never after the last data.
             if (dataManagerTimeStamp > RightScrollTime)
             {
-                var deltaOld = _timeAtLeftEdge;
+                var oldLeftEdge = _timeAtLeftEdge;
                 var timeAtRightEdge = dataManagerTimeStamp;
                 TimeAtRightEdge = Math.Min(timeAtRightEdge, lastTime);
                 if (_alignTimeMotionLeft)
                     _timeAtLeftEdge = Math.Max(_timeAtLeftEdge, firstTime);
 
-                return Math.Abs(deltaOld - _timeAtLeftEdge) > Tolerance;
+                return Math.Abs(oldLeftEdge - _timeAtLeftEdge) > Tolerance;
             }
 
             if (_useRightEdgeForScrolling && _processManager.TimeMotionDisplay && _runMode != RunModeEnum.Cineloop)
@@ -695,20 +695,20 @@ namespace Alsaren.DataManager.Process.Cine
                     {
                         if (Math.Abs(_timeAtLeftEdge - timeAtLeft) > Tolerance)
                         {
-                            var deltaOld = _timeAtLeftEdge;
+                            var oldLeftEdge = _timeAtLeftEdge;
                             _timeAtLeftEdge = timeAtLeft;
-                            return Math.Abs(deltaOld - _timeAtLeftEdge) > Tolerance;
+                            return Math.Abs(oldLeftEdge - _timeAtLeftEdge) > Tolerance;
                         }
                     }
                     else
                     {
                         if (Math.Abs(_timeAtLeftEdge - firstTime) > Tolerance)
                         {
-                            var delta = _timeAtLeftEdge;
+                            var oldLeftEdge = _timeAtLeftEdge;
                             _timeAtLeftEdge = firstTime;
                             if (!_alignTimeMotionLeft)
                                 TimeAtRightEdge = Math.Min(TimeAtRightEdge, lastTime);
-                            return Math.Abs(delta - _timeAtLeftEdge) > Tolerance;
+                            return Math.Abs(oldLeftEdge - _timeAtLeftEdge) > Tolerance;
                         }
                     }
                 }
@@ -1451,8 +1451,8 @@ namespace Alsaren.DataManager.Process.Cine
 
             var record = _processManager.Record;
             TimeInterval[] intervals = record.GetParameter<TimeInterval[]>(ParamCategoryEnum.Intermittently, RecordParams.IntermittentIntervalList, new TimeInterval[0]);
-            double numberOfCurrent = 0;
-            double numberOfInterval = 0;
+            double pausedBeforeTime = 0;
+            double pausedBeforeEnd = 0;
             foreach (var interval in intervals)
             {
                 var endTime = interval.End.Time;
@@ -1464,12 +1464,12 @@ namespace Alsaren.DataManager.Process.Cine
                 var startTime = interval.Start.Time;
                 var length = endTime - startTime;
                 if (time > endTime)
-                    numberOfCurrent += length;
+                    pausedBeforeTime += length;
                 if (cineEndTime > endTime)
-                    numberOfInterval += length;
+                    pausedBeforeEnd += length;
             }
 
-            return (time - numberOfCurrent - cineStartTime) / (cineEndTime - numberOfInterval - cineStartTime);
+            return (time - pausedBeforeTime - cineStartTime) / (cineEndTime - pausedBeforeEnd - cineStartTime);
         }
 
         /// <summary>
@@ -1772,8 +1772,7 @@ namespace Alsaren.DataManager.Process.Cine
 
         protected virtual void OnReachCineEnd()
         {
-            var handler = ReachCineEnd;
-            handler?.Invoke(this, EventArgs.Empty);
+            ReachCineEnd?.Invoke(this, EventArgs.Empty);
         }
 
         #endregion

@@ -264,8 +264,8 @@ namespace Alsaren.DataManager.Process.ProcessManagers
 
                 foreach (var render in Renders)
                 {
-                    var changed = RenderInUse(render);
-                    if (changed)
+                    var inUse = RenderInUse(render);
+                    if (inUse)
                     {
                         // Render 0 is the parallel tissue render. A new thread count changes its
                         // render ROI and the test for its optimized path, so it is stopped and
@@ -1016,14 +1016,12 @@ namespace Alsaren.DataManager.Process.ProcessManagers
 
         protected virtual void OnPostProcessingFailed()
         {
-            EventHandler handler = PostProcessingFailed;
-            handler?.Invoke(this, EventArgs.Empty);
+            PostProcessingFailed?.Invoke(this, EventArgs.Empty);
         }
 
         protected virtual void OnPostProcessingRecovered()
         {
-            EventHandler handler = PostProcessingRecovered;
-            handler?.Invoke(this, EventArgs.Empty);
+            PostProcessingRecovered?.Invoke(this, EventArgs.Empty);
         }
 
         internal void ReportRenderWorkStatus(bool error)

@@ -891,7 +891,7 @@ namespace Alsaren.DataManager.Process.ProcessManagers
             try
             {
                 // Any exception returns an empty list, not the default values.
-                var res = GetConfigValue(section, paramName, ret, def);
+                GetConfigValue(section, paramName, ret, def);
             }
             catch { }
             return ret;

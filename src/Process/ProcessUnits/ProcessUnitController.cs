@@ -621,8 +621,7 @@ namespace Alsaren.DataManager.Process.ProcessUnits
                 }
                 else
                 {
-                    ParamEntry newEntry = new ParamEntry(dmObject, paramId, param);
-                    _paramList.Add(newEntry);
+                    _paramList.Add(new ParamEntry(dmObject, paramId, param));
                 }
                 return ParamResult.OK;
             }
@@ -796,7 +795,6 @@ namespace Alsaren.DataManager.Process.ProcessUnits
         /// </summary>
         private ParamResult GetParameterProcessUnits(DataModelBase dmObject, RecordParams paramName, out object param)
         {
-            ParamResult result;
             if (_paramList.Count != 0)
             {
                 foreach (ParamEntry entry in Enumerable.Reverse(_paramList))
@@ -809,8 +807,7 @@ namespace Alsaren.DataManager.Process.ProcessUnits
                 }
             }
 
-            result = _processUnits.GetParameter(dmObject, paramName, out param);
-            return result;
+            return _processUnits.GetParameter(dmObject, paramName, out param);
         }
 
         [Obsolete("Should query modes from datamanager object but not process unit.")]
@@ -1106,9 +1103,8 @@ namespace Alsaren.DataManager.Process.ProcessUnits
 
         private bool IsInZoom()
         {
-            bool inZoom = _processManager is ISlaveProcessManager
+            return _processManager is ISlaveProcessManager
             && ((ISlaveProcessManager)_processManager).IsZoomReference;
-            return inZoom;
         }
 
         internal void InitializeDataCaches(bool frameProcessingSetup)
@@ -1383,18 +1379,18 @@ namespace Alsaren.DataManager.Process.ProcessUnits
                 }
             }
 
-            byte idx = 0;
+            byte failedTissueUnits = 0;
             // The list is iterated over a copy because failed units are deleted inside the loop.
             foreach (ProcessUnitItem connectUnit in _processUnits.GetProcessUnitList().ToList())
             {
                 // Each earlier tissue frame-processing unit that failed lowers the level of the
                 // later ones by one, keeping their levels consecutive. For example, levels 1,2,3
                 // with the first failing become 1,2.
-                if (idx > 0 && connectUnit.FrameProcessingCandidate && connectUnit.ModeRecord.IsTissue())
+                if (failedTissueUnits > 0 && connectUnit.FrameProcessingCandidate && connectUnit.ModeRecord.IsTissue())
                 {
-                    object tempObj;
-                    connectUnit.GetConnectionParameter(ProcessorCmdEnum.SetProcessLevel, out tempObj);
-                    connectUnit.SetConnectionParameter(ProcessorCmdEnum.SetProcessLevel, (byte)((byte)tempObj - idx));
+                    object level;
+                    connectUnit.GetConnectionParameter(ProcessorCmdEnum.SetProcessLevel, out level);
+                    connectUnit.SetConnectionParameter(ProcessorCmdEnum.SetProcessLevel, (byte)((byte)level - failedTissueUnits));
                 }
                 result = ConnectProcessUnitToDataManager(frameProcessingSetup, connectUnit);
                 // A unit that fails to initialise is dropped, and the chain still counts as OK, so
@@ -1403,7 +1399,7 @@ namespace Alsaren.DataManager.Process.ProcessUnits
                 {
                     if (connectUnit.FrameProcessingCandidate && connectUnit.ModeRecord.IsTissue())
                     {
-                        idx++;
+                        failedTissueUnits++;
                     }
                     _processUnits.Delete(connectUnit);
                     result = ParamResult.OK;
@@ -1459,12 +1455,12 @@ namespace Alsaren.DataManager.Process.ProcessUnits
             // The flag lets callbacks from the unit's Initialize see that the controller is
             // calling it.
             _callingProcessUnit = true;
-            bool initBool = entry.Initialize();
+            bool initialized = entry.Initialize();
             _callingProcessUnit = false;
 
             // Visualizers are kept even when Initialize fails, so their display area stays in the
             // layout.
-            if (!initBool && !entry.Visulizer)
+            if (!initialized && !entry.Visulizer)
             {
                 return ParamResult.NoRecord;
             }
@@ -1477,10 +1473,10 @@ namespace Alsaren.DataManager.Process.ProcessUnits
                 {
                     // The unit may refuse frame processing during Initialize. Its answer overrides
                     // the requested flag, and the unit is then cleared.
-                    bool tmp = entry.GetConnectionParameter(ProcessorCmdEnum.SetFrameProcessing, out obj)
+                    bool frameProcessingAccepted = entry.GetConnectionParameter(ProcessorCmdEnum.SetFrameProcessing, out obj)
                         && (bool)obj;
-                    entry.FrameProcessing = tmp;
-                    if (!tmp)
+                    entry.FrameProcessing = frameProcessingAccepted;
+                    if (!frameProcessingAccepted)
                     {
                         processed = false;
                         entry.Clear();
@@ -1549,8 +1545,7 @@ namespace Alsaren.DataManager.Process.ProcessUnits
 
         private ProcessUnitItem CreateProcessUnitModule(string name, IProcessUnit processUnit, bool isDisplay)
         {
-            ProcessUnitItem entry = new ProcessUnitItem(name, isDisplay, processUnit);
-            return entry;
+            return new ProcessUnitItem(name, isDisplay, processUnit);
         }
 
         internal static string Dump(IList<ProcessUnitOptions> options)
@@ -1655,10 +1650,10 @@ namespace Alsaren.DataManager.Process.ProcessUnits
             if (_scanPattern != scanPattern)
                 scanPatternChanged = true;
 
-            ModeRecord performInfo2D = _processManager.Record.Modes.FirstOrDefault(x => x.Kind().Value == ModeTypeEnum.Tissue2D);
-            if (performInfo2D != null)
+            ModeRecord tissue2DMode = _processManager.Record.Modes.FirstOrDefault(x => x.Kind().Value == ModeTypeEnum.Tissue2D);
+            if (tissue2DMode != null)
             {
-                OTVFStrategy otvfStrategy = performInfo2D.GetParameter(RecordParams.OTVFStrategy, OTVFStrategy.Undefined);
+                OTVFStrategy otvfStrategy = tissue2DMode.GetParameter(RecordParams.OTVFStrategy, OTVFStrategy.Undefined);
                 if (_otvfStrategy != otvfStrategy)
                 {
                     _otvfStrategy = otvfStrategy;
