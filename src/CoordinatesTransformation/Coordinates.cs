@@ -195,10 +195,10 @@ namespace Alsaren.DataManager.CoordinatesTransformation
 			var firstBeamEnd = new DVector3D(lastSample, zero);
 			var lastBeamStart = new DVector3D(zero, lastBeam);
 			var lastBeamEnd = new DVector3D(lastSample, lastBeam);
-			ConvetBeamToPixel(firstColvectorSpX, firstColvectorSpY, xStepxDirNx, yStepyDirNy, rStart, radiusStep, angleStart, angleStep, ref firstBeamStart);
-			ConvetBeamToPixel(firstColvectorSpX, firstColvectorSpY, xStepxDirNx, yStepyDirNy, rStart, radiusStep, angleStart, angleStep, ref firstBeamEnd);
-			ConvetBeamToPixel(firstColvectorSpX, firstColvectorSpY, xStepxDirNx, yStepyDirNy, rStart, radiusStep, angleStart, angleStep, ref lastBeamStart);
-			ConvetBeamToPixel(firstColvectorSpX, firstColvectorSpY, xStepxDirNx, yStepyDirNy, rStart, radiusStep, angleStart, angleStep, ref lastBeamEnd);
+			ConvertBeamToPixel(firstColvectorSpX, firstColvectorSpY, xStepxDirNx, yStepyDirNy, rStart, radiusStep, angleStart, angleStep, ref firstBeamStart);
+			ConvertBeamToPixel(firstColvectorSpX, firstColvectorSpY, xStepxDirNx, yStepyDirNy, rStart, radiusStep, angleStart, angleStep, ref firstBeamEnd);
+			ConvertBeamToPixel(firstColvectorSpX, firstColvectorSpY, xStepxDirNx, yStepyDirNy, rStart, radiusStep, angleStart, angleStep, ref lastBeamStart);
+			ConvertBeamToPixel(firstColvectorSpX, firstColvectorSpY, xStepxDirNx, yStepyDirNy, rStart, radiusStep, angleStart, angleStep, ref lastBeamEnd);
 			var result = new double[8];
 			result[0] = firstBeamStart.X;
 			result[1] = firstBeamStart.Y;
@@ -214,7 +214,7 @@ namespace Alsaren.DataManager.CoordinatesTransformation
 		/// Maps a (sample, beam) pair to polar form, then to screen pixels using the origin offset
 		/// and per-pixel steps.
 		/// </summary>
-		private static void ConvetBeamToPixel(double firstColvectorSpX, double firstColvectorSpY, double xStepxDirNx, double yStepyDirNy, double rStart, double dr, double aStart, double da, ref DVector3D pixel)
+		private static void ConvertBeamToPixel(double firstColvectorSpX, double firstColvectorSpY, double xStepxDirNx, double yStepyDirNy, double rStart, double dr, double aStart, double da, ref DVector3D pixel)
 		{
 			var radius = pixel.X * dr + rStart;
 			var beamAngle = pixel.Y * da + aStart;
@@ -295,8 +295,7 @@ namespace Alsaren.DataManager.CoordinatesTransformation
 					Logger.WriteLineErrorIf(DopplerTimeMotionCoordinate.DebugCoordinate, "Can't download SpeedInterval from DM. AngleCorrection out of range[-80,80].", System.Array.Empty<object>());
 				}
 				Interval = parameter;
-				var sweepSpeed = 0.0;
-				SweepSpeed = (float)renderCache.GetParameter(RecordParams.SweepSpeed, sweepSpeed, timeStamp, ParamCategoryEnum.Ratio);
+				SweepSpeed = (float)renderCache.GetParameter(RecordParams.SweepSpeed, 0.0, timeStamp, ParamCategoryEnum.Ratio);
 			}
 			return true;
 		}

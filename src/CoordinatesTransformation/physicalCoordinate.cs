@@ -233,12 +233,12 @@ namespace Alsaren.DataManager.CoordinatesTransformation
             {
             if (RenderCache.GetDirectValue<bool>(RecordParams.Zoom, false))
                 {
-                    ProcessingCache processingOutput = RenderCache.GetRenderRecord().GetReferenceModes()[0].RawInput;
+                    ProcessingCache rawInput = RenderCache.GetRenderRecord().GetReferenceModes()[0].RawInput;
 
-                    if (processingOutput != null)
+                    if (rawInput != null)
                     {
-                        var modeType = processingOutput.ModeType;
-                        var modeRecord = processingOutput.ModeRecord;
+                        var modeType = rawInput.ModeType;
+                        var modeRecord = rawInput.ModeRecord;
 
                         // Zoom in M modes changes depth only, because these views have no lateral
                         // axis.

@@ -95,8 +95,8 @@ namespace Alsaren.DataManager.CoordinatesTransformation
             if (renderCache != null)
             {
                 this.RenderCache = renderCache;
-                ProcessingCache processingOuput = this.RenderCache.GetRenderRecord().GetReferenceModes()[0].ProcessingOutput;
-                if (processingOuput != null)
+                ProcessingCache processingOutput = this.RenderCache.GetRenderRecord().GetReferenceModes()[0].ProcessingOutput;
+                if (processingOutput != null)
                 {
                     // The time axis and the value axis share one rectangle: Left is the start
                     // time, Width the sweep speed, Top the minimum and Bottom the maximum.

@@ -57,8 +57,8 @@ namespace Alsaren.DataManager.CoordinatesTransformation
 
             base.Initialize(renderCache, timeStamp);
 
-            ProcessingCache processingOuput = this.RenderCache.GetRenderRecord().GetReferenceModes()[0].ProcessingOutput;
-            if (processingOuput != null)
+            ProcessingCache processingOutput = this.RenderCache.GetRenderRecord().GetReferenceModes()[0].ProcessingOutput;
+            if (processingOutput != null)
             {
                 float tmpFloat = 0f;
                 // A missing sweep speed reads as 0, not the 4 used by the PWV view.

@@ -106,8 +106,7 @@ namespace Alsaren.DataManager.Geometry
             _tilt = mode.GetDirectValue(RecordParams.Tilt, time, 0.0, true);
             _depthStart = processingCache.GetDirectValue(RecordParams.StartDepth, time, 0.0);
             _depthEnd = processingCache.GetDirectValue(RecordParams.EndDepth, time, 0.0);
-            var origo = processingCache.GetDirectValue(RecordParams.Origo2D, time, DVector3D.Zero, true);
-            _origo = origo;
+            _origo = processingCache.GetDirectValue(RecordParams.Origo2D, time, DVector3D.Zero, true);
             _rocx = processingCache.GetDirectValue(RecordParams.RocX, time, 0.0, true);
 
             // Dimensions() comes from SetKind, so every kind of two or more dimensions reads width

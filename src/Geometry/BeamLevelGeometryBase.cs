@@ -382,17 +382,17 @@ namespace Alsaren.DataManager.Geometry
 			int I = (int)from.Beams;
 			if (_variableVectorSpacing && I >= 0 && I < _vectorAngles.Length - 1)
 			{
-				bool ukendt = false;
+				bool found = false;
 				// The uniform angle is computed first and is used only to find the bracketing
 				// entry in _vectorAngles. The result snaps to _vectorAngles[I] and is not
 				// interpolated between entries.
 				double w = _tilt + _width * (from.Beams / (_gridSize.Beams - 1) - 0.5);
-				for (int i = 0; !ukendt && i < _vectorAngles.Length - 1; i++)
+				for (int i = 0; !found && i < _vectorAngles.Length - 1; i++)
 				{
 					if ((_vectorAngles[i] <= w) && (_vectorAngles[i + 1] > w))
 					{
 						I = i;
-						ukendt = true;
+						found = true;
 					}
 				}
 				angle = _vectorAngles[I];

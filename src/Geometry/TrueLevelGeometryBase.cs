@@ -216,7 +216,7 @@ namespace Alsaren.DataManager.Geometry
             bool rotated,
             double aspectRatio,
             JustificationEnum justification,
-            bool useFullHeighth,
+            bool useFullHeight,
             bool tissueOnly = false,
             bool linearScan = false)
         {
@@ -238,7 +238,7 @@ namespace Alsaren.DataManager.Geometry
 
             bool showWholeImage = _showWholeImage.Value;
 
-            if (!useFullHeighth)
+            if (!useFullHeight)
             {
                 // A linear tissue image narrower than the superficial minimum ratio keeps the
                 // height needed to fill the width at that ratio, so the sides are clipped.

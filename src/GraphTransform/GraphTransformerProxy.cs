@@ -11,7 +11,7 @@ namespace Alsaren.DataManager.GraphTransform
 {
     /// <summary>
     /// Adapts IGraphTransform to the native converter in GraphTransformer.dll. Every call passes
-    /// _handler, so nothing may be called before construction succeeds or after Dispose.
+    /// _handle, so nothing may be called before construction succeeds or after Dispose.
     /// </summary>
     public class GraphTransformerProxy : IGraphTransform, IDisposable
     {
@@ -23,17 +23,17 @@ namespace Alsaren.DataManager.GraphTransform
         {
             // The result is not checked here. A zero handle reaches every later native call
             // unchanged.
-            _handler = PIA_CreateGraphTransformObj(imagePpRes.Handle);
+            _handle = PIA_CreateGraphTransformObj(imagePpRes.Handle);
         }
 
         public void Dispose()
         {
             // Dispose can be called more than once. Clearing the field before the native delete
             // means a second call finds zero and does nothing.
-            if (_handler != IntPtr.Zero)
+            if (_handle != IntPtr.Zero)
             {
-                var tmpH = _handler;
-                _handler = IntPtr.Zero;
+                var tmpH = _handle;
+                _handle = IntPtr.Zero;
                 PIA_DeleteGraphTransformObj(tmpH);
             }
         }
@@ -45,7 +45,7 @@ namespace Alsaren.DataManager.GraphTransform
                 // The value goes through VarParam.ToNative and is then marshalled as an object to
                 // one native entry point. The native side has to accept whatever form that
                 // conversion produces.
-                return PIA_SetParameter(_handler, (int)param, mode, VarParam.ToNative(value));
+                return PIA_SetParameter(_handle, (int)param, mode, VarParam.ToNative(value));
             }
             catch (Exception ex)
             {
@@ -61,12 +61,12 @@ namespace Alsaren.DataManager.GraphTransform
         /// </summary>
         public bool Initialize()
         {
-            return PIA_Initialize(_handler);
+            return PIA_Initialize(_handle);
         }
 
         public bool InitializeTissueOnly()
         {
-            return PIA_InitializeTissueOnly(_handler);
+            return PIA_InitializeTissueOnly(_handle);
         }
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace Alsaren.DataManager.GraphTransform
         public object GetParameter(RecordParams paramId, string mode)
         {
             object value = null;
-            var ret = PIA_GetParameter(_handler, (int)paramId, mode, ref value);
+            var ret = PIA_GetParameter(_handle, (int)paramId, mode, ref value);
             return value;
         }
 
@@ -89,7 +89,7 @@ namespace Alsaren.DataManager.GraphTransform
         {
             // Each TransformParam is copied into its own sequential native struct, one per call.
             // The string field is marshalled as an ANSI pointer for the length of the call only.
-            var ret = PIA_TransformBFrameMix(_handler, new TransformParamNative(par1), new TransformParamNative(par2),
+            var ret = PIA_TransformBFrameMix(_handle, new TransformParamNative(par1), new TransformParamNative(par2),
                 pitch,
                 destination.Start, dirtyRect);
             if (!ret)
@@ -100,7 +100,7 @@ namespace Alsaren.DataManager.GraphTransform
         public void TransformBPPIFrame(TransformParam par1, TransformParam par2, int pitch, NativeArray destination,
             IntRect dirtyRect)
         {
-            var ret = PIA_TransformBPPIFrame(_handler, new TransformParamNative(par1), new TransformParamNative(par2),
+            var ret = PIA_TransformBPPIFrame(_handle, new TransformParamNative(par1), new TransformParamNative(par2),
                 pitch,
                 destination.Start, dirtyRect);
             if (!ret)
@@ -110,7 +110,7 @@ namespace Alsaren.DataManager.GraphTransform
         public void TransformColorFrameOnly(TransformParam par1, TransformParam par2, int pitch, NativeArray destination,
             IntRect dirtyRect)
         {
-            var ret = PIA_TransformColorFrameOnly(_handler, new TransformParamNative(par1), new TransformParamNative(par2),
+            var ret = PIA_TransformColorFrameOnly(_handle, new TransformParamNative(par1), new TransformParamNative(par2),
                 pitch,
                 destination.Start, dirtyRect);
             if (!ret)
@@ -124,7 +124,7 @@ namespace Alsaren.DataManager.GraphTransform
         public void Transform2DFrameOnly(TransformParam par, int pitch, NativeArray destination, IntRect dirtyRect, IntPtr maskPtr,
             bool bDoNeedleEnhance = false)
         {
-            var ret = PIA_Transform2DFrameOnly(_handler, new TransformParamNative(par), pitch, destination.Start,
+            var ret = PIA_Transform2DFrameOnly(_handle, new TransformParamNative(par), pitch, destination.Start,
                 dirtyRect, maskPtr, bDoNeedleEnhance);
             if (!ret)
                 throw new InvalidOperationException("TransformB failed");
@@ -133,7 +133,7 @@ namespace Alsaren.DataManager.GraphTransform
         public void TransformPMVIFrameOnly(TransformParam par, int pitch, NativeArray destination,
             IntRect dirtyRect)
         {
-            var ret = PIA_TransformPMVIFrameOnly(_handler, new TransformParamNative(par), pitch, destination.Start,
+            var ret = PIA_TransformPMVIFrameOnly(_handle, new TransformParamNative(par), pitch, destination.Start,
                 dirtyRect);
             if (!ret)
                 throw new InvalidOperationException("TransformPMVI failed");
@@ -146,14 +146,14 @@ namespace Alsaren.DataManager.GraphTransform
         /// </summary>
         public void SetPMVIAccFirst(IntPtr stream, IntPtr outaccfirst, int width, int height)
         {
-            var ret = PIA_SetAccFirst(_handler, stream, outaccfirst, width, height);
+            var ret = PIA_SetAccFirst(_handle, stream, outaccfirst, width, height);
             if (!ret)
                 throw new InvalidOperationException("SetPMVIAccFirst failed");
         }
 
         public void GetPMVIAccFrame(IntPtr stream, int colorindex, IntPtr outacc)
         {
-            var ret = PIA_GetAccdifference(_handler, stream, colorindex, outacc);
+            var ret = PIA_GetAccdifference(_handle, stream, colorindex, outacc);
             if (!ret)
                 throw new InvalidOperationException("GetPMVIAccFrame failed");
         }
@@ -165,7 +165,7 @@ namespace Alsaren.DataManager.GraphTransform
         public int GetPMVITimeIndex(IntPtr stream, int x, int y)
         {
             var tmpTimeIndex = 0;
-            var ret = PIA_GetPMVITimeIndex(_handler, stream, x, y, ref tmpTimeIndex);
+            var ret = PIA_GetPMVITimeIndex(_handle, stream, x, y, ref tmpTimeIndex);
             if (!ret)
                 throw new InvalidOperationException("GetPMVIAccFrame failed");
 
@@ -194,7 +194,7 @@ namespace Alsaren.DataManager.GraphTransform
                     };
                     // destinationWidth and pitch together describe the output buffer. preLine is
                     // passed as given and may be zero if the native side allows that.
-                    var ret = PIA_TransformTimeMotionLines(_handler, par, pitch, destination, destinationWidth, preLine,
+                    var ret = PIA_TransformTimeMotionLines(_handle, par, pitch, destination, destinationWidth, preLine,
                         upDown);
                     if (!ret)
                         throw new InvalidOperationException("TransformB failed");
@@ -235,7 +235,7 @@ namespace Alsaren.DataManager.GraphTransform
                     vectorIndexTbl = new IntPtr(pVectorIndexTable),
                     vectorOffsetTbl = new IntPtr(pOffsetTable)
                 };
-                var ret = PIA_TransformTimeMotionLinesMix(_handler, par1, par2, pitch, destination, destinationWidth,
+                var ret = PIA_TransformTimeMotionLinesMix(_handle, par1, par2, pitch, destination, destinationWidth,
                     upDown);
                 if (!ret)
                     throw new InvalidOperationException("TransformTimeMotion failed");
@@ -243,7 +243,7 @@ namespace Alsaren.DataManager.GraphTransform
         }
 
 
-        private IntPtr _handler;
+        private IntPtr _handle;
 
         /// <summary>
         /// Field order and types have to match the Windows native struct exactly. Adding, removing

@@ -17,7 +17,7 @@ namespace Alsaren.DataManager.GraphTransform
     {
         public GraphTransformerProxyNative(ImagePP imagePpRes)
         {
-            _handler = PIA_CreateGraphTransformObj(imagePpRes.Handle);
+            _handle = PIA_CreateGraphTransformObj(imagePpRes.Handle);
         }
 
         /// <summary>
@@ -26,10 +26,10 @@ namespace Alsaren.DataManager.GraphTransform
         /// </summary>
         public void Dispose()
         {
-            if (_handler != IntPtr.Zero)
+            if (_handle != IntPtr.Zero)
             {
-                var tmpH = _handler;
-                _handler = IntPtr.Zero;
+                var tmpH = _handle;
+                _handle = IntPtr.Zero;
                 PIA_DeleteGraphTransformObj(tmpH);
             }
         }
@@ -45,18 +45,18 @@ namespace Alsaren.DataManager.GraphTransform
                 if (value is DVector3D dVector3D)
                 {
                     var v = new Vector3DNative(dVector3D);
-                    return PIA_SetParameterDPOINT(_handler, (int)param, mode, v);
+                    return PIA_SetParameterDPOINT(_handle, (int)param, mode, v);
                 }
                 if (value is IVector3D iVector3D)
                 {
                     var v = new Vector3DNative(iVector3D);
-                    return PIA_SetParameterIPOINT(_handler, (int) param, mode, v);
+                    return PIA_SetParameterIPOINT(_handle, (int) param, mode, v);
                 }
                 // The native layer has no bool setter, so a bool is sent as the double 1 or 0.
                 if (value is bool)
                 {
                     var b = (bool) value ? 1 : 0;
-                    return PIA_SetParameterDouble(_handler, (int) param, mode, b);
+                    return PIA_SetParameterDouble(_handle, (int) param, mode, b);
                 }
 
                 // Numbers and FImModesEnum values all become doubles. For example, an enum member
@@ -72,25 +72,24 @@ namespace Alsaren.DataManager.GraphTransform
                         d = Convert.ToDouble(((int) val).ToString());
                     }
                     else d = Convert.ToDouble(value.ToString());
-                    return PIA_SetParameterDouble(_handler, (int) param, mode, d);
+                    return PIA_SetParameterDouble(_handle, (int) param, mode, d);
                 }
 
                 if (value is string)
                 {
-                    return PIA_SetParameterString(_handler, (int)param, mode, (string)value);
+                    return PIA_SetParameterString(_handle, (int)param, mode, (string)value);
                 }
                 // The array is passed with its length, because the native side cannot tell how
                 // long a double[] is.
                 if (value is double[])
                 {
                     if (value is double[] array)
-                        return PIA_SetParameterArray(_handler, (int)param, mode, array, array.Length);
+                        return PIA_SetParameterArray(_handle, (int)param, mode, array, array.Length);
                     return false;
                 }
                 // Any other type is taken as an IntPtr. A value of any other type, including null,
                 // throws InvalidCastException here, which the catch rethrows.
-                var ptr = (IntPtr)value;
-                return PIA_SetParameterPointer(_handler, (int)param, mode, ptr);
+                return PIA_SetParameterPointer(_handle, (int)param, mode, (IntPtr)value);
             }
             catch (Exception ex)
             {
@@ -100,7 +99,7 @@ namespace Alsaren.DataManager.GraphTransform
 
         public bool Initialize()
         {
-            return PIA_Initialize(_handler);
+            return PIA_Initialize(_handle);
         }
 
         /// <summary>
@@ -124,19 +123,17 @@ namespace Alsaren.DataManager.GraphTransform
                 if (paramId == RecordParams.BlwFrqEffDim)
                 {
                     var vector = new Vector3DNative();
-                    if (PIA_GetParameterIPOINT(_handler, (int) paramId, mode, ref vector))
+                    if (PIA_GetParameterIPOINT(_handle, (int) paramId, mode, ref vector))
                     {
-                        IVector3D iVector = new IVector3D((int)vector.X, (int)vector.Y, (int)vector.Z, (int)vector.Dim);
-                        return iVector;
+                        return new IVector3D((int)vector.X, (int)vector.Y, (int)vector.Z, (int)vector.Dim);
                     }
                 }
                 else if (paramId == RecordParams.Angle || paramId == RecordParams.ImagingRange)
                 {
                     var fValue = 0d;
-                    if (PIA_GetParameterDouble(_handler, (int)paramId, mode, ref fValue))
+                    if (PIA_GetParameterDouble(_handle, (int)paramId, mode, ref fValue))
                     {
-                        var ret = (int)fValue;
-                        return ret;
+                        return (int)fValue;
                     }
                 }
 
@@ -151,7 +148,7 @@ namespace Alsaren.DataManager.GraphTransform
         public void TransformBFrameMix(TransformParam par1, TransformParam par2, int pitch, NativeArray destination,
             IntRect dirtyRect)
         {
-            var ret = PIA_TransformBFrameMix(_handler, new TransformParamNative(par1), new TransformParamNative(par2),
+            var ret = PIA_TransformBFrameMix(_handle, new TransformParamNative(par1), new TransformParamNative(par2),
                 pitch,
                 destination.Start, dirtyRect);
             if (!ret)
@@ -162,7 +159,7 @@ namespace Alsaren.DataManager.GraphTransform
         public void TransformBPPIFrame(TransformParam par1, TransformParam par2, int pitch, NativeArray destination,
             IntRect dirtyRect)
         {
-            var ret = PIA_TransformBPPIFrame(_handler, new TransformParamNative(par1), new TransformParamNative(par2),
+            var ret = PIA_TransformBPPIFrame(_handle, new TransformParamNative(par1), new TransformParamNative(par2),
                 pitch,
                 destination.Start, dirtyRect);
             if (!ret)
@@ -172,7 +169,7 @@ namespace Alsaren.DataManager.GraphTransform
         public void TransformColorFrameOnly(TransformParam par1, TransformParam par2, int pitch, NativeArray destination,
             IntRect dirtyRect)
         {
-            var ret = PIA_TransformColorFrameOnly(_handler, new TransformParamNative(par1), new TransformParamNative(par2),
+            var ret = PIA_TransformColorFrameOnly(_handle, new TransformParamNative(par1), new TransformParamNative(par2),
                 pitch,
                 destination.Start, dirtyRect);
             if (!ret)
@@ -187,7 +184,7 @@ namespace Alsaren.DataManager.GraphTransform
             IntPtr needleMask,
             bool doNeedleEnhance = false)
         {
-            var ret = PIA_Transform2DFrameOnly(_handler, new TransformParamNative(par), pitch, destination.Start,
+            var ret = PIA_Transform2DFrameOnly(_handle, new TransformParamNative(par), pitch, destination.Start,
                dirtyRect);
             if (!ret)
                 throw new InvalidOperationException("TransformB failed");
@@ -196,7 +193,7 @@ namespace Alsaren.DataManager.GraphTransform
         public void TransformPMVIFrameOnly(TransformParam par, int pitch, NativeArray destination,
             IntRect dirtyRect)
         {
-            var ret = PIA_TransformPMVIFrameOnly(_handler, new TransformParamNative(par), pitch, destination.Start,
+            var ret = PIA_TransformPMVIFrameOnly(_handle, new TransformParamNative(par), pitch, destination.Start,
                 dirtyRect);
             if (!ret)
                 throw new InvalidOperationException("TransformB failed");
@@ -205,14 +202,14 @@ namespace Alsaren.DataManager.GraphTransform
 
         public void SetPMVIAccFirst(IntPtr stream, IntPtr outaccfirst, int width, int height)
         {
-            var ret = PIA_SetAccFirst(_handler, stream, outaccfirst, width, height);
+            var ret = PIA_SetAccFirst(_handle, stream, outaccfirst, width, height);
             if (!ret)
                 throw new InvalidOperationException("SetPMVIAccFirst failed");
         }
 
         public void GetPMVIAccFrame(IntPtr stream, int colorindex, IntPtr outacc)
         {
-            var ret = PIA_GetAccdifference(_handler, stream, colorindex, outacc);
+            var ret = PIA_GetAccdifference(_handle, stream, colorindex, outacc);
             if (!ret)
                 throw new InvalidOperationException("GetPMVIAccFrame failed");
         }
@@ -220,7 +217,7 @@ namespace Alsaren.DataManager.GraphTransform
         public int GetPMVITimeIndex(IntPtr stream, int x, int y)
         {
             var tmpTimeIndex = 0;
-            var ret = PIA_GetPMVITimeIndex(_handler, stream, x, y, ref tmpTimeIndex);
+            var ret = PIA_GetPMVITimeIndex(_handle, stream, x, y, ref tmpTimeIndex);
             if (!ret)
                 throw new InvalidOperationException("GetPMVIAccFrame failed");
 
@@ -247,7 +244,7 @@ namespace Alsaren.DataManager.GraphTransform
                         vectorIndexTbl = new IntPtr(pVectorIndexTable),
                         vectorOffsetTbl = new IntPtr(pOffsetTable)
                     };
-                    var ret = PIA_TransformTimeMotionLines(_handler, par, pitch, destination, destinationWidth, preLine,
+                    var ret = PIA_TransformTimeMotionLines(_handle, par, pitch, destination, destinationWidth, preLine,
                         upDown);
                     if (!ret)
                         throw new InvalidOperationException("TransformB failed");
@@ -282,14 +279,14 @@ namespace Alsaren.DataManager.GraphTransform
                     vectorIndexTbl = new IntPtr(pVectorIndexTable),
                     vectorOffsetTbl = new IntPtr(pOffsetTable)
                 };
-                var ret = PIA_TransformTimeMotionLinesMix(_handler, par1, par2, pitch, destination, destinationWidth,
+                var ret = PIA_TransformTimeMotionLinesMix(_handle, par1, par2, pitch, destination, destinationWidth,
                     upDown);
                 if (!ret)
                     throw new InvalidOperationException("TransformTimeMotion failed");
             }
         }
 
-        private IntPtr _handler;
+        private IntPtr _handle;
 
         #region Nested Type
 

@@ -329,22 +329,22 @@ namespace Alsaren.DataManager.GraphTransform
             if (resultObj == null)
                 return new double[0];
 
-            double[] var = new double[0];
+            double[] values = new double[0];
             if (resultObj is object[])
             {
-                object[] tmp = (object[])resultObj;
-                var = new double[tmp.Length];
-                for (int i = 0; i < tmp.Length; ++i)
+                object[] items = (object[])resultObj;
+                values = new double[items.Length];
+                for (int i = 0; i < items.Length; ++i)
                 {
                     // Unlike ConvertDouble this throws on an element that cannot be converted.
-                    var[i] = Convert.ToDouble(tmp[i]);
+                    values[i] = Convert.ToDouble(items[i]);
                 }
             }
             else if (resultObj is double[])
             {
-                var = (double[])resultObj;
+                values = (double[])resultObj;
             }
-            return var;
+            return values;
         }
 
         /// <summary>
