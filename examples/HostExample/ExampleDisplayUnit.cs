@@ -128,12 +128,12 @@ namespace HostExample
             for (int i = 0; gamma != null && i < colors.Length; i++)
             {
                 int c = colors[i];
-                colors[i] = (int)(c & 0xFF000000) | G(c >> 16, gamma) << 16 | G(c >> 8, gamma) << 8 | G(c, gamma);
+                colors[i] = (int)(c & 0xFF000000) | GammaChannel(c >> 16, gamma) << 16 | GammaChannel(c >> 8, gamma) << 8 | GammaChannel(c, gamma);
             }
             return colors;
         }
 
-        private static int G(int channel, int[] gamma)
+        private static int GammaChannel(int channel, int[] gamma)
         {
             channel &= 0xFF;
             return channel < gamma.Length ? Math.Clamp(gamma[channel], 0, 255) : channel;

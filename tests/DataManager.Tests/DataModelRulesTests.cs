@@ -54,14 +54,14 @@ namespace Alsaren.DataManager.Tests
             return (LiveModeRecord)live.CreateModeRecord(stream, ModeType.CreateInstance(type, string.Empty));
         }
 
-        // Mends: built-ins the live modes set are declared; the live Doppler raw sample type has a size.
+        // Built-ins the live modes set are declared; the live Doppler raw sample type has a size.
         [Fact]
         public void LiveFlowDopplerAndTraceModesAreMadeWithTheirDefaults()
         {
             var live = LiveRecord.Create();
             Assert.Equal(4, NewLiveMode(live, ModeType.Flow2D).GetParameter(RecordParams.BiopsyImagingMode, 0));
             Assert.True(NewLiveMode(live, ModeType.Doppler, AcqStreamId.TopTissue).IsDoppler());
-            Assert.Equal(1, NewLiveMode(live, ModeType.Trace, (AcqStreamId)5).GetParameter(RecordParams.TraceChannels, 0));
+            Assert.Equal(1, NewLiveMode(live, ModeType.Trace, TraceJob.Stream).GetParameter(RecordParams.TraceChannels, 0));
             Base.DataModelBase.Release(ref live);
         }
     }

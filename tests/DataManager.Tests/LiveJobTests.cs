@@ -18,7 +18,7 @@ namespace Alsaren.DataManager.Tests
     [Collection("Host")]
     public class LiveJobTests
     {
-        // Mends: the frame spec sent in a mode transaction reaches the post process (TAG_END).
+        // The frame spec sent in a mode transaction reaches the post process (TAG_END).
         [Fact]
         public void FedFramesAreReadBackByteForByteAfterFreeze()
         {

@@ -132,7 +132,7 @@ namespace Alsaren.DataManager.Tests
             DataModelBase.Release(ref live);
         }
 
-        // Mends: TryAdd writes the merged interval back; a release asks IsLive, not the unset "scanning".
+        // TryAdd writes the merged interval back; a release asks IsLive, not the unset "scanning".
         [Fact]
         public void OverlappingModeIntervalsAreJoined()
         {
@@ -206,7 +206,7 @@ namespace Alsaren.DataManager.Tests
         {
             var live = LiveJob.Run(3).Record;
             var copy = Record.CopyRecord(live, new TimeInterval(0, 0.125), string.Empty, 0);
-            var frames = ((ModeRecord)copy.Modes[0]).RawInput;
+            var frames = copy.Modes[0].RawInput;
             Assert.Equal(new TimeStamp[] { 0, 0.0625, 0.125 }, frames.GetFrameTimes(0, 1));
             Assert.Equal(LiveJob.FrameBytes(1), LiveJob.Bytes(frames.GetFrame(0.0625)));
             DataModelBase.Release(ref copy);
