@@ -224,14 +224,9 @@ namespace Alsaren.DataManager.ImageBuffer
 
                 lock (_discontinuities.SyncRoot)
                 {
-                    ProcessingCache cache = _buffer.Owner;
-                    // The default is 2.5 frame periods. With a 20 ms period, a step of more than
-                    // 50 ms counts as missing frames.
-                    double discontinuityThreshold = 2.5;
-                    if (cache != null)
-                    {
-                        discontinuityThreshold = cache.ModeRecord.GetDiscontinuityThreshold();
-                    }
+                    // The threshold is in frame periods: 2.5 with a 20 ms period means a step of
+                    // more than 50 ms counts as missing frames.
+                    double discontinuityThreshold = owner.ModeRecord.GetDiscontinuityThreshold();
 
                     var updateCache = owner.GetUpdateCache();
                     lock (updateCache.SyncRoot)

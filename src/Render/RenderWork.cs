@@ -734,10 +734,9 @@ namespace Alsaren.DataManager.Render
             threads = Math.Max(1, threads);
             lock (_threadLifeCycle)
             {
-                var created = _updateThreads;
-                if (created != null)
+                if (_updateThreads != null)
                 {
-                    threads = Math.Min(threads, created.Length);
+                    threads = Math.Min(threads, _updateThreads.Length);
                 }
                 if (_maxThreads != threads)
                 {
