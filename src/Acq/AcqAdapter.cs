@@ -428,9 +428,10 @@ namespace Alsaren.DataManager.Acq
                 {
                     //somehow, master DSN is -1 which means the process is not created!?
                     int masterDsn = (int)FindMasterDsn(dataId);
-                    // No live process for this id, so no frame counter exists for it. The frame is
-                    // dropped, and the error is logged at most once a second.
-                    if (masterDsn < 0) // Can be -1, 55, or other unexpected numbers from some acq bugs
+                    // No live process for this id, or an id past the frame counters, so no counter
+                    // exists for it. The frame is dropped, and the error is logged at most once a
+                    // second.
+                    if (masterDsn < 0 || masterDsn >= MaxDataNum || dataId >= MaxDataNum) // Can be -1, 55, or other unexpected numbers from some acq bugs
                     {
                         int currentTick = Environment.TickCount;
                         // TickCount wraps, but the int subtraction still gives the right elapsed
@@ -689,6 +690,15 @@ namespace Alsaren.DataManager.Acq
 
                 DataModelBase dataModelBase = GetObjectFromId(id);
                 LiveModeRecord modeRecord = dataModelBase as LiveModeRecord;
+                // No record or mode holds the id: the transaction is dropped, so the next begin is
+                // taken.
+                if (dataModelBase == null)
+                {
+                    _currentTransaction.Dispose();
+                    _currentTransaction = null;
+                    _id = 0;
+                    return ErrorCode;
+                }
 
                 using (WaitFor.Create(dataModelBase.GetRecord().GetLock(), WaitKindEnum.WaitForObject))
                 {

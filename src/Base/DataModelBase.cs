@@ -1439,25 +1439,32 @@ namespace Alsaren.DataManager.Base
             // pushed back after the last one, so handlers can take the lock. This is done only
             // once per call, even when several ids are raised.
             bool pop = locker != null && locker.WriterTakenInThisThread();
-            foreach (UpdateIdEnum currentCbid in cbids)
+            try
             {
-
-                DataManageMessage dm
-                    = new DataManageMessage(useSource,
-                                            currentCbid, value);
-
-                if (writtableLock)
+                foreach (UpdateIdEnum currentCbid in cbids)
                 {
-                    writtableLock = false;
-                    w = pop ? locker.PopWrite() : null;
+
+                    DataManageMessage dm
+                        = new DataManageMessage(useSource,
+                                                currentCbid, value);
+
+                    if (writtableLock)
+                    {
+                        writtableLock = false;
+                        w = pop ? locker.PopWrite() : null;
+                    }
+                    DoTriggerCallback(dm);
                 }
-                DoTriggerCallback(dm);
             }
-            if (locker != null && w != null)
+            finally
             {
-                locker.PushWrite(w);
+                // Also when a handler throws: the lock goes back and the marker is restored.
+                if (locker != null && w != null)
+                {
+                    locker.PushWrite(w);
+                }
+                _givingCallbackThread = previousCallbackThread;
             }
-            _givingCallbackThread = previousCallbackThread;
         }
 
         public void DoTriggerCallback(UpdateIdEnum msg, ObjectBase src, object tag = null)

@@ -183,9 +183,10 @@ namespace Alsaren.DataManager.Base
             var smartRemove = name != RecordParams.PlaneLocation && name != RecordParams.BulkVolumeLocation;
             paramHolder.InsertValue(value, time, ValueInsertRuleEnum.RemoveEqual, true, ref viewChanged, smartRemove);
 
-            // Transient changes raise no history update. A cache entry at the time is added only
-            // once there are at least two entries to step between.
-            if (viewChanged && !(category == ParamCategoryEnum.Transient))
+            // Transient changes, and those of a collection without an owner, raise no history
+            // update. A cache entry at the time is added only once there are at least two entries
+            // to step between.
+            if (viewChanged && !(category == ParamCategoryEnum.Transient) && _owner != null)
             {
                 if (paramHolder.Size() > 1)
                     _owner.AddToUpdateCache(time, new UpdateBits(UpdateIdEnum.History));

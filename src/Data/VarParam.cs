@@ -74,9 +74,9 @@ namespace Alsaren.DataManager.Data {
                     case VarParamType.UShortValue:
                         value = Convert.ToUInt16(value);
                         break;
-                    // CharValue is stored as an unsigned byte, so negative sbyte values throw
-                    // inside Convert and the method returns false.
                     case VarParamType.CharValue:
+                        value = Convert.ToSByte(value);
+                        break;
                     case VarParamType.ByteValue:
                         value = Convert.ToByte(value);
                         break;
@@ -446,8 +446,6 @@ namespace Alsaren.DataManager.Data {
             _simpleComTypeMap[TypeCode.Int16] = VarParamType.ShortValue;
             _simpleComTypeMap[TypeCode.UInt16] = VarParamType.UShortValue;
 
-            // The signed byte type maps to CharValue, but TryConvert turns CharValue into an
-            // unsigned byte.
             _simpleComTypeMap[TypeCode.SByte] = VarParamType.CharValue;
 
             _simpleComTypeMap[TypeCode.Byte] = VarParamType.ByteValue;

@@ -587,9 +587,9 @@ namespace Alsaren.DataManager.FrameProcess
 
             set
             {
-                // Only compares against the reported Pause value. Setting the value again while a
-                // request is pending does nothing.
-                if (Pause == value) return;
+                // Compares against the reported Pause value. While a request is pending, the value
+                // is taken as a new request, so a request taken back is not applied.
+                if (Pause == value && _pauseState != LiveQueueProcessPauseState.PendingPause && _pauseState != LiveQueueProcessPauseState.PendingNoPause) return;
                 // Delay update until the queue goes live.
                 if (State != LiveQueueProcessState.Live)
                 {

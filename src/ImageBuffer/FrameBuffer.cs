@@ -188,17 +188,20 @@ namespace Alsaren.DataManager.ImageBuffer
 
         /// <summary>
         /// Delayed release is switched off on each frame first, so Frame.Release frees it now and
-        /// does not push it back into the delay queue that is being emptied just below. This runs
-        /// without taking SyncRoot.
+        /// does not push it back into the delay queue that is being emptied just below. The frame
+        /// list is released and cleared under SyncRoot.
         /// </summary>
         private void ReleaseFrames()
         {
-            foreach (Frame f in _frames)
+            lock (_frames.SyncRoot)
             {
-                f.Set(FrameFlagsEnum.DelayRelease, false); // disable delayed release on list clear
-                Frame.Release(f);
+                foreach (Frame f in _frames)
+                {
+                    f.Set(FrameFlagsEnum.DelayRelease, false); // disable delayed release on list clear
+                    Frame.Release(f);
+                }
+                _frames.Clear();
             }
-            _frames.Clear();
             if (_delayReleaseFrames != null)
             {
                 foreach (Frame f in _delayReleaseFrames)
@@ -430,8 +433,8 @@ namespace Alsaren.DataManager.ImageBuffer
                     first = first + 1;
                 }
 
-                // geom change test for end interval
-                if (geomChange == GeomChangeEnum.UseGeomChanges && last != -1)
+                // geom change test for end interval; first may have been moved to Count above
+                if (geomChange == GeomChangeEnum.UseGeomChanges && last != -1 && first != _frames.Count)
                 {
                     if (!_frames[first].GetValidTo().IsError() && _frames[first].GetValidTo() < _frames[last].GetTime())
                     {

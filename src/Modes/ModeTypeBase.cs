@@ -114,11 +114,10 @@ namespace Alsaren.DataManager.Modes
             if (Value == ModeTypeEnum.DopplerCW ||
                 Value == ModeTypeEnum.DopplerPW ||
                 Value == ModeTypeEnum.DopplerAudio) return 1;
-            if (Value == ModeTypeEnum.TissueMMode || Value == ModeTypeEnum.FlowMMode) return 1;
+            if (Value == ModeTypeEnum.TissueMMode || Value == ModeTypeEnum.FlowMMode || Value == ModeTypeEnum.FlowMAM) return 1;
             if (Value == ModeTypeEnum.Tissue2D || Value == ModeTypeEnum.Flow2D) return 2;
             if (Value == ModeTypeEnum.Tissue3D || Value == ModeTypeEnum.Flow3D) return 3;
-            // Any kind not listed, including None and FlowMAM, yields 10 rather than a real
-            // dimension count.
+            // Any kind not listed, including None, yields 10 rather than a real dimension count.
             return 10;
         }
     }

@@ -98,15 +98,18 @@ namespace Alsaren.DataManager.Records
             _sharedMemory = SharedMemoryFactory.VRD;
 
             // Read/write locks are reused from a static pool that OnDestroy fills, instead of
-            // making a new lock for every record. The pool itself is not synchronised.
-            if (_freeReadWriteLocks.Count == 0)
+            // making a new lock for every record. The pool is taken under its own lock.
+            lock (_freeReadWriteLocks)
             {
-                _readWriteLock = new ReadWriteLock();
-            }
-            else
-            {
-                _readWriteLock = _freeReadWriteLocks.Last();
-                _freeReadWriteLocks.RemoveAt(_freeReadWriteLocks.Count - 1);
+                if (_freeReadWriteLocks.Count == 0)
+                {
+                    _readWriteLock = new ReadWriteLock();
+                }
+                else
+                {
+                    _readWriteLock = _freeReadWriteLocks.Last();
+                    _freeReadWriteLocks.RemoveAt(_freeReadWriteLocks.Count - 1);
+                }
             }
 
 
@@ -385,7 +388,8 @@ namespace Alsaren.DataManager.Records
 
             // The lock goes back to the static pool for later records only after the base destroy
             // has run.
-            _freeReadWriteLocks.Add(_readWriteLock);
+            lock (_freeReadWriteLocks)
+                _freeReadWriteLocks.Add(_readWriteLock);
 
             if (ImagePP != null)
             {
@@ -1379,8 +1383,6 @@ namespace Alsaren.DataManager.Records
                 {
                     try
                     {
-                        // Errors while writing are only logged and not rethrown, so callers cannot
-                        // tell from the call whether the file was written.
                         using (Stream filestream = new AlsarenFileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.None))
                         {
                             readwrite.Write((IStoreRecord)recordData, filestream);
@@ -1389,6 +1391,7 @@ namespace Alsaren.DataManager.Records
                     catch (Exception e)
                     {
                         Logger.WriteLineError("Write failed, ex:{0}", e);
+                        throw;
                     }
                 }
             }

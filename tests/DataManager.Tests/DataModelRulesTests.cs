@@ -49,6 +49,22 @@ namespace Alsaren.DataManager.Tests
             Assert.Equal("Unknown", ColorMapAdapter.ConvertColormap("Unknown"));
         }
 
+        // The signed byte kind was converted to an unsigned byte, so a negative value failed.
+        [Fact]
+        public void ConversionToTheSignedByteKindKeepsTheSign()
+        {
+            object value = -3;
+            Assert.True(VarParam.TryConvert(ref value, typeof(sbyte)));
+            Assert.Equal((sbyte)-3, value);
+        }
+
+        // FlowMAM, a time-motion kind, fell through to the 10 of unknown kinds.
+        [Fact]
+        public void FlowMamHasTheOneDimensionOfTimeMotion()
+        {
+            Assert.Equal(1, ModeType.FlowMAM.Dimensions());
+        }
+
         private static LiveModeRecord NewLiveMode(LiveRecord live, ModeTypeBase type, AcqStreamId stream = AcqStreamId.TissueQA)
         {
             return (LiveModeRecord)live.CreateModeRecord(stream, ModeType.CreateInstance(type, string.Empty));

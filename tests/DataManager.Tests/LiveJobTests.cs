@@ -6,9 +6,12 @@ using Alsaren.DataManager.Records;
 using Alsaren.Enums;
 using Alsaren.Infrastructure;
 using Alsaren.DataManager.Acq;
+using Alsaren.Acq;
 using Alsaren.DataManager.Data;
+using Alsaren.DataManager.FrameProcess;
 using Alsaren.DataManager.ImageBuffer;
 using Alsaren.DataManager.Infrastructure;
+using Alsaren.DataManager.Lists;
 using Alsaren.DataManager.Render;
 using HostExample;
 using Xunit;
@@ -50,6 +53,11 @@ namespace Alsaren.DataManager.Tests
             Frame[] frames = cache.GetFrames(new TimeInterval(0.0625, 0.125));
             Assert.Equal(LiveJob.FrameBytes(1), LiveJob.Bytes(cache.GetFrame(0.0625)));
             Assert.Contains(frames, f => f.FrameTime == 0.125);
+            // An interval after a frame whose geometry ends before it moved the first index past
+            // the last frame, which was then read.
+            var fb = cache.GetFrameBuffer();
+            fb.SetValidTo(0.125, TimeStamp.LastTime, 0.15);
+            Assert.False(fb.GetVectors(new TimeInterval(0.2, 0.3), new VectorContainer(), IntervalHandlingEnum.BeyondInterval, GeomChangeEnum.UseGeomChanges));
         }
 
         [Fact]
@@ -195,6 +203,43 @@ namespace Alsaren.DataManager.Tests
             LiveJob.Feed((int)mode.StreamId, LiveJob.PeriodTimes(2), n => LiveJob.FrameBytes(n), LiveJob.Samples, LiveJob.Beams,
                 n => n == 0 ? r.HandledFrames > 0 : r.ImageReadyCount > 0);
             Assert.Equal(new[] { LiveJob.Period }, LiveJob.FrameTimes(mode.RawInput.GetFrameBuffer()));
+        }
+
+        // A frame of a stream past the 32 frame counters indexed past them and was reported as a
+        // critical exception; it is dropped as an invalid id.
+        [Fact]
+        public void AFrameOfAStreamPastTheFrameCountersIsDroppedAsInvalid()
+        {
+            var r = LiveJob.NewResult();
+            var stream = (int)AcqStreamId.Werewolf + 10;
+            r.Record.CreateModeRecord((AcqStreamId)stream, ModeType.CreateInstance(ModeType.Tissue2D, string.Empty));
+            LiveJob.Transact(stream, RecordParams.TransGridSize, new IVector3D(LiveJob.Samples, LiveJob.Beams));
+            LiveJob.Transact(LiveRecord.Id, RecordParams.ImagingModeType, 1);
+            AcqAdapter.Instance.Live();
+            var err = Console.Error;
+            var log = new StringWriter();
+            Console.SetError(log);
+            try
+            {
+                LiveJob.Feed(stream, new[] { 0.0 }, n => LiveJob.FrameBytes(n), LiveJob.Samples, LiveJob.Beams, n => true,
+                    (n, src, length) => ((IAcqReceiver)AcqAdapter.Instance).OnFrameData(stream, LiveJob.StartTime, src, length, LiveJob.Samples, LiveJob.Beams, 0));
+            }
+            finally
+            {
+                Console.SetError(err);
+            }
+            Assert.DoesNotContain("AcqAdapter 1(", log.ToString());
+        }
+
+        // A pause taken back before the queue went live stayed pending, and Live() paused.
+        [Fact]
+        public void APauseTakenBackBeforeLiveIsNotApplied()
+        {
+            var queue = new LiveQueueProcess(TransferManager.Instance, "pause");
+            queue.Pause = true;
+            queue.Pause = false;
+            queue.Live();
+            Assert.False(queue.Pause);
         }
 
         // Mpdi with EnableMta: the slide buffer moved on by the window's whole length instead of

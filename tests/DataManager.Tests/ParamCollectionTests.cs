@@ -51,6 +51,8 @@ namespace Alsaren.DataManager.Tests
                 Assert.Equal(7, value);
                 Assert.False(collection.GetParameter(cat, RecordParams.ClipType, ref value, 1.0));
                 Assert.False(collection.GetParameter(ParamCategoryEnum.Acq, RecordParams.FrameIndex, ref value, 1.0));
+                // Without an owner, a history change outside Transient has no one to tell.
+                Assert.Equal(ParameterAccessStatus.Ok, collection.SetParameter(ParamCategoryEnum.Analytics, RecordParams.FrameIndex, 5, 1.0));
             }
         }
 

@@ -152,6 +152,20 @@ namespace Alsaren.DataManager.Tests
             DataModelBase.Release(ref live);
         }
 
+        // A handler that threw left the record marked as giving callbacks, so Release no longer
+        // disposed it.
+        [Fact]
+        public void AHandlerThatThrowsLeavesTheRecordOutOfItsCallback()
+        {
+            var live = (LiveRecord)Factory.CreateScannerObject(ModeType.Record, true);
+            live.TriggerCallbackEvent += (s, m) => throw new InvalidOperationException();
+            var transaction = new Transaction(true, 4);
+            transaction.SetParameter(ParamCategoryEnum.Default, RecordParams.ImagingSoundSpeed, 1490.0);
+            Assert.ThrowsAny<Exception>(() => live.SetTransaction(transaction, new TimeStamp(2.0)));
+            Assert.False(live.GivingCallback());
+            DataModelBase.Release(ref live);
+        }
+
         [Fact]
         public void ReleaseReportsOnlyARecordThatIsLive()
         {
@@ -196,6 +210,11 @@ namespace Alsaren.DataManager.Tests
             LiveJob.Transact(LiveRecord.Id, (RecordParams.ImagingSoundSpeed, "fast"), (RecordParams.HeartRate, 80));
             LiveJob.Transact(LiveRecord.Id, (RecordParams.HeartRate, 66));
             Assert.Equal(66, live.GetParameter(RecordParams.HeartRate, 0));
+            // A transaction for an id that no mode holds was never cleared either, so the next
+            // value went into it instead of to the record.
+            LiveJob.Transact(99, (RecordParams.HeartRate, 70));
+            AcqAdapter.Instance.OnSetParam(LiveRecord.Id, RecordParams.HeartRate, 71);
+            Assert.Equal(71, live.GetParameter(RecordParams.HeartRate, 0));
             DataModelBase.Release(ref live);
         }
 

@@ -114,6 +114,8 @@ namespace Alsaren.DataManager.Tests
             var loaded = Record.ReadFromFile(_path, "VRD", null);
 
             Assert.Equal("10:0 10.5:1 11:2", Frames(loaded.Modes[0]));
+            // A write that fails was only logged, so the caller took the file as written.
+            Assert.ThrowsAny<IOException>(() => Record.WriteDataToFile(data, Path.Combine(_path + ".missing", "x.vrd"), "VRD"));
         }
 
         [Fact]
