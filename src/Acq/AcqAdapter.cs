@@ -690,20 +690,13 @@ namespace Alsaren.DataManager.Acq
 
                 DataModelBase dataModelBase = GetObjectFromId(id);
                 LiveModeRecord modeRecord = dataModelBase as LiveModeRecord;
-                // No record or mode holds the id: the transaction is dropped, so the next begin is
-                // taken.
-                if (dataModelBase == null)
-                {
-                    _currentTransaction.Dispose();
-                    _currentTransaction = null;
-                    _id = 0;
-                    return ErrorCode;
-                }
 
-                using (WaitFor.Create(dataModelBase.GetRecord().GetLock(), WaitKindEnum.WaitForObject))
+                using (WaitFor.Create(dataModelBase?.GetRecord().GetLock(), WaitKindEnum.WaitForObject))
                 {
                     try
                     {
+                        // No record or mode holds the id: the finally below drops the transaction.
+                        if (dataModelBase == null) return ErrorCode;
                         Logger.WriteLineInfo("AcqAdapter.DoTransaction");
 
                         if (modeRecord != null)
